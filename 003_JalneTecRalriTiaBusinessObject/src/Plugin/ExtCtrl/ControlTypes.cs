@@ -1,0 +1,15 @@
+namespace JalneTec.RalriTia.BusinessObject.Plugin.ExtCtrl
+{
+    /// <summary>
+    /// Unknown is value 0 and so the default for an unset control type.
+    /// </summary>
+    public enum ControlTypes
+    {
+        Unknown,
+        Button,
+        Selector,
+        Level,
+        TriggerWithStatus,
+        ToggleButton,
+    }
+}

@@ -1,0 +1,27 @@
+using System;
+using System.Threading.Tasks;
+
+namespace JalneTec.WelvaLio.Contract
+{
+    public interface ITriggerInstance
+    {
+        /// <summary>
+        /// Trigger id, settable.
+        /// </summary>
+        int Id { get; set; }
+
+        /// <summary>
+        /// Called with the id and state when the trigger fires.
+        /// </summary>
+        Func<int, object, Task> Action { get; }
+
+        bool IsTriggered { get; set;  }
+
+        object State { get; set; }
+
+        /// <summary>
+        /// Feeds a digital state and its source into the trigger.
+        /// </summary>
+        IObserver<(bool digitalState, object sourceTrigger)> InjectReceivedData { get; }
+    }
+}

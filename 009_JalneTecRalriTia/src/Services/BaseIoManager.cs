@@ -1,0 +1,162 @@
+using JalneTec.RalriTia.Common;
+using Microsoft.Extensions.Logging;
+using System.Runtime.InteropServices;
+using System.Diagnostics;
+
+namespace JalneTec.RalriTia.Services;
+
+public abstract class BaseIoManager
+{
+    #region Variables
+    protected readonly ILogger log;
+    private int disableDisplaySleepCounter = 0;
+    protected bool disableDisplaySleep = false;
+    #endregion
+
+    #region Constructors, Destructors and Clear
+
+    public BaseIoManager(ILogger logger)
+    {
+        log = logger;
+    }
+
+    #endregion
+
+    #region Abstract Methods
+    public abstract bool IsMounted(string deviceName);
+    public abstract bool MountDevice(string deviceName, string fileSystem);
+    public abstract bool UnmountDevice(string mountPoint);
+    public abstract void UserActivity();
+    #endregion
+    /// <summary>
+    /// Only directories under /mnt matching storage-* are unmounted; a failure on one is logged and
+    /// the loop goes on with the rest.
+    /// </summary>
+    public void UnmountDevices()
+    {
+        if (PlatformEnvironment.Current.Deployment == DeploymentEnvironment.Arm)
+        {
+            if (Path.Exists(@"/mnt"))
+            {
+                var dirs = Directory.GetDirectories(@"/mnt", "storage-*");
+                foreach (var d in dirs)
+                {
+                    try
+                    {
+                        this.UnmountDevice(d);
+                    }
+                    catch (Exception ex)
+                    {
+                        this.log.LogError(ex, "Failed to unmount device {Device}: {Message}", Path.GetFileName(d), ex.Message);
+                    }
+                }
+            }
+        }
+    }
+
+    public void MountExternalStorage()
+    {
+        if (PlatformEnvironment.Current.Deployment == DeploymentEnvironment.Arm)
+        {
+            try
+            {
+                // Any exception, such as an unreadable file, stops the whole scan; devices after
+                // it are not mounted in that pass.
+                if (Directory.Exists(@"/tmp/RalriTiaTemp/devices"))
+                {
+                    var fs = Directory.GetFiles(@"/tmp/RalriTiaTemp/devices");
+                    foreach (var f in fs)
+                    {
+                        // The entry named w1 is skipped, and a file whose content holds a slash is
+                        // not treated as a file-system name.
+                        if (Path.GetFileName(f) != "w1")
+                        {
+                            var deviceFsInfo = File.ReadAllText(f).Trim();
+                            if (!deviceFsInfo.Contains("/"))
+                            {
+                                var deviceId = Path.GetFileName(f);
+                                log.LogDebug("Device {DeviceId} is detected with file system {FileSystem}", deviceId, deviceFsInfo);
+                                if (!this.IsMounted(deviceId))
+                                {
+                                    MountDevice(deviceId, deviceFsInfo);
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                log.LogError(ex, "Failed to mount devices: {Message}", ex.Message);
+            }
+        }
+    }
+
+    #region Display Control
+    public IDisposable GetDisableDisplaySleepToken()
+    {
+        ActionOnDispose token = new ActionOnDispose(() =>
+        {
+            // The decrement runs on every Dispose call, so disposing one token twice would release
+            // another holder's count; only the holder that brings the count to zero re-enables
+            // sleep.
+            int count = System.Threading.Interlocked.Decrement(ref disableDisplaySleepCounter);
+            log.LogDebug("Dec Disable Display Sleep counter = {DisableDisplaySleepCounter}", count);
+            if (count == 0)
+            {
+                disableDisplaySleep = false;
+                UserActivity();
+            }
+        });
+        // The release action is built before the increment, but nothing can run it until the token
+        // is returned, so the count never drops below the number handed out.
+        var count1 = System.Threading.Interlocked.Increment(ref disableDisplaySleepCounter);
+        // The flag is set on every acquire, not just the first, and is written without a lock, so
+        // it can briefly disagree with the counter when acquire and release race.
+        disableDisplaySleep = true;
+        log.LogDebug("Inc Disable Display Sleep counter = {DisableDisplaySleepCounter}", count1);
+        UserActivity();
+        return token;
+    }
+
+    #endregion
+
+    public static void OpenBrowser(string url)
+    {
+        // Throws on the embedded build before any fallback is tried.
+        if(PlatformEnvironment.Current.Deployment == DeploymentEnvironment.Arm)
+        {
+            throw new PlatformNotSupportedException();
+        }
+        try
+        {
+            // Special case for Windows
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+            {
+                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+            }
+            else if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
+            {
+                Process.Start("xdg-open", url);
+            }
+            else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
+            {
+                Process.Start("open", url);
+            }
+            else
+            {
+                throw new PlatformNotSupportedException();
+            }
+        }
+        catch
+        {
+            // Fallback: try to open it with the old method
+            try
+            {
+                Process.Start(url);
+            }
+            catch { }
+        }
+    }
+
+}
