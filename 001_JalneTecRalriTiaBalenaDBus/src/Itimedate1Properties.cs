@@ -9,7 +9,7 @@ namespace JalneTec.RalriTia.BalenaDBus;
 
 internal interface Itimedate1Properties
 {
-    string Timezone { get; }
+    string? Timezone { get; }
     bool? LocalRTC { get; }
     bool? CanNTP { get; }
     bool? NTP { get; }

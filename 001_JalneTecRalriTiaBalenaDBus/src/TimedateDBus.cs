@@ -155,27 +155,6 @@ internal sealed class Properties : DBusObject
     }
 }
 
-internal interface Itimedate1Properties
-{
-    string? Timezone { get; }
-    bool? LocalRTC { get; }
-    bool? CanNTP { get; }
-    bool? NTP { get; }
-    bool? NTPSynchronized { get; }
-    ulong? TimeUSec { get; }
-    ulong? RTCTimeUSec { get; }
-
-    bool HasTimezoneChanged { get; }
-    bool HasLocalRTCChanged { get; }
-    bool HasCanNTPChanged { get; }
-    bool HasNTPChanged { get; }
-    bool HasNTPSynchronizedChanged { get; }
-    bool HasTimeUSecChanged { get; }
-    bool HasRTCTimeUSecChanged { get; }
-
-    timedate1Properties EnsureAllPropertiesSet();
-}
-
 internal sealed class timedate1Properties : Itimedate1Properties
 {
     enum timedate1Property
