@@ -16,6 +16,7 @@ using Microsoft.VisualStudio.Threading;
 using NetworkManager.DBus;
 using Newtonsoft.Json;
 using Tmds.DBus;
+using IConnection = NetworkManager.DBus.IConnection;
 
 namespace JalneTec.RalriTia {
 
@@ -196,7 +197,7 @@ public class BalenaManager : BaseIoManager {
         settings.InterfaceName = await device!.GetInterfaceAsync();
 
         string? ipv4Method = null;
-        (IDictionary<string, IDictionary<string, object>> settings, uint) settingsAndVersion = await device.GetAppliedConnectionAsync(0);
+        (IDictionary<string, IDictionary<string, object>> settings, ulong) settingsAndVersion = await device.GetAppliedConnectionAsync(0);
         if (settingsAndVersion.settings.TryGetValue("ipv4", out IDictionary<string, object> ipv4Setting)) {
             if (ipv4Setting.TryGetValue("method", out object methodValue)) {
                 ipv4Method = methodValue.ToString();
@@ -782,7 +783,7 @@ public class BalenaManager : BaseIoManager {
                 ipv4["address-data"] = new IDictionary<string, object>[] {
                     new Dictionary<string, object> {
                         { "address", ipAddress.ToString() },
-                        { "prefix", ProposedNetworkSettings.NetmaskLength }
+                        { "prefix", (uint)ProposedNetworkSettings.NetmaskLength }
                     }
                 };
                 List<uint> addresses = new List<uint> {

@@ -1,0 +1,9 @@
+using Newtonsoft.Json;
+
+namespace JalneTec.RalriTia.Models;
+
+public class BalenaDeviceTag
+{
+    [JsonProperty("value")]
+    public string? Value { get; set; }
+}

@@ -1,0 +1,47 @@
+using JalneTec.RalriTia.Extensions;
+using JalneTec.RalriTia.Services;
+using Destructurama;
+using Serilog;
+using Serilog.Events;
+
+namespace JalneTec.RalriTia;
+
+/// <summary>
+/// The web host: logging, services and the request pipeline
+/// </summary>
+public class WebStartup
+{
+    public static WebApplication Build(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        builder.Host.UseSerilog((context, configuration) => ConfigureLogging(configuration));
+        ConfigureServices(builder.Services);
+
+        var app = builder.Build();
+        Configure(app);
+        return app;
+    }
+
+    public static LoggerConfiguration ConfigureLogging(LoggerConfiguration configuration)
+    {
+        return configuration
+            .MinimumLevel.Information()
+            .MinimumLevel.Override("Microsoft.AspNetCore", LogEventLevel.Warning)
+            .Enrich.With(StartupService.BalenaInfoEnricherInstance)
+            .Enrich.With(new SimpleClassNameEnricher())
+            .Destructure.UsingAttributes()
+            .Destructure.With(new NoTypeDestructuringPolicy())
+            .WriteTo.Console(outputTemplate: "[{Timestamp:HH:mm:ss} {Level:u3}] {SourceContext}: {Message:lj}{NewLine}{Exception}");
+    }
+
+    public static void ConfigureServices(IServiceCollection services)
+    {
+        services.AddControllers();
+    }
+
+    public static void Configure(WebApplication app)
+    {
+        app.UseSerilogRequestLogging();
+        app.MapControllers();
+    }
+}
