@@ -81,8 +81,9 @@ public class BalenaManager : BaseIoManager {
             log.LogInformation("Initializing DBus");
 
             // Initialise DBUS from host providing special named path
-            dbusSystemConnection = new Connection("unix:path=/host/run/dbus/system_bus_socket");
-            dbusProtocolConnection = new Tmds.DBus.Protocol.DBusConnection("unix:path=/host/run/dbus/system_bus_socket");
+            string systemBusAddress = Environment.GetEnvironmentVariable("DBUS_SYSTEM_BUS_ADDRESS") ?? "unix:path=/host/run/dbus/system_bus_socket";
+            dbusSystemConnection = new Connection(systemBusAddress);
+            dbusProtocolConnection = new Tmds.DBus.Protocol.DBusConnection(systemBusAddress);
 
             // Create DBus Proxy for interfacing with NetworkManager
             dbusNetworkManager = dbusSystemConnection.CreateProxy<INetworkManager>("org.freedesktop.NetworkManager",
