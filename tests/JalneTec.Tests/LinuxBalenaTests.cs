@@ -1,0 +1,328 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using JalneTec.RalriTia;
+using JalneTec.RalriTia.BusinessObject;
+using JalneTec.RalriTia.Common;
+using JalneTec.RalriTia.Services;
+using Microsoft.Extensions.Logging.Abstractions;
+using Newtonsoft.Json.Linq;
+using Tmds.DBus;
+
+namespace JalneTec.Tests;
+
+/// <summary>
+/// The Balena and Linux tests set process environment variables (the code reads its hosts from them), so they
+/// run alone.
+/// </summary>
+[CollectionDefinition("LinuxBalena", DisableParallelization = true)]
+public class LinuxBalenaCollection
+{
+}
+
+/// <summary>
+/// A private system bus (Debian's dbus-daemon) with the NetworkManager stand-in, and the Balena stand-in on
+/// 127.0.0.1, for one test; the environment variables that lead the program to them are set until disposed.
+/// </summary>
+internal sealed class StandInHosts : IDisposable
+{
+    public const string Uuid = "0123456789abcdef0123456789abcdef";
+    public static readonly string Root = FindRoot();
+    static readonly string Config = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')))!;
+    public static readonly string StandIns = Path.Combine(Root, "stubs/StandIns/bin", Config, "net10.0/StandIns.dll");
+    public static readonly string ProgramDll = Path.Combine(Root, "009_JalneTecRalriTia/bin", Config, "net10.0/JalneTec.RalriTia.dll");
+
+    readonly List<Process> processes = new();
+    public string Folder { get; } = Directory.CreateTempSubdirectory("rt-linux-").FullName;
+    public string Bus => $"unix:path={Folder}/bus";
+    public int Port { get; } = FreePort();
+    public Dictionary<string, string> Environment { get; } = new();
+    readonly HttpClient http = new();
+
+    public static async Task<StandInHosts> StartAsync(string ipv4 = "auto")
+    {
+        var hosts = new StandInHosts();
+        try
+        {
+            await hosts.StartAllAsync(ipv4);
+        }
+        catch
+        {
+            hosts.Dispose();
+            throw;
+        }
+        return hosts;
+    }
+
+    async Task StartAllAsync(string ipv4)
+    {
+        Assert.True(File.Exists(StandIns), StandIns + " is missing: build stubs/StandIns");
+        _ = PlatformEnvironment.Current; // fixed before BALENA_DEVICE_UUID is set: this process stays a Linux desktop
+        await StartAsync("dbus-daemon", ["--config-file=" + Path.Combine(Root, "stubs/StandIns/dbus/system.conf"), "--address=" + Bus, "--nofork", "--print-address"], "unix:");
+        await StartAsync("dotnet", [StandIns, "networkmanager", "--bus", Bus, "--ipv4", ipv4], "ready");
+        await StartAsync("dotnet", [StandIns, "balena", "--port", Port.ToString(), "--uuid", Uuid], "ready");
+        foreach (var (name, value) in new Dictionary<string, string>
+        {
+            ["DBUS_SYSTEM_BUS_ADDRESS"] = Bus,
+            ["BALENA_DEVICE_UUID"] = Uuid,
+            ["BALENA_DEVICE_NAME_AT_INIT"] = "stand-in-device",
+            ["BALENA_SUPERVISOR_ADDRESS"] = $"http://127.0.0.1:{Port}",
+            ["BALENA_SUPERVISOR_API_KEY"] = "supervisor-key",
+            ["BALENA_APP_ID"] = "1001",
+            ["BALENA_API_KEY"] = "api-key",
+            ["BALENA_API_URL"] = $"http://127.0.0.1:{Port}",
+            ["SNAPCRAFT_INFO_URL"] = $"http://127.0.0.1:{Port}/v2/snaps/info/ralritia",
+        })
+        {
+            Environment[name] = value;
+            System.Environment.SetEnvironmentVariable(name, value);
+        }
+    }
+
+    /// <summary>
+    /// Starts a process and waits (bounded) for a line of its output holding readyText; its lines are kept in Output
+    /// </summary>
+    public async Task<Process> StartAsync(string fileName, IEnumerable<string> arguments, string readyText, IDictionary<string, string>? environment = null)
+    {
+        var startInfo = new ProcessStartInfo(fileName, arguments) { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var (name, value) in environment ?? new Dictionary<string, string>())
+        {
+            startInfo.Environment[name] = value;
+        }
+        var process = Process.Start(startInfo)!;
+        processes.Add(process);
+        var ready = new TaskCompletionSource();
+        process.OutputDataReceived += (_, e) =>
+        {
+            lock (Output)
+            {
+                Output.Add(e.Data ?? "");
+            }
+            if (e.Data == null)
+            {
+                ready.TrySetException(new InvalidOperationException($"{fileName} ended: {string.Join('\n', Output)}"));
+            }
+            else if (e.Data.Contains(readyText))
+            {
+                ready.TrySetResult();
+            }
+        };
+        process.ErrorDataReceived += (_, e) => { };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        await ready.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        return process;
+    }
+
+    public List<string> Output { get; } = new();
+
+    /// <summary>
+    /// The Balena stand-in's state: device, target release, hardware tag and the requests it got
+    /// </summary>
+    public async Task<JObject> StateAsync() => JObject.Parse(await http.GetStringAsync($"http://127.0.0.1:{Port}/standin/state"));
+
+    /// <summary>
+    /// The NetworkManager stand-in's saved ipv4 settings of the active (wired) connection
+    /// </summary>
+    public async Task<IDictionary<string, object>> WiredIpv4Async()
+    {
+        using var connection = new Connection(Bus);
+        await connection.ConnectAsync();
+        var settings = await connection.CreateProxy<NetworkManager.DBus.IConnection>("org.freedesktop.NetworkManager",
+            "/org/freedesktop/NetworkManager/Settings/1").GetSettingsAsync();
+        return settings["ipv4"];
+    }
+
+    public void Dispose()
+    {
+        foreach (var name in Environment.Keys)
+        {
+            System.Environment.SetEnvironmentVariable(name, null);
+        }
+        foreach (var process in processes)
+        {
+            process.Kill(entireProcessTree: true);
+            process.WaitForExit(5000);
+        }
+        Directory.Delete(Folder, true);
+    }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    static string FindRoot()
+    {
+        var folder = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(folder.FullName, "JalneTec.sln")))
+        {
+            folder = folder.Parent!;
+        }
+        return folder.FullName;
+    }
+}
+
+[Collection("LinuxBalena")]
+public class LinuxBalenaTests
+{
+    sealed class TaggingBalenaManager() : BalenaManager(NullLogger.Instance), IDisposable
+    {
+        public Task TagAsync(string serial, params (string, string, string)[] outputs) => SetHardwareTags(serial, outputs);
+    }
+
+    [Fact]
+    public async Task NetworkSettingsAreReadAndAppliedStaticThenDhcp()
+    {
+        using var hosts = await StandInHosts.StartAsync("auto");
+        using var manager = new TaggingBalenaManager();
+
+        var settings = await manager.GetNetworkSettings();
+        Assert.Equal(("eth0", true, "192.0.2.50", 24, "192.0.2.1", "0123456"),
+            (settings.InterfaceName, settings.UseDHCP, settings.Address, settings.NetmaskLength, settings.Gateway, settings.OverrideHostName));
+
+        manager.ProposedNetworkSettings = new NetworkInterfaceSettings { UseDHCP = false, Address = "192.0.2.77", NetmaskLength = 25, Gateway = "192.0.2.126" };
+        Assert.False(await manager.ApplyProposedNetworkSettings()); // host name stays the UUID's first 7 characters
+        var ipv4 = await hosts.WiredIpv4Async();
+        Assert.Equal("manual", ipv4["method"]);
+        Assert.Equal("192.0.2.126", ipv4["gateway"]);
+        settings = await manager.GetNetworkSettings();
+        Assert.Equal((false, "192.0.2.77", 25), (settings.UseDHCP, settings.Address, settings.NetmaskLength));
+
+        manager.ProposedNetworkSettings = new NetworkInterfaceSettings { UseDHCP = true };
+        await manager.ApplyProposedNetworkSettings();
+        ipv4 = await hosts.WiredIpv4Async();
+        Assert.Equal("auto", ipv4["method"]);
+        Assert.False(ipv4.ContainsKey("address-data"));
+        Assert.True((await manager.GetNetworkSettings()).UseDHCP);
+    }
+
+    [Fact]
+    public async Task StaticAddressOutOfRangeChangesNothing()
+    {
+        using var hosts = await StandInHosts.StartAsync("auto");
+        using var manager = new TaggingBalenaManager();
+        manager.ProposedNetworkSettings = new NetworkInterfaceSettings { Address = "127.0.0.5", NetmaskLength = 24 };
+        await Assert.ThrowsAsync<ArgumentOutOfRangeException>(manager.ApplyProposedNetworkSettings);
+        manager.ProposedNetworkSettings = new NetworkInterfaceSettings { Address = "192.0.2.5", NetmaskLength = 31 };
+        await Assert.ThrowsAsync<ArgumentOutOfRangeException>(manager.ApplyProposedNetworkSettings);
+        Assert.Equal("auto", (await hosts.WiredIpv4Async())["method"]);
+    }
+
+    [Fact]
+    public async Task SupervisorGivesHostInfoAndDeviceName()
+    {
+        using var hosts = await StandInHosts.StartAsync();
+        using var manager = new TaggingBalenaManager();
+
+        var info = await manager.GetHostInfo();
+        Assert.Equal(("16.4.0", "balenaOS 5.3.0", "stand-in-device", true, false, "c102"),
+            (info.SupervisorVersion, info.OSVersion, info.DeviceName, info.VpnEnabled, info.VpnConnected, info.AppCommitId));
+        Assert.Equal("prod", info.Tags!["env"]);
+        Assert.Equal("stand-in-device", await manager.GetDeviceName());
+        Assert.Equal("c102", await manager.GetAppCommitId());
+    }
+
+    [Fact]
+    public async Task ReleasesShowUpdateAndUpgradeMovesTheDevice()
+    {
+        using var hosts = await StandInHosts.StartAsync();
+        using var manager = new TaggingBalenaManager();
+
+        var releases = await manager.GetReleases();
+        // prod releases only, valid and successful, newest first; the running one is current
+        Assert.Equal([103L, 102, 101], releases.Releases.Select(x => x.Id));
+        Assert.Equal("1.1.0", releases.CurrentVersion);
+        Assert.Equal(102, releases.Releases.Single(x => x.IsCurrent).Id);
+        Assert.True(manager.UpdateAvailable);
+        Assert.Equal(new DateTime(2024, 3, 1, 10, 0, 0, DateTimeKind.Utc), StartupService.ReleaseData.Date!.Value.ToUniversalTime());
+        Assert.Equal("1.2.0+rev1", (await BalenaManager.GetReleaseInfo("c103")).Version);
+
+        await manager.UpgradeToRelease(103);
+        Assert.Equal(103, (long)(await hosts.StateAsync())["targetRelease"]!);
+        Assert.Equal("c103", (string)(await hosts.StateAsync())["runningCommit"]!);
+        Assert.False(manager.UpdateAvailable);
+    }
+
+    [Fact]
+    public async Task RebootShutdownAndRestartReachTheSupervisor()
+    {
+        using var hosts = await StandInHosts.StartAsync();
+        using var manager = new TaggingBalenaManager();
+
+        await manager.Reboot();
+        await manager.Shutdown();
+        await manager.RestartService();
+        var sent = Stopwatch.StartNew();
+        while (!(await hosts.StateAsync())["events"]!.Any(x => (string)x! == "POST /v2/applications/1001/restart-service") && sent.Elapsed < TimeSpan.FromSeconds(15))
+        {
+            await Task.Delay(200);
+        }
+        Assert.True(sent.Elapsed > TimeSpan.FromSeconds(4), "restart is sent 5 s later");
+        Assert.Equal(["POST /v1/reboot", "POST /v1/shutdown", "POST /v2/applications/1001/restart-service"],
+            (await hosts.StateAsync())["events"]!.Select(x => (string)x!).Where(x => x.StartsWith("POST")));
+    }
+
+    [Fact]
+    public async Task HardwareTagIsCreatedThenUpdated()
+    {
+        using var hosts = await StandInHosts.StartAsync();
+        using var manager = new TaggingBalenaManager();
+
+        await manager.TagAsync("SN1", ("/dev/ttyUSB0", "/dev/serial/by-id/a", "A"));
+        Assert.Equal("s=SN1, out=A@/dev/ttyUSB0", (string)(await hosts.StateAsync())["hwTag"]!);
+        await manager.TagAsync("SN1", ("/dev/ttyUSB0", "", "A"), ("/dev/ttyUSB1", "", "B"));
+        Assert.Equal("s=SN1, out=A@/dev/ttyUSB0/B@/dev/ttyUSB1", (string)(await hosts.StateAsync())["hwTag"]!);
+        await manager.TagAsync("SN1", ("/dev/ttyUSB0", "", "A"), ("/dev/ttyUSB1", "", "B"));
+        Assert.Equal(2, (await hosts.StateAsync())["events"]!.Count(x => ((string)x!).StartsWith("PATCH /v6/device_tag") || ((string)x!).StartsWith("POST /v6/device_tag")));
+    }
+
+    /// <summary>
+    /// The program on a Balena device: a USB stick holding jalnetec.txt with "force-dhcp" switches eth0 to
+    /// DHCP, storage is mounted and unmounted, and Startup.Start fetches the running release and caches it.
+    /// It runs in its own mount namespace on an overlay of / (so /mnt, /data and /tmp stay this machine's).
+    /// </summary>
+    [Fact]
+    public async Task ProgramOnBalenaAppliesForceDhcpFromUsbAndCachesTheRelease()
+    {
+        using var hosts = await StandInHosts.StartAsync("manual");
+        string root = Directory.CreateTempSubdirectory("rt-root-").FullName;
+        string device = """
+            mkdir -p /tmp/RalriTiaTemp/devices /mnt/storage-sda1 /mnt/storage-sdb1 &&
+            echo vfat > /tmp/RalriTiaTemp/devices/sda1 && echo tmpfs > /tmp/RalriTiaTemp/devices/sdb1 &&
+            mount -t tmpfs /dev/sda1 /mnt/storage-sda1 && printf 'hello\nforce-dhcp\n' > /mnt/storage-sda1/jalnetec.txt &&
+            echo '{"Commit":"c102"}' > /tmp/_app-state.json
+            """;
+        string sandbox = $"""
+            mount --make-rprivate / && mount -t tmpfs t {root} && mkdir {root}/u {root}/w {root}/m &&
+            mount -t overlay o -o lowerdir=/,upperdir={root}/u,workdir={root}/w {root}/m &&
+            for d in /proc /dev /sys {hosts.Folder}; do mount --rbind $d {root}/m$d; done &&
+            exec chroot {root}/m sh -c '{device.Replace("'", "'\\''")} && exec dotnet {StandInHosts.ProgramDll} --urls http://127.0.0.1:{StandInHosts.FreePort()}'
+            """;
+        var program = await hosts.StartAsync("unshare", ["-m", "sh", "-c", sandbox], "downloaded release info: 1.1.0", hosts.Environment);
+        try
+        {
+            Assert.Equal("auto", (await hosts.WiredIpv4Async())["method"]);
+            var cached = File.ReadAllText($"/proc/{program.Id}/root/data/_release-info/c102.json");
+            Assert.Equal("1.1.0", (string)JObject.Parse(cached)["Version"]!);
+            // the stick was already mounted, sdb1 is mounted by the program; both are unmounted again
+            Assert.DoesNotContain("storage-sd", File.ReadAllText($"/proc/{program.Id}/mounts"));
+            await Task.Delay(500);
+            string output = string.Join("\n", hosts.Output);
+            Assert.Contains("Mounting device sdb1 with file system tmpfs", output);
+            Assert.DoesNotContain("Mounting device sda1", output);
+            Assert.DoesNotContain("mounting result", output, StringComparison.OrdinalIgnoreCase);
+        }
+        finally
+        {
+            program.Kill(entireProcessTree: true);
+            program.WaitForExit(5000);
+            Directory.Delete(root);
+        }
+    }
+}
