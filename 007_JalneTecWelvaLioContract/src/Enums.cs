@@ -19,6 +19,8 @@ namespace JalneTec.WelvaLio.Contract
         /// </summary>
         [Description("HTP")] 
         Htp,
+
+        SingleSource,
     }
 
     public enum OperationStatuses
@@ -29,7 +31,12 @@ namespace JalneTec.WelvaLio.Contract
         Playing,
         Previewing,
         Recording,
-        RecorderActive
+        RecorderActive,
+        Paused,
+        Cue = Playing,
+        RecordingFile = Recording,
+        RecordingInternal = Previewing,
+        Sending = RecorderActive,
     }
 
     [System.Flags]
@@ -43,6 +50,8 @@ namespace JalneTec.WelvaLio.Contract
         Normal = 0x01,
         Blackout = 0x02,
         Terminate = 0x03,
+        Data = Normal,
+        Sync = 0x04,
         /// <summary>
         /// Mask keeps the low 30 bits as the frame type; Important is a flag above it. Example:
         /// Blackout|Important is 0x40000002, and masking gives Blackout (0x02).
@@ -66,7 +75,10 @@ namespace JalneTec.WelvaLio.Contract
         [Description("Shelly Gen1 Color RGBW")]
         ShellyGen1ColorRGBW,
         [Description("Shelly Gen1 Color RGBW+inten")]
-        ShellyGen1ColorRGBWi
+        ShellyGen1ColorRGBWi,
+        ShellyWhite = ShellyGen1ColorRGB,
+        ShellyRGB = ShellyGen1ColorRGBW,
+        ShellyRGBW = ShellyGen1ColorRGBWi
     }
 
     public enum OutputStatuses
@@ -79,7 +91,11 @@ namespace JalneTec.WelvaLio.Contract
 
         Unavailable,
 
-        NotOperational
+        NotOperational,
+
+        Skipped,
+
+        Ok = Operational,
     }
 
     public enum OutputTypes
@@ -92,6 +108,10 @@ namespace JalneTec.WelvaLio.Contract
 
         [Description("Light and Sound")] 
         LightSound,
+
+        Dmx = Light,
+
+        SoundAndDmx = LightSound,
     }
 
     public enum PlayerStatuses
@@ -111,6 +131,26 @@ namespace JalneTec.WelvaLio.Contract
         Paused,
 
         Disposing,
+
+        Released,
+
+        Transitioning,
+
+        Overplaying,
+
+        MovedToNext,
+
+        None = Unknown,
+
+        Inactive = NotStarted,
+
+        Playing = Active,
+
+        Stopped = StoppedBeforeComplete,
+
+        Ended = RanToCompletion,
+
+        Finished = RanToCompletion,
     }
 
     public enum PlayingDataTypes
@@ -123,6 +163,7 @@ namespace JalneTec.WelvaLio.Contract
         /// </summary>
         Timeline = 3,
         Sound = 4,
+        CuePlay = Cue,
     }
 
     /// <summary>
@@ -145,6 +186,14 @@ namespace JalneTec.WelvaLio.Contract
         Saving,
 
         TriggerFinished,
+
+        RecordReady,
+
+        RecordTimerActive,
+
+        Stopped,
+
+        WaitingForData,
     }
 
     public enum ScheduleStates
@@ -166,6 +215,12 @@ namespace JalneTec.WelvaLio.Contract
         Expired,
 
         Snoozed,
+
+        ErrorSnooze,
+
+        NotScheduled,
+
+        InEdit = InEditor,
     }
 
     /// <summary>
@@ -178,6 +233,9 @@ namespace JalneTec.WelvaLio.Contract
         Sent,
         NotMapped,
         NotSentOptimized,
+        Ok = Sent,
+        DataSent = Sent,
+        Skipped = NotSentOptimized,
     }
 
     public enum SerialPassthruFunctions
@@ -185,6 +243,7 @@ namespace JalneTec.WelvaLio.Contract
         None,
         FromAToB,
         FromBToA,
+        Disabled = None,
     }
 
     public enum SoundFileFormats
@@ -229,6 +288,8 @@ namespace JalneTec.WelvaLio.Contract
         Rear_Channel3and4 = 192,
         CenterLFE_Channel5and6 = 768,
         RearCenter_Channel7and8 = 3072,
+        None = Default,
+        Main = Default,
     }
 
     public enum StreamPortTypes
@@ -254,6 +315,14 @@ namespace JalneTec.WelvaLio.Contract
 
         [Description("TPM2.net")]
         TPM2net,
+
+        Onyx,
+
+        VirtualOutput,
+
+        Sacn = sACN,
+
+        Usb = DmxSerial,
     }
 
     /// <summary>
@@ -266,6 +335,10 @@ namespace JalneTec.WelvaLio.Contract
         RepeatUniverseId,
 
         Timestamp,
+
+        None,
+
+        Loose = Timestamp,
     }
 
     public enum TimelineEventMainTypes
@@ -283,6 +356,7 @@ namespace JalneTec.WelvaLio.Contract
         Red,
         Yellow,
         Green,
+        None = Unknown,
     }
 
     /// <summary>
@@ -299,6 +373,11 @@ namespace JalneTec.WelvaLio.Contract
         Mark,
         FadeStart,
         FadeEnd,
+        JustStarted = FirstFrame,
+        Jump = Scrub,
+        Finished = End,
+        MarkTrigger = Mark,
+        FadeComplete = FadeEnd,
     }
 
     public enum PresetTypes

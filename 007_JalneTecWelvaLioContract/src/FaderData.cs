@@ -1,6 +1,5 @@
 using System;
 using System.Reflection.PortableExecutable;
-using UsefulDotNet.Events;
 
 namespace JalneTec.WelvaLio.Contract
 {

@@ -1,0 +1,7 @@
+namespace JalneTec.WelvaLio.Contract
+{
+    public enum DiscoverDeviceTypes
+    {
+        Unknown,
+    }
+}

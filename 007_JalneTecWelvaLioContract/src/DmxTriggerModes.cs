@@ -1,0 +1,8 @@
+namespace JalneTec.WelvaLio.Contract
+{
+    public enum DmxTriggerModes
+    {
+        Normal,
+        WhileStreaming,
+    }
+}

@@ -1,0 +1,11 @@
+namespace JalneTec.WelvaLio.Contract
+{
+    public enum FileFormats
+    {
+        Unknown,
+        ArtNet,
+        PharosRec,
+        SPlayCue,
+        KiNet,
+    }
+}

@@ -1,0 +1,13 @@
+namespace JalneTec.WelvaLio.Contract
+{
+    public enum FileOutputOptions
+    {
+        None,
+        PcapAcn,
+        PcapArtNet,
+        ArtNet,
+        KiNet,
+        Binary,
+        PdControlWithTransfers,
+    }
+}

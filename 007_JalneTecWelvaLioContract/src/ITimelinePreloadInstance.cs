@@ -1,0 +1,7 @@
+namespace JalneTec.WelvaLio.Contract
+{
+    public interface ITimelinePreloadInstance
+    {
+        Milliseconds? MasterClockOffset { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JalneTec.WelvaLio.Contract
+{
+    public class OutputFrame : Frame
+    {
+        public Milliseconds TimestampMS { get; set; }
+    }
+}

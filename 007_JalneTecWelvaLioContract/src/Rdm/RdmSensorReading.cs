@@ -1,0 +1,5 @@
+namespace JalneTec.WelvaLio.Contract.Rdm;
+
+public class RdmSensorReading
+{
+}

@@ -1,0 +1,6 @@
+namespace JalneTec.WelvaLio.Contract
+{
+    public class TransformFrame
+    {
+    }
+}
