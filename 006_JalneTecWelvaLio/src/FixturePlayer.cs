@@ -156,7 +156,7 @@ public class FixturePlayer : DimmerController, IPlayer, IDisposable
                             foundData = true;
                             // Ownership of each rented buffer passes to the stager here, so the
                             // dictionary is only cleared below, never disposed.
-                            stager.StageData(playTimestampMS, cosmosId, dataOwner, FrameDataOperations.Normal);
+                            stager.StageData(playTimestampMS, cosmosId, dataOwner, FrameDataOperations.Normal, null);
                         }
 
                         buffers.Clear();
@@ -438,7 +438,7 @@ public class FixturePlayer : DimmerController, IPlayer, IDisposable
     /// This player returns null here; its dimming is applied while the background is copied into
     /// the write buffer.
     /// </summary>
-    public IDictionary<int, (IMemoryOwner<byte> Dmx, bool[] Masking)> ApplyDimmer(IDictionary<int, ReadOnlyMemory<byte>> playerData) => null;
+    public IDictionary<int, (IMemoryOwner<byte> memoryOwner, bool[] cueFadeMask)> ApplyDimmer(IDictionary<int, ReadOnlyMemory<byte>> playerData) => null;
 
     protected override void DimmerChanged(double value)
     {

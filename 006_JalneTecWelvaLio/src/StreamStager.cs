@@ -162,7 +162,7 @@ public class StreamStager : IStreamStager
         lock (lockObject) {
             InternalCancelFader(key);
             
-            var fader = new LinkedFader(key, action, startValue, endValue, preAction, postAction);
+            var fader = new LinkedFader(key, [new FaderData(startValue, endValue, action)], preAction, postAction);
             parentFader.AddLinkedFader(fader);
             linkedFaders.Add(fader.FadeId, fader);
             // A child linked to a parent that has already finished is jumped straight to its end
@@ -358,7 +358,7 @@ public class StreamStager : IStreamStager
                     // timeline position.
                     if (data.Operation == FrameDataOperations.Loop && masterClockOffset is not null)
                     {
-                        masterClockOffset = playTimestamp - data.GetTimestampMS();
+                        masterClockOffset = playTimestamp - data.SourceTimestampMS;
                         operation = data.Operation;
                         this.log.LogTrace("Operation {DataOperation}, setting master clock offset: {Offset:N0}, new pos {NewPos:N0} ms", data.Operation, masterClockOffset, PositionMS?.InternalValue);
                     }

@@ -20,7 +20,7 @@ namespace JalneTec.WelvaLio.Contract
         [Description("HTP")] 
         Htp,
 
-        SingleSource,
+        SingleSource = Htp,
     }
 
     public enum OperationStatuses

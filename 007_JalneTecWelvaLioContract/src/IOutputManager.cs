@@ -73,7 +73,7 @@ namespace JalneTec.WelvaLio.Contract
 
         IList<StreamPortInfo> ListOutputs();
 
-        (int? outputId, IDmxCommunication output) FindOutputMatch(StreamPortTypes outputType, string portId, string deviceId);
+        (int? outputInstanceId, IDmxCommunication output) FindOutputMatch(StreamPortTypes outputType, string portId, string deviceId);
 
         IDmxCommunication GetOutput(int outputInstanceId);
 
@@ -103,9 +103,9 @@ namespace JalneTec.WelvaLio.Contract
         void AddTriggerDigitalInput(ITriggerInstance instance, int subPort, byte threshold);
 
         /// <summary>
-        /// For each port type: whether it has sub-ports and how many ports there are.
+        /// For each port type: whether it supports universe ids and the highest universe id.
         /// </summary>
-        IDictionary<StreamPortTypes, (bool supportsSubPorts, int numberOfPorts)> ListPortTypes();
+        IDictionary<StreamPortTypes, (bool supportsUniverseId, int maxUniverseId)> ListPortTypes();
         IObservable<DiscoverDevice> ScanDevices(CancellationToken cancellationToken = default);
         Task<bool> PollDeviceAsync(IPAddress deviceIP, TimeSpan timeout, CancellationToken cancellationToken = default);
 

@@ -28,7 +28,7 @@ namespace JalneTec.WelvaLio.Contract
                 else if (address.Equals(IPAddress.Broadcast))
                     DestinationAddressType = IPAddressType.Broadcast;
                 else
-                    DestinationAddressType = address.IsIPv6Multicast || (address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && address.GetAddressBytes()[0] >= 224 && address.GetAddressBytes()[0] <= 239) ? IPAddressType.Multicast : IPAddressType.Unicast;
+                    DestinationAddressType = (address.GetAddressBytes()[0] & 0xF0) == 0xE0 ? IPAddressType.Multicast : IPAddressType.Unicast;
             }
         }
     }

@@ -68,7 +68,7 @@ namespace JalneTec.WelvaLio.Contract
         // suppress data from being placed on the send queue and. suppresses fades from being executed. But time operations like marks, start and end are still executed.
         bool Disabled { get; set; }
 
-        IObservable<(Milliseconds, TriggerDataOperations, object)> DataOperator { get; }
+        IObservable<(Milliseconds Position, TriggerDataOperations Operation, object Extra)> DataOperator { get; }
 
         Milliseconds? PositionMS { get; }
 

@@ -128,7 +128,7 @@ public class VirtualStream : BaseStream, IDmxCommunication
                 {
                     // The throttle clock and stored window advance only when Sender returns true.
                     // A failed send is retried on the next frame that passes the rate limit.
-                    if (await outputMapping.Sender(data))
+                    if (await outputMapping.Sender(newData))
                     {
                         outputMapping.LastSendWatch.Restart();
 

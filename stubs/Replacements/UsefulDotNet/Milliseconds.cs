@@ -46,11 +46,14 @@ public readonly struct Milliseconds : IComparable<Milliseconds>, IComparable, IE
 
     public static Milliseconds operator /(Milliseconds a, double b) => new(a.InternalValue / b);
 
+    public static Milliseconds operator /(Milliseconds a, int b) => new(a.InternalValue / b);
+
     public static Milliseconds operator %(Milliseconds a, Milliseconds b) => new(a.InternalValue % b.InternalValue);
 
-    public static bool operator ==(Milliseconds a, Milliseconds b) => a.InternalValue == b.InternalValue;
+    // Invalid (NaN) equals Invalid, so callers can test for the sentinel
+    public static bool operator ==(Milliseconds a, Milliseconds b) => a.Equals(b);
 
-    public static bool operator !=(Milliseconds a, Milliseconds b) => a.InternalValue != b.InternalValue;
+    public static bool operator !=(Milliseconds a, Milliseconds b) => !a.Equals(b);
 
     public static bool operator <(Milliseconds a, Milliseconds b) => a.InternalValue < b.InternalValue;
 
