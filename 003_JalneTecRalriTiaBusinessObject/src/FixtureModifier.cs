@@ -1,4 +1,3 @@
-using JalneTec.InputOutputs.Contract;
 using JalneTec.PresetData.Types.Fixture;
 using System;
 using System.Collections.Generic;

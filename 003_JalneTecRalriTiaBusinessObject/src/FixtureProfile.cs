@@ -137,6 +137,7 @@ namespace JalneTec.RalriTia.BusinessObject
                         PopulateDmxData(f, dmxData, startChannel, 1.0);
                         break;
                     case FixtureFunctions.Intensity:
+                    case FixtureFunctions.Dimmer:
                         PopulateDmxData(f, dmxData, startChannel, modifier.Intensity * masterDimmer);
                         break;
                     case FixtureFunctions.Red:

@@ -12,5 +12,7 @@ namespace JalneTec.RalriTia.BusinessObject
         Info = 2,
         Warning = 3,
         Critical = 4,
+        None = OK,
+        Error = Critical,
     }
 }

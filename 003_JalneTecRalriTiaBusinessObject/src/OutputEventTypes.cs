@@ -21,5 +21,12 @@ namespace JalneTec.RalriTia.BusinessObject
         DmxSerial,
         MQTT,
         DigitalOutput,
+        Serial,
+        HidDevice,
+        BluetoothCharacteristic,
+        TcpClient = TCP,
+        UdpClient = UDP,
+        Mqtt = MQTT,
+        GPIO = DigitalOutput,
     }
 }

@@ -8,5 +8,6 @@ namespace JalneTec.RalriTia.BusinessObject
         Normal,
         Toggle,
         Flash,
+        HoldOnPress = Flash,
     }
 }

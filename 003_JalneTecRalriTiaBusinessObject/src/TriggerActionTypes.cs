@@ -27,5 +27,12 @@ namespace JalneTec.RalriTia.BusinessObject
         SwitchControlSurfaceBank,
         NextControlSurfaceBank,
         TapTempo,
+        PlayCue = Cue,
+        Clear = FadeOut,
+        FfmpegStopVideoPlayback = StopPlayback,
+        ScheduleEnable = ScheduleToggle,
+        SetMasterMute = Mute,
+        FadeAmbientPreset = AmbientPreset,
+        MetronomeTap = TapTempo,
     }
 }

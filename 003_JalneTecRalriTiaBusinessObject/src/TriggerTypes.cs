@@ -27,5 +27,13 @@ namespace JalneTec.RalriTia.BusinessObject
         [Description("TCP Connector")]
         TcpClient,
         DigitalInput,
+        Osc = OSC,
+        RestApi = HTTP,
+        Mqtt = MQTT,
+        Udp = UDP,
+        Tcp = TCP,
+        Dmx = ArtNet,
+        Sacn = sACN,
+        ENTTEC = DmxSerial,
     }
 }

@@ -11,5 +11,6 @@ namespace JalneTec.RalriTia.BusinessObject
         LocalBackup,
         CloudBackup,
         CustomCloudBackup,
+        Backup = LocalBackup,
     }
 }

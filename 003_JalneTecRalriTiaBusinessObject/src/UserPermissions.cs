@@ -78,5 +78,11 @@ namespace JalneTec.RalriTia.BusinessObject
         ManipulatePlayback,
         EditZones,
         ViewAuditLog,
+        SystemSettings = ChangeSystemSettings,
+        OutputSettings = ChangeOutputSettings,
+        Configuration = ChangeSystemSettings,
+        Themes = ChangePreferenceSettings,
+        ManageUsers = UserManagement,
+        Plugins = ChangePluginSettings,
     }
 }

@@ -11,5 +11,10 @@ namespace JalneTec.RalriTia.BusinessObject.Plugin.ExtCtrl
         Level,
         TriggerWithStatus,
         ToggleButton,
+        SelectorSwitchReturn,
+        SelectorSwitch = Selector,
+        Discrete = Selector,
+        Fader = Level,
+        LightningStrike = TriggerWithStatus,
     }
 }

@@ -1,0 +1,38 @@
+namespace JalneTec.PresetData.Types.Fixture
+{
+    public enum FixtureFunctions
+    {
+        Custom,
+        Intensity,
+        Dimmer,
+        Red,
+        Green,
+        Blue,
+        White,
+        CoolWhite,
+        WarmWhite,
+        Amber,
+        UltraViolet,
+        Lime,
+        LampOn,
+        ShutterOpen,
+        LampStrike,
+        LampDouse,
+        SoundStrobing,
+        SmoothStrobing,
+        Flicker,
+        RandomStrobing,
+        RandomPulse,
+        RandomStrobingEffect,
+        Strobing,
+        SpeedOfStrobingEffect,
+        TiltNormal,
+        PanNormal,
+        Focus,
+        Ccw,
+        Color,
+        FogOutput,
+        OnOff,
+        Zoom,
+    }
+}
