@@ -1,0 +1,12 @@
+namespace JalneTec.RalriTia.BusinessObject
+{
+    public enum AuditSources
+    {
+        Unknown,
+        System,
+        UserLocal,
+        UserWeb,
+        Api,
+        RemoteControl,
+    }
+}

@@ -1,0 +1,10 @@
+namespace JalneTec.RalriTia.BusinessObject
+{
+    public enum AuthenticationStatuses
+    {
+        Unknown,
+        Authenticated,
+        Failed,
+        NotApproved,
+    }
+}

@@ -1,0 +1,9 @@
+namespace JalneTec.RalriTia.BusinessObject
+{
+    public enum BackupDestinationTypes
+    {
+        Local,
+        Usb,
+        Cloud,
+    }
+}

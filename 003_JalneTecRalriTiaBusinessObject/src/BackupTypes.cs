@@ -1,0 +1,13 @@
+namespace JalneTec.RalriTia.BusinessObject
+{
+    public enum BackupTypes
+    {
+        Full,
+        Database,
+        Cue,
+        Sound,
+        Timelines,
+        Cues = Cue,
+        Sounds = Sound,
+    }
+}

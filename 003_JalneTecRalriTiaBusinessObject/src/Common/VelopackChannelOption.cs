@@ -1,0 +1,4 @@
+namespace JalneTec.RalriTia.Common
+{
+    public record VelopackChannelOption(string Channel, string Description);
+}

@@ -1,0 +1,9 @@
+namespace JalneTec.RalriTia.BusinessObject
+{
+    public enum ExternalControlTypes
+    {
+        None,
+        QSys,
+        Symetrix,
+    }
+}

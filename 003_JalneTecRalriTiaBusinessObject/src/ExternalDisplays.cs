@@ -1,0 +1,7 @@
+namespace JalneTec.RalriTia.BusinessObject
+{
+    public enum ExternalDisplays
+    {
+        None,
+    }
+}

@@ -1,0 +1,11 @@
+namespace JalneTec.RalriTia.BusinessObject
+{
+    public enum FileActions
+    {
+        None,
+        Play,
+        Import,
+        Replay,
+        RestoreDbBackup,
+    }
+}

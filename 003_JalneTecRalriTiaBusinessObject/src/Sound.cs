@@ -1,0 +1,6 @@
+namespace JalneTec.RalriTia.BusinessObject
+{
+    public class Sound
+    {
+    }
+}
