@@ -1,4 +1,5 @@
 using Claunia.PropertyList;
+using JalneTec.PresetData.Types.Fixture;
 using JalneTec.RalriTia.BusinessObject;
 using Microsoft.Extensions.Logging;
 using NSKeyedUnarchiver;
