@@ -36,7 +36,7 @@ public class WebStartup
 
     public static void ConfigureServices(IServiceCollection services)
     {
-        services.AddControllers();
+        services.AddControllers(options => options.Filters.Add<HttpResponseExceptionFilter>());
     }
 
     public static void Configure(WebApplication app)
