@@ -2,7 +2,6 @@ using System.Text;
 
 using JalneTec.RalriTia.BusinessObject;
 using JalneTec.RalriTia.Common;
-using JalneTec.RalriTia.Extensions;
 
 using Microsoft.Extensions.Logging;
 
@@ -132,7 +131,7 @@ public static class StreamDeckKeyImageRenderer
                 if (runs != null)
                     richTextOptions.TextRuns = runs;
 
-                using var canvas = image.Frames.RootFrame.CreateCanvas(image.Configuration, new DrawingOptions());
+                using var canvas = image.Frames.RootFrame.CreateCanvas(Configuration.Default, new DrawingOptions());
                 canvas.DrawText(richTextOptions, textToDraw.AsSpan(), Brushes.Solid(fgColor32), null);
             }
         }
@@ -155,7 +154,7 @@ public static class StreamDeckKeyImageRenderer
         using var image = new Image<Rgba32>(Math.Max(1, width), Math.Max(1, height));
         image.Mutate(ctx => ctx.BackgroundColor(Color.Black));
 
-        using (var canvas = image.Frames.RootFrame.CreateCanvas(image.Configuration, new DrawingOptions()))
+        using (var canvas = image.Frames.RootFrame.CreateCanvas(Configuration.Default, new DrawingOptions()))
         {
             if (!string.IsNullOrWhiteSpace(text))
             {
@@ -182,7 +181,7 @@ public static class StreamDeckKeyImageRenderer
                 {
                     HorizontalAlignment = HorizontalAlignment.Left,
                     VerticalAlignment = VerticalAlignment.Center,
-                    TextAlignment = TextAlignment.Left,
+                    TextAlignment = TextAlignment.Start,
                     WrappingLength = width / 2f,
                     Origin = new System.Numerics.Vector2(padX, height / 2f)
                 };
