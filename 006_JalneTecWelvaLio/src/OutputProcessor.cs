@@ -164,7 +164,11 @@ namespace JalneTec.WelvaLio
 				case FileOutputOptions.PcapAcn:
 					return new FileIO.PCapAcnFileWriter(filename, acnSourceId, acnSourceName, 100);
 
+				// Cue files are kept as Art-Net captures, which FileFormatProber opens again
 				case FileOutputOptions.PcapArtNet:
+				case FileOutputOptions.ArtNet:
+				case FileOutputOptions.Binary:
+				case FileOutputOptions.PdControlWithTransfers:
 					return new FileIO.PCapArtNetFileWriter(filename, null);
 
 				default:

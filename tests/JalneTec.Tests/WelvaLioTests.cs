@@ -1,9 +1,14 @@
 using System.Buffers;
+using System.Formats.Tar;
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using JalneTec.WelvaLio;
 using JalneTec.WelvaLio.Contract;
 using JalneTec.WelvaLio.DeviceIO;
+using JalneTec.WelvaLio.FileIO;
+using JalneTec.WelvaLio.Process;
 using JalneTec.WelvaLio.Processor.Transform;
 using JalneTec.WelvaLio.StreamIO;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -190,5 +195,145 @@ public class WelvaLioTests
         manager.AddData([0x00, 0x7E, 0x06, 0x03, 0x00, 1, 2, 3, 0xE7, 0x7E, 0x05, 0x01, 0x00, 9, 0x00, 0x7E, 0x08, 0x00, 0x00, 0xE7]);
 
         Assert.Equal(["6:1,2,3", "8:"], received.Select(r => $"{r.Label}:{string.Join(",", r.Data)}"));
+    }
+
+    private static string TempFile(string extension) => Path.Combine(Path.GetTempPath(), $"welvalio-{Guid.NewGuid():n}{extension}");
+
+    /// <summary>Writes frames (timestamp, universe, data; universe 0 = sync) with the writer CreateDataWriter makes.</summary>
+    private static string WriteArtNetCapture(params (int TimestampMS, int Universe, byte[] Data)[] frames)
+    {
+        var path = TempFile(".pcap");
+        var writer = OutputProcessor.CreateDataWriter(FileOutputOptions.PcapArtNet, path, Guid.NewGuid(), "test");
+        foreach (var (ts, universe, data) in frames)
+            writer.Output(universe == 0 ? DmxDataOutputPacket.CreateSync(0, ts, 0, 0, null) : DmxDataOutputPacket.CreateFullFrame(0, ts, 0, universe, IPAddress.Loopback, data, 0));
+        ((IDisposable)writer).Dispose();
+        return path;
+    }
+
+    /// <summary>A .pdrec: "Cage" header, then gzip tar with metadata and recording/n (n = universe - 1).</summary>
+    private static string WritePdRec(params (int Universe, string Lines)[] recordings)
+    {
+        var path = TempFile(".pdrec");
+        using var file = File.Create(path);
+        file.Write(Encoding.ASCII.GetBytes("Cage".PadRight(22, '\0')));
+        using var gzip = new GZipStream(file, CompressionLevel.Fastest);
+        using var tar = new TarWriter(gzip, TarEntryFormat.Ustar);
+        foreach (var (name, text) in recordings.Select(r => ($"recording/{r.Universe - 1}", r.Lines)).Prepend(("metadata", "{\"description\":\"test\"}")))
+            tar.WriteEntry(new UstarTarEntry(TarEntryType.RegularFile, name) { DataStream = new MemoryStream(Encoding.ASCII.GetBytes(text)) });
+        return path;
+    }
+
+    private static async Task<List<InputFrame>> ReadAll(IInputReader reader)
+    {
+        var frames = new List<InputFrame>();
+        while (await reader.GetFrame() is { } frame)
+            frames.Add(frame);
+        return frames;
+    }
+
+    private static string Describe(IEnumerable<InputFrame> frames) =>
+        string.Join(" ", frames.Select(f => $"{f.TimestampMS.InternalValue}:" + string.Join("+", f.DmxData.Select(d => $"{d.UniverseId}={d.Data[0]}"))));
+
+    [Fact]
+    public async Task ArtNetCaptureWrittenByTheWriterIsReadBackThroughTheProber()
+    {
+        var path = WriteArtNetCapture((0, 1, [10, 0]), (0, 2, [20, 0]), (0, 0, []), (40, 1, [11, 0]), (40, 2, [21, 0]), (40, 0, []));
+
+        var file = FileFormatProber.ProbeAndOpenFile(path);
+        Assert.Equal(FileFormats.ArtNet, file!.FileFormat);
+        using var reader = new InputReader(NullLogger.Instance, file);
+        reader.Rewind();
+        var frames = await ReadAll(reader);
+
+        Assert.Equal("0:1=10+2=20 40:1=11+2=21", Describe(frames));
+        Assert.True(reader.HasSyncFrames);
+        Assert.Equal(IPAddress.Loopback, frames[0].DmxData[0].Destination);
+    }
+
+    [Fact]
+    public async Task PdRecAndSPlayCuesAreReadToTheirEnd()
+    {
+        var pdrec = WritePdRec((1, "0\n0A0B\n40000000\n0C0D\n"), (2, "20000000\nFF\n"));
+        using (var reader = new InputReader(NullLogger.Instance, FileFormatProber.ProbeAndOpenFile(pdrec)!))
+        {
+            reader.Rewind();
+            Assert.Equal("0:1=10 20:2=255 40:1=12", Describe(await ReadAll(reader)));
+        }
+
+        var splay = TempFile(".splay");
+        File.WriteAllBytes(splay, [.. new byte[] { 0, 0, 0, 0, 0, 0, 7 }.Concat(new byte[511]), .. new byte[] { 1, 0, 25, 0, 0, 0, 9 }.Concat(new byte[511])]);
+        var file = FileFormatProber.ProbeAndOpenFile(splay);
+        Assert.IsType<SPlayCueFileReader>(file);
+        using (var reader = new InputReader(NullLogger.Instance, file))
+        {
+            reader.Rewind();
+            Assert.Equal("0:1=7 25:2=9", Describe(await ReadAll(reader)));
+        }
+
+        File.WriteAllText(splay, "not a cue");
+        Assert.Null(FileFormatProber.ProbeAndOpenFile(splay));
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task BuildIndexThenJumpSeeksThroughTheIndex(bool pdrec)
+    {
+        var path = pdrec
+            ? WritePdRec((1, string.Concat(Enumerable.Range(0, 10).Select(i => $"{i * 25_000_000}\n{i:X2}\n"))))
+            : WriteArtNetCapture(Enumerable.Range(0, 10).Select(i => (i * 25, 1, new byte[] { (byte)i, 0 })).ToArray());
+        using (var reader = new InputReader(NullLogger.Instance, FileFormatProber.ProbeAndOpenFile(path)!))
+        {
+            reader.Rewind();
+            await new BuildIndex().Execute(new ProcessorContext { Log = NullLogger.Instance, SourceFilename = path }, reader);
+        }
+
+        using var indexed = new InputReader(NullLogger.Instance, FileFormatProber.ProbeAndOpenFile(path)!);
+        indexed.SetIndexFile(IndexBuilder.GetIndexFilename(path));
+        indexed.Rewind();
+        Assert.True(indexed.JumpToPosition(150));
+        var frame = await indexed.GetFrame();
+
+        Assert.Equal((150.0, (byte)6, FrameDataOperations.Jump), (frame!.TimestampMS.InternalValue, frame.DmxData[0].Data[0], frame.Operation));
+        Assert.Equal(16L * 10, new FileInfo(IndexBuilder.GetIndexFilename(path)).Length);
+    }
+
+    [Fact]
+    public async Task CueProcessingCommandsRunThroughTheProcessorContext()
+    {
+        // Black, then 25 ms steps with jitter, back to the first lit level, then black again
+        var path = WriteArtNetCapture((0, 1, [0, 0]), (27, 1, [5, 0]), (48, 1, [6, 0]), (76, 1, [5, 0]), (100, 1, [0, 0]));
+        IInputReader Open()
+        {
+            var reader = new InputReader(NullLogger.Instance, FileFormatProber.ProbeAndOpenFile(path)!);
+            reader.Rewind();
+            return reader;
+        }
+
+        var analyzer = new Analyzer(NullLoggerFactory.Instance);
+        await analyzer.Analyze(Open());
+        Assert.Equal((25.0, 125.0, 1, false), (analyzer.AdjustedIntervalMS!.Value.InternalValue, analyzer.Length.InternalValue, analyzer.Universes.Single().UniverseId, analyzer.SyncFrameDetected));
+        Assert.Equal(2, analyzer.MisalignedTimestamps);
+
+        async Task<string> Run(IProcessCommand command, IDictionary<int, int>? mapping = null)
+        {
+            var output = TempFile(".pcap");
+            var writer = new OutputWriter(null, null, false, mapping, analyzer) { FileWriter = OutputProcessor.CreateDataWriter(FileOutputOptions.ArtNet, output, Guid.Empty, "") };
+            var context = new ProcessorContext { Log = NullLogger.Instance, SourceFilename = path };
+            if (command is IProcessCommandInputOutput io)
+                await io.Execute(context, Open(), writer);
+            else
+                await ((IProcessCommandInput)command).Execute(context, Open());
+            await writer.WriteOutput();
+            ((IDisposable)writer.FileWriter).Dispose();
+            return context.ResultObject != null ? Newtonsoft.Json.JsonConvert.SerializeObject(context.ResultObject) : Describe(await ReadAll(new InputReader(NullLogger.Instance, FileFormatProber.ProbeAndOpenFile(output)!)));
+        }
+
+        Assert.Equal("0:3=0 27:3=5 48:3=6 76:3=5 100:3=0", await Run(new JalneTec.WelvaLio.Process.Convert(), new Dictionary<int, int> { [1] = 3 }));
+        Assert.Equal("0:1=0 25:1=5 50:1=6 75:1=5 100:1=0", await Run(new QuantizeTiming(analyzer)));
+        Assert.Equal("0:1=5 21:1=6 49:1=5", await Run(new TrimBlack(false)));
+        Assert.Equal("0:1=0 27:1=5 48:1=6 76:1=5 100:1=0 0:1=0 27:1=5 48:1=6 76:1=5 100:1=0", await Run(new Duplicate(1)));
+        Assert.Equal("{\"LoopStartMS\":0.0,\"LoopEndMS\":100.0}", await Run(new FindLoop(true)));
+        Assert.Equal("{\"1\":[true,false" + string.Concat(Enumerable.Repeat(",false", 510)) + "]}", await Run(new BuildCueFadeMasks()));
     }
 }

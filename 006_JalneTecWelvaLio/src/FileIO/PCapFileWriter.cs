@@ -33,7 +33,7 @@ public class PCapFileWriter : IDisposable
     {
         // Timestamps must not be negative, because they are cast to uint. For example, 1234.5678
         // ms gives seconds 1 and microseconds 234567; the uint cast drops the fraction.
-        uint seconds = (uint)(Math.Floor((timestampMS / 1000)));
+        uint seconds = (uint)(Math.Floor((timestampMS.InternalValue / 1000)));
         uint microSeconds = (uint)(Math.Round((timestampMS.InternalValue * 1000), 3) - (seconds * 1000000));
 
         WritePacket(destinationMac, destinationEP, payload, seconds, microSeconds);

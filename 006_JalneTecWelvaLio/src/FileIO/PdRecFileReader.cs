@@ -24,16 +24,10 @@ public class PdRecFileReader : IFileReader, IDisposable
     public bool SupportsSyncAddress => false;
     public long Position
     {
-        // This is the total of bytes consumed across all universe files, not a seekable offset.
-        get => recordings.DefaultIfEmpty().Sum(x => x.Value.Position);
+        // The number of frames read so far; setting it rewinds and reads up to that frame again.
+        get => sequence;
         private set
         {
-            // Only rewinding to the start is allowed; SetPosition with any other value throws.
-            if (value != 0)
-            {
-                throw new NotSupportedException();
-            }
-
             staging.Clear();
             sequence = 0;
             // Every stream is rewound before restaging, so each universe stages its first record.
@@ -46,6 +40,8 @@ public class PdRecFileReader : IFileReader, IDisposable
             {
                 AddToStaging(rec.Key);
             }
+
+            while (sequence < value && ReadFrame() != null) ;
         }
     }
 
@@ -153,8 +149,7 @@ public class PdRecFileReader : IFileReader, IDisposable
         if (!recordings.TryGetValue(universeId, out var recording)) return;
         if (recording.EndOfStream) return;
 
-        // This is the combined position across all files, so the frame's start position is not an
-        // offset within this universe's file.
+        // This is the frame count at staging time; ReadFrame reports the count at reading instead.
         long pos = Position;
 
         var timestampString = recording.ReadLine();
@@ -191,8 +186,8 @@ public class PdRecFileReader : IFileReader, IDisposable
         // keeps one staged frame per universe.
         staging.Remove(item.Key);
         AddToStaging(item.Key);
-        // One counter is shared by all universes.
-        return DmxDataOutputPacket.CreateFullFrame(item.Value.startPos, item.Value.timestamp, ++sequence, item.Key, null, item.Value.data, 0);
+        // One counter is shared by all universes; the frames read before this one are its position.
+        return DmxDataOutputPacket.CreateFullFrame(sequence, item.Value.timestamp, ++sequence, item.Key, null, item.Value.data, 0);
 
     }
 

@@ -52,26 +52,36 @@ public class ArtNetStream : BaseStream, IDmxCommunicationSync
         OutputFrameTypes outputFrameType, DmxDebugData? debugData = null, byte? priority = null, int syncAddress = 0, OutputProtocols? protocol = null)
     {
         var portAddress = Math.Clamp(universeIdOrSubPort - 1, 0, sequences.Length - 1);
+        sequences[portAddress] = (byte)(sequences[portAddress] % 255 + 1);
+        Send(CreateDmxPacket(portAddress, sequences[portAddress], data.Span), destination);
+        return Task.CompletedTask;
+    }
+
+    internal static byte[] CreateDmxPacket(int portAddress, byte sequence, ReadOnlySpan<byte> data)
+    {
         // ArtDmx carries an even length of 2..512 channels
         var length = Math.Min(512, data.Length + (data.Length & 1));
         var packet = new byte[18 + Math.Max(2, length)];
         WriteHeader(packet, 0x5000);
-        sequences[portAddress] = (byte)(sequences[portAddress] % 255 + 1);
-        packet[12] = sequences[portAddress];
+        packet[12] = sequence;
         packet[14] = (byte)(portAddress & 0xFF);
         packet[15] = (byte)(portAddress >> 8);
         packet[16] = (byte)((packet.Length - 18) >> 8);
         packet[17] = (byte)(packet.Length - 18);
-        data.Span[..Math.Min(data.Length, 512)].CopyTo(packet.AsSpan(18));
-        Send(packet, destination);
-        return Task.CompletedTask;
+        data[..Math.Min(data.Length, 512)].CopyTo(packet.AsSpan(18));
+        return packet;
+    }
+
+    internal static byte[] CreateSyncPacket()
+    {
+        var packet = new byte[14];
+        WriteHeader(packet, 0x5200);
+        return packet;
     }
 
     public Task SendSync(Milliseconds timestampMS, IPAddress destination, int syncAddress, OutputProtocols? protocol = null)
     {
-        var packet = new byte[14];
-        WriteHeader(packet, 0x5200);
-        Send(packet, destination);
+        Send(CreateSyncPacket(), destination);
         return Task.CompletedTask;
     }
 

@@ -1,0 +1,6 @@
+// Replacement for Haukcode.ArtNet (not served here): an ArtSync packet.
+namespace Haukcode.ArtNet.Packets;
+
+public class ArtSyncPacket : ArtNetPacket
+{
+}
