@@ -363,7 +363,7 @@ namespace JalneTec.WelvaLio
                 }
                 else
                 {
-                    fader = fixturePlayer.AddFader("CUE_INTENSITY", null, fadeInDuration.Value);
+                    fader = fixturePlayer.AddFader("CUE_INTENSITY", null, fadeInDuration.Value, new List<FaderData>());
                 }
             }
             else
