@@ -26,7 +26,8 @@ namespace JalneTec.RalriTia
 {
     public class LinuxIoManager : BaseIoManager, IIoManager
     {
-        private const string SnapcraftInfoUrl = "https://api.snapcraft.io/v2/snaps/info/ralritia";
+        private static string SnapcraftInfoUrl =>
+            Environment.GetEnvironmentVariable("SNAPCRAFT_INFO_URL") ?? "https://api.snapcraft.io/v2/snaps/info/ralritia";
         
         protected readonly ISubject<bool> displayActiveSubject = new Subject<bool>();
         private readonly ISubject<bool> devicePlugSubject = new Subject<bool>();
@@ -574,7 +575,7 @@ namespace JalneTec.RalriTia
             log.LogDebug("Set blink = {Value}", value);
         }
 
-        public Task SetHardwareTags(IEnumerable<(string token, string owner, string deviceName)> outputs)
+        public Task SetHardwareTags(IEnumerable<(string pixelOutputName, string rs485Type, string hardware)> outputs)
         {
             return Task.CompletedTask;
         }
