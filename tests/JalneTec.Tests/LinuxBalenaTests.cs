@@ -81,9 +81,9 @@ internal sealed class StandInHosts : IDisposable
     }
 
     /// <summary>
-    /// Starts a process and waits (bounded) for a line of its output holding readyText; its lines are kept in Output
+    /// Starts a process and waits (bounded) for a line of its output holding readyText, if given; its lines are kept in Output
     /// </summary>
-    public async Task<Process> StartAsync(string fileName, IEnumerable<string> arguments, string readyText, IDictionary<string, string>? environment = null)
+    public async Task<Process> StartAsync(string fileName, IEnumerable<string> arguments, string? readyText, IDictionary<string, string>? environment = null)
     {
         var startInfo = new ProcessStartInfo(fileName, arguments) { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var (name, value) in environment ?? new Dictionary<string, string>())
@@ -103,7 +103,7 @@ internal sealed class StandInHosts : IDisposable
             {
                 ready.TrySetException(new InvalidOperationException($"{fileName} ended: {string.Join('\n', Output)}"));
             }
-            else if (e.Data.Contains(readyText))
+            else if (readyText == null || e.Data.Contains(readyText))
             {
                 ready.TrySetResult();
             }
@@ -111,7 +111,10 @@ internal sealed class StandInHosts : IDisposable
         process.ErrorDataReceived += (_, e) => { };
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
-        await ready.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        if (readyText != null)
+        {
+            await ready.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        }
         return process;
     }
 
@@ -324,5 +327,26 @@ public class LinuxBalenaTests
             program.WaitForExit(5000);
             Directory.Delete(root);
         }
+    }
+
+    [Fact]
+    public void SnapInfoKeepsTheProcessArchitectureNewestFirst()
+    {
+        const string info = """
+            { "channel-map": [
+              { "version": "1.4.0", "channel": { "architecture": "arm64", "name": "stable", "released-at": "2024-04-01T08:00:00+00:00" } },
+              { "version": "snap.1.6.0+g12", "channel": { "architecture": "arm64", "name": "edge" } },
+              { "version": "1.5.0", "channel": { "architecture": "ARM64", "name": "candidate", "released-at": "2024-05-01T08:00:00+00:00" } },
+              { "version": "1.5.1", "channel": { "architecture": "amd64", "name": "candidate", "released-at": "2024-05-02T08:00:00+00:00" } },
+              { "version": "1.3.0", "channel": { "architecture": "armhf", "name": "stable", "released-at": "2024-03-01T08:00:00+00:00" } }
+            ] }
+            """;
+        var releases = ReleaseParser.ParseSnapInfo(info, Architecture.Arm64, x => x.AddHours(2));
+        Assert.Equal([("candidate", "1.5.0"), ("stable", "1.4.0"), ("edge", "1.6.0")], releases.Select(x => (x.Channel, x.Version)));
+        Assert.Equal(new DateTime(2024, 5, 1, 10, 0, 0), releases[0].ReleaseDate);
+        Assert.Null(releases[2].ReleaseDate);
+        Assert.Equal(["1.5.1"], ReleaseParser.ParseSnapInfo(info, Architecture.X86, x => x).Select(x => x.Version));
+        Assert.Equal(["1.3.0"], ReleaseParser.ParseSnapInfo(info, Architecture.Arm, x => x).Select(x => x.Version));
+        Assert.Empty(ReleaseParser.ParseSnapInfo("{}", Architecture.X64, x => x));
     }
 }
