@@ -2,6 +2,7 @@ using Claunia.PropertyList;
 using JalneTec.PresetData.Types.Fixture;
 using JalneTec.RalriTia.BusinessLogic;
 using JalneTec.RalriTia.BusinessObject;
+using JalneTec.WelvaLio.Contract;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace JalneTec.Tests;
@@ -113,5 +114,61 @@ public class BusinessLogicTests : IDisposable
         Assert.Equal((FixtureFunctions.PanNormal, 1, 2), (pan.Function, pan.ChannelRange!.Channel, pan.ChannelRangeFine!.Channel));
         var gobo = Assert.Single(p.GetMultiFunctions());
         Assert.Equal(new[] { ("Open", 0, 9), ("Star", 10, 255) }, gobo.ChannelRanges.Select(r => (r.Range.Name!, (int)r.Range.Start, (int)r.Range.End)));
+    }
+
+    private static Schedule Daily(int id, int priority, string start, string end) => new()
+    {
+        ScheduleId = id, Code = $"S{id}", Name = $"S{id}", Enabled = true, Priority = priority,
+        StartDate = new DateTime(2030, 1, 1), StartTime = TimeSpan.Parse(start), EndTime = TimeSpan.Parse(end),
+    };
+
+    [Fact]
+    public async Task ScheduleManager_RunsHighestPriorityDueSchedule_EndsOthersAndHonoursSnooze()
+    {
+        var log = new List<string>();
+        var manager = new ScheduleManager(NullLoggerFactory.Instance, (now, s) =>
+        {
+            log.Add($"start {s.Code}");
+            return Task.FromResult<Func<Task>>(() => { log.Add($"end {s.Code}"); return Task.CompletedTask; });
+        });
+        manager.RefreshScheduler(new List<Schedule> { Daily(1, 1, "09:00", "12:00"), Daily(2, 5, "09:30", "10:30") });
+        var day = new DateTime(2030, 1, 2);
+
+        var info = await manager.CheckSchedules(day.AddHours(10));
+        Assert.Equal(new[] { "start S2" }, log);
+        Assert.StartsWith("Running schedule 'S2'", info);
+        Assert.Equal(ScheduleStates.Running, manager.GetScheduleData().Single(x => x.ScheduleId == 2).State);
+
+        // S2's window is over: it ends and the lower-priority S1, still due, takes over.
+        await manager.CheckSchedules(day.AddHours(10.75));
+        Assert.Equal(new[] { "start S2", "start S1", "end S2" }, log);
+
+        // Past S1's end nothing runs; while snoozed nothing starts.
+        await manager.CheckSchedules(day.AddHours(12.5));
+        Assert.Equal("end S1", log.Last());
+        manager.SnoozeUntil = day.AddDays(1).AddHours(11);
+        info = await manager.CheckSchedules(day.AddDays(1).AddHours(10));
+        Assert.Equal(4, log.Count);
+        Assert.StartsWith("Schedules snoozed until", info);
+        Assert.All(manager.GetScheduleData(), x => Assert.Equal(ScheduleStates.Snoozed, x.State));
+    }
+
+    [Fact]
+    public async Task ScheduleManager_FailedStartIsHeldBack_DisabledAndEditedAreSkipped()
+    {
+        int starts = 0;
+        var manager = new ScheduleManager(NullLoggerFactory.Instance, (now, s) => { starts++; throw new InvalidOperationException(); });
+        var disabled = Daily(3, 9, "09:00", "12:00");
+        disabled.Enabled = false;
+        manager.RefreshScheduler(new List<Schedule> { Daily(1, 1, "09:00", "12:00"), disabled, Daily(4, 2, "20:00", "21:00") });
+        manager.SetScheduleInEditMode(4);
+        var now = new DateTime(2030, 1, 2, 10, 0, 0);
+
+        await manager.CheckSchedules(now);
+        await manager.CheckSchedules(now.AddMinutes(1));
+
+        Assert.Equal(1, starts);
+        var data = manager.GetScheduleData().ToDictionary(x => x.ScheduleId, x => x.State);
+        Assert.Equal((ScheduleStates.ErrorSnooze, ScheduleStates.Disabled, ScheduleStates.InEdit), (data[1], data[3], data[4]));
     }
 }
