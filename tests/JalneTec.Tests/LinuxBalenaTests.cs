@@ -1,11 +1,14 @@
 using System.Diagnostics;
+using System.Reflection;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using JalneTec.RalriTia;
 using JalneTec.RalriTia.BusinessObject;
+using JalneTec.RalriTia.BusinessObject.Interfaces;
 using JalneTec.RalriTia.Common;
 using JalneTec.RalriTia.Services;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
 using Tmds.DBus;
@@ -348,5 +351,109 @@ public class LinuxBalenaTests
         Assert.Equal(["1.5.1"], ReleaseParser.ParseSnapInfo(info, Architecture.X86, x => x).Select(x => x.Version));
         Assert.Equal(["1.3.0"], ReleaseParser.ParseSnapInfo(info, Architecture.Arm, x => x).Select(x => x.Version));
         Assert.Empty(ReleaseParser.ParseSnapInfo("{}", Architecture.X64, x => x));
+    }
+
+    /// <summary>
+    /// An IConfigManager that only has a host config and counts UpdateManagers calls
+    /// </summary>
+    public class ConfigManagerStandIn : DispatchProxy
+    {
+        public int UpdateManagersCalls;
+
+        public static (IConfigManager, ConfigManagerStandIn) Create()
+        {
+            var proxy = DispatchProxy.Create<IConfigManager, ConfigManagerStandIn>();
+            return (proxy, (ConfigManagerStandIn)(object)proxy);
+        }
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
+        {
+            "get_CurrentHostConfig" => new HostConfig(),
+            "UpdateManagers" => Interlocked.Increment(ref UpdateManagersCalls),
+            _ => throw new NotImplementedException(method.Name),
+        };
+    }
+
+    [Fact]
+    public async Task DeviceStatusComesFromProc()
+    {
+        using var manager = new LinuxIoManager(NullLoggerFactory.Instance, ConfigManagerStandIn.Create().Item1);
+        var status = await manager.GetDeviceStatus();
+
+        var memTotalKb = File.ReadLines("/proc/meminfo").First(x => x.StartsWith("MemTotal:")).Split(' ', StringSplitOptions.RemoveEmptyEntries)[1];
+        Assert.Equal((int)Math.Round(double.Parse(memTotalKb) / 1024), status.MemoryTotalMB);
+        Assert.InRange(status.MemoryUsageMB, 1, status.MemoryTotalMB);
+        Assert.Equal((int)(new DriveInfo("/").TotalSize / (1024 * 1024)), status.StorageTotalMB);
+        Assert.InRange(status.StorageUsageMB, 1, status.StorageTotalMB);
+        Assert.InRange(status.CpuUsage, 0.1, 100);
+        var uptime = double.Parse(File.ReadAllText("/proc/uptime").Split(' ')[0], System.Globalization.CultureInfo.InvariantCulture);
+        Assert.InRange(status.SystemUpTime.TotalSeconds, uptime - 5, uptime + 5);
+        Assert.Equal(System.Environment.MachineName, status.HostName);
+    }
+
+    [Fact]
+    public async Task UsbEventFileRaisesDevicePlug()
+    {
+        using var manager = new LinuxIoManager(NullLoggerFactory.Instance, ConfigManagerStandIn.Create().Item1);
+        var plugs = new List<bool>();
+        using var subscription = manager.DevicePlug.Subscribe(x => { lock (plugs) plugs.Add(x); });
+        string usb = "/tmp/RalriTiaTemp/devices/usb";
+        Directory.CreateDirectory(Path.GetDirectoryName(usb)!);
+
+        foreach (var (text, count) in new[] { ("remove /devices/usb1/1-1\nadd /devices/usb1/1-1\n", 1), ("add /devices/usb1/1-1\nremove /devices/usb1/1-1\n", 2) })
+        {
+            File.WriteAllText(usb, text);
+            for (int i = 0; i < 50 && plugs.Count < count; i++)
+            {
+                await Task.Delay(100);
+            }
+            Assert.False(File.Exists(usb));
+        }
+        Assert.Equal([true, false], plugs);
+    }
+
+    [Fact]
+    public async Task SnapReleasesComeFromTheStoreWithTheCurrentChannel()
+    {
+        using var hosts = await StandInHosts.StartAsync();
+        System.Environment.SetEnvironmentVariable("SNAP_VERSION", "snap.1.4.0");
+        try
+        {
+            using var manager = new LinuxIoManager(NullLoggerFactory.Instance, ConfigManagerStandIn.Create().Item1);
+            var info = await manager.GetReleases();
+            Assert.Equal(("1.4.0", "stable"), (info.CurrentVersion, info.CurrentChannel));
+            Assert.Equal([("stable", "1.4.0")], info.Releases.Where(x => x.IsCurrent).Select(x => (x.Channel, x.Version)));
+            Assert.Contains(info.Releases, x => x.Channel == "candidate" && x.Version == "1.5.0");
+            Assert.False(manager.UpdateAvailable);
+        }
+        finally
+        {
+            System.Environment.SetEnvironmentVariable("SNAP_VERSION", null);
+        }
+    }
+
+    [Fact]
+    public void SetSystemDateTimeRunsDateFromPath()
+    {
+        // a fake date first on PATH: this machine's clock is never set
+        string folder = Directory.CreateTempSubdirectory("rt-date-").FullName;
+        string path = System.Environment.GetEnvironmentVariable("PATH")!;
+        File.WriteAllText(Path.Combine(folder, "date"), $"#!/bin/sh\necho \"$@\" > {folder}/args\n");
+        File.SetUnixFileMode(Path.Combine(folder, "date"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        System.Environment.SetEnvironmentVariable("PATH", folder + ":" + path);
+        try
+        {
+            using var which = Process.Start(new ProcessStartInfo("/bin/sh", ["-c", "command -v date"]) { RedirectStandardOutput = true })!;
+            Assert.Equal(Path.Combine(folder, "date"), which.StandardOutput.ReadToEnd().Trim());
+
+            using var manager = new LinuxIoManager(NullLoggerFactory.Instance, ConfigManagerStandIn.Create().Item1);
+            manager.SetSystemDateTime(new DateTime(2031, 1, 2, 3, 4, 0));
+            Assert.Equal("010203042031", File.ReadAllText(Path.Combine(folder, "args")).Trim());
+        }
+        finally
+        {
+            System.Environment.SetEnvironmentVariable("PATH", path);
+            Directory.Delete(folder, true);
+        }
     }
 }
