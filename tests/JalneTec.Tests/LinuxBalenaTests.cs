@@ -8,7 +8,6 @@ using JalneTec.RalriTia.BusinessObject;
 using JalneTec.RalriTia.BusinessObject.Interfaces;
 using JalneTec.RalriTia.Common;
 using JalneTec.RalriTia.Services;
-using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
 using Tmds.DBus;
@@ -354,30 +353,20 @@ public class LinuxBalenaTests
     }
 
     /// <summary>
-    /// An IConfigManager that only has a host config and counts UpdateManagers calls
+    /// An IConfigManager that only has a host config
     /// </summary>
     public class ConfigManagerStandIn : DispatchProxy
     {
-        public int UpdateManagersCalls;
+        public static IConfigManager Create() => DispatchProxy.Create<IConfigManager, ConfigManagerStandIn>();
 
-        public static (IConfigManager, ConfigManagerStandIn) Create()
-        {
-            var proxy = DispatchProxy.Create<IConfigManager, ConfigManagerStandIn>();
-            return (proxy, (ConfigManagerStandIn)(object)proxy);
-        }
-
-        protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
-        {
-            "get_CurrentHostConfig" => new HostConfig(),
-            "UpdateManagers" => Interlocked.Increment(ref UpdateManagersCalls),
-            _ => throw new NotImplementedException(method.Name),
-        };
+        protected override object? Invoke(MethodInfo? method, object?[]? args) =>
+            method!.Name == "get_CurrentHostConfig" ? new HostConfig() : throw new NotImplementedException(method.Name);
     }
 
     [Fact]
     public async Task DeviceStatusComesFromProc()
     {
-        using var manager = new LinuxIoManager(NullLoggerFactory.Instance, ConfigManagerStandIn.Create().Item1);
+        using var manager = new LinuxIoManager(NullLoggerFactory.Instance, ConfigManagerStandIn.Create());
         var status = await manager.GetDeviceStatus();
 
         var memTotalKb = File.ReadLines("/proc/meminfo").First(x => x.StartsWith("MemTotal:")).Split(' ', StringSplitOptions.RemoveEmptyEntries)[1];
@@ -394,7 +383,7 @@ public class LinuxBalenaTests
     [Fact]
     public async Task UsbEventFileRaisesDevicePlug()
     {
-        using var manager = new LinuxIoManager(NullLoggerFactory.Instance, ConfigManagerStandIn.Create().Item1);
+        using var manager = new LinuxIoManager(NullLoggerFactory.Instance, ConfigManagerStandIn.Create());
         var plugs = new List<bool>();
         using var subscription = manager.DevicePlug.Subscribe(x => { lock (plugs) plugs.Add(x); });
         string usb = "/tmp/RalriTiaTemp/devices/usb";
@@ -419,7 +408,7 @@ public class LinuxBalenaTests
         System.Environment.SetEnvironmentVariable("SNAP_VERSION", "snap.1.4.0");
         try
         {
-            using var manager = new LinuxIoManager(NullLoggerFactory.Instance, ConfigManagerStandIn.Create().Item1);
+            using var manager = new LinuxIoManager(NullLoggerFactory.Instance, ConfigManagerStandIn.Create());
             var info = await manager.GetReleases();
             Assert.Equal(("1.4.0", "stable"), (info.CurrentVersion, info.CurrentChannel));
             Assert.Equal([("stable", "1.4.0")], info.Releases.Where(x => x.IsCurrent).Select(x => (x.Channel, x.Version)));
@@ -433,6 +422,7 @@ public class LinuxBalenaTests
     }
 
     [Fact]
+    [System.Runtime.Versioning.SupportedOSPlatform("linux")]
     public void SetSystemDateTimeRunsDateFromPath()
     {
         // a fake date first on PATH: this machine's clock is never set
@@ -446,7 +436,7 @@ public class LinuxBalenaTests
             using var which = Process.Start(new ProcessStartInfo("/bin/sh", ["-c", "command -v date"]) { RedirectStandardOutput = true })!;
             Assert.Equal(Path.Combine(folder, "date"), which.StandardOutput.ReadToEnd().Trim());
 
-            using var manager = new LinuxIoManager(NullLoggerFactory.Instance, ConfigManagerStandIn.Create().Item1);
+            using var manager = new LinuxIoManager(NullLoggerFactory.Instance, ConfigManagerStandIn.Create());
             manager.SetSystemDateTime(new DateTime(2031, 1, 2, 3, 4, 0));
             Assert.Equal("010203042031", File.ReadAllText(Path.Combine(folder, "args")).Trim());
         }
