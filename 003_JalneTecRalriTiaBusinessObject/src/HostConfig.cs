@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.IO;
 using Newtonsoft.Json;
 
 namespace JalneTec.RalriTia.BusinessObject
@@ -10,6 +11,17 @@ namespace JalneTec.RalriTia.BusinessObject
     /// </summary>
     public class HostConfig
     {
+        public HostConfig(string dataFolder)
+        {
+            ConfigFolder = Path.Combine(dataFolder, "config");
+            DatabaseFolder = Path.Combine(dataFolder, "db");
+            CueFolder = Path.Combine(dataFolder, "cues");
+            SoundFolder = Path.Combine(dataFolder, "sounds");
+            ImageFolder = Path.Combine(dataFolder, "images");
+            TransferFolder = Path.Combine(dataFolder, "transfer");
+            BackupFolder = Path.Combine(dataFolder, "backup");
+        }
+
         public string? InstanceId { get; set; }
         public Guid AcnSourceId { get; set; }
         public string? ProductName { get; set; }

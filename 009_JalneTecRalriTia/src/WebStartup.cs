@@ -1,5 +1,8 @@
+using JalneTec.RalriTia.BusinessObject.Interfaces;
 using JalneTec.RalriTia.Extensions;
 using JalneTec.RalriTia.Services;
+using JalneTec.WelvaLio;
+using JalneTec.WelvaLio.Contract;
 using Destructurama;
 using Serilog;
 using Serilog.Events;
@@ -37,11 +40,15 @@ public class WebStartup
     public static void ConfigureServices(IServiceCollection services)
     {
         services.AddControllers(options => options.Filters.Add<HttpResponseExceptionFilter>());
+        services.AddSingleton<IOutputManager, OutputManager>();
+        services.AddSingleton<IConfigManager, ConfigManager>();
+        services.AddHostedService<NetworkChangeMonitorService>();
     }
 
     public static void Configure(WebApplication app)
     {
         app.UseSerilogRequestLogging();
         app.MapControllers();
+        ConfigManager.Start(app.Services);
     }
 }
