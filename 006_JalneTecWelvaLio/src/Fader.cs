@@ -61,7 +61,9 @@ public class Fader : BaseFader, IFader
             fader.Apply(position);
             if (position >= 1.0)
             {
-                fader.PostAction?.Invoke();
+                // Like the stager's own post actions, run outside the scheduler's pass
+                if (fader.PostAction is { } postAction)
+                    ThreadPool.QueueUserWorkItem(_ => postAction());
                 fader.Completed = true;
             }
         }

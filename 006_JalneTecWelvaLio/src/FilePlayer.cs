@@ -135,8 +135,8 @@ public class FilePlayer(ILoggerFactory loggerFactory, StreamScheduler scheduler,
         lock (readLock)
         {
             stager.ClearSendQueue(null);
-            if (inputReader?.JumpToPosition(positionMS) == true)
-                stager.ResetPlayerClock(positionMS);
+            inputReader?.JumpToPosition(positionMS);
+            stager.ResetPlayerClock();
             stager.SetMasterClockOffset(null);
         }
     }

@@ -24,7 +24,8 @@ public class InputReader(ILogger log, IFileReader fileReader, Milliseconds? inPo
 
     public int Loop { get; private set; } = 1;
 
-    public Milliseconds PlayDurationMS => (outPoint ?? (index?.Count > 0 ? index[^1].TimestampMS : lastTimestampMS)) - (inPoint ?? Milliseconds.Zero);
+    /// <summary>Up to the out-point, else to the end of the last frame (indexed or read so far).</summary>
+    public Milliseconds PlayDurationMS => (outPoint ?? (index?.Count > 0 ? index[^1].TimestampMS : lastTimestampMS) + periodMS) - (inPoint ?? Milliseconds.Zero);
 
     public void SetIndexFile(string filename)
     {

@@ -16,8 +16,16 @@ using UsefulDotNet.Unit;
 
 namespace JalneTec.Tests;
 
-public class WelvaLioTests
+public class WelvaLioTests : IDisposable
 {
+    private readonly List<string> tempFiles = [];
+
+    public void Dispose()
+    {
+        foreach (var path in tempFiles.SelectMany(x => new[] { x, IndexBuilder.GetIndexFilename(x) }))
+            File.Delete(path);
+    }
+
     /// <summary>
     /// The output path as the program joins it: OutputManager with the Art-Net output mapped to a
     /// listener on 127.0.0.1, a 25 ms timer and the scheduler.
@@ -26,15 +34,31 @@ public class WelvaLioTests
     {
         public readonly UdpClient Listener = new(new IPEndPoint(IPAddress.Loopback, 0));
         public readonly OutputManager Output = new(NullLogger<OutputManager>.Instance);
-        public readonly StreamScheduler Scheduler;
+        public readonly StreamScheduler Scheduler = null!;
+        public readonly PortOperationManager Operations = null!;
+        public readonly UdpClient Input = new(new IPEndPoint(IPAddress.Loopback, 0));
         private readonly HighAccuracyTimer timer = new("OUTPUT", 25);
+        private readonly HighAccuracyTimer scheduleTimer = new("SCHEDULE", 5);
         public int Syncs;
 
-        public Rig()
+        /// <summary>With operations, PortOperationManager is built as the program builds it (it makes its own scheduler).</summary>
+        public Rig(bool operations = false)
         {
-            Output.SetOutput(new ArtNetStream(NullLoggerFactory.Instance, ((IPEndPoint)Listener.Client.LocalEndPoint!).Port));
+            var inputEndPoint = (IPEndPoint)Input.Client.LocalEndPoint!;
+            Input.Dispose();
+            var artNet = new ArtNetStream(NullLoggerFactory.Instance, ((IPEndPoint)Listener.Client.LocalEndPoint!).Port, inputEndPoint);
+            Output.SetOutput(artNet);
             Output.AddMapping(1, StreamPortTypes.ArtNet, null, null, IPAddress.Loopback, 1, 1, null, 0, null, sendSync: true);
-            Scheduler = new StreamScheduler(NullLogger.Instance, timer, new MasterClock(), Output) { MergeMode = MergeModes.Htp };
+            Output.SetRecordInputType(StreamPortTypes.ArtNet);
+            if (operations)
+            {
+                Operations = new PortOperationManager(NullLoggerFactory.Instance, Output, new NullAudioManager(NullLoggerFactory.Instance), [timer, scheduleTimer], new MasterClock());
+                Operations.SetDmxRecorder(artNet);
+                Input = new UdpClient();
+                Input.Connect(inputEndPoint);
+            }
+            else
+                Scheduler = new StreamScheduler(NullLogger.Instance, timer, new MasterClock(), Output) { MergeMode = MergeModes.Htp };
         }
 
         /// <summary>ArtDmx data of universe 1 until max frames or a silence; ArtSync is counted.</summary>
@@ -64,8 +88,11 @@ public class WelvaLioTests
 
         public void Dispose()
         {
-            Scheduler.Dispose();
+            Operations?.Dispose();
+            Scheduler?.Dispose();
+            Input.Dispose();
             timer.Dispose();
+            scheduleTimer.Dispose();
             Output.DisposeAllOutputs();
             Listener.Dispose();
         }
@@ -197,10 +224,14 @@ public class WelvaLioTests
         Assert.Equal(["6:1,2,3", "8:"], received.Select(r => $"{r.Label}:{string.Join(",", r.Data)}"));
     }
 
-    private static string TempFile(string extension) => Path.Combine(Path.GetTempPath(), $"welvalio-{Guid.NewGuid():n}{extension}");
+    private string TempFile(string extension)
+    {
+        tempFiles.Add(Path.Combine(Path.GetTempPath(), $"welvalio-{Guid.NewGuid():n}{extension}"));
+        return tempFiles[^1];
+    }
 
     /// <summary>Writes frames (timestamp, universe, data; universe 0 = sync) with the writer CreateDataWriter makes.</summary>
-    private static string WriteArtNetCapture(params (int TimestampMS, int Universe, byte[] Data)[] frames)
+    private string WriteArtNetCapture(params (int TimestampMS, int Universe, byte[] Data)[] frames)
     {
         var path = TempFile(".pcap");
         var writer = OutputProcessor.CreateDataWriter(FileOutputOptions.PcapArtNet, path, Guid.NewGuid(), "test");
@@ -211,7 +242,7 @@ public class WelvaLioTests
     }
 
     /// <summary>A .pdrec: "Cage" header, then gzip tar with metadata and recording/n (n = universe - 1).</summary>
-    private static string WritePdRec(params (int Universe, string Lines)[] recordings)
+    private string WritePdRec(params (int Universe, string Lines)[] recordings)
     {
         var path = TempFile(".pdrec");
         using var file = File.Create(path);
@@ -335,5 +366,108 @@ public class WelvaLioTests
         Assert.Equal("0:1=0 27:1=5 48:1=6 76:1=5 100:1=0 0:1=0 27:1=5 48:1=6 76:1=5 100:1=0", await Run(new Duplicate(1)));
         Assert.Equal("{\"LoopStartMS\":0.0,\"LoopEndMS\":100.0}", await Run(new FindLoop(true)));
         Assert.Equal("{\"1\":[true,false" + string.Concat(Enumerable.Repeat(",false", 510)) + "]}", await Run(new BuildCueFadeMasks()));
+    }
+
+    private static Task<ICuePlayer> PlayCue(Rig rig, string path, CueTypes type, int loop = 1, Milliseconds? startPos = null) =>
+        rig.Operations.PlayCue(path, 25, null, loop, 1, "C1", "Cue 1", type, false, 1.0, startPos: startPos);
+
+    [Fact]
+    public async Task FileCuePlaysToArtNetInOrderAndSecondPlayUsesTheIndex()
+    {
+        using var rig = new Rig(operations: true);
+        var path = WriteArtNetCapture(Enumerable.Range(0, 10).Select(i => (i * 25, 1, new byte[] { (byte)(i + 1), 0 })).ToArray());
+
+        var player = await PlayCue(rig, path, CueTypes.File);
+        var played = rig.Receive(15).Select(f => f[0]).Where(v => v != 0).Distinct().ToList();
+
+        Assert.Equal(played.Order(), played);
+        // Late ticks skip frames (and a frame due past the cue's length), so only order and start are fixed
+        Assert.Equal(1, played[0]);
+        Assert.True(player.PlaybackActive.Value == PlayerStatuses.Ended || SpinWait.SpinUntil(() => player.PlaybackActive.Value == PlayerStatuses.Ended, 2000));
+        Assert.Equal(160, new FileInfo(IndexBuilder.GetIndexFilename(path)).Length);
+
+        await PlayCue(rig, path, CueTypes.File, loop: 0, startPos: 150);
+        Assert.Equal(7, rig.Receive(1)[0][0]);
+
+        Assert.True(rig.Operations.JumpToPosition(PlayingDataTypes.Cue, 1, 50).Item1);
+        Assert.Contains(rig.Receive(3), f => f[0] == 3);
+        // The cue levels (never 0) fade to 0, then the cue ends and the output stops
+        rig.Operations.FadeOutCue(200);
+        Assert.Equal(0, rig.Receive(40)[^1][0]);
+        Assert.True(SpinWait.SpinUntil(() => !rig.Operations.IsCuePlaying(1, 0, null, 0), 3000));
+    }
+
+    [Fact]
+    public async Task StaticCuePausesResumesAndStopsWithMasterDimmer()
+    {
+        using var rig = new Rig(operations: true);
+        var path = TempFile(".json");
+        File.WriteAllText(path, "{\"1\": \"yGQ=\"}");
+        rig.Operations.FilePlayerMasterDimmer = 0.5;
+
+        var player = await PlayCue(rig, path, CueTypes.Static);
+        Assert.Equal([100, 50], rig.Receive(3)[^1][..2]);
+        Assert.Equal(OperationStatuses.Cue, rig.Operations.OperationStatus.Value.Status);
+
+        Assert.True(rig.Operations.Pause(PlayingDataTypes.Cue, 1));
+        Assert.Equal(PlayerStatuses.Paused, player.PlaybackActive.Value);
+        Assert.True(rig.Operations.Resume(PlayingDataTypes.Cue, 1));
+        Assert.Equal(PlayerStatuses.Playing, player.PlaybackActive.Value);
+
+        Assert.True(rig.Operations.Stop(PlayingDataTypes.Cue, 1));
+        Assert.True(SpinWait.SpinUntil(() => !rig.Operations.IsCuePlaying(1, 0, null, 0), 2000));
+        Assert.False(rig.Operations.OperationStatus.Value.IsPlaying(PlayingDataTypes.Cue, 1));
+        // The default end of data stops the output after three last frames
+        Assert.InRange(rig.Receive(50).Count, 3, 8);
+    }
+
+    [Fact]
+    public async Task TimelineFiresSnapshotCuePresetAndSoundEvents()
+    {
+        using var rig = new Rig(operations: true);
+        var preset = new TaskCompletionSource<double>();
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        var timeline = new Timeline { InternalId = 5, Code = "T5", DurationMS = 400 };
+        timeline.Events.Add((0, new TimelineEventSnapshotCue("snap", () =>
+        {
+            var player = new StaticPlayer(NullLoggerFactory.Instance, rig.Operations.StreamScheduler, 100, null);
+            player.SetBackgroundDmx(1, [42], 0, null);
+            return Task.FromResult(player);
+        })));
+        timeline.Events.Add((100, new TimelineEventSound("sound", _ => Task.FromResult(new NullAudioManager(NullLoggerFactory.Instance).LoadSound("x", 1, "S", "S", 1, 0)!))));
+        timeline.Events.Add((200, new TimelineEventPreset("preset", () => { preset.TrySetResult(clock.Elapsed.TotalMilliseconds); return Task.CompletedTask; }, _ => { })));
+
+        var instanceId = await rig.Operations.PlayTimeline(5, "T5", "Timeline", timeline, 1);
+
+        Assert.NotNull(instanceId);
+        Assert.Equal(42, rig.Receive(1)[0][0]);
+        Assert.InRange(await preset.Task.WaitAsync(TimeSpan.FromSeconds(3)), 150, 1000);
+        Assert.True(rig.Operations.OperationStatus.Value.IsPlaying(PlayingDataTypes.Timeline, 5));
+        Assert.True(SpinWait.SpinUntil(() => !rig.Operations.OperationStatus.Value.IsPlaying(PlayingDataTypes.Timeline, 5), 3000));
+    }
+
+    [Fact]
+    public async Task PreviewedArtNetInputIsRecordedToAPlayableCue()
+    {
+        using var rig = new Rig(operations: true);
+        rig.Operations.StartPreview(new Dictionary<int, int> { [1] = 1 }, null);
+        rig.Operations.RecordFromPreview(FileOutputOptions.PcapArtNet, Guid.NewGuid(), "test");
+        for (var i = 0; i < 5; i++)
+        {
+            rig.Input.Send(new byte[] { (byte)'A', (byte)'r', (byte)'t', (byte)'-', (byte)'N', (byte)'e', (byte)'t', 0, 0, 0x50, 0, 14, (byte)(i + 1), 0, 0, 0, 0, 2, (byte)(10 * (i + 1)), 0 });
+            rig.Input.Send(new byte[] { (byte)'A', (byte)'r', (byte)'t', (byte)'-', (byte)'N', (byte)'e', (byte)'t', 0, 0, 0x52, 0, 14, 0, 0 });
+            await Task.Delay(30);
+        }
+
+        Assert.True(SpinWait.SpinUntil(() => rig.Operations.OperationStatus.Value.Status == OperationStatuses.RecordingFile, 1000));
+        await Task.Delay(100);
+        rig.Operations.FinishRecord(out var recorded, out var durationMS);
+        tempFiles.Add(recorded);
+
+        Assert.InRange(durationMS!.Value.InternalValue, 100, 1000);
+        using var reader = new InputReader(NullLogger.Instance, FileFormatProber.ProbeAndOpenFile(recorded)!);
+        reader.Rewind();
+        Assert.Equal([10, 20, 30, 40, 50], (await ReadAll(reader)).Select(f => (int)f.DmxData.Single().Data[0]));
+        Assert.True(reader.HasSyncFrames);
     }
 }

@@ -1,15 +1,19 @@
+using System.Buffers;
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using Haukcode.ArtNet.Packets;
 using JalneTec.WelvaLio.Contract;
 using Microsoft.Extensions.Logging;
 
 namespace JalneTec.WelvaLio.StreamIO;
 
 /// <summary>
-/// Art-Net output over UDP: ArtDmx per universe (universe id 1 is Art-Net port-address 0) and
-/// ArtSync. A null destination is sent as broadcast.
+/// Art-Net over UDP: output of ArtDmx per universe (universe id 1 is Art-Net port-address 0) and
+/// ArtSync, a null destination being broadcast; input for preview and recording while recording
+/// and InputActive, received on the input end point (default: any address, the output port).
 /// </summary>
-public class ArtNetStream : BaseStream, IDmxCommunicationSync
+public class ArtNetStream : BaseStream, IDmxCommunicationSync, IDmxRecorder
 {
     public const int DefaultPort = 6454;
 
@@ -17,11 +21,114 @@ public class ArtNetStream : BaseStream, IDmxCommunicationSync
     private readonly Socket sendSocket = new(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) { EnableBroadcast = true };
     private readonly int port;
     private readonly byte[] sequences = new byte[32768];
+    private readonly IPEndPoint inputEndPoint;
+    private readonly Stopwatch receiveClock = new();
+    private readonly Dictionary<int, byte> inputSequences = [];
+    private HashSet<int> inputUniverseIds = [];
+    private Socket? receiveSocket;
+    private IStreamOutputProcessor? writer;
+    private int sequenceErrors;
 
-    public ArtNetStream(ILoggerFactory loggerFactory, int port = DefaultPort)
+    public ArtNetStream(ILoggerFactory loggerFactory, int port = DefaultPort, IPEndPoint? inputEndPoint = null)
     {
         log = loggerFactory.CreateLogger<ArtNetStream>();
         this.port = port;
+        this.inputEndPoint = inputEndPoint ?? new IPEndPoint(IPAddress.Any, port);
+    }
+
+    public bool InputActive { get; set; }
+
+    public bool RecordWritingSuspended { get; set; }
+
+    public Milliseconds? ReceiveClockMS => receiveClock.IsRunning ? receiveClock.Elapsed : null;
+
+    public void ResetClockOffset() => receiveClock.Reset();
+
+    public void SetInputUniverseIds(IEnumerable<int> universeIds) => inputUniverseIds = [.. universeIds];
+
+    public ReceiveStatistics GetInputStatistics() => new() { SequenceErrors = sequenceErrors };
+
+    public void StartRecord(IStreamOutputProcessor writer)
+    {
+        StopRecord();
+        sequenceErrors = 0;
+        inputSequences.Clear();
+        receiveClock.Reset();
+        receiveSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) { ExclusiveAddressUse = false };
+        receiveSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+        receiveSocket.Bind(inputEndPoint);
+        this.writer = writer;
+        var socket = receiveSocket;
+        Task.Factory.StartNew(() => Receive(socket, writer), TaskCreationOptions.LongRunning);
+    }
+
+    public void StopRecord()
+    {
+        var lastWriter = writer;
+        writer = null;
+        receiveSocket?.Dispose();
+        receiveSocket = null;
+        lock (inputSequences)
+        {
+            foreach (var universeId in inputSequences.Keys)
+                lastWriter?.CompleteUniverse(universeId);
+        }
+    }
+
+    private void Receive(Socket socket, IStreamOutputProcessor target)
+    {
+        var buffer = new byte[1024];
+        while (true)
+        {
+            int length;
+            try
+            {
+                length = socket.Receive(buffer);
+            }
+            catch (Exception ex) when (ex is SocketException or ObjectDisposedException)
+            {
+                return;
+            }
+
+            ArtNetPacket packet;
+            try
+            {
+                packet = ArtNetPacket.Parse(buffer[..length]);
+            }
+            catch (InvalidDataException)
+            {
+                continue;
+            }
+
+            if (!InputActive || RecordWritingSuspended || writer != target || packet is ArtNetUnknownPacket)
+                continue;
+
+            var data = new RawDmxData { PortType = PortType };
+            if (packet is ArtNetDmxPacket dmx)
+            {
+                data.UniverseId = dmx.Universe + 1;
+                if (inputUniverseIds.Count > 0 && !inputUniverseIds.Contains(data.UniverseId))
+                    continue;
+                lock (inputSequences)
+                {
+                    if (!inputSequences.TryGetValue(data.UniverseId, out var last))
+                        target.AddUniverse(data.UniverseId);
+                    else if (dmx.Sequence != 0 && dmx.Sequence != last % 255 + 1)
+                        sequenceErrors++;
+                    inputSequences[data.UniverseId] = dmx.Sequence;
+                }
+
+                data.Sequence = dmx.Sequence;
+                data.DataOwner = MemoryPool<byte>.Shared.Rent(512);
+                data.DataOwner.Memory.Span[..512].Clear();
+                dmx.DmxData.AsSpan(0, Math.Min(512, dmx.DmxData.Length)).CopyTo(data.DataOwner.Memory.Span);
+            }
+
+            if (!receiveClock.IsRunning)
+                receiveClock.Start();
+            data.TimestampMS = receiveClock.Elapsed;
+            target.WriteDmxData(data);
+        }
     }
 
     public string Name => "Art-Net";
@@ -114,6 +221,7 @@ public class ArtNetStream : BaseStream, IDmxCommunicationSync
 
     public virtual void Dispose()
     {
+        StopRecord();
         sendSocket.Dispose();
     }
 }
