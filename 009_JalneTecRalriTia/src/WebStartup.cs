@@ -42,6 +42,7 @@ public class WebStartup
         services.AddControllers(options => options.Filters.Add<HttpResponseExceptionFilter>());
         services.AddSingleton<IOutputManager, OutputManager>();
         services.AddSingleton<IConfigManager, ConfigManager>();
+        services.AddSingleton<IIoManager, LinuxIoManager>();
         services.AddHostedService<NetworkChangeMonitorService>();
     }
 

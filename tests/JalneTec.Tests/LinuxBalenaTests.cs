@@ -360,7 +360,7 @@ public class LinuxBalenaTests
         public static IConfigManager Create() => DispatchProxy.Create<IConfigManager, ConfigManagerStandIn>();
 
         protected override object? Invoke(MethodInfo? method, object?[]? args) =>
-            method!.Name == "get_CurrentHostConfig" ? new HostConfig() : throw new NotImplementedException(method.Name);
+            method!.Name == "get_CurrentHostConfig" ? new HostConfig(Path.GetTempPath()) : throw new NotImplementedException(method.Name);
     }
 
     [Fact]
@@ -445,5 +445,35 @@ public class LinuxBalenaTests
             System.Environment.SetEnvironmentVariable("PATH", path);
             Directory.Delete(folder, true);
         }
+    }
+
+    /// <summary>
+    /// The program in a network namespace of its own: an address added there reaches UpdateManagers (after 5 s
+    /// of quiet), through NetworkChangeMonitorService as WebStartup registers it
+    /// </summary>
+    [Fact]
+    public async Task NetworkAddressChangeUpdatesManagers()
+    {
+        using var hosts = new StandInHosts();
+        string run = $"ip link set lo up && exec dotnet {StandInHosts.ProgramDll} --urls http://127.0.0.1:5080 --DataFolder={hosts.Folder}";
+        var program = await hosts.StartAsync("unshare", ["-n", "sh", "-c", run], "Application started",
+            new Dictionary<string, string> { ["SNAPCRAFT_INFO_URL"] = "http://127.0.0.1:9/" });
+        int Updates() { lock (hosts.Output) return hosts.Output.Count(x => x.Contains("Updating managers")); }
+        Assert.Equal(1, Updates());
+
+        // the change goes to the program's namespace, never to this machine's
+        Assert.NotEqual(new FileInfo("/proc/self/ns/net").LinkTarget, new FileInfo($"/proc/{program.Id}/ns/net").LinkTarget);
+        using (var change = Process.Start("nsenter", ["-t", program.Id.ToString(), "-n", "ip", "addr", "add", "127.0.0.2/8", "dev", "lo"]))
+        {
+            await change.WaitForExitAsync();
+            Assert.Equal(0, change.ExitCode);
+        }
+        var changed = Stopwatch.StartNew();
+        while (Updates() < 2 && changed.Elapsed < TimeSpan.FromSeconds(20))
+        {
+            await Task.Delay(200);
+        }
+        Assert.Equal(2, Updates());
+        Assert.InRange(changed.Elapsed.TotalSeconds, 4, 20);
     }
 }
