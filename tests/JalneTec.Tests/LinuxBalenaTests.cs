@@ -103,6 +103,7 @@ internal sealed class StandInHosts : IDisposable
             }
             if (e.Data == null)
             {
+                process.WaitForExit(1000);
                 ready.TrySetException(new InvalidOperationException($"{fileName} ended: {string.Join('\n', Output)}"));
             }
             else if (readyText == null || e.Data.Contains(readyText))
@@ -110,7 +111,7 @@ internal sealed class StandInHosts : IDisposable
                 ready.TrySetResult();
             }
         };
-        process.ErrorDataReceived += (_, e) => { };
+        process.ErrorDataReceived += (_, e) => { lock (Output) Output.Add(e.Data ?? ""); };
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
         if (readyText != null)
@@ -457,7 +458,7 @@ public class LinuxBalenaTests
         using var hosts = new StandInHosts();
         string run = $"ip link set lo up && exec dotnet {StandInHosts.ProgramDll} --urls http://127.0.0.1:5080 --DataFolder={hosts.Folder}";
         var program = await hosts.StartAsync("unshare", ["-n", "sh", "-c", run], "Application started",
-            new Dictionary<string, string> { ["SNAPCRAFT_INFO_URL"] = "http://127.0.0.1:9/" });
+            new Dictionary<string, string> { ["SNAPCRAFT_INFO_URL"] = "http://127.0.0.1:9/", ["TMPDIR"] = hosts.Folder });
         int Updates() { lock (hosts.Output) return hosts.Output.Count(x => x.Contains("Updating managers")); }
         Assert.Equal(1, Updates());
 
