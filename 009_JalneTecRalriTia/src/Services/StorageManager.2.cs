@@ -1,5 +1,3 @@
-using BirdMessenger;
-using BirdMessenger.Delegates;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Logging;
 using JalneTec.RalriTia.BusinessLogic;
@@ -14,8 +12,6 @@ using JalneTec.WelvaLio.Contract;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using JalneTec.RalriTia.WebModel;
-using JalneTec.RalriTia.Events;
-using Velopack;
 
 namespace JalneTec.RalriTia.Services
 {

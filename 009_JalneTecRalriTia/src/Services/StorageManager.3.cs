@@ -1,18 +1,10 @@
-using Common;
 using JalneTec.RalriTia.BusinessObject;
 using JalneTec.RalriTia.BusinessObject.Storage;
 using JalneTec.RalriTia.Common;
-using JalneTec.RalriTia.DataAccess;
 using JalneTec.RalriTia.Interfaces;
-using JalneTec.RalriTia.Service;
 using JalneTec.RalriTia.WebModel;
-using JalneTec.RalriTia.WebModel.ActionPropertiesPanels;
-using BusinessLogic.Serialization;
 using JalneTec.WelvaLio;
 using JalneTec.WelvaLio.Contract;
-using JalneTec.WelvaLio.Contract.Serialization;
-using JalneTec.WelvaLio.Contract.RemoteServices;
-using BusinessLogic.Services.EosMamp.Messages;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
@@ -27,8 +19,6 @@ using System.Net;
 using System.Reactive.Disposables;
 using System.Reactive.Subjects;
 using System.Threading.Tasks;
-using WebModel.ActionPropertiesPanels;
-using WebModel.Filters;
 
 namespace JalneTec.RalriTia.Services
 {

@@ -11,22 +11,13 @@ using JalneTec.RalriTia.BusinessLogic;
 using JalneTec.RalriTia.BusinessObject;
 using JalneTec.RalriTia.BusinessObject.Interfaces;
 using JalneTec.RalriTia.BusinessObject.Storage;
-using JalneTec.RalriTia.BusinessObject.Utility;
-using JalneTec.RalriTia.BusinessObject.Utility.PaginationHelper;
 using JalneTec.RalriTia.Interfaces;
 using JalneTec.RalriTia.Models;
-using JalneTec.RalriTia.Models.Admin;
-using JalneTec.RalriTia.Models.OSC;
-using JalneTec.RalriTia.Models.Person;
 using JalneTec.WelvaLio;
 using JalneTec.WelvaLio.Contract;
-using JalneTec.WelvaLio.FileFinder;
 using JalneTec.WelvaLio.FileIO;
 using Humanizer;
 using Microsoft.Extensions.Logging;
-using Common.Models;
-using JalneTec.RalriTia.BusinessObject.Asio;
-using JalneTec.RalriTia.BusinessObject.Enums;
 
 namespace JalneTec.RalriTia.Services
 {

@@ -1,5 +1,4 @@
 using JalneTec.RalriTia.BusinessObject;
-using JalneTec.RalriTia.Events;
 using JalneTec.RalriTia.Extensions;
 using JalneTec.RalriTia.Hubs;
 using JalneTec.RalriTia.Interfaces;
@@ -10,7 +9,7 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
-using WebModel;
+using JalneTec.RalriTia.WebModel;
 using Path = System.IO.Path;
 
 namespace JalneTec.RalriTia.Services
