@@ -1,0 +1,10 @@
+using Microsoft.AspNetCore.SignalR;
+
+namespace JalneTec.RalriTia.Services;
+
+/// <summary>
+/// The SignalR hub the web clients connect to; the server pushes status through it
+/// </summary>
+public class ConnectionHub : Hub
+{
+}

@@ -1,0 +1,6 @@
+namespace JalneTec.RalriTia.WebModel;
+
+public class OutputMonitorCosmosSlot
+{
+    public int CosmosId { get; set; }
+}
