@@ -2,6 +2,9 @@ using JalneTec.RalriTia.BusinessObject;
 
 namespace JalneTec.RalriTia.Interfaces;
 
+/// <summary>
+/// Beats 1 to 4 at the set tempo.
+/// </summary>
 public interface IMetronomeManager
 {
     IObservable<BeatEvent> Beats { get; }

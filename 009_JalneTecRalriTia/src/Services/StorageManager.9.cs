@@ -1,6 +1,5 @@
 using JalneTec.RalriTia.BusinessObject;
 using JalneTec.RalriTia.Extensions;
-using JalneTec.RalriTia.Hubs;
 using JalneTec.RalriTia.Interfaces;
 using JalneTec.RalriTia.Models;
 using JalneTec.WelvaLio;

@@ -1,7 +1,9 @@
 // Replacement for Haukcode.Reactive (not served here): read-only view of a subject with value.
-namespace Haukcode.Reactive.Subjects;
+using Haukcode.Reactive.Subjects;
+
+namespace Haukcode.Reactive.Linq;
 
 public static class ObservableWithValueExtensions
 {
-    public static Linq.IObservableWithValue<T> AsObservableWithValue<T>(this ISubjectWithValue<T> subject) => new ObservableWithValue<T>(subject);
+    public static IObservableWithValue<T> AsObservableWithValue<T>(this ISubjectWithValue<T> subject) => new ObservableWithValue<T>(subject);
 }
