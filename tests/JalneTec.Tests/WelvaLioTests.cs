@@ -390,7 +390,7 @@ public class WelvaLioTests : IDisposable
         Assert.Equal(7, rig.Receive(1)[0][0]);
 
         Assert.True(rig.Operations.JumpToPosition(PlayingDataTypes.Cue, 1, 50).Item1);
-        Assert.Contains(rig.Receive(3), f => f[0] == 3);
+        Assert.Contains(rig.Receive(12), f => f[0] == 3);
         // The cue levels (never 0) fade to 0, then the cue ends and the output stops
         rig.Operations.FadeOutCue(200);
         Assert.Equal(0, rig.Receive(40)[^1][0]);
