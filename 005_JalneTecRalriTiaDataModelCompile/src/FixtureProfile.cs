@@ -1,0 +1,14 @@
+namespace JalneTec.RalriTia.DataModel
+{
+    public class FixtureProfile
+    {
+        public int FixtureProfileId { get; set; }
+        public string? Name { get; set; }
+        public string? ExternalId { get; set; }
+        public string? Value { get; set; }
+        public DateTimeOffset Created { get; set; }
+        public DateTimeOffset? LastModified { get; set; }
+        public DateTimeOffset? Deleted { get; set; }
+        public int? CreatedUserId { get; set; }
+    }
+}
