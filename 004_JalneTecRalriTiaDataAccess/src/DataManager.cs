@@ -9,9 +9,7 @@ using Microsoft.Extensions.Logging;
 using JalneTec.RalriTia.BusinessObject;
 using System.Data.SqlTypes;
 using BOAuditModels = JalneTec.RalriTia.BusinessObject.AuditModels;
-using JalneTec.RalriTia.BusinessObject.Rri;
 using JalneTec.RalriTia.Common;
-using RriManager;
 using System.Net.Http;
 using System.Security.Cryptography;
 
@@ -383,13 +381,13 @@ namespace JalneTec.RalriTia.DataAccess
 
         #region Control Surface
 
-        public async Task<IList<Api>> ListApis(bool? remoteControl)
+        public async Task<IList<Api>> ListApis(bool? remoteControl = null)
         {
             MainDbContext db = GetDbContext();
 
             try
             {
-                var q = db.Api.Where(x => !x.Deleted.HasValue).Where(x => x.RemoteControl);
+                var q = db.Api.Where(x => !x.Deleted.HasValue);
 
                 // Null applies no extra filter. A value narrows the list by the RemoteControl
                 // flag.

@@ -1,6 +1,6 @@
 namespace JalneTec.RalriTia.DataModel
 {
-    public class Api
+    public class Api : IRecord
     {
         public int ApiId { get; set; }
         public string? Name { get; set; }

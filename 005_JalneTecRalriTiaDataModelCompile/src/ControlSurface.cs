@@ -1,6 +1,6 @@
 namespace JalneTec.RalriTia.DataModel
 {
-    public class ControlSurface
+    public class ControlSurface : IRecord
     {
         public int ControlSurfaceId { get; set; }
         public string? Name { get; set; }

@@ -1,6 +1,6 @@
 namespace JalneTec.RalriTia.DataModel
 {
-    public class Cue
+    public class Cue : ICodeRecord
     {
         public int CueId { get; set; }
         public string? Code { get; set; }

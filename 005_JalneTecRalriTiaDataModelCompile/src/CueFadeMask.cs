@@ -1,6 +1,6 @@
 namespace JalneTec.RalriTia.DataModel
 {
-    public class CueFadeMask
+    public class CueFadeMask : IRecord
     {
         public int CueFadeMaskId { get; set; }
         public string? Name { get; set; }

@@ -1,6 +1,6 @@
 namespace JalneTec.RalriTia.DataModel
 {
-    public class Effect
+    public class Effect : ICodeRecord
     {
         public int EffectId { get; set; }
         public string? Code { get; set; }

@@ -1,6 +1,6 @@
 namespace JalneTec.RalriTia.DataModel
 {
-    public class FixtureInstance
+    public class FixtureInstance : ICodeRecord
     {
         public int FixtureInstanceId { get; set; }
         public string? Code { get; set; }

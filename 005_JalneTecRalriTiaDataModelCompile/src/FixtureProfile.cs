@@ -1,6 +1,6 @@
 namespace JalneTec.RalriTia.DataModel
 {
-    public class FixtureProfile
+    public class FixtureProfile : IRecord
     {
         public int FixtureProfileId { get; set; }
         public string? Name { get; set; }

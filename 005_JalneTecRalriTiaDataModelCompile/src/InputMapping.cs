@@ -1,6 +1,6 @@
 namespace JalneTec.RalriTia.DataModel
 {
-    public class InputMapping
+    public class InputMapping : IRecord
     {
         public int InputMappingId { get; set; }
         public string? Name { get; set; }

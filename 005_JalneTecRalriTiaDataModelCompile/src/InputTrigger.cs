@@ -1,6 +1,6 @@
 namespace JalneTec.RalriTia.DataModel
 {
-    public class InputTrigger
+    public class InputTrigger : ICodeRecord
     {
         public int InputTriggerId { get; set; }
         public string? Code { get; set; }

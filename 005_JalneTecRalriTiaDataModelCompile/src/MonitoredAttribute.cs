@@ -1,6 +1,6 @@
 namespace JalneTec.RalriTia.DataModel
 {
-    public class MonitoredAttribute
+    public class MonitoredAttribute : IRecord
     {
         public int MonitoredAttributeId { get; set; }
         public string? DeviceKey { get; set; }

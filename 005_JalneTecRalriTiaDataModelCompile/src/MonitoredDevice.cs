@@ -1,6 +1,6 @@
 namespace JalneTec.RalriTia.DataModel
 {
-    public class MonitoredDevice
+    public class MonitoredDevice : IRecord
     {
         public int MonitoredDeviceId { get; set; }
         public string? DeviceKey { get; set; }

@@ -1,6 +1,6 @@
 namespace JalneTec.RalriTia.DataModel
 {
-    public class OscClient
+    public class OscClient : IRecord
     {
         public int OscClientId { get; set; }
         public string? Name { get; set; }

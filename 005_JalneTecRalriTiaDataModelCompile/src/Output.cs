@@ -1,6 +1,6 @@
 namespace JalneTec.RalriTia.DataModel
 {
-    public class Output
+    public class Output : ICodeRecord
     {
         public int OutputId { get; set; }
         public string? Code { get; set; }

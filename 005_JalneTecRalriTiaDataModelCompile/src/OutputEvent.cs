@@ -1,6 +1,6 @@
 namespace JalneTec.RalriTia.DataModel
 {
-    public class OutputEvent
+    public class OutputEvent : ICodeRecord
     {
         public int OutputEventId { get; set; }
         public string? Code { get; set; }

@@ -1,6 +1,6 @@
 namespace JalneTec.RalriTia.DataModel
 {
-    public class Preset
+    public class Preset : ICodeRecord
     {
         public int PresetId { get; set; }
         public string? Code { get; set; }

@@ -1,6 +1,6 @@
 namespace JalneTec.RalriTia.DataModel
 {
-    public class Role
+    public class Role : IRecord
     {
         public int RoleId { get; set; }
         public string? Name { get; set; }

@@ -1,6 +1,6 @@
 namespace JalneTec.RalriTia.DataModel
 {
-    public class Satellite
+    public class Satellite : IRecord
     {
         public int SatelliteId { get; set; }
         public string? Name { get; set; }

@@ -1,6 +1,6 @@
 namespace JalneTec.RalriTia.DataModel
 {
-    public class Schedule
+    public class Schedule : ICodeRecord
     {
         public int ScheduleId { get; set; }
         public string? Code { get; set; }

@@ -1,6 +1,6 @@
 namespace JalneTec.RalriTia.DataModel
 {
-    public class Sound
+    public class Sound : ICodeRecord
     {
         public int SoundId { get; set; }
         public string? Code { get; set; }

@@ -1,6 +1,6 @@
 namespace JalneTec.RalriTia.DataModel
 {
-    public class Timeline
+    public class Timeline : ICodeRecord
     {
         public int TimelineId { get; set; }
         public string? Code { get; set; }

@@ -1,6 +1,6 @@
 namespace JalneTec.RalriTia.DataModel
 {
-    public class User
+    public class User : IRecord
     {
         public int UserId { get; set; }
         public string? Name { get; set; }

@@ -1,6 +1,6 @@
 namespace JalneTec.RalriTia.DataModel
 {
-    public class Zone
+    public class Zone : ICodeRecord
     {
         public int ZoneId { get; set; }
         public string? Code { get; set; }
