@@ -5,7 +5,7 @@ namespace JalneTec.RalriTia.DataModel
         public int FixtureInstanceId { get; set; }
         public string? Code { get; set; }
         public string? Name { get; set; }
-        public int FixtureProfileId { get; set; }
+        public int? FixtureProfileId { get; set; }
         public FixtureProfile? FixtureProfile { get; set; }
         public int? ZoneId { get; set; }
         public Zone? Zone { get; set; }

@@ -10,7 +10,7 @@ namespace JalneTec.RalriTia.DataModel.Migrations
     // Trimmed to the attributes that running the migration needs; the target model and the model
     // snapshot written by dotnet-ef are left out to save size.
     [DbContext(typeof(MainDbContext))]
-    [Migration("20261213215838_Initial")]
+    [Migration("20261213220228_Initial")]
     partial class Initial
     {
     }

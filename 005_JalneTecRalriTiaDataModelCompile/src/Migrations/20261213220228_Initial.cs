@@ -671,7 +671,7 @@ namespace JalneTec.RalriTia.DataModel.Migrations
                         .Annotation("Sqlite:Autoincrement", true),
                     Code = table.Column<string>(type: "TEXT", nullable: true),
                     Name = table.Column<string>(type: "TEXT", nullable: true),
-                    FixtureProfileId = table.Column<int>(type: "INTEGER", nullable: false),
+                    FixtureProfileId = table.Column<int>(type: "INTEGER", nullable: true),
                     ZoneId = table.Column<int>(type: "INTEGER", nullable: true),
                     Value = table.Column<string>(type: "TEXT", nullable: true),
                     Created = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
@@ -686,8 +686,7 @@ namespace JalneTec.RalriTia.DataModel.Migrations
                         name: "FK_FixtureInstance_FixtureProfile_FixtureProfileId",
                         column: x => x.FixtureProfileId,
                         principalTable: "FixtureProfile",
-                        principalColumn: "FixtureProfileId",
-                        onDelete: ReferentialAction.Cascade);
+                        principalColumn: "FixtureProfileId");
                     table.ForeignKey(
                         name: "FK_FixtureInstance_Zone_ZoneId",
                         column: x => x.ZoneId,
