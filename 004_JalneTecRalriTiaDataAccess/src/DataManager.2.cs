@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.Text.Json;
 using JalneTec.RalriTia.BusinessObject;
 using JalneTec.RalriTia.DataModel;
+using ButtonAppearance = JalneTec.RalriTia.DataModel.ButtonAppearance;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;

@@ -330,6 +330,31 @@ namespace JalneTec.RalriTia.DataAccess
             return await SaveSchedule(value);
         }
 
+        // --- Control surfaces ---
+
+        public async Task<SaveData> SaveControlSurface(ControlSurface value)
+        {
+            var result = await SaveRecord(value.ControlSurfaceId, db => db.ControlSurface.Include(x => x.Banks), x => x.ControlSurfaceId == value.ControlSurfaceId, (db, dm) =>
+            {
+                dm.Name = value.Name;
+                dm.OscClientId = value.OscClientId;
+                // Banks are matched by id and take their order from the list; banks left out are removed
+                db.ControlSurfaceBank.RemoveRange(dm.Banks.Where(x => !value.Banks.Any(b => b.ControlSurfaceBankId == x.ControlSurfaceBankId)));
+                for (int i = 0; i < value.Banks.Count; i++)
+                {
+                    var bank = value.Banks[i];
+                    var dbBank = dm.Banks.FirstOrDefault(x => bank.ControlSurfaceBankId != 0 && x.ControlSurfaceBankId == bank.ControlSurfaceBankId);
+                    if (dbBank == null) dm.Banks.Add(dbBank = new DataModel.ControlSurfaceBank());
+                    dbBank.BankIndex = i;
+                    dbBank.Name = bank.Name;
+                    dbBank.DefaultIndicatorColorOn = bank.DefaultIndicatorColorActive;
+                    dbBank.DefaultIndicatorColorOff = bank.DefaultIndicatorColorInactive;
+                }
+            }, x => x.ControlSurfaceId);
+            value.ControlSurfaceId = result.Id;
+            return result;
+        }
+
         // --- Input mappings ---
 
         public Task<BusinessObject.InputMapping?> GetInputMapping(int inputMappingId) => GetRecord(db => db.InputMapping, x => x.InputMappingId == inputMappingId, Transform.InputMapping);
