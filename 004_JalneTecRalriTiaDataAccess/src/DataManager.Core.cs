@@ -1,5 +1,5 @@
 using JalneTec.RalriTia.BusinessObject;
-using JalneTec.RalriTia.DataModel;
+using MainDbContext = JalneTec.RalriTia.DataModel.MainDbContext;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using BOAuditModels = JalneTec.RalriTia.BusinessObject.AuditModels;

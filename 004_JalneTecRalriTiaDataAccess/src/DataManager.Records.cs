@@ -1,6 +1,8 @@
 using System.Linq.Expressions;
 using JalneTec.RalriTia.BusinessObject;
-using JalneTec.RalriTia.DataModel;
+using ICodeRecord = JalneTec.RalriTia.DataModel.ICodeRecord;
+using IRecord = JalneTec.RalriTia.DataModel.IRecord;
+using MainDbContext = JalneTec.RalriTia.DataModel.MainDbContext;
 using Microsoft.EntityFrameworkCore;
 
 namespace JalneTec.RalriTia.DataAccess

@@ -1,5 +1,7 @@
 using JalneTec.RalriTia.BusinessObject;
-using JalneTec.RalriTia.DataModel;
+using ICodeRecord = JalneTec.RalriTia.DataModel.ICodeRecord;
+using IRecord = JalneTec.RalriTia.DataModel.IRecord;
+using MainDbContext = JalneTec.RalriTia.DataModel.MainDbContext;
 using Microsoft.EntityFrameworkCore;
 
 namespace JalneTec.RalriTia.DataAccess

@@ -71,15 +71,23 @@ namespace JalneTec.RalriTia.DataAccess
                     {
                         // Migration failed and it's not a cancelation issue.  Means that the database is most likely inconsistent.
 
-                        // Dump all the migrations that were applied/not applied to help diagnose the issue
-                        foreach (string migration in dbContext.Database.GetAppliedMigrations())
+                        // Dump all the migrations that were applied/not applied to help diagnose the issue.
+                        // A file that isn't a database can't list them, and must still be backed up below.
+                        try
                         {
-                            log.LogDebug("Applied Migration: {MigrationName}", migration);
-                        }
+                            foreach (string migration in dbContext.Database.GetAppliedMigrations())
+                            {
+                                log.LogDebug("Applied Migration: {MigrationName}", migration);
+                            }
 
-                        foreach (string migration in dbContext.Database.GetPendingMigrations())
+                            foreach (string migration in dbContext.Database.GetPendingMigrations())
+                            {
+                                log.LogDebug("Pending Migration: {MigrationName}", migration);
+                            }
+                        }
+                        catch (SqliteException listExc)
                         {
-                            log.LogDebug("Pending Migration: {MigrationName}", migration);
+                            log.LogDebug(listExc, "Could not list the migrations: {Message}", listExc.Message);
                         }
 
                         // When connecting to SQLite there is a connection pool that keeps the connection open.  It interferes
