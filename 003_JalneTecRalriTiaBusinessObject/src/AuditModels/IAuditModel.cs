@@ -1,0 +1,9 @@
+namespace JalneTec.RalriTia.BusinessObject.AuditModels
+{
+    /// <summary>
+    /// Details stored with an audit entry
+    /// </summary>
+    public interface IAuditModel
+    {
+    }
+}

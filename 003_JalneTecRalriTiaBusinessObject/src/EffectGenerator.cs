@@ -1,0 +1,9 @@
+namespace JalneTec.RalriTia.BusinessObject
+{
+    public static class EffectGenerator
+    {
+        public enum GeneratorType
+        {
+        }
+    }
+}
