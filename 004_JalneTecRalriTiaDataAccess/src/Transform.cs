@@ -1,5 +1,6 @@
 using JalneTec.RalriTia.BusinessObject;
 using Newtonsoft.Json;
+using UsefulDotNet.Unit;
 
 namespace JalneTec.RalriTia.DataAccess
 {
@@ -9,9 +10,24 @@ namespace JalneTec.RalriTia.DataAccess
     /// </summary>
     internal static class Transform
     {
-        private static T FromJson<T>(string? value) where T : new() => (value == null ? default : JsonConvert.DeserializeObject<T>(value)) ?? new T();
+        private static readonly JsonSerializerSettings jsonSettings = new() { Converters = { new MillisecondsConverter() } };
 
-        private static string ToJson(object value) => JsonConvert.SerializeObject(value);
+        private static T FromJson<T>(string? value) where T : new() => (value == null ? default : JsonConvert.DeserializeObject<T>(value, jsonSettings)) ?? new T();
+
+        private static string ToJson(object value) => JsonConvert.SerializeObject(value, jsonSettings);
+
+        /// <summary>
+        /// Milliseconds has no setter Json.NET could fill, so it is kept as a plain number.
+        /// </summary>
+        private class MillisecondsConverter : JsonConverter
+        {
+            public override bool CanConvert(Type objectType) => objectType == typeof(Milliseconds) || objectType == typeof(Milliseconds?);
+
+            public override object? ReadJson(JsonReader reader, Type objectType, object? existingValue, JsonSerializer serializer) =>
+                reader.Value == null ? null : Milliseconds.FromMS(Convert.ToDouble(reader.Value));
+
+            public override void WriteJson(JsonWriter writer, object? value, JsonSerializer serializer) => writer.WriteValue(((Milliseconds)value!).InternalValue);
+        }
 
         private static TEnum ParseEnum<TEnum>(string? value) where TEnum : struct, Enum => Enum.TryParse(value, true, out TEnum result) ? result : default;
 

@@ -2,7 +2,12 @@ using JalneTec.RalriTia.BusinessObject;
 using JalneTec.RalriTia.DataAccess;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging.Abstractions;
+using JalneTec.RalriTia.Interfaces;
+using JalneTec.WelvaLio.Contract;
+using Microsoft.EntityFrameworkCore;
+using UsefulDotNet.Unit;
 using CustomMenuSetting = JalneTec.RalriTia.DataModel.CustomMenuSetting;
+using Satellite = JalneTec.RalriTia.DataModel.Satellite;
 using MainDbContext = JalneTec.RalriTia.DataModel.MainDbContext;
 
 namespace JalneTec.Tests;
@@ -169,5 +174,113 @@ public class DataAccessTests : IAsyncLifetime
         timeline.Events.RemoveAt(0);
         await dm.SaveTimeline(timeline);
         Assert.Equal(500, Assert.Single((await dm.GetTimeline(timeline.TimelineId))!.Events).StartMS);
+    }
+
+    [Fact]
+    public async Task CuesAndSounds_ThroughServerOperations()
+    {
+        IServerOperations so = dm;
+        var sound = new Sound { Code = await so.GetNextSoundCode(), Name = "Rain", FileFormat = SoundFileFormats.Flac, Volume = 0.5 };
+        await so.SaveSound(sound);
+        var cue = new Cue
+        {
+            Code = await so.GetNextCueCode(), Name = "Storm", CueType = CueTypes.File, SoundId = sound.SoundId,
+            FileDurationMS = Milliseconds.FromMS(1500), PeriodMS = Milliseconds.FromMS(25), UsedCosmosIds = [1, 2], OnlyAdmin = true,
+        };
+        await so.SaveCue(cue);
+
+        var read = await so.GetCueByCode(cue.Code);
+        Assert.Equal((1500.0, 25.0, 2, sound.SoundId), ((double)read.FileDurationMS, (double)read.PeriodMS, read.UsedCosmosIds.Count, read.SoundId));
+        Assert.Equal((SoundFileFormats.Flac, 0.5), ((await so.GetSound(sound.SoundId)).FileFormat, (await so.GetSound(sound.SoundId)).Volume));
+        Assert.Equal(cue.CueId, Assert.Single(await so.GetSoundUsage(sound.SoundId)).CueId);
+        Assert.Empty(await so.ListCues(null, true));
+
+        var clone = await so.CloneCue(cue.CueId);
+        Assert.Equal("2", (await so.GetCue(clone.Id)).Code);
+        await so.DeleteCue(cue.CueId);
+        Assert.Equal(1, await so.GetCueCount());
+        Assert.Equal("3", await so.GetNextCueCode());
+    }
+
+    [Fact]
+    public async Task ControlSurfaces_AndOscClients()
+    {
+        var osc = new OscClient { Name = "Desk", Address = "127.0.0.1", Port = 9000 };
+        await dm.SaveOscClient(osc);
+        Assert.Equal(9000, (await dm.GetOscClient(osc.OscClientId)).Port);
+
+        var surface = new ControlSurface { Name = "Wing", OscClientId = osc.OscClientId, Banks = [new() { Name = "A" }, new() { Name = "B" }] };
+        await dm.SaveControlSurface(surface);
+        var read = Assert.Single(await dm.ListControlSurfaces());
+        Assert.Equal(["A", "B"], read.Banks.Select(x => x.Name));
+
+        read.Banks.RemoveAt(0);
+        await dm.SaveControlSurface(read);
+        Assert.Equal("B", Assert.Single((await dm.GetControlSurface(surface.ControlSurfaceId)).Banks).Name);
+
+        await dm.DeleteControlSurface(surface.ControlSurfaceId);
+        await dm.DeleteOscClient(osc.OscClientId);
+        Assert.Empty(await dm.ListControlSurfaces());
+        Assert.Empty(await dm.ListOscClients());
+    }
+
+    [Fact]
+    public async Task MonitoredDevice_DeleteTakesItsAttributes()
+    {
+        var device = new MonitoredDeviceInfo { DeviceKey = "dev1", Name = "Amp", Enabled = true };
+        await dm.SaveMonitoredDevice(device);
+        await dm.SaveMonitoredAttribute(new MonitoredAttributeInfo { DeviceKey = "dev1", Name = "Temp" });
+        await dm.SaveMonitoredAttribute(new MonitoredAttributeInfo { DeviceKey = "dev2", Name = "Fan" });
+        Assert.True((await dm.GetMonitoredDevice(device.MonitoredDeviceId)).Enabled);
+        Assert.Equal("Temp", Assert.Single(await dm.ListMonitoredAttributesForDevice("dev1")).Name);
+
+        await dm.DeleteMonitoredDevice(device.MonitoredDeviceId);
+        Assert.Empty(await dm.ListMonitoredDevices());
+        Assert.Equal("Fan", Assert.Single(await dm.ListMonitoredAttributes()).Name);
+    }
+
+    [Fact]
+    public async Task InputMappings_PluginSettings_AndBackupHash()
+    {
+        var mapping = new InputMapping { Name = "Midi", Value = "{}" };
+        await dm.SaveInputMapping(mapping);
+        Assert.True(await dm.AnyInputMappings());
+        await dm.DeleteInputMapping(mapping.InputMappingId);
+        Assert.Empty(await dm.ListInputMappings());
+
+        Assert.Null(await dm.GetPluginSetting("p"));
+        await dm.SavePluginSetting("p", "one");
+        await dm.SavePluginSetting("p", "two");
+        var setting = await dm.GetPluginSetting("p");
+        Assert.Equal("two", setting!.Value);
+
+        await dm.SetGenericValueSettingBackup("PluginSetting_p", setting.Id, "stale");
+        await dm.SetGenericValueSettingBackup("PluginSetting_p", setting.Id, setting.ContentHash!);
+        using var db = new MainDbContext { DatabaseFolder = folder };
+        Assert.Equal(setting.ContentHash, db.PluginSetting.Single(x => x.PluginSettingId == setting.Id).LastBackupContentHash);
+    }
+
+    [Fact]
+    public async Task SatelliteButtons_MigrateFromJsonOnce()
+    {
+        using (var db = new MainDbContext { DatabaseFolder = folder })
+        {
+            db.Satellite.Add(new Satellite { Created = DateTimeOffset.UtcNow, Type = "KeyDigital8", SettingsValue = "{\"Button3\":{\"ActionType\":\"cue\",\"PlayCode\":\"5\",\"IsToggle\":true}}" });
+            db.Satellite.Add(new Satellite { Created = DateTimeOffset.UtcNow, Type = "StreamDeckMK2", SettingsValue = "{\"Brightness\":50,\"Button2x3\":{\"Label\":\"@star\",\"FontSize\":0}}" });
+            db.SaveChanges();
+        }
+        await dm.MigrateSatelliteButtonsFromJson();
+        await dm.MigrateSatelliteButtonsFromJson();
+
+        using (var db = new MainDbContext { DatabaseFolder = folder })
+        {
+            var sats = db.Satellite.Include(x => x.Buttons).ThenInclude(x => x.TriggerAction).Include(x => x.Buttons).ThenInclude(x => x.ButtonAppearance).OrderBy(x => x.SatelliteId).ToList();
+            Assert.Equal((8, 15), (sats[0].Buttons.Count, sats[1].Buttons.Count));
+            var key3 = sats[0].Buttons.Single(x => x.ButtonIndex == 3).TriggerAction!;
+            Assert.Equal(("CUE", "5", "TOGGLE"), (key3.Type, key3.PlayCode, key3.Mode));
+            Assert.Null(sats[0].SettingsValue);
+            Assert.Equal("star", sats[1].Buttons.Single(x => x.ButtonIndex == 23).ButtonAppearance!.Icon);
+            Assert.Equal("{\"Brightness\":50,\"SleepTimeoutS\":60}", sats[1].SettingsValue);
+        }
     }
 }
