@@ -34,7 +34,7 @@ public class DataAccessTests : IAsyncLifetime
     private async Task Migrate()
     {
         using var db = new MainDbContext { DatabaseFolder = folder };
-        await new DatabaseMigrator(NullLoggerFactory.Instance, db).MigrateAsync(new HostConfig());
+        await new DatabaseMigrator(NullLoggerFactory.Instance, db).MigrateAsync(new HostConfig(folder));
     }
 
     [Fact]
