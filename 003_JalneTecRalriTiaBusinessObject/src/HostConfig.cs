@@ -69,6 +69,12 @@ namespace JalneTec.RalriTia.BusinessObject
         public string? AudioDeviceId { get; set; }
         public bool DisableAudio { get; set; }
         public int? AudioFrequency { get; set; }
+        public bool HasAudioBoard { get; set; }
+
+        /// <summary>
+        /// The set audio frequency, else 48 kHz
+        /// </summary>
+        public int GetAudioFrequency() => AudioFrequency ?? 48000;
 
         public string? ReleaseChannel { get; set; }
         public bool AutoUpdate { get; set; }

@@ -17,6 +17,7 @@ namespace JalneTec.RalriTia.BusinessObject
         public int Channel { get; set; }
         public byte Threshold { get; set; }
         public DmxTriggerModes DmxTriggerMode { get; set; }
+        public bool HasDmxData => Type is TriggerTypes.ArtNet or TriggerTypes.sACN or TriggerTypes.DmxSerial;
         public TriggerActionBase Action { get; set; } = new();
     }
 }

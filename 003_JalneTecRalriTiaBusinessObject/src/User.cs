@@ -9,5 +9,6 @@ namespace JalneTec.RalriTia.BusinessObject
         public int? RoleId { get; set; }
         public Role? Role { get; set; }
         public int? AutoLogOffMinutes { get; set; }
+        public bool Enabled { get; set; }
     }
 }

@@ -162,8 +162,8 @@ namespace JalneTec.RalriTia.Services
         /// </summary>
         public async Task ProcessTriggerAction(TriggerActionBase action, int? callerSurfaceId = null)
         {
-            Milliseconds actionFadeIn = Milliseconds.FromMS(action.FadeInDurationMS);
-            Milliseconds actionFadeOut = Milliseconds.FromMS(action.FadeOutDurationMS);
+            Milliseconds actionFadeIn = Milliseconds.FromMS(action.FadeInDurationMS ?? 0);
+            Milliseconds actionFadeOut = Milliseconds.FromMS(action.FadeOutDurationMS ?? 0);
             switch (action.Type)
             {
                 case TriggerActionTypes.None:
@@ -171,7 +171,7 @@ namespace JalneTec.RalriTia.Services
                 case TriggerActionTypes.PlayCue:
                     var cue = await serverOperations.GetCueByCode(action.PlayCode);
                     if (cue != null)
-                        await this.PlayCue(cue.CueId, action.Loop, actionFadeIn, actionFadeOut, isTrigger: action.Mode == TriggerActionMode.Toggle);
+                        await this.PlayCue(cue.CueId, action.Loop, actionFadeIn, actionFadeOut, isToggle: action.Mode == TriggerActionMode.Toggle);
                     else
                         log.LogWarning("Cue with code {CueCode} doesn't exist", action.PlayCode);
                     break;
@@ -185,7 +185,7 @@ namespace JalneTec.RalriTia.Services
                 case TriggerActionTypes.Sound:
                     var sound = await serverOperations.GetSoundByCode(action.PlayCode);
                     if (sound != null)
-                        await this.PlaySound(sound.SoundId, action.Loop, actionFadeIn, actionFadeOut, isTrigger: action.Mode == TriggerActionMode.Toggle);
+                        await this.PlaySound(sound.SoundId, action.Loop, actionFadeIn, actionFadeOut, isToggle: action.Mode == TriggerActionMode.Toggle);
                     else
                         log.LogWarning("Sound with code {SoundCode} doesn't exist", action.PlayCode);
                     break;
@@ -316,7 +316,7 @@ namespace JalneTec.RalriTia.Services
                     //for presets with hold on press just fade it out
                     var preset = await serverOperations.GetPresetByCode(action.PlayCode);
                     if (preset != null)
-                        await FadeToPreset(preset.PresetId, Milliseconds.FromMS(action.FadeOutDurationMS), true);
+                        await FadeToPreset(preset.PresetId, Milliseconds.FromMS(action.FadeOutDurationMS ?? 0), true);
                     break;
                 default:
                     break;
@@ -454,7 +454,7 @@ namespace JalneTec.RalriTia.Services
         {
             log.LogInformation("Run schedule {ScheduleId}", schedule.ScheduleId);
             var action = schedule.Action;
-            var fadeIn = Milliseconds.FromMS(action.FadeInDurationMS);
+            var fadeIn = Milliseconds.FromMS(action.FadeInDurationMS ?? 0);
             var dimmerScale = action.DimmerScale;
             var volumeScale = action.Volume;
             var loopCount = action.Loop;
@@ -470,7 +470,7 @@ namespace JalneTec.RalriTia.Services
                     var cue = await GetCueByCode(action.PlayCode);
                     if (cue != null)
                     {
-                        cuePlayer = await InternalPlayCue(cue, loopCount, fadeIn, dimmerScale, volumeScale);
+                        cuePlayer = await PlayCue(cue, volumeScale, loopCount, dimmerScale, fadeIn);
                     }
                     else
                         log.LogWarning("Unable to find cue code {PlayCode} for schedule {ScheduleId}", action.PlayCode, schedule.ScheduleId);

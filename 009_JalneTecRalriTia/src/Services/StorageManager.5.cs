@@ -177,7 +177,7 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
 
         // The metadata is saved before the content, and both use the same cue object.
         var result = await SaveCue(newCue);
-        await this.SaveCueContent(newCue, filename, false);
+        await this.SaveCueContentAfterAnalysis(filename, newCue, false);
         return result;
     }
 
@@ -195,7 +195,7 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
     public async Task<Cue> ImportCue(string filename, string name = null, IFileReader fileReader = null, string externalId = null, int? channelStart = null, int? channelEnd = null)
     {
         (Milliseconds DurationOfCueMS, List<int> UsedCosmosIds, Milliseconds? PeriodOfGraphsMS, 
-            string Description, Analyzer Analyzer, string ContentHash) cueData = await GetDataFromCue(this.loggerFactory, fileReader ?? ProbeFileReader(filename), filename);
+            string Description, Analyzer Analyzer, string ContentHash) cueData = await PreparePlayingFile(this.loggerFactory, fileReader ?? ProbeFileReader(filename), filename);
 
         var newCue = new Cue
         {

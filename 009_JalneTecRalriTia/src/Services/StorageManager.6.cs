@@ -226,7 +226,7 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
         return serverOperations.PlayTimeline(timelineId, startPos);
     }
 
-    public Task StopFilePlayback(bool forceSendBlackout)
+    public Task StopFilePlayback(bool forceSendBlackout = false)
     {
         return serverOperations.StopFilePlayback(forceSendBlackout);
     }
@@ -247,7 +247,7 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
         // below.
         if (portOperationManager.OperationStatus.Value.IsPlaying(PlayingDataTypes.CuePlay, cue.CueId))
         {
-            portOperationManager.StopFilePlayer();
+            portOperationManager.StopFilePlayer(false);
         }
         string filename = GetCueFullFileName(cue.CueId, cue.CueType);
         if (cue.CueType == CueTypes.File)
@@ -313,7 +313,7 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
                 switch (cueProcessType)
                 {
                     case CueProcessTypes.NormalizeCosmosIds:
-                        processCommand = new Convert();
+                        processCommand = new WelvaLio.Process.Convert();
                         break;
                     case CueProcessTypes.TrimBlack:
                         processCommand = new TrimBlack(false);
@@ -396,9 +396,9 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
                 // Size, duration, universes and hash are read back from the replaced file, so the
                 // saved cue describes what is now on disk.
                 cue.Bytes = new FileInfo(filename).Length;   
-                var result = await GetDataFromCue(loggerFactory, ProbeFileReader(filename), filename);
-                cue.FileDurationMS = result.DurationMs;
-                cue.UsedCosmosIds = result.UsedCosmosIds;
+                var result = await PreparePlayingFile(loggerFactory, ProbeFileReader(filename), filename);
+                cue.FileDurationMS = result.Length;
+                cue.UsedCosmosIds = result.Universes;
                 cue.ContentHash = FileUtility.CalculateSHA256FromFile(filename);
                 log.LogInformation("Cue {CueId} has {Bytes} bytes and duration {Duration:N1} ms", cue.CueId, cue.Bytes, cue.FileDurationMS);
                 await serverOperations.SaveCue(cue);

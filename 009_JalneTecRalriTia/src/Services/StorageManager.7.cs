@@ -568,7 +568,7 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
 			ChannelEnd = channelEnd
 		};
 		await SaveCue(newCue);
-		await SaveCueContent(newCue, tempFilename, true);
+		await SaveCueContentAfterAnalysis(tempFilename, newCue, true);
 		// The temp file is removed only on success; if an earlier step throws, it is left in
 		// place.
 		File.Delete(tempFilename);

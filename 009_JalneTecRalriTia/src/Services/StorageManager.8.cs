@@ -288,7 +288,7 @@ namespace JalneTec.RalriTia.Services
             IndexBuilder indexBuilder = new IndexBuilder(Path.Combine(Path.GetTempPath(), Path.GetFileName(filename)));
             // The reader is rewound before analysis so the analyzer reads the whole file from its
             // start.
-            inputReader.Rewind(endOnly: true);
+            inputReader.Rewind(true);
 
             Analyzer fileAnalyzer = new Analyzer(loggerFactory);
             await fileAnalyzer.Analyze(inputReader, indexBuilder.WriteFrame);

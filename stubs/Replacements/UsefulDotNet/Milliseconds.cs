@@ -16,6 +16,8 @@ public readonly struct Milliseconds : IComparable<Milliseconds>, IComparable, IE
 
     public double InternalValue { get; }
 
+    public TimeSpan TimeSpan => TimeSpan.FromMilliseconds(InternalValue);
+
     public static Milliseconds FromMS(double value) => new(value);
 
     public Milliseconds Floor() => new(Math.Floor(InternalValue));

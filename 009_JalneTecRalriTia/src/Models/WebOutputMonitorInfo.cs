@@ -1,4 +1,6 @@
-namespace JalneTec.RalriTia.WebModel;
+using JalneTec.RalriTia.WebModel;
+
+namespace JalneTec.RalriTia.Models;
 
 /// <summary>
 /// The web client that monitors the outputs

@@ -1,6 +1,6 @@
 using JalneTec.RalriTia.BusinessObject;
 
-namespace JalneTec.RalriTia.WebModel;
+namespace JalneTec.RalriTia.Models;
 
 /// <summary>
 /// The web client that holds the recorder
