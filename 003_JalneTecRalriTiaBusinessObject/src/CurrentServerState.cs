@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace JalneTec.RalriTia.BusinessObject
@@ -15,13 +16,21 @@ namespace JalneTec.RalriTia.BusinessObject
         private double fixtureControlGreen;
         private double fixtureControlBlue;
 
-        public double MasterDimmer { get => masterDimmer; set { masterDimmer = value; SendToServer = true; } }
-        public double MasterVolume { get => masterVolume; set { masterVolume = value; SendToServer = true; } }
-        public bool MasterMute { get => masterMute; set { masterMute = value; SendToServer = true; } }
-        public double FixtureControlRed { get => fixtureControlRed; set { fixtureControlRed = value; SendToServer = true; } }
-        public double FixtureControlGreen { get => fixtureControlGreen; set { fixtureControlGreen = value; SendToServer = true; } }
-        public double FixtureControlBlue { get => fixtureControlBlue; set { fixtureControlBlue = value; SendToServer = true; } }
+        public double MasterDimmer { get => masterDimmer; set { masterDimmer = value; SendToServer = true; MasterDimmerChanged?.Invoke(value); StateChanged?.Invoke(); } }
+        public double MasterVolume { get => masterVolume; set { masterVolume = value; SendToServer = true; MasterVolumeChanged?.Invoke(value); StateChanged?.Invoke(); } }
+        public bool MasterMute { get => masterMute; set { masterMute = value; SendToServer = true; MasterMuteChanged?.Invoke(value); StateChanged?.Invoke(); } }
+        public double FixtureControlRed { get => fixtureControlRed; set { fixtureControlRed = value; SendToServer = true; StateChanged?.Invoke(); } }
+        public double FixtureControlGreen { get => fixtureControlGreen; set { fixtureControlGreen = value; SendToServer = true; StateChanged?.Invoke(); } }
+        public double FixtureControlBlue { get => fixtureControlBlue; set { fixtureControlBlue = value; SendToServer = true; StateChanged?.Invoke(); } }
         public Dictionary<int, double> ZoneDimmers { get; set; } = new();
+
+        /// <summary>
+        /// Raised on every local change; the master events also when a state is received
+        /// </summary>
+        public event Action? StateChanged;
+        public event Action<double>? MasterDimmerChanged;
+        public event Action<double>? MasterVolumeChanged;
+        public event Action<bool>? MasterMuteChanged;
 
         [Newtonsoft.Json.JsonIgnore]
         public bool SendToServer { get; private set; }
@@ -37,6 +46,7 @@ namespace JalneTec.RalriTia.BusinessObject
         {
             ZoneDimmers[zoneId] = value;
             SendToServer = true;
+            StateChanged?.Invoke();
         }
 
         public void ReceivedFromServer(CurrentServerState state) => CopyFrom(state);
@@ -55,6 +65,9 @@ namespace JalneTec.RalriTia.BusinessObject
             fixtureControlGreen = state.FixtureControlGreen;
             fixtureControlBlue = state.FixtureControlBlue;
             ZoneDimmers = new Dictionary<int, double>(state.ZoneDimmers);
+            MasterDimmerChanged?.Invoke(masterDimmer);
+            MasterVolumeChanged?.Invoke(masterVolume);
+            MasterMuteChanged?.Invoke(masterMute);
         }
     }
 }

@@ -138,6 +138,7 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
 		await modifierSender.WaitAsync(CancellationToken.None);
 		await playerStatusSender.WaitAsync(CancellationToken.None);
 		await recorderStatusSender.WaitAsync(CancellationToken.None);
+		await fixtureControlStatusSender.WaitAsync(CancellationToken.None);
 		if (externalDisplayUpdater != null)
 		{
 			await externalDisplayUpdater.WaitAsync(CancellationToken.None);

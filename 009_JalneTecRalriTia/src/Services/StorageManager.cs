@@ -112,6 +112,67 @@ namespace JalneTec.RalriTia.Services
         private StreamPortTypes recordInputType;
         private readonly Dictionary<int, int> controlSurfaceActiveBanks = new();
 
+        public StorageManager(ILoggerFactory loggerFactory, IConfigManager configManager, PortOperationManager portOperationManager, IScheduler scheduler,
+            IOutputManager outputManager, IIoManager ioManager, IRecordManager recordManager, IAudioManager audioManager, IExtConnManager extConnManager,
+            IMetronomeManager metronomeManager, IFixtureManager fixtureManager, IServerOperations serverOperations, ILocalOperations localOperations,
+            IMessageServer messageServer, IBackupManager backupManager, IRemoteClientTransport connectionTransport,
+            IEnumerable<IPeripheralDeviceScanner> peripheralDeviceScanners, IHubContext<ConnectionHub> hubContext, IServiceProvider serviceProvider)
+        {
+            this.loggerFactory = loggerFactory;
+            log = loggerFactory.CreateLogger<StorageManager>();
+            this.configManager = configManager;
+            this.portOperationManager = portOperationManager;
+            this.scheduler = scheduler;
+            this.outputManager = outputManager;
+            this.ioManager = ioManager;
+            this.recordManager = recordManager;
+            this.audioManager = audioManager;
+            this.extConnManager = extConnManager;
+            this.metronomeManager = metronomeManager;
+            this.fixtureManager = fixtureManager;
+            this.serverOperations = serverOperations;
+            this.localOperations = localOperations;
+            this.messageServer = messageServer;
+            this.backupManager = backupManager;
+            this.connectionTransport = connectionTransport;
+            this.peripheralDeviceScanners = peripheralDeviceScanners;
+            this.hubContext = hubContext;
+            this.serviceProvider = serviceProvider;
+
+            lockObject = new object();
+            lockSemaphore = new Semaphore(1, 1);
+            cts = new CancellationTokenSource();
+            zoneCache = new Dictionary<string, Zone>();
+            fixtureInstanceCache = new Dictionary<string, FixtureInstance>();
+            databaseCache = new DatabaseCache();
+            webStatusModel = new WebStatusModel();
+            scheduleInfoSubject = new SubjectWithValue<string>(string.Empty);
+            customMenuUpdatedSubject = new Subject<bool>();
+            pluginSettingsUpdated = new Subject<(string, string, object)>();
+            subjectInputTriggerDebugData = new SubjectWithValue<(TriggerTypes, object, DateTime?)>(default);
+            fixtureInstanceUpdated = new Subject<FixtureInstance>();
+            scheduleManager = new ScheduleManager(loggerFactory, RunSchedule);
+
+            currentServerState.StateChanged += OnStateChanged;
+            currentServerState.MasterDimmerChanged += OnMasterDimmerChanged;
+            currentServerState.MasterVolumeChanged += OnMasterVolumeChanged;
+            currentServerState.MasterMuteChanged += OnMasterMuteChanged;
+            connectionTransport.ServerStateUpdated.Subscribe(OnMasterStateReceived);
+
+            stateSender = Task.Run(StateSenderCallback);
+            modifierSender = Task.Run(ModifierSenderCallback);
+            playerStatusSender = Task.Run(PlayerStatusSenderCallback);
+            recorderStatusSender = Task.Run(RecorderStatusSenderCallback);
+            fixtureControlStatusSender = Task.Run(FixtureControlStatusSenderCallback);
+
+            if (ioManager.ExternalDisplay != null)
+            {
+                externalGraphics = new MicroGraphics(ioManager.ExternalDisplay);
+                DisplayLogoExternalDisplay();
+                externalDisplayUpdater = Task.Run(ExternalDisplayUpdater);
+            }
+        }
+
         public bool UpdateExternalDisplay { get; set; } = false;
 
         public string GenerateNewVncPassword()
