@@ -30,6 +30,16 @@ namespace JalneTec.RalriTia.DataAccess
             auditInfo = new AuditInfo { UserId = userId, Source = source, ClientIP = clientIP };
         }
 
+        public AuditInfo CurrentAuditInfo => auditInfo;
+
+        public async Task<int> AddAudit(AuditTypes type, AuditSources source, int? userId, string? clientIP, string? details)
+        {
+            using var db = GetDbContext();
+            var dbItem = AddAuditRow(db, type, source, userId, clientIP, details);
+            await db.SaveChangesAsync();
+            return dbItem.AuditId;
+        }
+
         private MainDbContext GetDbContext() => new() { DatabaseFolder = databaseFolder };
 
         private Task InternalAddAudit(MainDbContext db, AuditTypes type, BOAuditModels.DataEntity entity)

@@ -1,5 +1,8 @@
+using System.Reactive.Concurrency;
 using JalneTec.RalriTia.BusinessObject.Interfaces;
+using JalneTec.RalriTia.DataAccess;
 using JalneTec.RalriTia.Extensions;
+using JalneTec.RalriTia.Interfaces;
 using JalneTec.RalriTia.Services;
 using JalneTec.WelvaLio;
 using JalneTec.WelvaLio.Contract;
@@ -44,6 +47,61 @@ public class WebStartup
         services.AddSingleton<IConfigManager, ConfigManager>();
         services.AddSingleton<IIoManager, LinuxIoManager>();
         services.AddHostedService<NetworkChangeMonitorService>();
+        AddStorage(services);
+    }
+
+    /// <summary>
+    /// StorageManager and the engine, database and backup services it stands on
+    /// </summary>
+    private static void AddStorage(IServiceCollection services)
+    {
+        services.AddSingleton<IAudioManager, NullAudioManager>();
+        services.AddSingleton<IHighAccuracyTimer>(new HighAccuracyTimer("OUTPUT", 25));
+        services.AddSingleton<IHighAccuracyTimer>(new HighAccuracyTimer("SCHEDULE", 5));
+        services.AddSingleton<IMasterClock, MasterClock>();
+        services.AddSingleton<PortOperationManager>();
+        services.AddSingleton<IScheduler>(TaskPoolScheduler.Default);
+        services.AddSingleton<ServerOperations>();
+        services.AddSingleton<IServerOperations>(sp => sp.GetRequiredService<ServerOperations>());
+        services.AddSingleton<IDataManager>(sp => sp.GetRequiredService<ServerOperations>());
+        services.AddSingleton<ILocalOperations, LocalOperations>();
+        services.AddSingleton<IBackupManager, BackupManager>();
+        services.AddSignalR();
+    }
+
+    /// <summary>
+    /// The start of StorageManager: the Art-Net input records, the database is migrated, the show
+    /// data loaded and the saved state restored; on exit the state is saved.
+    /// </summary>
+    private static void StartStorage(WebApplication app)
+    {
+        var outputManager = app.Services.GetRequiredService<IOutputManager>();
+        if (outputManager.GetOutputs(StreamPortTypes.ArtNet).OfType<IDmxRecorder>().FirstOrDefault() is { } artNet)
+        {
+            app.Services.GetRequiredService<PortOperationManager>().SetDmxRecorder(artNet);
+            outputManager.SetRecordInputType(StreamPortTypes.ArtNet);
+        }
+
+        var storageManager = app.Services.GetRequiredService<StorageManager>();
+        Task.Run(async () =>
+        {
+            await storageManager.CheckDatabase();
+            storageManager.UpdateAudioManager();
+            var fixtureState = await storageManager.InitializeServer();
+            if (fixtureState != null)
+            {
+                await storageManager.FadeToState(Milliseconds.Zero, fixtureState);
+            }
+
+            await storageManager.InitializeCache();
+            await storageManager.InitializeScheduler();
+        }).GetAwaiter().GetResult();
+
+        app.Lifetime.ApplicationStopping.Register(() => Task.Run(async () =>
+        {
+            await storageManager.Shutdown();
+            await storageManager.DisposeAsync();
+        }).GetAwaiter().GetResult());
     }
 
     public static void Configure(WebApplication app)
