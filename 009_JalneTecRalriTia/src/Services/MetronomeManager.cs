@@ -194,7 +194,7 @@ public class MetronomeManager : IMetronomeManager, IAsyncDisposable
                 // Cycles 1,2,3,4,1…; beat 1 is the downbeat forwarded to web clients.
                 beatNumber = beatNumber % TimeSignatureNumerator + 1;
 
-                beatsSubject.OnNext(new BeatEvent(beatNumber, currentBpm, DateTimeOffset.UtcNow));
+                beatsSubject.OnNext(new BeatEvent(beatNumber, (int)Math.Round(currentBpm), DateTimeOffset.UtcNow));
             }
 
             // Clears the reference so a later Rephase does not cancel a source that the using

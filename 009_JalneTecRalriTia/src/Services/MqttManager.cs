@@ -15,7 +15,7 @@ public class MqttManager : IAsyncDisposable, IMqttSender, IMqttManager
     IMqttClient? mqttClient;
     readonly MqttClientFactory mqttFactory = new();
     /// <summary>
-    /// Keyed by lower-cased topic; each entry is either a forced argument or start/stop payloads,
+    /// Keyed by topic, case-sensitive as MQTT matches topics; each entry is either a forced argument or start/stop payloads,
     /// never both, as AddTrigger sets them.
     /// </summary>
     private readonly ConcurrentDictionary<string, List<(TriggerInstance, bool? forcedArgument, string? startPayload, string? stopPayload)>> triggers = new();
@@ -126,11 +126,11 @@ public class MqttManager : IAsyncDisposable, IMqttSender, IMqttManager
         }
     }
 
-    public async Task Connect(string username, string password, string tcpServer = "localhost")
+    public async Task Connect(string username, string password, string tcpServer = "localhost", int? port = null)
     {
         mqttClient = mqttFactory.CreateMqttClient();
         var mqttClientOptions = new MqttClientOptionsBuilder()
-            .WithTcpServer(tcpServer)
+            .WithTcpServer(tcpServer, port)
             .WithCredentials(username, password)
             .Build();
 
@@ -153,9 +153,9 @@ public class MqttManager : IAsyncDisposable, IMqttSender, IMqttManager
         var payloadString = e.ApplicationMessage.ConvertPayloadToString();
         log.LogDebug("Received MQTT message on topic {Topic}: {Payload}", e.ApplicationMessage.Topic, payloadString);
 
-        // Matching is exact on the lower-cased topic, so MQTT wildcard patterns in a trigger
+        // Matching is exact on the topic, so MQTT wildcard patterns in a trigger
         // address are not matched against incoming topics here.
-        if (triggers.TryGetValue(e.ApplicationMessage.Topic.ToLower(), out var triggerList))
+        if (triggers.TryGetValue(e.ApplicationMessage.Topic, out var triggerList))
         {
             foreach (var triggerDefinition in triggerList)
             {
@@ -270,7 +270,7 @@ public class MqttManager : IAsyncDisposable, IMqttSender, IMqttManager
 
     private async Task InternalAddPattern(string pattern, TriggerInstance inputTrigger, bool? forcedArgument, string? startPayload, string? stopPayload)
     {
-        var normalizedPattern = pattern.ToLower();
+        var normalizedPattern = pattern;
 
         if (!triggers.TryGetValue(normalizedPattern, out var triggerList))
         {
