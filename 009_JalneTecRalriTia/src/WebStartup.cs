@@ -1,5 +1,6 @@
 using JalneTec.RalriTia.BusinessObject.Interfaces;
 using JalneTec.RalriTia.Extensions;
+using JalneTec.RalriTia.Interfaces;
 using JalneTec.RalriTia.Services;
 using JalneTec.WelvaLio;
 using JalneTec.WelvaLio.Contract;
@@ -43,6 +44,10 @@ public class WebStartup
         services.AddSingleton<IOutputManager, OutputManager>();
         services.AddSingleton<IConfigManager, ConfigManager>();
         services.AddHostedService<NetworkChangeMonitorService>();
+        services.AddSingleton<MqttManager>();
+        services.AddSingleton<IMqttManager>(provider => provider.GetRequiredService<MqttManager>());
+        services.AddSingleton<IMetronomeManager, MetronomeManager>();
+        services.AddSingleton<UdpSender>();
     }
 
     public static void Configure(WebApplication app)
@@ -50,5 +55,20 @@ public class WebStartup
         app.UseSerilogRequestLogging();
         app.MapControllers();
         ConfigManager.Start(app.Services);
+        StartProtocols(app);
+    }
+
+    /// <summary>
+    /// MQTT (the broker from the settings Mqtt:Server, Port, Username and Password; localhost:1883
+    /// by default) and the metronome run from the start
+    /// </summary>
+    public static void StartProtocols(WebApplication app)
+    {
+        var mqttManager = app.Services.GetRequiredService<MqttManager>();
+        var mqtt = app.Configuration.GetSection("Mqtt");
+        _ = mqttManager.Connect(mqtt["Username"]!, mqtt["Password"]!, mqtt["Server"] ?? "localhost", mqtt.GetValue<int?>("Port"))
+            .ContinueWith(t => app.Logger.LogWarning(t.Exception, "MQTT broker not reached"), TaskContinuationOptions.OnlyOnFaulted);
+        app.Services.GetRequiredService<IOutputManager>().MqttSender = mqttManager;
+        app.Services.GetRequiredService<IMetronomeManager>();
     }
 }
