@@ -48,6 +48,10 @@ public class WebStartup
         services.AddSingleton<IMqttManager>(provider => provider.GetRequiredService<MqttManager>());
         services.AddSingleton<IMetronomeManager, MetronomeManager>();
         services.AddSingleton<UdpSender>();
+        services.AddSingleton<IExtConnManager, ExtConnManager>();
+        services.AddSingleton<OscServer>();
+        services.AddSignalR();
+        services.AddHostedService<MetronomeBroadcaster>();
     }
 
     public static void Configure(WebApplication app)

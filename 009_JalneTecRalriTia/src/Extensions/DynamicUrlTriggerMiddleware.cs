@@ -1,8 +1,6 @@
-using JalneTec.RalriTia.ViewModels;
 using JalneTec.WelvaLio.Contract;
 
 using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.SpaServices.Extensions.Util;
 using Microsoft.Extensions.Logging;
 
 using System.Collections.Concurrent;

@@ -29,6 +29,10 @@ public class ExtConnManager : IExtConnManager, IAsyncDisposable
     // re-registered). The private `TcpEndpoint` struct and `TcpClientInfo` class declarations live at
     // the bottom of this file.
     private readonly Dictionary<TcpEndpoint, TcpClientInfo> tcpClients = [];
+    // The references input triggers and output events hold, one entry each, so that each update
+    // releases only its own kind and keeps the other's connectors
+    private readonly List<TcpEndpoint> inputTriggerEndpoints = [];
+    private readonly List<TcpEndpoint> outputEventEndpoints = [];
     private readonly Dictionary<int, ISubjectWithValue<(bool Value, object EncapsulatedData, DateTime? LastUpdate)>> triggerData = [];
     private readonly PortOperationManager portOperationManager;
     private readonly IOutputManager outputManager;
@@ -57,7 +61,7 @@ public class ExtConnManager : IExtConnManager, IAsyncDisposable
     private static string NormalizeAddress(string address)
         => (address ?? string.Empty).ToLowerInvariant().Trim();
 
-    private TcpConnector GetOrCreateTcpClient(string address, int port, Action<byte[]>? payloadDebugLogger)
+    private TcpConnector GetOrCreateTcpClient(string address, int port, Action<byte[]>? payloadDebugLogger, List<TcpEndpoint> references)
     {
         // Port must be at least 1, otherwise this throws. In the trigger loop that exception is
         // caught per trigger and only that trigger is skipped.
@@ -65,6 +69,7 @@ public class ExtConnManager : IExtConnManager, IAsyncDisposable
         // The key is lowercased and trimmed, so "Host " and "host" share one client. The connector
         // itself still gets the address exactly as passed in.
         var key = new TcpEndpoint(NormalizeAddress(address), port);
+        references.Add(key);
         if (tcpClients.TryGetValue(key, out var existing))
         {
             // Already have a client for this endpoint - share it; the client itself
@@ -93,18 +98,18 @@ public class ExtConnManager : IExtConnManager, IAsyncDisposable
         }
     }
 
-    private void ReleaseAllClients()
+    private void ReleaseAllClients(List<TcpEndpoint> references)
     {
-        // This iterates over a snapshot because ReleaseEndpoint can remove entries from
-        // tcpClients.
-        foreach (var kvp in tcpClients.ToList())
+        foreach (var key in references)
         {
-            // Triggers are cleared before the reference is released. A client kept alive by
-            // another reference would otherwise keep firing trigger instances from the previous
-            // configuration.
-            try { kvp.Value.Instance.ClearTriggers(); } catch (Exception ex) { log.LogDebug(ex, "Error clearing triggers on TcpConnector {Address}:{Port}", kvp.Key.Address, kvp.Key.Port); }
-            ReleaseEndpoint(kvp.Key);
+            // Input triggers' connectors have their triggers cleared before the reference is
+            // released. A client kept alive by another reference would otherwise keep firing
+            // trigger instances from the previous configuration.
+            if (references == inputTriggerEndpoints && tcpClients.TryGetValue(key, out var info))
+                try { info.Instance.ClearTriggers(); } catch (Exception ex) { log.LogDebug(ex, "Error clearing triggers on TcpConnector {Address}:{Port}", key.Address, key.Port); }
+            ReleaseEndpoint(key);
         }
+        references.Clear();
     }
 
     public async Task UpdateOutputEventManagers(IList<OutputEvent> outputEvents)
@@ -116,7 +121,7 @@ public class ExtConnManager : IExtConnManager, IAsyncDisposable
             // Reconcile by ref-count rather than tearing everything down: a client is shared between
             // every output event that targets the same address:port, so blanket-disposing here would
             // race against other in-flight sends and trigger reconnect storms.
-            ReleaseAllClients();
+            ReleaseAllClients(outputEventEndpoints);
 
             foreach (var outputEvent in outputEvents)
             {
@@ -129,7 +134,7 @@ public class ExtConnManager : IExtConnManager, IAsyncDisposable
                 if (ipAddress == null)
                     continue;
 
-                GetOrCreateTcpClient(ipAddress.ToString(), outputEvent.Port, payloadDebugLogger: null);
+                GetOrCreateTcpClient(ipAddress.ToString(), outputEvent.Port, payloadDebugLogger: null, outputEventEndpoints);
             }
         }
         finally
@@ -156,7 +161,7 @@ public class ExtConnManager : IExtConnManager, IAsyncDisposable
             foreach (var listener in tcpListeners.Values)
                 listener.ClearTriggers();
             // Release outbound TCP clients too, so they don't leak across repeated trigger reloads.
-            ReleaseAllClients();
+            ReleaseAllClients(inputTriggerEndpoints);
             outputManager.ClearTriggers();
 
             // Track which listener ports are still in use after re-registration so we can
@@ -213,7 +218,7 @@ public class ExtConnManager : IExtConnManager, IAsyncDisposable
 
                         case TriggerTypes.Mqtt:
                             if (!string.IsNullOrWhiteSpace(trigger.Address))
-                                await mqttManager.AddTrigger(trigger.Address.ToLower().Trim(), trigger.StartPayload, trigger.StopPayload, triggerInstance);
+                                await mqttManager.AddTrigger(trigger.Address.Trim(), trigger.StartPayload, trigger.StopPayload, triggerInstance);
                             break;
 
                         case TriggerTypes.Udp:
@@ -289,7 +294,7 @@ public class ExtConnManager : IExtConnManager, IAsyncDisposable
                             // An address:port already used by an output event or another trigger
                             // shares that client. Its payloadDebugLogger stays whatever the first
                             // creator set.
-                            var tcpClient = GetOrCreateTcpClient(trigger.Address, trigger.Port, payloadDebugLogger: payloadData => storageManager.Value.ReportInputTriggerDebugData(TriggerTypes.TcpClient, payloadData));
+                            var tcpClient = GetOrCreateTcpClient(trigger.Address, trigger.Port, payloadDebugLogger: payloadData => storageManager.Value.ReportInputTriggerDebugData(TriggerTypes.TcpClient, payloadData), inputTriggerEndpoints);
                             if (!string.IsNullOrWhiteSpace(trigger.StartPayload))
                                 tcpClient.AddTrigger(trigger.StartPayload, triggerInstance, true);
                             if (!string.IsNullOrWhiteSpace(trigger.StopPayload))

@@ -4,8 +4,6 @@ using System.Net.Sockets;
 using System.Reactive.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using BusinessObject;
-using Common;
 using JalneTec.RalriTia.BusinessObject;
 using JalneTec.RalriTia.BusinessObject.Interfaces;
 using JalneTec.RalriTia.Interfaces;
@@ -524,7 +522,7 @@ public class OscServer : IDisposable
                         var preset = await storageManager.GetPresetByCode(presetPart2);
                         if (preset == null)
                             break;
-                        await storageManager.FadeToPreset(preset.PresetId, Milliseconds.FromMS (receivedFloat));
+                        await storageManager.FadeToPreset(preset.PresetId, receivedFloat.HasValue ? Milliseconds.FromMS(receivedFloat.Value) : null);
                         break;
                     }
                     case "cue": {
