@@ -2,10 +2,20 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using Haukcode.Reactive.Subjects;
+using JalneTec.RalriTia;
+using JalneTec.RalriTia.BusinessObject;
+using JalneTec.RalriTia.BusinessObject.Interfaces;
+using JalneTec.RalriTia.Interfaces;
 using JalneTec.RalriTia.Services;
 using JalneTec.WelvaLio;
 using JalneTec.WelvaLio.Contract;
 using JalneTec.WelvaLio.StreamIO;
+using LucHeart.CoreOSC;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using MQTTnet;
 using UsefulDotNet.Unit;
@@ -69,6 +79,139 @@ public class ProtocolTests(MosquittoBroker broker) : IClassFixture<MosquittoBrok
 
     private static TriggerInstance Trigger(int id, ConcurrentQueue<(int, object)> fired) =>
         new() { Id = id, Action = (i, v) => { fired.Enqueue((i, v)); return Task.CompletedTask; } };
+
+    /// <summary>
+    /// An interface answered by a handler; calls it leaves alone return the default.
+    /// </summary>
+    public class StandIn<T> : DispatchProxy where T : class
+    {
+        private Func<MethodInfo, object?[], object?> handler = (_, _) => null;
+
+        public static T Create(Func<MethodInfo, object?[], object?> handler)
+        {
+            var proxy = Create<T, StandIn<T>>();
+            ((StandIn<T>)(object)proxy).handler = handler;
+            return proxy;
+        }
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args)
+        {
+            var type = method!.ReturnType;
+            return handler(method, args ?? []) ?? (type == typeof(Task) ? Task.CompletedTask
+                : type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null);
+        }
+    }
+
+    /// <summary>
+    /// The engine, config manager (no licence) and MQTT as the program joins them; the show store
+    /// records the trigger actions and the master dimmer it is given.
+    /// </summary>
+    private sealed class Rig : IAsyncDisposable
+    {
+        public readonly ConcurrentQueue<string> Actions = new();
+        public readonly ConcurrentQueue<double> MasterDimmer = new();
+        public readonly ConfigManager Config;
+        public readonly PortOperationManager Operations;
+        public readonly SubjectWithValue<CurrentServerState> State = new(new CurrentServerState(), false);
+        public readonly IStorageManager Storage;
+        public MqttManager Mqtt = null!;
+        private readonly HighAccuracyTimer output = new("OUTPUT", 25), schedule = new("SCHEDULE", 25);
+        private readonly string folder = Directory.CreateTempSubdirectory("protocols").FullName;
+
+        public Rig()
+        {
+            var outputManager = new OutputManager(NullLogger<OutputManager>.Instance);
+            var settings = new ConfigurationBuilder().AddInMemoryCollection([new("DataFolder", folder)]).Build();
+            Config = new ConfigManager(NullLogger<ConfigManager>.Instance, NullLoggerFactory.Instance, outputManager, settings);
+            Operations = new PortOperationManager(NullLoggerFactory.Instance, outputManager, new NullAudioManager(NullLoggerFactory.Instance), [output, schedule], new MasterClock());
+            Storage = StandIn<IStorageManager>.Create((m, a) =>
+            {
+                if (m.Name == nameof(IStorageManager.ProcessTriggerAction))
+                    Actions.Enqueue(((TriggerActionBase)a[0]!).PlayCode!);
+                else if (m.Name == "set_MasterDimmer")
+                    MasterDimmer.Enqueue((double)a[0]!);
+                return m.Name == "get_CurrentStateChanged" ? State : null;
+            });
+        }
+
+        public async Task<ExtConnManager> ExtConn(MosquittoBroker broker)
+        {
+            Mqtt = await broker.ConnectManager();
+            var services = new ServiceCollection().AddSingleton(Storage).AddSingleton<IConfigManager>(Config).BuildServiceProvider();
+            return new ExtConnManager(NullLogger<ExtConnManager>.Instance, NullLoggerFactory.Instance, Operations, Mqtt, new OutputManager(NullLogger<OutputManager>.Instance),
+                StandIn<IRecordManager>.Create((_, _) => null), new UdpSender(), services);
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            if (Mqtt != null)
+                await Mqtt.DisposeAsync();
+            output.Dispose();
+            schedule.Dispose();
+            Directory.Delete(folder, true);
+        }
+    }
+
+    private static int FreePort(SocketType type)
+    {
+        using var socket = new Socket(AddressFamily.InterNetwork, type, type == SocketType.Dgram ? ProtocolType.Udp : ProtocolType.Tcp);
+        socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        return ((IPEndPoint)socket.LocalEndPoint!).Port;
+    }
+
+    private static InputTrigger Input(int id, TriggerTypes type, int port, string? address = null, string? start = "GO", string? stop = null) =>
+        new() { InputTriggerId = id, Enabled = true, Type = type, Port = port, Address = address, StartPayload = start, StopPayload = stop, Action = new() { PlayCode = type.ToString() } };
+
+    private static async Task<string> Read(NetworkStream stream)
+    {
+        var buffer = new byte[100];
+        return Encoding.UTF8.GetString(buffer, 0, await stream.ReadAsync(buffer).AsTask().WaitAsync(Wait));
+    }
+
+    [Fact]
+    public async Task TriggersFireOverUdpTcpTcpClientAndMqttAndOutputEventsGoOutAfterEitherUpdate()
+    {
+        await using var rig = new Rig();
+        await using var ext = await rig.ExtConn(broker);
+        var peer = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        peer.Start();
+        var peerPort = ((IPEndPoint)peer.LocalEndpoint).Port;
+        using var udpPeer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var udpPeerPort = ((IPEndPoint)udpPeer.Client.LocalEndPoint!).Port;
+        int udpPort = FreePort(SocketType.Dgram), tcpPort = FreePort(SocketType.Stream);
+        await ext.UpdateInputTriggerManagers([
+            Input(1, TriggerTypes.Udp, udpPort, stop: "STOP"), Input(2, TriggerTypes.Tcp, tcpPort), Input(3, TriggerTypes.TcpClient, peerPort, "127.0.0.1"),
+            Input(4, TriggerTypes.Mqtt, 0, "Show/Out", start: null), Input(5, TriggerTypes.Udp, udpPeerPort)]);
+        var tcpEvent = new OutputEvent { Enabled = true, Type = OutputEventTypes.TcpClient, Address = "127.0.0.1", Port = peerPort, Payload = "hello" };
+        await ext.UpdateOutputEventManagers([tcpEvent]);
+        using var connector = await peer.AcceptTcpClientAsync().WaitAsync(Wait);
+        peer.Stop();
+
+        using (var udp = new UdpClient())
+        {
+            await udp.SendAsync("STOP"u8.ToArray(), new IPEndPoint(IPAddress.Loopback, udpPort));
+            await Until(() => ext.GetInputTriggerState(1).LastUpdate != null);
+            await udp.SendAsync(" GO\r\n"u8.ToArray(), new IPEndPoint(IPAddress.Loopback, udpPort));
+        }
+        using (var tcp = new TcpClient())
+        {
+            await tcp.ConnectAsync(IPAddress.Loopback, tcpPort);
+            await tcp.GetStream().WriteAsync("NOPE\nGO\n"u8.ToArray());
+            await connector.GetStream().WriteAsync("GO"u8.ToArray());
+            await ext.ActivateOutputEvent(new OutputEvent { Type = OutputEventTypes.Mqtt, Address = "Show/Out", Payload = "on" });
+            await Until(() => rig.Actions.Count >= 4);
+        }
+
+        Assert.Equal(["MQTT", "TCP", "TcpClient", "UDP"], rig.Actions.Order());
+        Assert.True(ext.GetInputTriggerState(1).Value);
+        Assert.Contains(rig.Config.ConfigIssues, x => x.Code == $"UDP_TRIGGER_PORT_{udpPeerPort}_IN_USE");
+
+        await ext.ActivateOutputEvent(new OutputEvent { Type = OutputEventTypes.UdpClient, Address = "127.0.0.1", Port = udpPeerPort, Payload = "ping" });
+        Assert.Equal("ping", Encoding.UTF8.GetString((await udpPeer.ReceiveAsync().WaitAsync(Wait)).Buffer));
+        await ext.UpdateInputTriggerManagers([]);
+        await ext.ActivateOutputEvent(tcpEvent);
+        Assert.Equal("hello", await Read(connector.GetStream()));
+    }
 
     private static async Task Until(Func<bool> condition)
     {

@@ -8,7 +8,7 @@ namespace JalneTec.RalriTia.Services;
 /// (white space around it ignored) that equals a registered payload fires its trigger: true for a
 /// start payload, false for a stop payload.
 /// </summary>
-public abstract class PayloadTriggerListener : IDisposable
+internal abstract class PayloadTriggerListener : IDisposable
 {
     protected readonly ILogger log;
     private readonly List<(string Payload, TriggerInstance Instance, bool IsStart)> triggers = [];

@@ -7,7 +7,7 @@ namespace JalneTec.RalriTia.Services;
 /// can't connect or the peer closes); what the peer sends is matched against the payloads, and
 /// SendData writes to the open connection.
 /// </summary>
-public class TcpConnector : PayloadTriggerListener
+internal class TcpConnector : PayloadTriggerListener
 {
     private readonly string address;
     private readonly int port;

@@ -7,7 +7,7 @@ namespace JalneTec.RalriTia.Services;
 /// TCP input triggers on one port: accepts any number of clients and matches what each sends
 /// against the payloads.
 /// </summary>
-public class TcpListener : PayloadTriggerListener
+internal class TcpListener : PayloadTriggerListener
 {
     private readonly int port;
     private readonly Action<byte[]>? payloadDebugLogger;

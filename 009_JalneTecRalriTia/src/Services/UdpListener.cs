@@ -6,7 +6,7 @@ namespace JalneTec.RalriTia.Services;
 /// <summary>
 /// UDP input triggers on one port; each datagram is matched against the payloads.
 /// </summary>
-public class UdpListener : PayloadTriggerListener
+internal class UdpListener : PayloadTriggerListener
 {
     private readonly int port;
     private UdpClient? udpClient;
