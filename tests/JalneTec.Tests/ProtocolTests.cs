@@ -242,6 +242,39 @@ public class ProtocolTests(MosquittoBroker broker) : IClassFixture<MosquittoBrok
     }
 
     [Fact]
+    public async Task OscFirstSenderOwnsAnAddressForASecondTriggersFireAndNoFeedbackWithoutLicence()
+    {
+        await using var rig = new Rig();
+        using var osc = new OscServer(NullLogger<OscServer>.Instance, rig.Operations, rig.Storage, StandIn<IFixtureManager>.Create((_, _) => null), rig.Config,
+            StandIn<IIoManager>.Create((_, _) => null));
+        var server = new IPEndPoint(IPAddress.Loopback, FreePort(SocketType.Dgram));
+        Assert.True(osc.Start(server.Port));
+        using var a = new OscDuplex(new IPEndPoint(IPAddress.Loopback, 0), server);
+        using var b = new OscDuplex(new IPEndPoint(IPAddress.Loopback, 0), server);
+        var fired = new ConcurrentQueue<(int, object)>();
+        OscServer.ClearTriggers();
+        OscServer.AddTrigger("/show/[payload]", "go", "halt", Trigger(1, fired));
+        OscServer.AddTrigger("/show/level", null, null, Trigger(2, fired));
+
+        await a.SendAsync(server, new OscMessage("/ping"));
+        await a.SendAsync(server, new OscMessage("/jalnetec/dimmer/master", 0.5f));
+        await b.SendAsync(server, new OscMessage("/jalnetec/dimmer/master", 0.9f));
+        await a.SendAsync(server, new OscMessage("/jalnetec/dimmer/master", 0.7f));
+        await b.SendAsync(server, new OscMessage("/show/halt"));
+        await b.SendAsync(server, new OscMessage("/show/level", 0));
+        await Until(() => rig.MasterDimmer.Count >= 2 && fired.Count >= 2);
+        await Task.Delay(1100);
+        await b.SendAsync(server, new OscMessage("/jalnetec/dimmer/master", 0.2f));
+        await Until(() => rig.MasterDimmer.Count >= 3);
+
+        Assert.Equal([0.5, 0.7, 0.2], rig.MasterDimmer.Select(x => Math.Round(x, 2)));
+        Assert.Equal([(1, false), (2, false)], fired.ToArray());
+        rig.State.OnNext(new CurrentServerState { MasterDimmer = 0.3 });
+        var feedback = a.ReceiveMessageExAsync();
+        Assert.NotSame(feedback, await Task.WhenAny(feedback, Task.Delay(700)));
+    }
+
+    [Fact]
     public async Task ShellyOutputPublishesItsColourJson()
     {
         var received = new TaskCompletionSource<(string Topic, string Payload)>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -288,9 +321,11 @@ public class ProtocolTests(MosquittoBroker broker) : IClassFixture<MosquittoBrok
         Assert.Equal(list.Length, beats.Count);
 
         metronome.Tap();
+        var tap = Stopwatch.StartNew();
         await Task.Delay(300);
         metronome.Tap();
+        var tapBpm = 60_000 / tap.Elapsed.TotalMilliseconds;
         Assert.True(metronome.IsRunning);
-        Assert.InRange(metronome.CurrentBpm, 170, 205);
+        Assert.InRange(metronome.CurrentBpm, tapBpm * 0.95, tapBpm * 1.05);
     }
 }
