@@ -47,6 +47,14 @@ public class WebStartup
         services.AddSingleton<IConfigManager, ConfigManager>();
         services.AddSingleton<IIoManager, LinuxIoManager>();
         services.AddHostedService<NetworkChangeMonitorService>();
+        services.AddSingleton<MqttManager>();
+        services.AddSingleton<IMqttManager>(provider => provider.GetRequiredService<MqttManager>());
+        services.AddSingleton<IMetronomeManager, MetronomeManager>();
+        services.AddSingleton<UdpSender>();
+        services.AddSingleton<IExtConnManager, ExtConnManager>();
+        services.AddSingleton<OscServer>();
+        services.AddSignalR();
+        services.AddHostedService<MetronomeBroadcaster>();
         AddStorage(services);
     }
 
@@ -66,7 +74,6 @@ public class WebStartup
         services.AddSingleton<IDataManager>(sp => sp.GetRequiredService<ServerOperations>());
         services.AddSingleton<ILocalOperations, LocalOperations>();
         services.AddSingleton<IBackupManager, BackupManager>();
-        services.AddSignalR();
     }
 
     /// <summary>
@@ -109,5 +116,20 @@ public class WebStartup
         app.UseSerilogRequestLogging();
         app.MapControllers();
         ConfigManager.Start(app.Services);
+        StartProtocols(app);
+    }
+
+    /// <summary>
+    /// MQTT (the broker from the settings Mqtt:Server, Port, Username and Password; localhost:1883
+    /// by default) and the metronome run from the start
+    /// </summary>
+    public static void StartProtocols(WebApplication app)
+    {
+        var mqttManager = app.Services.GetRequiredService<MqttManager>();
+        var mqtt = app.Configuration.GetSection("Mqtt");
+        _ = mqttManager.Connect(mqtt["Username"]!, mqtt["Password"]!, mqtt["Server"] ?? "localhost", mqtt.GetValue<int?>("Port"))
+            .ContinueWith(t => app.Logger.LogWarning(t.Exception, "MQTT broker not reached"), TaskContinuationOptions.OnlyOnFaulted);
+        app.Services.GetRequiredService<IOutputManager>().MqttSender = mqttManager;
+        app.Services.GetRequiredService<IMetronomeManager>();
     }
 }
