@@ -64,8 +64,8 @@ public class WebStartup
     private static void AddStorage(IServiceCollection services)
     {
         services.AddSingleton<IAudioManager, NullAudioManager>();
-        services.AddSingleton<IHighAccuracyTimer>(new HighAccuracyTimer("OUTPUT", 25));
-        services.AddSingleton<IHighAccuracyTimer>(new HighAccuracyTimer("SCHEDULE", 5));
+        services.AddSingleton<IHighAccuracyTimer>(_ => new HighAccuracyTimer("OUTPUT", 25));
+        services.AddSingleton<IHighAccuracyTimer>(_ => new HighAccuracyTimer("SCHEDULE", 5));
         services.AddSingleton<IMasterClock, MasterClock>();
         services.AddSingleton<PortOperationManager>();
         services.AddSingleton<IScheduler>(TaskPoolScheduler.Default);
