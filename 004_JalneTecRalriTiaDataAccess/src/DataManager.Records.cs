@@ -57,7 +57,7 @@ namespace JalneTec.RalriTia.DataAccess
             }
             toDb(db, dbItem);
             await db.SaveChangesAsync();
-            return new SaveData { Id = key(dbItem), Created = dbItem.Created, LastModified = dbItem.LastModified };
+            return new SaveData { Id = key(dbItem), Code = (dbItem as ICodeRecord)?.Code, Created = dbItem.Created, LastModified = dbItem.LastModified };
         }
 
         private async Task DeleteRecord<T>(int id) where T : class, IRecord

@@ -14,6 +14,8 @@ using JalneTec.WelvaLio.Process;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
+using UsefulDotNet.Unit;
+using Timeline = JalneTec.RalriTia.BusinessObject.Timeline;
 
 namespace JalneTec.Tests;
 

@@ -6,6 +6,7 @@ using JalneTec.RalriTia.Common;
 using JalneTec.RalriTia.DataAccess;
 using JalneTec.RalriTia.Interfaces;
 using JalneTec.WelvaLio.Contract;
+using Microsoft.Data.Sqlite;
 using Newtonsoft.Json;
 
 namespace JalneTec.RalriTia.Services;
@@ -35,9 +36,16 @@ public class ServerOperations : DataManager, IServerOperations
         var host = configManager.CurrentHostConfig;
         return Task.FromResult(WriteBackup(NewBackupData(BackupTypes.Full), zip =>
         {
-            using (var db = File.Open(Path.Combine(host.DatabaseFolder, "MainDb.sqlite"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            using (var entry = zip.CreateEntry("MainDb.sqlite").Open())
-                db.CopyTo(entry);
+            // The database is copied through SQLite, so what is still in its write-ahead log is in the copy
+            string copy = Path.GetTempFileName();
+            using (var source = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = Path.Combine(host.DatabaseFolder, "MainDb.sqlite") }.ToString()))
+            using (var target = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = copy, Pooling = false }.ToString()))
+            {
+                source.Open();
+                source.BackupDatabase(target);
+            }
+            zip.CreateEntryFromFile(copy, "MainDb.sqlite");
+            File.Delete(copy);
             foreach (var file in new[] { configManager.HostConfigFilename, configManager.OutputConfigFilename }.Where(File.Exists))
                 zip.CreateEntryFromFile(file, Path.GetFileName(file));
             foreach (var (folder, name) in new[] { (host.CueFolder, "cues"), (host.SoundFolder, "sounds"), (host.ImageFolder, "images") })

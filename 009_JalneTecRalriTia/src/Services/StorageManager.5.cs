@@ -499,6 +499,8 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
                 if (File.Exists(Path.Combine(backupTempFolder, "MainDb.sqlite")))
                 {
                     log.LogInformation("Restoring {Filename}", "MainDb.sqlite");
+                    // Closing the pooled connections writes back and removes the current database's log
+                    Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
                     File.Copy(Path.Combine(backupTempFolder, "MainDb.sqlite"), Path.Combine(configManager.CurrentHostConfig.DatabaseFolder, "MainDb.sqlite"), true);
                 }
             }
