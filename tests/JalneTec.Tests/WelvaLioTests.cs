@@ -470,4 +470,40 @@ public class WelvaLioTests : IDisposable
         Assert.Equal([10, 20, 30, 40, 50], (await ReadAll(reader)).Select(f => (int)f.DmxData.Single().Data[0]));
         Assert.True(reader.HasSyncFrames);
     }
+
+    [Fact]
+    public async Task RecordManagerPreviewsThenRecordsArtNetInputUntilSilence()
+    {
+        using var rig = new Rig(operations: true);
+        var records = new RecordManager(rig.Operations, rig.Output);
+        var released = false;
+        byte[] ArtDmx(int seq, int value) => [(byte)'A', (byte)'r', (byte)'t', (byte)'-', (byte)'N', (byte)'e', (byte)'t', 0, 0, 0x50, 0, 14, (byte)seq, 0, 0, 0, 0, 2, (byte)value, 0];
+        using (records.Enter(true, FileOutputOptions.PcapArtNet, Guid.NewGuid(), "test", () => released = true))
+        {
+            records.Preview(new Dictionary<int, int> { [1] = 3 });
+            rig.Input.Send(ArtDmx(1, 7));
+            Assert.True(SpinWait.SpinUntil(() => records.CurrentState.Value == RecordStates.PreviewWithData, 1000));
+            Assert.Equal(7, records.GetSnapshotData()[3][0]);
+
+            records.RecordFromPreview();
+            Assert.Equal(RecordStates.WaitingForData, records.CurrentState.Value);
+            for (var i = 1; i <= 5; i++)
+            {
+                rig.Input.Send(ArtDmx(i + 1, 10 * i));
+                await Task.Delay(30);
+            }
+
+            Assert.True(SpinWait.SpinUntil(() => records.CurrentState.Value == RecordStates.Recording, 1000));
+            Assert.True(SpinWait.SpinUntil(() => records.CurrentState.Value == RecordStates.RecordReady, 3000));
+            Assert.Equal(50, records.ActiveUniverseData[1].Data[0]);
+            records.FinishRecord();
+            tempFiles.Add(records.RecordedFilename);
+        }
+
+        Assert.True(released);
+        Assert.Equal(RecordStates.Inactive, records.CurrentState.Value);
+        using var reader = new InputReader(NullLogger.Instance, FileFormatProber.ProbeAndOpenFile(records.RecordedFilename)!);
+        reader.Rewind();
+        Assert.Equal([10, 20, 30, 40, 50], (await ReadAll(reader)).Select(f => (int)f.DmxData.Single().Data[0]));
+    }
 }
