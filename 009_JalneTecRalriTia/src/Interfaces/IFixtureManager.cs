@@ -16,7 +16,7 @@ public interface IFixtureManager
     void ClearAmbientState(Milliseconds duration, string presetCode);
     IEnumerable<string> GetActiveAmbientPresetCodes();
     IEnumerable<string> GetActiveTempPresetCodes();
-    void StopPreset(string presetCode);
+    void StopPreset(string presetCode, Milliseconds? fadeOutDuration = null);
     FixtureState GetFixtureState();
     FixtureControlData GetFixtureControlData(int fixtureInstanceId);
     IEnumerable<(FixtureInstance Instance, FixtureControlData ControlData)> GetAllFixtureControlDataWithInstances();
