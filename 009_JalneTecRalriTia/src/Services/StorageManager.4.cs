@@ -22,7 +22,7 @@ namespace JalneTec.RalriTia.Services
         /// Returns an already completed task. The result is null when audio is unavailable or when
         /// the sound is skipped because it is already playing.
         /// </summary>
-        private Task<ISoundPlayer?> InternalPlaySound(Sound sound, int loop, Milliseconds fadeInTime, double volume = 1)
+        internal Task<ISoundPlayer?> InternalPlaySound(Sound sound, int loop, Milliseconds fadeInTime, double volume = 1)
         {
             if (!audioManager.Available)
             {

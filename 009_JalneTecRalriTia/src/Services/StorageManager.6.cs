@@ -216,8 +216,8 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
     public Task<int?> PlaySound(int soundId, int? loop = null, Milliseconds? fadeInDuration = null, Milliseconds? fadeOutDuration = null, Speakers? speakers = null, bool isToggle = false, Milliseconds? startPos = null)
     {
         return serverOperations.PlaySound(soundId, loop ?? DefaultSoundLoop,
-                GetMilliseconds(fadeInDuration, DefaultCueFadeInDurationMS),
-                GetMilliseconds(fadeOutDuration, DefaultCueFadeOutDurationMS),
+                GetMilliseconds(fadeInDuration, DefaultSoundFadeInDurationMS),
+                GetMilliseconds(fadeOutDuration, DefaultSoundFadeOutDurationMS),
             speakers, startPos, isToggle);
     }
 
