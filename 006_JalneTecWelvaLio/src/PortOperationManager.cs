@@ -906,7 +906,7 @@ namespace JalneTec.WelvaLio
                             break;
                     }
                 }
-                foreach (var cuePlayer in cuePlayers)
+                foreach (var cuePlayer in cuePlayers.ToList())
                 {
                     if (cueId != null && cuePlayer.InternalCueId != cueId)
                     {

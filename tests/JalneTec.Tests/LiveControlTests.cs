@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using JalneTec.PresetData.Types.Fixture;
+using JalneTec.RalriTia;
 using JalneTec.RalriTia.BusinessObject;
 using JalneTec.RalriTia.DataAccess;
 using JalneTec.RalriTia.Interfaces;
@@ -9,6 +10,7 @@ using JalneTec.WelvaLio;
 using JalneTec.WelvaLio.Contract;
 using JalneTec.WelvaLio.StreamIO;
 using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using UsefulDotNet.Unit;
@@ -24,23 +26,37 @@ public class LiveControlTests : IAsyncLifetime
 {
     private readonly string folder = Path.Combine(Path.GetTempPath(), "LiveControlTests-" + Guid.NewGuid().ToString("N"));
     private readonly UdpClient listener = new(new IPEndPoint(IPAddress.Loopback, 0));
-    private DataManager data = null!;
+    private LocalServerOperations data = null!;
+    private IServerOperations server = null!;
+    private HostConfig host = null!;
     private PortOperationManager operations = null!;
     private FixtureManager fixtures = null!;
     private readonly Dictionary<string, int> ids = [];
+    private ServiceProvider services = null!;
 
     public async Task InitializeAsync()
     {
-        Directory.CreateDirectory(folder);
-        await using (var db = new MainDbContext { DatabaseFolder = folder })
-            await new DatabaseMigrator(NullLoggerFactory.Instance, db).MigrateAsync(new HostConfig(folder));
-        data = new DataManager(NullLoggerFactory.Instance, folder);
         var output = new OutputManager(NullLogger<OutputManager>.Instance);
         output.SetOutput(new ArtNetStream(NullLoggerFactory.Instance, ((IPEndPoint)listener.Client.LocalEndPoint!).Port));
         output.AddMapping(1, StreamPortTypes.ArtNet, null, null, IPAddress.Loopback, 1, 1, null, 0, null);
-        operations = new PortOperationManager(NullLoggerFactory.Instance, output, new NullAudioManager(NullLoggerFactory.Instance),
+        var config = new ConfigManager(NullLogger<ConfigManager>.Instance, NullLoggerFactory.Instance, output,
+            new ConfigurationBuilder().AddInMemoryCollection([new("DataFolder", folder)]).Build());
+        host = config.CurrentHostConfig;
+        Directory.CreateDirectory(host.DatabaseFolder);
+        Directory.CreateDirectory(host.CueFolder);
+        await using (var db = new MainDbContext { DatabaseFolder = host.DatabaseFolder })
+            await new DatabaseMigrator(NullLoggerFactory.Instance, db).MigrateAsync(host);
+        var audio = new NullAudioManager(NullLoggerFactory.Instance);
+        operations = new PortOperationManager(NullLoggerFactory.Instance, output, audio,
             [new HighAccuracyTimer("OUTPUT", 25), new HighAccuracyTimer("SCHEDULE", 5)], new MasterClock());
-        fixtures = new FixtureManager(NullLoggerFactory.Instance, data, operations, new ServiceCollection().BuildServiceProvider());
+        // The engine side of the server operations and the fixtures, joined as the program joins them
+        services = new ServiceCollection()
+            .AddSingleton<IServerOperations>(sp => new LocalServerOperations(NullLoggerFactory.Instance, config, operations, audio, sp))
+            .AddSingleton<IFixtureManager>(sp => new FixtureManager(NullLoggerFactory.Instance, sp.GetRequiredService<IServerOperations>(), operations, sp))
+            .AddSingleton<IMessageServer>(sp => new MessageServer(NullLoggerFactory.Instance, sp.GetRequiredService<IServerOperations>(), operations, audio, sp.GetRequiredService<IFixtureManager>(), config))
+            .BuildServiceProvider();
+        data = (LocalServerOperations)(server = services.GetRequiredService<IServerOperations>());
+        fixtures = (FixtureManager)services.GetRequiredService<IFixtureManager>();
 
         // Fixtures of 4 channels (dimmer, red, green, blue): F1 and F2 in zone Z1, F3 without a zone
         var channels = new[] { FixtureFunctions.Dimmer, FixtureFunctions.Red, FixtureFunctions.Green, FixtureFunctions.Blue }
@@ -151,5 +167,65 @@ public class LiveControlTests : IAsyncLifetime
         fixtures.ClearAmbientState(Milliseconds.Zero, "AMB");
         Assert.Equal((0.0, ControlledBy.None), (control.Modifier.Red, control.ColorControlledBy));
         Assert.False(fixtures.HasActiveFixtureControl());
+    }
+
+    private async Task<Cue> SnapshotCue(string code, params byte[] universe1)
+    {
+        var cue = new Cue { Code = code, CueType = CueTypes.Snapshot };
+        await data.SaveCue(cue);
+        File.WriteAllText(Path.Combine(host.CueFolder, Cue.GetCueFileName(cue.CueId, cue.CueType)), Newtonsoft.Json.JsonConvert.SerializeObject(new Dictionary<int, byte[]> { [1] = universe1 }));
+        return cue;
+    }
+
+    [Fact]
+    public async Task ACueAndATimelinePlayToTheOutputAndAToggleStopsThePlayingCue()
+    {
+        var cue = await SnapshotCue("C1", 10, 20, 30);
+        Assert.Equal(cue.CueId, await server.PlayCue(cue.CueId, 1, Milliseconds.Zero, Milliseconds.Zero, 0, null, false));
+        WaitForDmx(10, 20, 30);
+        Assert.Null(await server.PlayCue(cue.CueId, 1, Milliseconds.Zero, Milliseconds.Zero, 0, null, true));
+        Assert.False(operations.IsCuePlaying(cue.CueId, 0, null, 0));
+
+        // Cue events of a timeline play as snapshot cues; a comment is left out
+        await SnapshotCue("C2", 40, 50);
+        var timeline = new JalneTec.RalriTia.BusinessObject.Timeline { Code = "T1", DurationMS = 5000, Loop = 1, Events = [new() { Type = TimelineEventTypes.Cue, PlayCode = "C2" }, new() { Type = TimelineEventTypes.Comment, StartMS = 100 }] };
+        await data.SaveTimeline(timeline);
+        Assert.Single((await services.GetRequiredService<IMessageServer>().BuildTimelineInstance(timeline)).Events);
+        Assert.NotNull(await server.PlayTimeline(timeline.TimelineId, null));
+        WaitForDmx(40, 50);
+        await server.StopAllTimelines();
+    }
+
+    [Fact]
+    public async Task APresetScaledByTheDimmerIsReleasedByAToggleOrAHoldRelease()
+    {
+        var preset = new Preset { Code = "P1", Entries = new FixtureState { IntensityModifiers = new() { [""] = new() { Intensity = 1 } } } };
+        await data.SavePreset(preset);
+        var control = fixtures.GetFixtureControlData(ids["F1"]);
+
+        await server.FadeToPreset(preset.PresetId, Milliseconds.Zero, false, 0.5);
+        Assert.Equal((0.5, ControlledBy.Preset), (control.Modifier.Intensity, control.IntensityControlledBy));
+        WaitForDmx(127, 0, 0, 0, 127);
+
+        // A toggle, or the release of a hold, of the active preset releases it; a toggle of an inactive one applies it
+        await server.FadeToPreset(preset.PresetId, Milliseconds.Zero, true, 1);
+        Assert.Equal((0.0, ControlledBy.None), (control.Modifier.Intensity, control.IntensityControlledBy));
+        await server.FadeToPreset(preset.PresetId, Milliseconds.Zero, true, 1);
+        Assert.Equal(1.0, control.Modifier.Intensity);
+    }
+
+    [Fact]
+    public async Task GlobalAndZoneEffectsSelectTheEffectOnTheirFixtures()
+    {
+        Effect chase = new() { Code = "E1" }, pulse = new() { Code = "E2" };
+        await data.SaveEffect(chase);
+        await data.SaveEffect(pulse);
+        await server.SetGlobalEffectById(chase.EffectId);
+        await server.SetZoneEffectById(fixtures.GetAllFixtureControlDataWithInstances().First().Instance.ZoneId!.Value, pulse.EffectId);
+        Assert.Equal([pulse.EffectId, pulse.EffectId, chase.EffectId], ids.Values.Select(id => fixtures.GetFixtureControlData(id).SelectedEffectId));
+        await server.SetGlobalEffectById(999);
+        Assert.Equal(chase.EffectId, fixtures.GetFixtureControlData(ids["F3"]).SelectedEffectId);
+        await server.SetGlobalEffect(null);
+        Assert.All(ids.Values, id => Assert.Equal((null, ControlledBy.None), (fixtures.GetFixtureControlData(id).SelectedEffectId, fixtures.GetFixtureControlData(id).EffectControlledBy)));
     }
 }

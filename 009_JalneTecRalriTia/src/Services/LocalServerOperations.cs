@@ -14,6 +14,7 @@ namespace JalneTec.RalriTia.Services;
 public class LocalServerOperations : DataManager, IServerOperations
 {
     private readonly ILogger log;
+    private readonly IConfigManager configManager;
     private readonly PortOperationManager portOperationManager;
     private readonly IAudioManager audioManager;
     private readonly IServiceProvider serviceProvider;
@@ -23,6 +24,7 @@ public class LocalServerOperations : DataManager, IServerOperations
         IAudioManager audioManager, IServiceProvider serviceProvider) : base(loggerFactory, configManager.CurrentHostConfig.DatabaseFolder)
     {
         log = loggerFactory.CreateLogger<LocalServerOperations>();
+        this.configManager = configManager;
         this.portOperationManager = portOperationManager;
         this.audioManager = audioManager;
         this.serviceProvider = serviceProvider;
@@ -49,11 +51,11 @@ public class LocalServerOperations : DataManager, IServerOperations
         ISoundPlayer? soundPlayer = null;
         if (audioManager.Available && cue.SoundId is int soundId && await Data.GetSound(soundId) is Sound sound)
         {
-            soundPlayer = audioManager.LoadSound(StorageManager.GetSoundFullFileName(sound.SoundId, sound.FileFormat), sound.SoundId, sound.Code, sound.Name ?? sound.Code,
+            soundPlayer = audioManager.LoadSound(Path.Combine(configManager.CurrentHostConfig.SoundFolder, Sound.GetSoundFileName(sound.SoundId, sound.FileFormat)), sound.SoundId, sound.Code, sound.Name ?? sound.Code,
                 0, Milliseconds.FromMS(cue.SoundOffsetMS), sound.Volume * cue.SoundVolume, Speakers.Main, cue.SoundLoop,
                 Milliseconds.FromMS(sound.InPointMS), Milliseconds.FromMS(sound.OutPointMS), null, cue.RestartSoundAtLoop);
         }
-        var player = await portOperationManager.PlayCue(StorageManager.GetCueFullFileName(cue.CueId, cue.CueType), cue.PeriodMS, cue.FileDurationMS, loop,
+        var player = await portOperationManager.PlayCue(Path.Combine(configManager.CurrentHostConfig.CueFolder, Cue.GetCueFileName(cue.CueId, cue.CueType)), cue.PeriodMS, cue.FileDurationMS, loop,
             cue.CueId, cue.Code, cue.Name ?? cue.Code, cueType, cue.SoundId.HasValue, cue.Dimmer, fadeInDuration, fadeOutDuration, cue.Bounce,
             channelOffset, cue.PlaybackLayer, soundPlayer, null, null, startPos, null, cue.Priority);
         return player == null ? null : cue.CueId;
