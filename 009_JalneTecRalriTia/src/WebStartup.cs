@@ -1,4 +1,5 @@
 using JalneTec.RalriTia.BusinessObject.Interfaces;
+using JalneTec.RalriTia.DataAccess;
 using JalneTec.RalriTia.Extensions;
 using JalneTec.RalriTia.Interfaces;
 using JalneTec.RalriTia.Services;
@@ -53,6 +54,12 @@ public class WebStartup
         services.AddSingleton<OscServer>();
         services.AddSignalR();
         services.AddHostedService<MetronomeBroadcaster>();
+        services.AddSingleton<LocalServerOperations>();
+        services.AddSingleton<IServerOperations>(sp => sp.GetRequiredService<LocalServerOperations>());
+        services.AddSingleton<IDataManager>(sp => sp.GetRequiredService<LocalServerOperations>());
+        services.AddSingleton<IFixtureManager, FixtureManager>();
+        services.AddSingleton<IMessageServer, MessageServer>();
+        services.AddSingleton<IControlSurfaceManager, ControlSurfaceManager>();
     }
 
     public static void Configure(WebApplication app)
