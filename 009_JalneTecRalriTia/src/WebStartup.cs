@@ -69,9 +69,13 @@ public class WebStartup
         services.AddSingleton<IMasterClock, MasterClock>();
         services.AddSingleton<PortOperationManager>();
         services.AddSingleton<IScheduler>(TaskPoolScheduler.Default);
-        services.AddSingleton<ServerOperations>();
-        services.AddSingleton<IServerOperations>(sp => sp.GetRequiredService<ServerOperations>());
-        services.AddSingleton<IDataManager>(sp => sp.GetRequiredService<ServerOperations>());
+        services.AddSingleton<LocalServerOperations>();
+        services.AddSingleton<IServerOperations>(sp => sp.GetRequiredService<LocalServerOperations>());
+        services.AddSingleton<IDataManager>(sp => sp.GetRequiredService<LocalServerOperations>());
+        services.AddSingleton<IFixtureManager, FixtureManager>();
+        services.AddSingleton<IMessageServer, MessageServer>();
+        services.AddSingleton<IControlSurfaceManager, ControlSurfaceManager>();
+        services.AddSingleton<IRecordManager, RecordManager>();
         services.AddSingleton<ILocalOperations, LocalOperations>();
         services.AddSingleton<IBackupManager, BackupManager>();
     }
