@@ -1,3 +1,4 @@
+using JalneTec.RalriTia.BusinessObject;
 using JalneTec.RalriTia.BusinessObject.Interfaces;
 using JalneTec.RalriTia.Extensions;
 using JalneTec.RalriTia.Services;
@@ -43,6 +44,8 @@ public class WebStartup
         services.AddSingleton<IOutputManager, OutputManager>();
         services.AddSingleton<IConfigManager, ConfigManager>();
         services.AddHostedService<NetworkChangeMonitorService>();
+        services.AddSingleton<SymetrixManager>();
+        services.AddSingleton<QSysManager>();
     }
 
     public static void Configure(WebApplication app)
@@ -50,5 +53,11 @@ public class WebStartup
         app.UseSerilogRequestLogging();
         app.MapControllers();
         ConfigManager.Start(app.Services);
+        // The external DSP the host config selects connects from the start
+        var externalControlType = app.Services.GetRequiredService<IConfigManager>().CurrentHostConfig.ExternalControlType;
+        if (externalControlType == ExternalControlTypes.Symetrix)
+            app.Services.GetRequiredService<SymetrixManager>();
+        if (externalControlType == ExternalControlTypes.QSys)
+            app.Services.GetRequiredService<QSysManager>();
     }
 }

@@ -2,13 +2,13 @@ using System.Diagnostics;
 using System.Net.Sockets;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
+using System.Reactive.Subjects;
 using System.Text;
 using JalneTec.RalriTia.BusinessObject;
 using JalneTec.RalriTia.BusinessObject.Interfaces;
 using JalneTec.RalriTia.BusinessObject.Plugin.ExtCtrl;
 using JalneTec.RalriTia.Interfaces;
 using JalneTec.RalriTia.Models;
-using Haukcode.Reactive;
 using Haukcode.Reactive.Linq;
 using Haukcode.Reactive.Subjects;
 using Microsoft.Extensions.DependencyInjection;
@@ -18,7 +18,7 @@ using ILogger = Microsoft.Extensions.Logging.ILogger;
 
 namespace JalneTec.RalriTia.Services;
 
-public class SymetrixManager : IExtCtrlManager, IAsyncDisposable
+public class SymetrixManager : IExtCtrlManager, System.IAsyncDisposable
 {
     public Settings Settings { get; private set; } = new();
     const int ReceiveBufferSize = 2048;
@@ -49,7 +49,7 @@ public class SymetrixManager : IExtCtrlManager, IAsyncDisposable
     private readonly Timer refreshStatusTimer;
     private readonly HashSet<string> pushEnabled = [];
     private bool inReceiveWait;
-    private double lastSendLevel;
+    private readonly Dictionary<string, double> lastSendLevel = new();
 
     public SymetrixManager(ILogger<SymetrixManager> logger, IConfigManager configManager, IStorageManager storageManager, IServiceProvider serviceProvider)
     {
@@ -85,7 +85,7 @@ public class SymetrixManager : IExtCtrlManager, IAsyncDisposable
 
     public string PluginName => "SYMETRIX";
     public IObservableWithValue<double> Level => levelSubject.AsObservableWithValue();
-    public IObservable<(string controlId, ExtCtrlControlData controlData)> ControlDataUpdated => controlDataUpdatedSubject.AsObservable();
+    public IObservable<(string controlId, ExtCtrlControlData data)> ControlDataUpdated => controlDataUpdatedSubject.AsObservable();
 
     private ConnectionStatuses ConnectionStatus
     {
@@ -530,7 +530,7 @@ public class SymetrixManager : IExtCtrlManager, IAsyncDisposable
 
     public void SetLevel(string controlId, double level)
     {
-        if (level != lastSendLevel)
+        if (!lastSendLevel.TryGetValue(controlId, out var lastLevel) || level != lastLevel)
         {
             log.LogTrace("Setting level {ControlId} to {NewLevel:F3}", controlId, level);
 
@@ -543,7 +543,7 @@ public class SymetrixManager : IExtCtrlManager, IAsyncDisposable
 
             sendStopwatch.Restart();
 
-            lastSendLevel = level;
+            lastSendLevel[controlId] = level;
         }
     }
 
