@@ -35,13 +35,25 @@ public static class Symetrix
             clients.Add(stream);
         try
         {
-            using var reader = new StreamReader(stream, Encoding.ASCII);
-            while (await reader.ReadLineAsync() is { } line)
+            // Split on CR or LF as they come (a reader would wait for the byte after a CR)
+            var buffer = new byte[1024];
+            var line = new StringBuilder();
+            int length;
+            while ((length = await stream.ReadAsync(buffer)) > 0)
             {
-                if (line.Trim() is not "" and var command)
-                    Console.WriteLine(command);
-                lock (controls)
-                    Reply(stream, line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries));
+                foreach (char c in Encoding.ASCII.GetString(buffer, 0, length))
+                {
+                    if (c is not ('\r' or '\n'))
+                    {
+                        line.Append(c);
+                        continue;
+                    }
+                    if (line.ToString().Trim() is not "" and var command)
+                        Console.WriteLine(command);
+                    lock (controls)
+                        Reply(stream, line.ToString().Split(' ', StringSplitOptions.RemoveEmptyEntries));
+                    line.Clear();
+                }
             }
         }
         catch (IOException)

@@ -332,6 +332,9 @@ public class SymetrixManager : IExtCtrlManager, System.IAsyncDisposable
                         var command = sendCommands.Dequeue();
 
                         await SendRequest(command);
+                        // CSQ gets no reply to wake us, so go on with the queue
+                        if (sendCommands.Any())
+                            sendEvent.Set();
                     }
                 }
                 catch (Exception ex)
