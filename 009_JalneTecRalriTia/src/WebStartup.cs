@@ -1,6 +1,8 @@
 using JalneTec.RalriTia.BusinessObject;
 using JalneTec.RalriTia.BusinessObject.Interfaces;
+using JalneTec.RalriTia.DataAccess;
 using JalneTec.RalriTia.Extensions;
+using JalneTec.RalriTia.Interfaces;
 using JalneTec.RalriTia.Services;
 using JalneTec.WelvaLio;
 using JalneTec.WelvaLio.Contract;
@@ -45,6 +47,20 @@ public class WebStartup
         services.AddSingleton<IConfigManager, ConfigManager>();
         services.AddSingleton<IIoManager, LinuxIoManager>();
         services.AddHostedService<NetworkChangeMonitorService>();
+        services.AddSingleton<MqttManager>();
+        services.AddSingleton<IMqttManager>(provider => provider.GetRequiredService<MqttManager>());
+        services.AddSingleton<IMetronomeManager, MetronomeManager>();
+        services.AddSingleton<UdpSender>();
+        services.AddSingleton<IExtConnManager, ExtConnManager>();
+        services.AddSingleton<OscServer>();
+        services.AddSignalR();
+        services.AddHostedService<MetronomeBroadcaster>();
+        services.AddSingleton<LocalServerOperations>();
+        services.AddSingleton<IServerOperations>(sp => sp.GetRequiredService<LocalServerOperations>());
+        services.AddSingleton<IDataManager>(sp => sp.GetRequiredService<LocalServerOperations>());
+        services.AddSingleton<IFixtureManager, FixtureManager>();
+        services.AddSingleton<IMessageServer, MessageServer>();
+        services.AddSingleton<IControlSurfaceManager, ControlSurfaceManager>();
         services.AddSingleton<SymetrixManager>();
         services.AddSingleton<QSysManager>();
     }
@@ -60,5 +76,20 @@ public class WebStartup
             app.Services.GetRequiredService<SymetrixManager>();
         if (externalControlType == ExternalControlTypes.QSys)
             app.Services.GetRequiredService<QSysManager>();
+        StartProtocols(app);
+    }
+
+    /// <summary>
+    /// MQTT (the broker from the settings Mqtt:Server, Port, Username and Password; localhost:1883
+    /// by default) and the metronome run from the start
+    /// </summary>
+    public static void StartProtocols(WebApplication app)
+    {
+        var mqttManager = app.Services.GetRequiredService<MqttManager>();
+        var mqtt = app.Configuration.GetSection("Mqtt");
+        _ = mqttManager.Connect(mqtt["Username"]!, mqtt["Password"]!, mqtt["Server"] ?? "localhost", mqtt.GetValue<int?>("Port"))
+            .ContinueWith(t => app.Logger.LogWarning(t.Exception, "MQTT broker not reached"), TaskContinuationOptions.OnlyOnFaulted);
+        app.Services.GetRequiredService<IOutputManager>().MqttSender = mqttManager;
+        app.Services.GetRequiredService<IMetronomeManager>();
     }
 }
