@@ -1,0 +1,8 @@
+namespace JalneTec.RalriTia.Services;
+
+/// <summary>
+/// A view that blocks the panel while it is shown.
+/// </summary>
+public interface IBlockingView
+{
+}

@@ -1,0 +1,6 @@
+namespace JalneTec.RalriTia.Services;
+
+public interface IWebServerInfo
+{
+    int HttpPort { get; }
+}
