@@ -5,9 +5,6 @@ using JalneTec.RalriTia.Common;
 using JalneTec.RalriTia.Models;
 using Microsoft.UI.Xaml.Controls;
 using Uno.Extensions.Navigation;
-using Uno.Toolkit.UI;
-using Velopack;
-using Velopack.Sources;
 using Consts = JalneTec.RalriTia.Common.Consts;
 
 namespace JalneTec.RalriTia.Services;
@@ -191,7 +188,7 @@ public partial class MenuManager : IMenuManager
 
                 // Changing the channel saves with a new locator config, unlike the plain saves
                 // used elsewhere.
-                result.Items.Add(SettingItem.Create(navigator, "Update Channel", hostConfig, x => x.ReleaseChannel, () => configManager.SetHostConfig(new VelopackLocatorConfig()), options: Consts.VelopackChannelOptions().Select(o => new InputOption(o.Channel, o.Description))));
+                result.Items.Add(SettingItem.Create(navigator, "Update Channel", hostConfig, x => x.ReleaseChannel, () => configManager.SetHostConfig(), options: Consts.VelopackChannelOptions().Select(o => new InputOption(o.Channel, o.Description))));
 
                 // Automatic install is offered only on macOS.
                 if (PlatformEnvironment.Current.IsMacOS)
@@ -234,7 +231,7 @@ public partial class MenuManager : IMenuManager
                 }));
                 result.Items.Add(SettingItem.Create(navigator, "Front LED brightness", hostConfig, x => x.FrontLedBrightness, async () => await configManager.SetHostConfig(), setterCommandAction: (dir, routedEventArgs) =>
                 {
-                    if (routedEventArgs is "-")
+                    if (routedEventArgs is "+")
                     {
                         if (hostConfig.FrontLedBrightness >= 100)
                         {
