@@ -2,7 +2,6 @@ using Haukcode.Reactive.Linq;
 using Haukcode.Reactive.Subjects;
 using JalneTec.RalriTia.BusinessObject;
 using JalneTec.RalriTia.BusinessObject.Interfaces;
-using JalneTec.RalriTia.Interfaces;
 
 namespace JalneTec.RalriTia.Services;
 
@@ -14,7 +13,7 @@ namespace JalneTec.RalriTia.Services;
 public class SessionManager : ISessionManager, IDisposable
 {
     private readonly ILogger log;
-    private readonly IStorageManager storageManager;
+    private readonly StorageManager storageManager;
     private readonly IConfigManager configManager;
     private readonly IIoManager ioManager;
     private readonly SubjectWithValue<User> currentUser = new(null!);
@@ -24,7 +23,7 @@ public class SessionManager : ISessionManager, IDisposable
     private readonly SubjectWithValue<bool?> remoteConnected = new(null);
     private readonly Timer lockTimer;
 
-    public SessionManager(ILogger<SessionManager> logger, IStorageManager storageManager, IConfigManager configManager, IIoManager ioManager)
+    public SessionManager(ILogger<SessionManager> logger, StorageManager storageManager, IConfigManager configManager, IIoManager ioManager)
     {
         log = logger;
         this.storageManager = storageManager;

@@ -1,6 +1,8 @@
 using System.Reactive.Concurrency;
 using JalneTec.RalriTia.BusinessObject.Interfaces;
+using JalneTec.RalriTia.Interfaces;
 using JalneTec.RalriTia.Services;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Hosting;
 
 namespace JalneTec.RalriTia.UnoHost;
@@ -14,7 +16,7 @@ public static class FrontPanelServices
     public static IServiceCollection AddFrontPanel(this IServiceCollection services)
     {
         // The panel's UI thread
-        services.AddSingleton<IScheduler>(_ => new EventLoopScheduler());
+        services.TryAddSingleton<IScheduler>(_ => new EventLoopScheduler());
         services.AddSingleton<IThemeService, ThemeService>();
         services.AddSingleton<IMenuFocusManager, MenuFocusManager>();
         services.AddSingleton<IMyNavigator, PanelNavigator>();
@@ -22,7 +24,8 @@ public static class FrontPanelServices
         services.AddSingleton<PageService>();
         services.AddSingleton<SelrelorCloudService>();
         services.AddSingleton<IMenuManager, MenuManager>();
-        //services.AddSingleton<ISessionManager, SessionManager>();
+        services.TryAddSingleton(provider => (StorageManager)provider.GetRequiredService<IStorageManager>());
+        services.AddSingleton<ISessionManager, SessionManager>();
         services.AddSingleton<IVelopackUpdateService, VelopackUpdateService>();
         services.AddSingleton<IWebServerInfo, WebServerInfo>();
 
