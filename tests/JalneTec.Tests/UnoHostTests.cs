@@ -1,0 +1,127 @@
+using System.Reactive.Subjects;
+using CommunityToolkit.Mvvm.Input;
+using JalneTec.RalriTia;
+using JalneTec.RalriTia.BusinessObject;
+using JalneTec.RalriTia.BusinessObject.Interfaces;
+using JalneTec.RalriTia.Interfaces;
+using JalneTec.RalriTia.Models;
+using JalneTec.RalriTia.Services;
+using JalneTec.RalriTia.UnoHost;
+using JalneTec.RalriTia.ViewModels;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace JalneTec.Tests;
+
+/// <summary>
+/// The front panel joined to the program's host (the example: AddFrontPanel, then UseFrontPanel on
+/// the built host) and driven as its knob and taps would, each test on its own data folder.
+/// </summary>
+public class UnoHostTests : IAsyncLifetime
+{
+    private const string Pending = "needs StorageManager registered by the program's host";
+    private readonly string dataFolder = Path.Combine(Path.GetTempPath(), "UnoHostTests-" + Guid.NewGuid().ToString("n"));
+    private WebApplication app = null!;
+    private PanelNavigator navigator = null!;
+
+    public Task InitializeAsync()
+    {
+        var builder = WebApplication.CreateBuilder([$"--DataFolder={dataFolder}"]);
+        WebStartup.ConfigureServices(builder.Services);
+        builder.Services.AddFrontPanel();
+        app = builder.Build();
+        WebStartup.Configure(app);
+        app.UseFrontPanel();
+        navigator = (PanelNavigator)app.Services.GetRequiredService<IMyNavigator>();
+        return Task.CompletedTask;
+    }
+
+    public async Task DisposeAsync()
+    {
+        await app.DisposeAsync();
+        Directory.Delete(dataFolder, true);
+    }
+
+    private async Task LogOn(params UserPermissions[] permissions)
+    {
+        var storage = app.Services.GetRequiredService<StorageManager>();
+        var role = new Role { Name = "Panel", Permissions = [.. permissions] };
+        await storage.SaveRole(role);
+        var user = new User { Name = "panel", FriendlyName = "Panel", Pin = "1234", RoleId = role.RoleId };
+        await storage.SaveUser(user);
+        await app.Services.GetRequiredService<ISessionManager>().LogOnUser(user.UserId);
+    }
+
+    private async Task<SettingsViewModel> OpenSettings()
+    {
+        var menus = app.Services.GetRequiredService<IMenuManager>();
+        var populator = new SettingsListPopulator(() => menus.GetSettingsMenu(navigator));
+        await populator.Populate();
+        await navigator.NavigateViewModelAsync<SettingsViewModel>(this, data: populator);
+        return (SettingsViewModel)navigator.CurrentPage!;
+    }
+
+    [Fact(Skip = Pending)]
+    public async Task EditedSettingReachesTheHostConfigFile()
+    {
+        await LogOn(UserPermissions.ChangeSystemSettings);
+        var settings = await OpenSettings();
+        navigator.Dialogs = (route, data) => route == "InputText" ? "Stage Left" : null;
+
+        var nickname = settings.SettingItems.Single(i => i.Title == "Device Nickname");
+        await nickname.TapAsync();
+
+        Assert.Equal("Stage Left", nickname.ValueText);
+        Assert.Contains("Stage Left", File.ReadAllText(app.Services.GetRequiredService<IConfigManager>().HostConfigFilename));
+    }
+
+    [Fact(Skip = Pending)]
+    public async Task SectionsFollowTheUsersPermissionsAndTheLicence()
+    {
+        static string?[] Headers(SettingsViewModel vm) => [.. vm.SettingItems.Where(i => i.IsHeader).Select(i => i.Title)];
+
+        Assert.Empty(Headers(await OpenSettings()));
+        // OutputSettings alone shows no Protocol section: there is no lighting licence
+        await LogOn(UserPermissions.ChangePreferenceSettings, UserPermissions.UserManagement, UserPermissions.ChangeOutputSettings);
+        var settings = await OpenSettings();
+        Assert.Equal(["Preferences", "User Settings"], Headers(settings));
+        Assert.Contains(settings.SettingItems, i => i.Title == "Change current user's pin");
+    }
+
+    [Fact(Skip = Pending)]
+    public async Task CuePlayerLoopAndLiveDimmerReachStorage()
+    {
+        var cuePlayer = app.Services.GetRequiredService<CuePlayerViewModel>();
+        cuePlayer.SetNavigator(navigator);
+        navigator.Dialogs = (route, data) => data is InputIntegerModel model ? (model.Title == "Master Dimmer" ? 40 : 3) : null;
+
+        await ((IAsyncRelayCommand)cuePlayer.SetLoopCommand).ExecuteAsync(null);
+        await ((IAsyncRelayCommand)cuePlayer.SetMasterDimmerCommand).ExecuteAsync(null);
+
+        var storage = app.Services.GetRequiredService<IStorageManager>();
+        Assert.Equal(3, storage.DefaultCueLoop);
+        Assert.Equal("3 times", cuePlayer.LoopDescription);
+        Assert.Equal(0.4, storage.MasterDimmer, 3);
+    }
+
+    [Fact(Skip = Pending)]
+    public async Task BusyOverlayShowsStatusAndConfigIssuesGoBackOnALongPress()
+    {
+        var knob = (MenuFocusManager)app.Services.GetRequiredService<IMenuFocusManager>();
+        var status = new Subject<string>();
+        await navigator.NavigateViewModelAsync<BusyViewModel>(this, data: new BusyModel { Title = "Backup", Status = status });
+        var busy = (BusyViewModel)navigator.CurrentPage!;
+        status.OnNext("Copying cues");
+        await knob.PressAsync(true);
+        for (int i = 0; i < 50 && busy.BusyStatus != "Copying cues"; i++)
+            await Task.Delay(20);
+        Assert.Equal("Copying cues", busy.BusyStatus);
+        Assert.Same(busy, navigator.CurrentPage);
+
+        app.Services.GetRequiredService<IConfigManager>().AddConfigIssue(new ConfigIssue("PANEL", "Panel issue", "Fix it", IssueSeverities.Error));
+        await navigator.NavigateViewModelAsync<ConfigIssueViewModel>(this);
+        Assert.Contains(((ConfigIssueViewModel)navigator.CurrentPage!).ConfigIssues, i => i.Title == "Panel issue");
+        await knob.PressAsync(true);
+        Assert.Same(busy, navigator.CurrentPage);
+    }
+}
