@@ -4,6 +4,7 @@ using JalneTec.RalriTia.Services;
 using JalneTec.WelvaLio;
 using JalneTec.WelvaLio.Contract;
 using Destructurama;
+using Microsoft.AspNetCore.Authentication;
 using Serilog;
 using Serilog.Events;
 
@@ -39,7 +40,11 @@ public class WebStartup
 
     public static void ConfigureServices(IServiceCollection services)
     {
-        services.AddControllers(options => options.Filters.Add<HttpResponseExceptionFilter>());
+        services.AddControllers(options => { options.Filters.Add<HttpResponseExceptionFilter>(); options.Filters.Add<AuditInfoFilter>(); });
+        services.AddAuthentication(TokenAuthenticationHandler.SchemeName)
+            .AddScheme<AuthenticationSchemeOptions, TokenAuthenticationHandler>(TokenAuthenticationHandler.SchemeName, null);
+        services.AddAuthorization();
+        services.AddSignalR();
         services.AddSingleton<IOutputManager, OutputManager>();
         services.AddSingleton<IConfigManager, ConfigManager>();
         services.AddHostedService<NetworkChangeMonitorService>();
@@ -48,6 +53,10 @@ public class WebStartup
     public static void Configure(WebApplication app)
     {
         app.UseSerilogRequestLogging();
+        // URL triggers are open: they answer before authentication
+        app.UseAuthentication();
+        app.UseAuthorization();
+        app.MapHub<ConnectionHub>("/hub");
         app.MapControllers();
         ConfigManager.Start(app.Services);
     }

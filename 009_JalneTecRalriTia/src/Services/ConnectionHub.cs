@@ -7,4 +7,8 @@ namespace JalneTec.RalriTia.Services;
 /// </summary>
 public class ConnectionHub : Hub
 {
+    /// <summary>
+    /// The caller receives MetronomeBeat from then on
+    /// </summary>
+    public Task JoinMetronome() => Groups.AddToGroupAsync(Context.ConnectionId, "metronome");
 }

@@ -27,4 +27,24 @@ public static class Transform
             .Select(f => (f.Id, data.Modifier.GetValue(f) ?? 0))
             .ToList(),
     };
+
+    public static ApiModel ApiToWeb(Api api) => new()
+    {
+        ApiId = api.ApiId,
+        Name = api.Name,
+        RemoteControl = api.RemoteControl,
+        Approved = api.Approved,
+        LastConnect = api.LastConnect,
+    };
+
+    /// <summary>
+    /// The stored account with the fields the web may change taken from the model
+    /// </summary>
+    public static Api Api(ApiModel model, Api existing)
+    {
+        existing.Name = model.Name;
+        existing.RemoteControl = model.RemoteControl;
+        existing.Approved = model.Approved;
+        return existing;
+    }
 }
