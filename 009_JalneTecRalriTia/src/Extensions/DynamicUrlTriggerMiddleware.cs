@@ -1,8 +1,6 @@
-using JalneTec.RalriTia.ViewModels;
 using JalneTec.WelvaLio.Contract;
 
 using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.SpaServices.Extensions.Util;
 using Microsoft.Extensions.Logging;
 
 using System.Collections.Concurrent;
@@ -88,9 +86,15 @@ namespace JalneTec.RalriTia.Extensions
                 // Line 4 & 5: If it's a POST with a body, check the body
                 if (context.Request.Method == HttpMethods.Post && context.Request.ContentLength > 0)
                 {
-                    // A malformed body makes ParseAsync throw instead of returning 422.
-                    var reader = await JsonDocument.ParseAsync(context.Request.Body);
-                    parsedValue = ConvertJsonElementToBool(reader?.RootElement);
+                    try
+                    {
+                        var reader = await JsonDocument.ParseAsync(context.Request.Body);
+                        parsedValue = ConvertJsonElementToBool(reader?.RootElement);
+                    }
+                    catch (JsonException)
+                    {
+                        parsedValue = null;
+                    }
                     if (parsedValue is null)
                     {
                         context.Response.StatusCode = StatusCodes.Status422UnprocessableEntity;
