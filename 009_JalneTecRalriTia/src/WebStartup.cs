@@ -47,6 +47,7 @@ public class WebStartup
         services.AddSignalR();
         services.AddSingleton<IOutputManager, OutputManager>();
         services.AddSingleton<IConfigManager, ConfigManager>();
+        services.AddSingleton<IIoManager, LinuxIoManager>();
         services.AddHostedService<NetworkChangeMonitorService>();
     }
 
