@@ -1,5 +1,7 @@
 using JalneTec.RalriTia.BusinessObject.Interfaces;
+using JalneTec.RalriTia.DataAccess;
 using JalneTec.RalriTia.Extensions;
+using JalneTec.RalriTia.Interfaces;
 using JalneTec.RalriTia.Services;
 using JalneTec.WelvaLio;
 using JalneTec.WelvaLio.Contract;
@@ -44,21 +46,50 @@ public class WebStartup
         services.AddAuthentication(TokenAuthenticationHandler.SchemeName)
             .AddScheme<AuthenticationSchemeOptions, TokenAuthenticationHandler>(TokenAuthenticationHandler.SchemeName, null);
         services.AddAuthorization();
-        services.AddSignalR();
         services.AddSingleton<IOutputManager, OutputManager>();
         services.AddSingleton<IConfigManager, ConfigManager>();
         services.AddSingleton<IIoManager, LinuxIoManager>();
         services.AddHostedService<NetworkChangeMonitorService>();
+        services.AddSingleton<MqttManager>();
+        services.AddSingleton<IMqttManager>(provider => provider.GetRequiredService<MqttManager>());
+        services.AddSingleton<IMetronomeManager, MetronomeManager>();
+        services.AddSingleton<UdpSender>();
+        services.AddSingleton<IExtConnManager, ExtConnManager>();
+        services.AddSingleton<OscServer>();
+        services.AddSignalR();
+        services.AddHostedService<MetronomeBroadcaster>();
+        services.AddSingleton<LocalServerOperations>();
+        services.AddSingleton<IServerOperations>(sp => sp.GetRequiredService<LocalServerOperations>());
+        services.AddSingleton<IDataManager>(sp => sp.GetRequiredService<LocalServerOperations>());
+        services.AddSingleton<IFixtureManager, FixtureManager>();
+        services.AddSingleton<IMessageServer, MessageServer>();
+        services.AddSingleton<IControlSurfaceManager, ControlSurfaceManager>();
     }
 
     public static void Configure(WebApplication app)
     {
         app.UseSerilogRequestLogging();
         // URL triggers are open: they answer before authentication
+        app.UseMiddleware<DynamicUrlTriggerMiddleware>();
         app.UseAuthentication();
         app.UseAuthorization();
         app.MapHub<ConnectionHub>("/hub");
         app.MapControllers();
         ConfigManager.Start(app.Services);
+        StartProtocols(app);
+    }
+
+    /// <summary>
+    /// MQTT (the broker from the settings Mqtt:Server, Port, Username and Password; localhost:1883
+    /// by default) and the metronome run from the start
+    /// </summary>
+    public static void StartProtocols(WebApplication app)
+    {
+        var mqttManager = app.Services.GetRequiredService<MqttManager>();
+        var mqtt = app.Configuration.GetSection("Mqtt");
+        _ = mqttManager.Connect(mqtt["Username"]!, mqtt["Password"]!, mqtt["Server"] ?? "localhost", mqtt.GetValue<int?>("Port"))
+            .ContinueWith(t => app.Logger.LogWarning(t.Exception, "MQTT broker not reached"), TaskContinuationOptions.OnlyOnFaulted);
+        app.Services.GetRequiredService<IOutputManager>().MqttSender = mqttManager;
+        app.Services.GetRequiredService<IMetronomeManager>();
     }
 }
