@@ -14,12 +14,9 @@ public class TokenAuthenticationHandler : AuthenticationHandler<AuthenticationSc
 {
     public const string SchemeName = "Token";
 
-    private readonly IServerOperations serverOperations;
-
-    public TokenAuthenticationHandler(IOptionsMonitor<AuthenticationSchemeOptions> options, ILoggerFactory logger, UrlEncoder encoder, IServerOperations serverOperations)
+    public TokenAuthenticationHandler(IOptionsMonitor<AuthenticationSchemeOptions> options, ILoggerFactory logger, UrlEncoder encoder)
         : base(options, logger, encoder)
     {
-        this.serverOperations = serverOperations;
     }
 
     protected override async Task<AuthenticateResult> HandleAuthenticateAsync()
@@ -28,6 +25,7 @@ public class TokenAuthenticationHandler : AuthenticationHandler<AuthenticationSc
         if (!header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))
             return AuthenticateResult.NoResult();
         var token = header["Bearer ".Length..].Trim();
+        var serverOperations = Context.RequestServices.GetRequiredService<IServerOperations>();
 
         string name;
         var user = await serverOperations.GetUserFromToken(token);
