@@ -42,7 +42,8 @@ public class WebStartup
 
     public static void ConfigureServices(IServiceCollection services)
     {
-        services.AddControllers(options => { options.Filters.Add<HttpResponseExceptionFilter>(); options.Filters.Add<AuditInfoFilter>(); });
+        services.AddControllers(options => { options.Filters.Add<HttpResponseExceptionFilter>(); options.Filters.Add<AuditInfoFilter>(); })
+            .AddApplicationPart(typeof(WebStartup).Assembly);
         services.AddAuthentication(TokenAuthenticationHandler.SchemeName)
             .AddScheme<AuthenticationSchemeOptions, TokenAuthenticationHandler>(TokenAuthenticationHandler.SchemeName, null);
         services.AddAuthorization();

@@ -99,7 +99,7 @@ public class WebTests : IAsyncLifetime
         // The last signed-in user's request left its user and IP for the audit
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "ann-token");
         await JsonAsync(await http.GetAsync("/api/ApiAccount"));
-        await Get<ILocalOperations>().AddAuditSimple(AuditTypes.PinChanged, null);
+        await Get<IServerOperations>().SetNewPin(userId, "1234");
         var audit = (await Get<IServerOperations>().ListAudits(1)).Single();
         Assert.Equal((userId, "127.0.0.1"), (audit.UserId, audit.ClientIP));
     }
