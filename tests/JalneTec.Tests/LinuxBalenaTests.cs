@@ -382,27 +382,6 @@ public class LinuxBalenaTests
     }
 
     [Fact]
-    public async Task UsbEventFileRaisesDevicePlug()
-    {
-        using var manager = new LinuxIoManager(NullLoggerFactory.Instance, ConfigManagerStandIn.Create());
-        var plugs = new List<bool>();
-        using var subscription = manager.DevicePlug.Subscribe(x => { lock (plugs) plugs.Add(x); });
-        string usb = "/tmp/RalriTiaTemp/devices/usb";
-        Directory.CreateDirectory(Path.GetDirectoryName(usb)!);
-
-        foreach (var (text, count) in new[] { ("remove /devices/usb1/1-1\nadd /devices/usb1/1-1\n", 1), ("add /devices/usb1/1-1\nremove /devices/usb1/1-1\n", 2) })
-        {
-            File.WriteAllText(usb, text);
-            for (int i = 0; i < 50 && plugs.Count < count; i++)
-            {
-                await Task.Delay(100);
-            }
-            Assert.False(File.Exists(usb));
-        }
-        Assert.Equal([true, false], plugs);
-    }
-
-    [Fact]
     public async Task SnapReleasesComeFromTheStoreWithTheCurrentChannel()
     {
         using var hosts = await StandInHosts.StartAsync();
@@ -476,5 +455,32 @@ public class LinuxBalenaTests
         }
         Assert.Equal(2, Updates());
         Assert.InRange(changed.Elapsed.TotalSeconds, 4, 20);
+    }
+}
+
+// Every LinuxIoManager (one in each program host the other tests build) takes the shared USB event file, so this runs alone
+[CollectionDefinition(nameof(UsbEventTests), DisableParallelization = true)]
+[Collection(nameof(UsbEventTests))]
+public class UsbEventTests
+{
+    [Fact]
+    public async Task UsbEventFileRaisesDevicePlug()
+    {
+        using var manager = new LinuxIoManager(NullLoggerFactory.Instance, LinuxBalenaTests.ConfigManagerStandIn.Create());
+        var plugs = new List<bool>();
+        using var subscription = manager.DevicePlug.Subscribe(x => { lock (plugs) plugs.Add(x); });
+        string usb = "/tmp/RalriTiaTemp/devices/usb";
+        Directory.CreateDirectory(Path.GetDirectoryName(usb)!);
+
+        foreach (var (text, count) in new[] { ("remove /devices/usb1/1-1\nadd /devices/usb1/1-1\n", 1), ("add /devices/usb1/1-1\nremove /devices/usb1/1-1\n", 2) })
+        {
+            File.WriteAllText(usb, text);
+            for (int i = 0; i < 50 && plugs.Count < count; i++)
+            {
+                await Task.Delay(100);
+            }
+            Assert.False(File.Exists(usb));
+        }
+        Assert.Equal([true, false], plugs);
     }
 }
