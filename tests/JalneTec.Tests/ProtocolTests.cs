@@ -134,11 +134,11 @@ public class ProtocolTests(MosquittoBroker broker) : IClassFixture<MosquittoBrok
             });
         }
 
-        public async Task<ExtConnManager> ExtConn(MosquittoBroker broker)
+        public async Task<ExtConnManager> ExtConn(MosquittoBroker broker, IOutputManager? outputs = null)
         {
             Mqtt = await broker.ConnectManager();
             var services = new ServiceCollection().AddSingleton(Storage).AddSingleton<IConfigManager>(Config).BuildServiceProvider();
-            return new ExtConnManager(NullLogger<ExtConnManager>.Instance, NullLoggerFactory.Instance, Operations, Mqtt, new OutputManager(NullLogger<OutputManager>.Instance),
+            return new ExtConnManager(NullLogger<ExtConnManager>.Instance, NullLoggerFactory.Instance, Operations, Mqtt, outputs ?? new OutputManager(NullLogger<OutputManager>.Instance),
                 StandIn<IRecordManager>.Create((_, _) => null), new UdpSender(), services);
         }
 
@@ -327,5 +327,33 @@ public class ProtocolTests(MosquittoBroker broker) : IClassFixture<MosquittoBrok
         var tapBpm = 60_000 / tap.Elapsed.TotalMilliseconds;
         Assert.True(metronome.IsRunning);
         Assert.InRange(metronome.CurrentBpm, tapBpm * 0.95, tapBpm * 1.05);
+    }
+
+    [Fact]
+    public async Task ArtNetChannelTriggersFireAboveThresholdPerUniverseWithoutRecording()
+    {
+        await using var rig = new Rig();
+        var port = FreePort(SocketType.Dgram);
+        var outputs = new OutputManager(NullLogger<OutputManager>.Instance);
+        using var input = new ArtNetStream(NullLoggerFactory.Instance, port, new IPEndPoint(IPAddress.Loopback, port));
+        outputs.SetOutput(input);
+        using var console = new ArtNetStream(NullLoggerFactory.Instance, port);
+        await using var ext = await rig.ExtConn(broker, outputs);
+        InputTrigger Dmx(int id, int channel, DmxTriggerModes mode) => new()
+            { InputTriggerId = id, Enabled = true, Type = TriggerTypes.Dmx, UniverseId = 2, Channel = channel, Threshold = 100, DmxTriggerMode = mode, Action = new() { PlayCode = mode.ToString() } };
+        await ext.UpdateInputTriggerManagers([Dmx(1, 3, DmxTriggerModes.Normal), Dmx(2, 4, DmxTriggerModes.WhileStreaming)]);
+        Task Send(int universeId, byte channel3, byte channel4) =>
+            console.SendDmx(Milliseconds.Zero, IPAddress.Loopback, universeId, new byte[] { 0, 0, channel3, channel4 }, OutputFrameTypes.Normal);
+
+        await Send(1, 200, 200);
+        await Send(2, 100, 200);
+        await Until(() => ext.GetInputTriggerState(2).LastUpdate != null);
+        Assert.Empty(rig.Actions);
+        await Send(2, 101, 0);
+        await Send(2, 101, 200);
+        await Until(() => rig.Actions.Count >= 2);
+
+        Assert.Equal(["Normal", "WhileStreaming"], rig.Actions);
+        Assert.True(ext.GetInputTriggerState(1).Value);
     }
 }

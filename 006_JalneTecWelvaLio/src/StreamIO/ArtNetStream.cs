@@ -11,9 +11,10 @@ namespace JalneTec.WelvaLio.StreamIO;
 /// <summary>
 /// Art-Net over UDP: output of ArtDmx per universe (universe id 1 is Art-Net port-address 0) and
 /// ArtSync, a null destination being broadcast; input for preview and recording while recording
-/// and InputActive, received on the input end point (default: any address, the output port).
+/// and InputActive, and for the channel triggers while any is registered, received on the input
+/// end point (default: any address, the output port).
 /// </summary>
-public class ArtNetStream : BaseStream, IDmxCommunicationSync, IDmxRecorder
+public class ArtNetStream : BaseStream, IDmxCommunicationSync, IDmxInputTrigger
 {
     public const int DefaultPort = 6454;
 
@@ -25,6 +26,7 @@ public class ArtNetStream : BaseStream, IDmxCommunicationSync, IDmxRecorder
     private readonly Stopwatch receiveClock = new();
     private readonly Dictionary<int, byte> inputSequences = [];
     private HashSet<int> inputUniverseIds = [];
+    private readonly Dictionary<int, List<DmxTriggerData>> triggers = [];
     private Socket? receiveSocket;
     private IStreamOutputProcessor? writer;
     private int sequenceErrors;
@@ -40,6 +42,29 @@ public class ArtNetStream : BaseStream, IDmxCommunicationSync, IDmxRecorder
 
     public bool RecordWritingSuspended { get; set; }
 
+    public int? MonitorInputTriggerId { get; set; }
+
+    public void ClearTriggers()
+    {
+        lock (triggers)
+        {
+            triggers.Clear();
+            if (writer == null)
+                CloseListener();
+        }
+    }
+
+    public void AddTrigger(ITriggerInstance instance, int universeId, int channel, byte threshold, DmxTriggerModes mode)
+    {
+        lock (triggers)
+        {
+            if (!triggers.TryGetValue(universeId, out var list))
+                triggers[universeId] = list = [];
+            list.Add(new DmxTriggerData(instance, channel, threshold, mode));
+            Listen();
+        }
+    }
+
     public Milliseconds? ReceiveClockMS => receiveClock.IsRunning ? receiveClock.Elapsed : null;
 
     public void ResetClockOffset() => receiveClock.Reset();
@@ -54,20 +79,40 @@ public class ArtNetStream : BaseStream, IDmxCommunicationSync, IDmxRecorder
         sequenceErrors = 0;
         inputSequences.Clear();
         receiveClock.Reset();
-        receiveSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) { ExclusiveAddressUse = false };
-        receiveSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-        receiveSocket.Bind(inputEndPoint);
-        this.writer = writer;
-        var socket = receiveSocket;
-        Task.Factory.StartNew(() => Receive(socket, writer), TaskCreationOptions.LongRunning);
+        lock (triggers)
+        {
+            Listen();
+            this.writer = writer;
+        }
+    }
+
+    // One socket and receive loop serve recording and triggers; it stays up while either needs it
+    private void Listen()
+    {
+        if (receiveSocket != null)
+            return;
+        var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) { ExclusiveAddressUse = false };
+        socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+        socket.Bind(inputEndPoint);
+        receiveSocket = socket;
+        Task.Factory.StartNew(() => Receive(socket), TaskCreationOptions.LongRunning);
+    }
+
+    private void CloseListener()
+    {
+        receiveSocket?.Dispose();
+        receiveSocket = null;
     }
 
     public void StopRecord()
     {
         var lastWriter = writer;
-        writer = null;
-        receiveSocket?.Dispose();
-        receiveSocket = null;
+        lock (triggers)
+        {
+            writer = null;
+            if (triggers.Count == 0)
+                CloseListener();
+        }
         lock (inputSequences)
         {
             foreach (var universeId in inputSequences.Keys)
@@ -75,7 +120,7 @@ public class ArtNetStream : BaseStream, IDmxCommunicationSync, IDmxRecorder
         }
     }
 
-    private void Receive(Socket socket, IStreamOutputProcessor target)
+    private void Receive(Socket socket)
     {
         var buffer = new byte[1024];
         while (true)
@@ -100,7 +145,11 @@ public class ArtNetStream : BaseStream, IDmxCommunicationSync, IDmxRecorder
                 continue;
             }
 
-            if (!InputActive || RecordWritingSuspended || writer != target || packet is ArtNetUnknownPacket)
+            if (packet is ArtNetDmxPacket triggerPacket)
+                CheckTriggers(triggerPacket);
+
+            var target = writer;
+            if (!InputActive || RecordWritingSuspended || target == null || packet is ArtNetUnknownPacket)
                 continue;
 
             var data = new RawDmxData { PortType = PortType };
@@ -128,6 +177,31 @@ public class ArtNetStream : BaseStream, IDmxCommunicationSync, IDmxRecorder
                 receiveClock.Start();
             data.TimestampMS = receiveClock.Elapsed;
             target.WriteDmxData(data);
+        }
+    }
+
+    private void CheckTriggers(ArtNetDmxPacket dmx)
+    {
+        List<DmxTriggerData> list;
+        lock (triggers)
+        {
+            if (!triggers.TryGetValue(dmx.Universe + 1, out var registered))
+                return;
+            list = [.. registered];
+        }
+
+        using var owner = MemoryPool<byte>.Shared.Rent(512);
+        owner.Memory.Span[..512].Clear();
+        dmx.DmxData.AsSpan(0, Math.Min(512, dmx.DmxData.Length)).CopyTo(owner.Memory.Span);
+        try
+        {
+            // Awaited here so each trigger sees the frames in order
+            TriggerChecker.CheckTriggers(new RawDmxData { PortType = PortType, UniverseId = dmx.Universe + 1, Sequence = dmx.Sequence, DataOwner = owner }, list)
+                .GetAwaiter().GetResult();
+        }
+        catch (Exception ex)
+        {
+            log.LogWarning(ex, "Art-Net input trigger on universe {UniverseId} failed", dmx.Universe + 1);
         }
     }
 
@@ -222,6 +296,7 @@ public class ArtNetStream : BaseStream, IDmxCommunicationSync, IDmxRecorder
     public virtual void Dispose()
     {
         StopRecord();
+        CloseListener();
         sendSocket.Dispose();
     }
 }
