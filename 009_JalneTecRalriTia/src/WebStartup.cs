@@ -1,3 +1,4 @@
+using JalneTec.RalriTia.BusinessObject;
 using System.Reactive.Concurrency;
 using JalneTec.RalriTia.BusinessObject.Interfaces;
 using JalneTec.RalriTia.DataAccess;
@@ -7,6 +8,7 @@ using JalneTec.RalriTia.Services;
 using JalneTec.WelvaLio;
 using JalneTec.WelvaLio.Contract;
 using Destructurama;
+using Microsoft.AspNetCore.Authentication;
 using Serilog;
 using Serilog.Events;
 
@@ -42,7 +44,11 @@ public class WebStartup
 
     public static void ConfigureServices(IServiceCollection services)
     {
-        services.AddControllers(options => options.Filters.Add<HttpResponseExceptionFilter>());
+        services.AddControllers(options => { options.Filters.Add<HttpResponseExceptionFilter>(); options.Filters.Add<AuditInfoFilter>(); })
+            .AddApplicationPart(typeof(WebStartup).Assembly);
+        services.AddAuthentication(TokenAuthenticationHandler.SchemeName)
+            .AddScheme<AuthenticationSchemeOptions, TokenAuthenticationHandler>(TokenAuthenticationHandler.SchemeName, null);
+        services.AddAuthorization();
         services.AddSingleton<IOutputManager, OutputManager>();
         services.AddSingleton<IConfigManager, ConfigManager>();
         services.AddSingleton<IIoManager, LinuxIoManager>();
@@ -55,6 +61,8 @@ public class WebStartup
         services.AddSingleton<OscServer>();
         services.AddSignalR();
         services.AddHostedService<MetronomeBroadcaster>();
+        services.AddSingleton<SymetrixManager>();
+        services.AddSingleton<QSysManager>();
         AddStorage(services);
     }
 
@@ -118,8 +126,19 @@ public class WebStartup
     public static void Configure(WebApplication app)
     {
         app.UseSerilogRequestLogging();
+        // URL triggers are open: they answer before authentication
+        app.UseMiddleware<DynamicUrlTriggerMiddleware>();
+        app.UseAuthentication();
+        app.UseAuthorization();
+        app.MapHub<ConnectionHub>("/hub");
         app.MapControllers();
         ConfigManager.Start(app.Services);
+        // The external DSP the host config selects connects from the start
+        var externalControlType = app.Services.GetRequiredService<IConfigManager>().CurrentHostConfig.ExternalControlType;
+        if (externalControlType == ExternalControlTypes.Symetrix)
+            app.Services.GetRequiredService<SymetrixManager>();
+        if (externalControlType == ExternalControlTypes.QSys)
+            app.Services.GetRequiredService<QSysManager>();
         StartProtocols(app);
     }
 
