@@ -7,6 +7,7 @@ using JalneTec.RalriTia.BusinessObject;
 using JalneTec.RalriTia.BusinessObject.Interfaces;
 using JalneTec.RalriTia.Common;
 using JalneTec.RalriTia.Converters;
+using JalneTec.RalriTia.Interfaces;
 using JalneTec.RalriTia.Services;
 using JalneTec.WelvaLio.Contract;
 using JalneTec.WelvaLio.StreamIO;
@@ -29,6 +30,7 @@ public partial class ConfigManager : IConfigManager
     private readonly IOutputManager outputManager;
     private readonly string dataFolder;
     private readonly string? licenseServerUrl;
+    private readonly IServiceProvider services;
     private readonly List<ConfigIssue> configIssues = new();
     private readonly Subject<bool> configUpdated = new();
     private readonly BehaviorSubject<bool> licenseNagRequested = new(false);
@@ -42,8 +44,9 @@ public partial class ConfigManager : IConfigManager
     private LicenseSignaturePayload? license;
     private int startupCount;
 
-    public ConfigManager(ILogger<ConfigManager> logger, ILoggerFactory loggerFactory, IOutputManager outputManager, IConfiguration configuration)
+    public ConfigManager(ILogger<ConfigManager> logger, ILoggerFactory loggerFactory, IOutputManager outputManager, IConfiguration configuration, IServiceProvider services)
     {
+        this.services = services;
         log = logger;
         this.loggerFactory = loggerFactory;
         this.outputManager = outputManager;
@@ -179,7 +182,17 @@ public partial class ConfigManager : IConfigManager
         outputManager.SetOutput(new ArtNetStream(loggerFactory) { DefaultSendPriority = (byte)CurrentOutputConfig.SendPriority });
     }
 
-    public Task<AuthenticationStatuses> ConnectToRemoteServer() => throw new NotImplementedException();
+    /// <summary>
+    /// Connects to the configured server and waits up to 10 s for its answer; Unknown when none came.
+    /// The transport is resolved here as its client needs this ConfigManager.
+    /// </summary>
+    public async Task<AuthenticationStatuses> ConnectToRemoteServer()
+    {
+        var transport = services.GetRequiredService<IRemoteClientTransport>();
+        await transport.Connect(CurrentHostConfig.RemoteControlServer!);
+        await Task.Run(() => transport.WaitForAuthentication(TimeSpan.FromSeconds(10)));
+        return transport.AuthenticationStatus;
+    }
 
     public string GetCurrentVersion(bool includeReleaseDate, CultureInfo cultureInfo = null!)
     {

@@ -1,5 +1,6 @@
 using JalneTec.RalriTia.BusinessObject.Interfaces;
 using JalneTec.RalriTia.Extensions;
+using JalneTec.RalriTia.Interfaces;
 using JalneTec.RalriTia.Services;
 using JalneTec.WelvaLio;
 using JalneTec.WelvaLio.Contract;
@@ -43,6 +44,11 @@ public class WebStartup
         services.AddSingleton<IOutputManager, OutputManager>();
         services.AddSingleton<IConfigManager, ConfigManager>();
         services.AddHostedService<NetworkChangeMonitorService>();
+        services.AddSingleton<RemoteClient>();
+        services.AddSingleton<IRemoteClientTransport, NettyRemoteClientTransport>();
+        services.AddSingleton<IServerOperationTransport, NettyServerOperationTransport>();
+        services.AddSingleton<RemoteServer>();
+        services.AddSingleton<IRemoteServerHost, NettyRemoteServerHost>();
     }
 
     public static void Configure(WebApplication app)
@@ -50,5 +56,17 @@ public class WebStartup
         app.UseSerilogRequestLogging();
         app.MapControllers();
         ConfigManager.Start(app.Services);
+        app.Lifetime.ApplicationStarted.Register(() => _ = StartRemoteLink(app.Services));
+    }
+
+    /// <summary>
+    /// A remote host connects to its server; any other host serves remote clients
+    /// </summary>
+    private static Task StartRemoteLink(IServiceProvider services)
+    {
+        var configManager = services.GetRequiredService<IConfigManager>();
+        return configManager.CurrentHostConfig.IsRemote
+            ? configManager.ConnectToRemoteServer()
+            : services.GetRequiredService<IRemoteServerHost>().StartServer();
     }
 }

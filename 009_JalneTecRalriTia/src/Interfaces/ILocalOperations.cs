@@ -1,5 +1,6 @@
 using JalneTec.RalriTia.BusinessObject;
 using JalneTec.RalriTia.BusinessObject.AuditModels;
+using JalneTec.RalriTia.DataAccess;
 
 namespace JalneTec.RalriTia.Interfaces;
 
@@ -13,4 +14,5 @@ public interface ILocalOperations
     Task<int?> AddAuditModel(AuditTypes type, IAuditModel auditModel);
     void SetAuditInfo(int? userId, AuditSources source, string clientIP);
     Task CheckDatabase();
+    AuditInfo? CurrentAuditInfo { get; }
 }
