@@ -2,6 +2,7 @@ using JalneTec.RalriTia.BusinessObject.Interfaces;
 using JalneTec.RalriTia.Extensions;
 using JalneTec.RalriTia.Interfaces;
 using JalneTec.RalriTia.Services;
+using JalneTec.RalriTia.Services.Generated;
 using JalneTec.WelvaLio;
 using JalneTec.WelvaLio.Contract;
 using Destructurama;
@@ -49,6 +50,9 @@ public class WebStartup
         services.AddSingleton<IServerOperationTransport, NettyServerOperationTransport>();
         services.AddSingleton<RemoteServer>();
         services.AddSingleton<IRemoteServerHost, NettyRemoteServerHost>();
+        services.AddSingleton<IServerOperations>(sp => sp.GetRequiredService<IConfigManager>().CurrentHostConfig.IsRemote
+            ? RemoteServerOperations.Create(sp.GetRequiredService<IServerOperationTransport>())
+            : sp.GetRequiredService<JalneTec.RalriTia.DataAccess.IDataManager>());
     }
 
     public static void Configure(WebApplication app)

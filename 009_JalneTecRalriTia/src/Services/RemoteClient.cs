@@ -157,8 +157,13 @@ public sealed class RemoteClient : IAsyncDisposable
         }
     }
 
+    /// <summary>
+    /// Both the container and the transport dispose it: only the first call closes the link
+    /// </summary>
     public async ValueTask DisposeAsync()
     {
+        if (cts.IsCancellationRequested)
+            return;
         cts.Cancel();
         if (channel != null)
             await channel.CloseAsync();

@@ -30,6 +30,7 @@ public sealed class RemoteServer : IAsyncDisposable
     private readonly ConcurrentDictionary<IChannel, bool> authenticatedClients = new();
     private IChannel? serverChannel;
     private IDisposable? stateSubscription;
+    private bool disposed;
 
     public RemoteServer(ILogger<RemoteServer> logger, IConfiguration configuration, IDataManager dataManager, IConfigManager configManager, IServiceProvider services)
     {
@@ -133,8 +134,14 @@ public sealed class RemoteServer : IAsyncDisposable
         }
     }
 
+    /// <summary>
+    /// Both the container and the host adapter dispose it: only the first call closes the link
+    /// </summary>
     public async ValueTask DisposeAsync()
     {
+        if (disposed)
+            return;
+        disposed = true;
         stateSubscription?.Dispose();
         if (serverChannel != null)
             await serverChannel.CloseAsync();

@@ -1,0 +1,113 @@
+using System.Net;
+using System.Net.Sockets;
+using JalneTec.RalriTia;
+using JalneTec.RalriTia.BusinessObject;
+using JalneTec.RalriTia.BusinessObject.Interfaces;
+using JalneTec.RalriTia.DataAccess;
+using JalneTec.RalriTia.Interfaces;
+using JalneTec.RalriTia.Services.Generated;
+using JalneTec.WelvaLio.Contract;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using MainDbContext = JalneTec.RalriTia.DataModel.MainDbContext;
+
+namespace JalneTec.Tests;
+
+/// <summary>
+/// Two copies of the program on 127.0.0.1 (own data folders and link port): one set up as remote to the other
+/// </summary>
+public class RemoteLinkTests : IAsyncLifetime
+{
+    private readonly string serverFolder = Path.Combine(Path.GetTempPath(), "RemoteLinkTests-" + Guid.NewGuid().ToString("n"));
+    private readonly string remoteFolder = Path.Combine(Path.GetTempPath(), "RemoteLinkTests-" + Guid.NewGuid().ToString("n"));
+    private readonly int linkPort = FreePort();
+    private WebApplication server = null!;
+    private IDataManager serverData = null!;
+
+    public async Task InitializeAsync()
+    {
+        server = Start(serverFolder);
+        var hostConfig = server.Services.GetRequiredService<IConfigManager>().CurrentHostConfig;
+        using (var db = new MainDbContext { DatabaseFolder = hostConfig.DatabaseFolder })
+            await new DatabaseMigrator(NullLoggerFactory.Instance, db).MigrateAsync(hostConfig);
+        await server.StartAsync();
+        serverData = server.Services.GetRequiredService<IDataManager>();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await server.DisposeAsync();
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(serverFolder, true);
+        Directory.Delete(remoteFolder, true);
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    private WebApplication Start(string folder) => WebStartup.Build([$"--DataFolder={folder}", "--urls=http://127.0.0.1:0", $"--RemoteControlPort={linkPort}"]);
+
+    private async Task<(WebApplication, IRemoteClientTransport)> StartRemote()
+    {
+        var remote = Start(remoteFolder);
+        var config = remote.Services.GetRequiredService<IConfigManager>();
+        config.CurrentHostConfig.RemoteControlServer = $"127.0.0.1:{linkPort}";
+        config.SaveHostConfig();
+        await remote.StartAsync();
+        var link = remote.Services.GetRequiredService<IRemoteClientTransport>();
+        await Until(() => link.AuthenticationStatus == AuthenticationStatuses.NotApproved);
+        return (remote, link);
+    }
+
+    private async Task SetApproval(bool approved)
+    {
+        var api = Assert.Single(await serverData.ListApis());
+        api.Approved = approved;
+        await serverData.SaveApi(api);
+    }
+
+    private static async Task Until(Func<bool> condition)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(15); !condition(); await Task.Delay(50))
+            Assert.True(DateTime.UtcNow < end, "timed out");
+    }
+
+    [Fact]
+    public async Task ApprovedRemoteSavesCueInServerDatabaseAndFollowsServerState()
+    {
+        var (remote, link) = await StartRemote();
+        await using var _ = remote;
+        await SetApproval(true);
+        await Until(() => link.AuthenticationStatus == AuthenticationStatuses.Authenticated);
+
+        var remoteOperations = remote.Services.GetRequiredService<IServerOperations>();
+        int cueId = (await remoteOperations.SaveCue(new Cue { Code = await remoteOperations.GetNextCueCode(), Name = "From remote", CueType = CueTypes.File })).Id;
+        Assert.Equal("From remote", (await serverData.GetCue(cueId)).Name);
+
+        var states = new List<CurrentServerState>();
+        using var subscription = link.ServerStateUpdated.Subscribe(states.Add);
+        await server.Services.GetRequiredService<IRemoteServerHost>().SendCurrentStateToConnectedClients();
+        await Until(() => states.Count > 0);
+    }
+
+    [Fact]
+    public async Task UnknownClientIsRefusedUntilApprovedAndFailsWhenRejected()
+    {
+        var (remote, link) = await StartRemote();
+        await using var _ = remote;
+        var remoteOperations = remote.Services.GetRequiredService<IServerOperations>();
+        await Assert.ThrowsAsync<ServerException>(() => remoteOperations.GetCueCount());
+
+        await SetApproval(false);
+        await Until(() => link.AuthenticationStatus == AuthenticationStatuses.Failed);
+        await Assert.ThrowsAsync<ServerException>(() => remoteOperations.GetCueCount());
+    }
+}
