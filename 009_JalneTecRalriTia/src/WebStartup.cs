@@ -66,11 +66,12 @@ public class WebStartup
     /// <summary>
     /// A remote host connects to its server; any other host serves remote clients
     /// </summary>
-    private static Task StartRemoteLink(IServiceProvider services)
+    private static async Task StartRemoteLink(IServiceProvider services)
     {
         var configManager = services.GetRequiredService<IConfigManager>();
-        return configManager.CurrentHostConfig.IsRemote
-            ? configManager.ConnectToRemoteServer()
-            : services.GetRequiredService<IRemoteServerHost>().StartServer();
+        if (configManager.CurrentHostConfig.IsRemote)
+            await configManager.ConnectToRemoteServer();
+        else
+            await services.GetRequiredService<IRemoteServerHost>().StartServer();
     }
 }

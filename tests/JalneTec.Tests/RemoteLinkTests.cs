@@ -11,6 +11,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
+using UsefulDotNet.Unit;
 using MainDbContext = JalneTec.RalriTia.DataModel.MainDbContext;
 
 namespace JalneTec.Tests;
@@ -89,8 +90,10 @@ public class RemoteLinkTests : IAsyncLifetime
         await Until(() => link.AuthenticationStatus == AuthenticationStatuses.Authenticated);
 
         var remoteOperations = remote.Services.GetRequiredService<IServerOperations>();
-        int cueId = (await remoteOperations.SaveCue(new Cue { Code = await remoteOperations.GetNextCueCode(), Name = "From remote", CueType = CueTypes.File })).Id;
+        var cue = new Cue { Code = await remoteOperations.GetNextCueCode(), Name = "From remote", CueType = CueTypes.File, FileDurationMS = Milliseconds.FromMS(1500) };
+        int cueId = (await remoteOperations.SaveCue(cue)).Id;
         Assert.Equal("From remote", (await serverData.GetCue(cueId)).Name);
+        Assert.Equal(1500.0, (double)(await remoteOperations.GetCue(cueId)).FileDurationMS);
 
         var states = new List<CurrentServerState>();
         using var subscription = link.ServerStateUpdated.Subscribe(states.Add);

@@ -1,5 +1,6 @@
 using DotNetty.Codecs;
 using DotNetty.Transport.Channels;
+using JalneTec.RalriTia.Services.Generated;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -18,7 +19,7 @@ internal sealed class RemoteChannelHandler(Func<IChannel, JObject, Task> receive
     }
 
     public static Task Send(IChannel channel, string type, Guid id, object? data)
-        => channel.WriteAndFlushAsync(JsonConvert.SerializeObject(new { Type = type, Id = id, Data = data }));
+        => channel.WriteAndFlushAsync(JObject.FromObject(new { Type = type, Id = id, Data = data }, RemotingArg.Serializer).ToString(Formatting.None));
 
     protected override void ChannelRead0(IChannelHandlerContext ctx, string msg)
     {

@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace JalneTec.RalriTia.Services.Generated;
@@ -7,13 +8,15 @@ namespace JalneTec.RalriTia.Services.Generated;
 /// </summary>
 public static class RemotingArg
 {
+    public static readonly JsonSerializer Serializer = JsonSerializer.Create(new() { Converters = { new MillisecondsJsonConverter() } });
+
     public static T? Arg<T>(object? value) => Arg(value, typeof(T)) is T t ? t : default;
 
     public static object? Arg(object? value, Type type) => value switch
     {
         null => null,
-        JToken token => token.ToObject(type),
+        JToken token => token.ToObject(type, Serializer),
         _ when type.IsInstanceOfType(value) => value,
-        _ => JToken.FromObject(value).ToObject(type),
+        _ => JToken.FromObject(value, Serializer).ToObject(type, Serializer),
     };
 }
