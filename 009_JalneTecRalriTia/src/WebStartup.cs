@@ -1,4 +1,5 @@
 using JalneTec.RalriTia.BusinessObject.Interfaces;
+using JalneTec.RalriTia.DataAccess;
 using JalneTec.RalriTia.Extensions;
 using JalneTec.RalriTia.Interfaces;
 using JalneTec.RalriTia.Services;
@@ -44,15 +45,29 @@ public class WebStartup
         services.AddControllers(options => options.Filters.Add<HttpResponseExceptionFilter>());
         services.AddSingleton<IOutputManager, OutputManager>();
         services.AddSingleton<IConfigManager, ConfigManager>();
+        services.AddSingleton<IIoManager, LinuxIoManager>();
         services.AddHostedService<NetworkChangeMonitorService>();
         services.AddSingleton<RemoteClient>();
         services.AddSingleton<IRemoteClientTransport, NettyRemoteClientTransport>();
         services.AddSingleton<IServerOperationTransport, NettyServerOperationTransport>();
         services.AddSingleton<RemoteServer>();
         services.AddSingleton<IRemoteServerHost, NettyRemoteServerHost>();
+        services.AddSingleton<MqttManager>();
+        services.AddSingleton<IMqttManager>(provider => provider.GetRequiredService<MqttManager>());
+        services.AddSingleton<IMetronomeManager, MetronomeManager>();
+        services.AddSingleton<UdpSender>();
+        services.AddSingleton<IExtConnManager, ExtConnManager>();
+        services.AddSingleton<OscServer>();
+        services.AddSignalR();
+        services.AddHostedService<MetronomeBroadcaster>();
+        services.AddSingleton<LocalServerOperations>();
         services.AddSingleton<IServerOperations>(sp => sp.GetRequiredService<IConfigManager>().CurrentHostConfig.IsRemote
             ? RemoteServerOperations.Create(sp.GetRequiredService<IServerOperationTransport>())
-            : sp.GetRequiredService<JalneTec.RalriTia.DataAccess.IDataManager>());
+            : sp.GetRequiredService<LocalServerOperations>());
+        services.AddSingleton<IDataManager>(sp => sp.GetRequiredService<LocalServerOperations>());
+        services.AddSingleton<IFixtureManager, FixtureManager>();
+        services.AddSingleton<IMessageServer, MessageServer>();
+        services.AddSingleton<IControlSurfaceManager, ControlSurfaceManager>();
     }
 
     public static void Configure(WebApplication app)
@@ -60,7 +75,22 @@ public class WebStartup
         app.UseSerilogRequestLogging();
         app.MapControllers();
         ConfigManager.Start(app.Services);
+        StartProtocols(app);
         app.Lifetime.ApplicationStarted.Register(() => _ = StartRemoteLink(app.Services));
+    }
+
+    /// <summary>
+    /// MQTT (the broker from the settings Mqtt:Server, Port, Username and Password; localhost:1883
+    /// by default) and the metronome run from the start
+    /// </summary>
+    public static void StartProtocols(WebApplication app)
+    {
+        var mqttManager = app.Services.GetRequiredService<MqttManager>();
+        var mqtt = app.Configuration.GetSection("Mqtt");
+        _ = mqttManager.Connect(mqtt["Username"]!, mqtt["Password"]!, mqtt["Server"] ?? "localhost", mqtt.GetValue<int?>("Port"))
+            .ContinueWith(t => app.Logger.LogWarning(t.Exception, "MQTT broker not reached"), TaskContinuationOptions.OnlyOnFaulted);
+        app.Services.GetRequiredService<IOutputManager>().MqttSender = mqttManager;
+        app.Services.GetRequiredService<IMetronomeManager>();
     }
 
     /// <summary>

@@ -138,6 +138,7 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
 		await modifierSender.WaitAsync(CancellationToken.None);
 		await playerStatusSender.WaitAsync(CancellationToken.None);
 		await recorderStatusSender.WaitAsync(CancellationToken.None);
+		await fixtureControlStatusSender.WaitAsync(CancellationToken.None);
 		if (externalDisplayUpdater != null)
 		{
 			await externalDisplayUpdater.WaitAsync(CancellationToken.None);
@@ -568,7 +569,7 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
 			ChannelEnd = channelEnd
 		};
 		await SaveCue(newCue);
-		await SaveCueContent(newCue, tempFilename, true);
+		await SaveCueContentAfterAnalysis(tempFilename, newCue, true);
 		// The temp file is removed only on success; if an earlier step throws, it is left in
 		// place.
 		File.Delete(tempFilename);
