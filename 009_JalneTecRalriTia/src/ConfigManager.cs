@@ -44,7 +44,7 @@ public partial class ConfigManager : IConfigManager
     private LicenseSignaturePayload? license;
     private int startupCount;
 
-    public ConfigManager(ILogger<ConfigManager> logger, ILoggerFactory loggerFactory, IOutputManager outputManager, IConfiguration configuration, IServiceProvider services)
+    public ConfigManager(ILogger<ConfigManager> logger, ILoggerFactory loggerFactory, IOutputManager outputManager, IConfiguration configuration, IServiceProvider services = null!)
     {
         this.services = services;
         log = logger;

@@ -58,10 +58,9 @@ public class RemoteLinkTests : IAsyncLifetime
 
     private async Task<(WebApplication, IRemoteClientTransport)> StartRemote()
     {
+        Directory.CreateDirectory(Path.Combine(remoteFolder, "config"));
+        File.WriteAllText(Path.Combine(remoteFolder, "config", "host-config.json"), $"{{\"InstanceId\":\"{Guid.NewGuid():n}\",\"RemoteControlServer\":\"127.0.0.1:{linkPort}\"}}");
         var remote = Start(remoteFolder);
-        var config = remote.Services.GetRequiredService<IConfigManager>();
-        config.CurrentHostConfig.RemoteControlServer = $"127.0.0.1:{linkPort}";
-        config.SaveHostConfig();
         await remote.StartAsync();
         var link = remote.Services.GetRequiredService<IRemoteClientTransport>();
         await Until(() => link.AuthenticationStatus == AuthenticationStatuses.NotApproved);
