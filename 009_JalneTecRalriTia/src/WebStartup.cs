@@ -7,6 +7,7 @@ using JalneTec.RalriTia.Services.Generated;
 using JalneTec.WelvaLio;
 using JalneTec.WelvaLio.Contract;
 using Destructurama;
+using Microsoft.AspNetCore.Authentication;
 using Serilog;
 using Serilog.Events;
 
@@ -42,7 +43,11 @@ public class WebStartup
 
     public static void ConfigureServices(IServiceCollection services)
     {
-        services.AddControllers(options => options.Filters.Add<HttpResponseExceptionFilter>());
+        services.AddControllers(options => { options.Filters.Add<HttpResponseExceptionFilter>(); options.Filters.Add<AuditInfoFilter>(); })
+            .AddApplicationPart(typeof(WebStartup).Assembly);
+        services.AddAuthentication(TokenAuthenticationHandler.SchemeName)
+            .AddScheme<AuthenticationSchemeOptions, TokenAuthenticationHandler>(TokenAuthenticationHandler.SchemeName, null);
+        services.AddAuthorization();
         services.AddSingleton<IOutputManager, OutputManager>();
         services.AddSingleton<IConfigManager, ConfigManager>();
         services.AddSingleton<IIoManager, LinuxIoManager>();
@@ -73,6 +78,11 @@ public class WebStartup
     public static void Configure(WebApplication app)
     {
         app.UseSerilogRequestLogging();
+        // URL triggers are open: they answer before authentication
+        app.UseMiddleware<DynamicUrlTriggerMiddleware>();
+        app.UseAuthentication();
+        app.UseAuthorization();
+        app.MapHub<ConnectionHub>("/hub");
         app.MapControllers();
         ConfigManager.Start(app.Services);
         StartProtocols(app);
