@@ -94,10 +94,9 @@ public class RemoteLinkTests : IAsyncLifetime
         Assert.Equal("From remote", (await serverData.GetCue(cueId)).Name);
         Assert.Equal(1500.0, (double)(await remoteOperations.GetCue(cueId)).FileDurationMS);
 
-        var states = new List<CurrentServerState>();
-        using var subscription = link.ServerStateUpdated.Subscribe(states.Add);
-        await server.Services.GetRequiredService<IRemoteServerHost>().SendCurrentStateToConnectedClients();
-        await Until(() => states.Count > 0);
+        var remoteStorage = remote.Services.GetRequiredService<IStorageManager>();
+        server.Services.GetRequiredService<IStorageManager>().MasterDimmer = 0.25;
+        await Until(() => remoteStorage.MasterDimmer == 0.25);
     }
 
     [Fact]
