@@ -1,3 +1,4 @@
+using JalneTec.RalriTia.BusinessObject;
 using JalneTec.RalriTia.BusinessObject.Interfaces;
 using JalneTec.RalriTia.DataAccess;
 using JalneTec.RalriTia.Extensions;
@@ -73,6 +74,8 @@ public class WebStartup
         services.AddSingleton<IFixtureManager, FixtureManager>();
         services.AddSingleton<IMessageServer, MessageServer>();
         services.AddSingleton<IControlSurfaceManager, ControlSurfaceManager>();
+        services.AddSingleton<SymetrixManager>();
+        services.AddSingleton<QSysManager>();
     }
 
     public static void Configure(WebApplication app)
@@ -85,6 +88,12 @@ public class WebStartup
         app.MapHub<ConnectionHub>("/hub");
         app.MapControllers();
         ConfigManager.Start(app.Services);
+        // The external DSP the host config selects connects from the start
+        var externalControlType = app.Services.GetRequiredService<IConfigManager>().CurrentHostConfig.ExternalControlType;
+        if (externalControlType == ExternalControlTypes.Symetrix)
+            app.Services.GetRequiredService<SymetrixManager>();
+        if (externalControlType == ExternalControlTypes.QSys)
+            app.Services.GetRequiredService<QSysManager>();
         StartProtocols(app);
         app.Lifetime.ApplicationStarted.Register(() => _ = StartRemoteLink(app.Services));
     }
