@@ -5,6 +5,7 @@ using JalneTec.RalriTia.DataAccess;
 using JalneTec.RalriTia.Extensions;
 using JalneTec.RalriTia.Interfaces;
 using JalneTec.RalriTia.Services;
+using JalneTec.RalriTia.Services.Generated;
 using JalneTec.WelvaLio;
 using JalneTec.WelvaLio.Contract;
 using Destructurama;
@@ -53,6 +54,11 @@ public class WebStartup
         services.AddSingleton<IConfigManager, ConfigManager>();
         services.AddSingleton<IIoManager, LinuxIoManager>();
         services.AddHostedService<NetworkChangeMonitorService>();
+        services.AddSingleton<RemoteClient>();
+        services.AddSingleton<IRemoteClientTransport, NettyRemoteClientTransport>();
+        services.AddSingleton<IServerOperationTransport, NettyServerOperationTransport>();
+        services.AddSingleton<RemoteServer>();
+        services.AddSingleton<IRemoteServerHost, NettyRemoteServerHost>();
         services.AddSingleton<MqttManager>();
         services.AddSingleton<IMqttManager>(provider => provider.GetRequiredService<MqttManager>());
         services.AddSingleton<IMetronomeManager, MetronomeManager>();
@@ -78,7 +84,9 @@ public class WebStartup
         services.AddSingleton<PortOperationManager>();
         services.AddSingleton<IScheduler>(TaskPoolScheduler.Default);
         services.AddSingleton<LocalServerOperations>();
-        services.AddSingleton<IServerOperations>(sp => sp.GetRequiredService<LocalServerOperations>());
+        services.AddSingleton<IServerOperations>(sp => sp.GetRequiredService<IConfigManager>().CurrentHostConfig.IsRemote
+            ? RemoteServerOperations.Create(sp.GetRequiredService<IServerOperationTransport>())
+            : sp.GetRequiredService<LocalServerOperations>());
         services.AddSingleton<IDataManager>(sp => sp.GetRequiredService<LocalServerOperations>());
         services.AddSingleton<IFixtureManager, FixtureManager>();
         services.AddSingleton<IMessageServer, MessageServer>();
@@ -140,6 +148,7 @@ public class WebStartup
         if (externalControlType == ExternalControlTypes.QSys)
             app.Services.GetRequiredService<QSysManager>();
         StartProtocols(app);
+        app.Lifetime.ApplicationStarted.Register(() => _ = StartRemoteLink(app.Services));
     }
 
     /// <summary>
@@ -154,5 +163,17 @@ public class WebStartup
             .ContinueWith(t => app.Logger.LogWarning(t.Exception, "MQTT broker not reached"), TaskContinuationOptions.OnlyOnFaulted);
         app.Services.GetRequiredService<IOutputManager>().MqttSender = mqttManager;
         app.Services.GetRequiredService<IMetronomeManager>();
+    }
+
+    /// <summary>
+    /// A remote host connects to its server; any other host serves remote clients
+    /// </summary>
+    private static async Task StartRemoteLink(IServiceProvider services)
+    {
+        var configManager = services.GetRequiredService<IConfigManager>();
+        if (configManager.CurrentHostConfig.IsRemote)
+            await configManager.ConnectToRemoteServer();
+        else
+            await services.GetRequiredService<IRemoteServerHost>().StartServer();
     }
 }
