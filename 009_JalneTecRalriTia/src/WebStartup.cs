@@ -94,6 +94,8 @@ public class WebStartup
         services.AddSingleton<IRecordManager, RecordManager>();
         services.AddSingleton<ILocalOperations, LocalOperations>();
         services.AddSingleton<IBackupManager, BackupManager>();
+        services.AddSingleton<StorageManager>();
+        services.AddSingleton<IStorageManager>(sp => sp.GetRequiredService<StorageManager>());
     }
 
     /// <summary>
@@ -141,6 +143,7 @@ public class WebStartup
         app.MapHub<ConnectionHub>("/hub");
         app.MapControllers();
         ConfigManager.Start(app.Services);
+        StartStorage(app);
         // The external DSP the host config selects connects from the start
         var externalControlType = app.Services.GetRequiredService<IConfigManager>().CurrentHostConfig.ExternalControlType;
         if (externalControlType == ExternalControlTypes.Symetrix)
@@ -153,7 +156,7 @@ public class WebStartup
 
     /// <summary>
     /// MQTT (the broker from the settings Mqtt:Server, Port, Username and Password; localhost:1883
-    /// by default) and the metronome run from the start
+    /// by default), the metronome and OSC (on the host config's port) run from the start
     /// </summary>
     public static void StartProtocols(WebApplication app)
     {
@@ -163,6 +166,7 @@ public class WebStartup
             .ContinueWith(t => app.Logger.LogWarning(t.Exception, "MQTT broker not reached"), TaskContinuationOptions.OnlyOnFaulted);
         app.Services.GetRequiredService<IOutputManager>().MqttSender = mqttManager;
         app.Services.GetRequiredService<IMetronomeManager>();
+        app.Services.GetRequiredService<OscServer>().Start(app.Services.GetRequiredService<IConfigManager>().CurrentHostConfig.OscPort);
     }
 
     /// <summary>
