@@ -112,25 +112,29 @@ public class WebStartup
         }
 
         var storageManager = app.Services.GetRequiredService<StorageManager>();
-        Task.Run(async () =>
-        {
-            await storageManager.CheckDatabase();
-            storageManager.UpdateAudioManager();
-            var fixtureState = await storageManager.InitializeServer();
-            if (fixtureState != null)
-            {
-                await storageManager.FadeToState(Milliseconds.Zero, fixtureState);
-            }
-
-            await storageManager.InitializeCache();
-            await storageManager.InitializeScheduler();
-        }).GetAwaiter().GetResult();
+        Task.Run(storageManager.CheckDatabase).GetAwaiter().GetResult();
+        storageManager.UpdateAudioManager();
+        // A remote host reads its show data from the server: StartRemoteLink loads it once approved
+        if (!app.Services.GetRequiredService<IConfigManager>().CurrentHostConfig.IsRemote)
+            Task.Run(() => LoadShow(storageManager)).GetAwaiter().GetResult();
 
         app.Lifetime.ApplicationStopping.Register(() => Task.Run(async () =>
         {
             await storageManager.Shutdown();
             await storageManager.DisposeAsync();
         }).GetAwaiter().GetResult());
+    }
+
+    private static async Task LoadShow(StorageManager storageManager)
+    {
+        var fixtureState = await storageManager.InitializeServer();
+        if (fixtureState != null)
+        {
+            await storageManager.FadeToState(Milliseconds.Zero, fixtureState);
+        }
+
+        await storageManager.InitializeCache();
+        await storageManager.InitializeScheduler();
     }
 
     public static void Configure(WebApplication app)
@@ -170,13 +174,22 @@ public class WebStartup
     }
 
     /// <summary>
-    /// A remote host connects to its server; any other host serves remote clients
+    /// A remote host connects to its server and, once approved, loads its show data from it; any
+    /// other host serves remote clients
     /// </summary>
     private static async Task StartRemoteLink(IServiceProvider services)
     {
         var configManager = services.GetRequiredService<IConfigManager>();
         if (configManager.CurrentHostConfig.IsRemote)
+        {
             await configManager.ConnectToRemoteServer();
+            var link = services.GetRequiredService<IRemoteClientTransport>();
+            var stopping = services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping;
+            while (link.AuthenticationStatus != AuthenticationStatuses.Authenticated && !stopping.IsCancellationRequested)
+                await Task.Delay(500);
+            if (!stopping.IsCancellationRequested)
+                await LoadShow(services.GetRequiredService<StorageManager>());
+        }
         else
             await services.GetRequiredService<IRemoteServerHost>().StartServer();
     }
