@@ -20,11 +20,12 @@ namespace JalneTec.RalriTia;
 /// </summary>
 public class WebStartup
 {
-    public static WebApplication Build(string[] args)
+    public static WebApplication Build(string[] args, Action<IServiceCollection>? configureServices = null)
     {
         var builder = WebApplication.CreateBuilder(args);
         builder.Host.UseSerilog((context, configuration) => ConfigureLogging(configuration));
         ConfigureServices(builder.Services);
+        configureServices?.Invoke(builder.Services);
 
         var app = builder.Build();
         Configure(app);

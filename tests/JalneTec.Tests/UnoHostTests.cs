@@ -19,18 +19,13 @@ namespace JalneTec.Tests;
 /// </summary>
 public class UnoHostTests : IAsyncLifetime
 {
-    private const string Pending = "needs StorageManager registered by the program's host";
     private readonly string dataFolder = Path.Combine(Path.GetTempPath(), "UnoHostTests-" + Guid.NewGuid().ToString("n"));
     private WebApplication app = null!;
     private PanelNavigator navigator = null!;
 
     public Task InitializeAsync()
     {
-        var builder = WebApplication.CreateBuilder([$"--DataFolder={dataFolder}"]);
-        WebStartup.ConfigureServices(builder.Services);
-        builder.Services.AddFrontPanel();
-        app = builder.Build();
-        WebStartup.Configure(app);
+        app = WebStartup.Build([$"--DataFolder={dataFolder}"], services => services.AddFrontPanel());
         app.UseFrontPanel();
         navigator = (PanelNavigator)app.Services.GetRequiredService<IMyNavigator>();
         return Task.CompletedTask;
@@ -61,7 +56,7 @@ public class UnoHostTests : IAsyncLifetime
         return (SettingsViewModel)navigator.CurrentPage!;
     }
 
-    [Fact(Skip = Pending)]
+    [Fact]
     public async Task EditedSettingReachesTheHostConfigFile()
     {
         await LogOn(UserPermissions.ChangeSystemSettings);
@@ -75,7 +70,7 @@ public class UnoHostTests : IAsyncLifetime
         Assert.Contains("Stage Left", File.ReadAllText(app.Services.GetRequiredService<IConfigManager>().HostConfigFilename));
     }
 
-    [Fact(Skip = Pending)]
+    [Fact]
     public async Task SectionsFollowTheUsersPermissionsAndTheLicence()
     {
         static string?[] Headers(SettingsViewModel vm) => [.. vm.SettingItems.Where(i => i.IsHeader).Select(i => i.Title)];
@@ -88,7 +83,7 @@ public class UnoHostTests : IAsyncLifetime
         Assert.Contains(settings.SettingItems, i => i.Title == "Change current user's pin");
     }
 
-    [Fact(Skip = Pending)]
+    [Fact]
     public async Task CuePlayerLoopAndLiveDimmerReachStorage()
     {
         var cuePlayer = app.Services.GetRequiredService<CuePlayerViewModel>();
@@ -104,7 +99,7 @@ public class UnoHostTests : IAsyncLifetime
         Assert.Equal(0.4, storage.MasterDimmer, 3);
     }
 
-    [Fact(Skip = Pending)]
+    [Fact]
     public async Task BusyOverlayShowsStatusAndConfigIssuesGoBackOnALongPress()
     {
         var knob = (MenuFocusManager)app.Services.GetRequiredService<IMenuFocusManager>();

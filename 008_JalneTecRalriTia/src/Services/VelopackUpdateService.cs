@@ -1,13 +1,14 @@
 using JalneTec.RalriTia.BusinessObject;
 using JalneTec.RalriTia.BusinessObject.Interfaces;
 using Velopack;
+using Velopack.Locators;
 using Velopack.Sources;
 
 namespace JalneTec.RalriTia.Services;
 
 /// <summary>
 /// Updates an app installed by Velopack from the release feed; a copy not installed by Velopack
-/// (as here) reports IsInstalled false and offers no releases.
+/// (no VelopackApp has set the locator, as here) reports IsInstalled false and offers no releases.
 /// </summary>
 public class VelopackUpdateService(ILogger<VelopackUpdateService> logger) : IVelopackUpdateService
 {
@@ -19,7 +20,7 @@ public class VelopackUpdateService(ILogger<VelopackUpdateService> logger) : IVel
 
     public bool IsSupportedPlatform => OperatingSystem.IsWindows() || OperatingSystem.IsMacOS() || OperatingSystem.IsLinux();
 
-    public bool IsInstalled => IsSupportedPlatform && GetManager(null).IsInstalled;
+    public bool IsInstalled => IsSupportedPlatform && VelopackLocator.IsCurrentSet && GetManager(null).IsInstalled;
 
     public string CurrentVersion => IsInstalled ? GetManager(null).CurrentVersion?.ToString() ?? string.Empty : string.Empty;
 
