@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.Input;
 using JalneTec.RalriTia;
 using JalneTec.RalriTia.BusinessObject;
 using JalneTec.RalriTia.BusinessObject.Interfaces;
+using JalneTec.RalriTia.BusinessObject.Plugin.ExtCtrl;
 using JalneTec.RalriTia.Interfaces;
 using JalneTec.RalriTia.Models;
 using JalneTec.RalriTia.Services;
@@ -10,6 +11,7 @@ using JalneTec.RalriTia.UnoHost;
 using JalneTec.RalriTia.ViewModels;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.UI.Xaml;
 
 namespace JalneTec.Tests;
 
@@ -17,6 +19,8 @@ namespace JalneTec.Tests;
 /// The front panel joined to the program's host (the example: AddFrontPanel, then UseFrontPanel on
 /// the built host) and driven as its knob and taps would, each test on its own data folder.
 /// </summary>
+// App.Host is one for the process, and the Symetrix manager's port is fixed: these tests run one at a time, with ExtCtrlTests
+[Collection("Test collection for JalneTec.Tests.ExtCtrlTests")]
 public class UnoHostTests : IAsyncLifetime
 {
     private readonly string dataFolder = Path.Combine(Path.GetTempPath(), "UnoHostTests-" + Guid.NewGuid().ToString("n"));
@@ -25,10 +29,30 @@ public class UnoHostTests : IAsyncLifetime
 
     public Task InitializeAsync()
     {
+        Start();
+        return Task.CompletedTask;
+    }
+
+    private void Start()
+    {
         app = WebStartup.Build([$"--DataFolder={dataFolder}"], services => services.AddFrontPanel());
         app.UseFrontPanel();
         navigator = (PanelNavigator)app.Services.GetRequiredService<IMyNavigator>();
-        return Task.CompletedTask;
+    }
+
+    private async Task Restart(string? hostConfig = null)
+    {
+        await app.DisposeAsync();
+        if (hostConfig != null)
+            File.WriteAllText(Path.Combine(dataFolder, "config", "host-config.json"), hostConfig);
+        Start();
+    }
+
+    private static async Task WaitForAsync(Func<bool> condition)
+    {
+        for (int i = 0; i < 200 && !condition(); i++)
+            await Task.Delay(50);
+        Assert.True(condition());
     }
 
     public async Task DisposeAsync()
@@ -67,7 +91,8 @@ public class UnoHostTests : IAsyncLifetime
         await nickname.TapAsync();
 
         Assert.Equal("Stage Left", nickname.ValueText);
-        Assert.Contains("Stage Left", File.ReadAllText(app.Services.GetRequiredService<IConfigManager>().HostConfigFilename));
+        await Restart();
+        Assert.Equal("Stage Left", app.Services.GetRequiredService<IConfigManager>().CurrentHostConfig.DeviceNickname);
     }
 
     [Fact]
@@ -118,5 +143,57 @@ public class UnoHostTests : IAsyncLifetime
         Assert.Contains(((ConfigIssueViewModel)navigator.CurrentPage!).ConfigIssues, i => i.Title == "Panel issue");
         await knob.PressAsync(true);
         Assert.Same(busy, navigator.CurrentPage);
+    }
+
+    [Fact]
+    public async Task ReleasesComeFromTheSnapStoreAndAConfirmedUpdateIsRequested()
+    {
+        using var hosts = new StandInHosts();
+        await hosts.StartAsync("dotnet", [StandInHosts.StandIns, "balena", "--port", hosts.Port.ToString()], "ready");
+        Environment.SetEnvironmentVariable("SNAPCRAFT_INFO_URL", $"http://127.0.0.1:{hosts.Port}/v2/snaps/info/ralritia");
+        try
+        {
+            var asked = new List<string>();
+            navigator.Dialogs = (route, data) => { asked.Add(route); return route == "ConfirmYesNo" ? true : null; };
+            await navigator.NavigateViewModelAsync<UpdateViewModel>(this);
+            var update = (UpdateViewModel)navigator.CurrentPage!;
+            await WaitForAsync(() => update.ReleaseItems != null);
+            Assert.Contains(update.ReleaseItems, r => r.Version == "1.5.0" && r.Channel == "candidate");
+
+            var knob = (MenuFocusManager)app.Services.GetRequiredService<IMenuFocusManager>();
+            knob.FocusedItem = new FrameworkElement { DataContext = update.ReleaseItems.First(r => !r.IsCurrent) };
+            await knob.PressAsync(false);
+            Assert.Equal(["ConfirmYesNo", "Dialog"], asked);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("SNAPCRAFT_INFO_URL", null);
+        }
+    }
+
+    [Fact]
+    public async Task ExternalDspPageSwitchesPagesTapsButtonsAndTurnsTheFaderOnTheSymetrix()
+    {
+        using var hosts = new StandInHosts();
+        await hosts.StartAsync("dotnet", [StandInHosts.StandIns, "symetrix"], "ready");
+        await Restart("""{ "ExternalControlType": "Symetrix", "SymetrixServer": "127.0.0.1" }""");
+        var dsp = app.Services.GetRequiredService<SymetrixManager>();
+        await app.Services.GetRequiredService<IStorageManager>().SavePluginSettings("SYMETRIX", new Settings { Pages = [
+            new Page { Code = "P1", Title = "Power", Sections = [new Section { Controls = [new Control { ControlId = "2", ControlType = ControlTypes.LightningStrike }] }] },
+            new Page { Code = "P2", Title = "Levels", Sections = [new Section { Controls = [new Control { ControlId = "1", ControlType = ControlTypes.Fader }] }] }] });
+
+        await navigator.NavigateViewModelAsync<ExtCtrlViewModel>(this, data: "P1");
+        var page = (ExtCtrlViewModel)navigator.CurrentPage!;
+        var knob = (MenuFocusManager)app.Services.GetRequiredService<IMenuFocusManager>();
+        knob.FocusedItem = new FrameworkElement { DataContext = ((ExtCtrlButtonsViewModel)page.ColumnItems.Single()).MenuItems.Single() };
+        await knob.PressAsync(false);
+        await WaitForAsync(() => dsp.GetControlData("2")?.Value == ushort.MaxValue);
+
+        page.Pages.Single(p => p.Text == "Levels").OnClick();
+        Assert.Equal("Levels", page.Title);
+        knob.FocusedItem = null;
+        knob.Turn(5);
+        await WaitForAsync(() => dsp.GetControlData("1")?.Value == 3277);
+        Assert.Equal(5, ((ExtCtrlFaderViewModel)page.ColumnItems.Single()).Level);
     }
 }

@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using JalneTec.RalriTia.BusinessObject.Plugin.ExtCtrl;
 using JalneTec.RalriTia.Interfaces;
 using JalneTec.RalriTia.Models;
 using JalneTec.RalriTia.Services;

@@ -1,5 +1,5 @@
 using CommunityToolkit.Mvvm.Input;
-using JalneTec.RalriTia.BusinessObject.HostConfig;
+using JalneTec.RalriTia.BusinessObject;
 using JalneTec.RalriTia.BusinessObject.Interfaces;
 using JalneTec.RalriTia.BusinessObject.Plugin.ExtCtrl;
 using JalneTec.RalriTia.Extensions;
@@ -13,7 +13,12 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using System.Collections.ObjectModel;
+using System.Reactive.Concurrency;
+using System.Reactive.Linq;
+using JalneTec.RalriTia.Common;
 using static JalneTec.RalriTia.Extensions.UiExtensions;
+using Control = JalneTec.RalriTia.BusinessObject.Plugin.ExtCtrl.Control;
+using Page = JalneTec.RalriTia.BusinessObject.Plugin.ExtCtrl.Page;
 
 namespace JalneTec.RalriTia.ViewModels;
 
