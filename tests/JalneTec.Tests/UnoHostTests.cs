@@ -16,8 +16,8 @@ using Microsoft.UI.Xaml;
 namespace JalneTec.Tests;
 
 /// <summary>
-/// The front panel joined to the program's host (the example: AddFrontPanel, then UseFrontPanel on
-/// the built host) and driven as its knob and taps would, each test on its own data folder.
+/// The front panel joined to the program's host (the example: WebStartup.Build with AddFrontPanel, then
+/// UseFrontPanel sets App.Host) and driven as its knob and taps would, each test on its own data folder.
 /// </summary>
 // App.Host is one for the process, and the Symetrix manager's port is fixed: these tests run one at a time, with ExtCtrlTests
 [Collection("Test collection for JalneTec.Tests.ExtCtrlTests")]
@@ -109,19 +109,26 @@ public class UnoHostTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task CuePlayerLoopAndLiveDimmerReachStorage()
+    public async Task PlayerSettingsReachStorageAndTheLoopsSurviveARestart()
     {
         var cuePlayer = app.Services.GetRequiredService<CuePlayerViewModel>();
+        var soundPlayer = app.Services.GetRequiredService<SoundPlayerViewModel>();
         cuePlayer.SetNavigator(navigator);
-        navigator.Dialogs = (route, data) => data is InputIntegerModel model ? (model.Title == "Master Dimmer" ? 40 : 3) : null;
+        soundPlayer.SetNavigator(navigator);
+        navigator.Dialogs = (route, data) => data switch { InputIntegerModel m => m.Title == "Master Dimmer" ? 40 : 3, InputDecimalModel => 1.5, _ => null };
 
         await ((IAsyncRelayCommand)cuePlayer.SetLoopCommand).ExecuteAsync(null);
         await ((IAsyncRelayCommand)cuePlayer.SetMasterDimmerCommand).ExecuteAsync(null);
+        await ((IAsyncRelayCommand)cuePlayer.SetFadeInCommand).ExecuteAsync(null);
+        await ((IAsyncRelayCommand)soundPlayer.SetLoopCommand).ExecuteAsync(null);
 
         var storage = app.Services.GetRequiredService<IStorageManager>();
-        Assert.Equal(3, storage.DefaultCueLoop);
         Assert.Equal("3 times", cuePlayer.LoopDescription);
         Assert.Equal(0.4, storage.MasterDimmer, 3);
+        Assert.Equal((1500, "1.5 s"), (storage.DefaultCueFadeInDurationMS, cuePlayer.FadeInDescription));
+        await Restart();
+        storage = app.Services.GetRequiredService<IStorageManager>();
+        Assert.Equal((3, 3), (storage.DefaultCueLoop, storage.DefaultSoundLoop));
     }
 
     [Fact]
