@@ -159,11 +159,12 @@ namespace JalneTec.RalriTia.Services
             currentServerState.MasterMuteChanged += OnMasterMuteChanged;
             connectionTransport.ServerStateUpdated.Subscribe(OnMasterStateReceived);
 
-            stateSender = Task.Run(StateSenderCallback);
-            modifierSender = Task.Run(ModifierSenderCallback);
-            playerStatusSender = Task.Run(PlayerStatusSenderCallback);
-            recorderStatusSender = Task.Run(RecorderStatusSenderCallback);
-            fixtureControlStatusSender = Task.Run(FixtureControlStatusSenderCallback);
+            // The loops block on wait handles, so each gets its own thread rather than holding a pool thread
+            stateSender = Task.Factory.StartNew(StateSenderCallback, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default).Unwrap();
+            modifierSender = Task.Factory.StartNew(ModifierSenderCallback, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default).Unwrap();
+            playerStatusSender = Task.Factory.StartNew(PlayerStatusSenderCallback, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default).Unwrap();
+            recorderStatusSender = Task.Factory.StartNew(RecorderStatusSenderCallback, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default).Unwrap();
+            fixtureControlStatusSender = Task.Factory.StartNew(FixtureControlStatusSenderCallback, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default).Unwrap();
 
             if (ioManager.ExternalDisplay != null)
             {
