@@ -169,9 +169,8 @@ public class ExtCtrlTests : IDisposable
 
         manager.SetValue("Mute", manager.FalseValue!);
         manager.SetLevel("Main Gain", 0.25);
-        await WaitForAsync(() => manager.GetControlData("Mute")?.Value == 0);
-        await SendAsync(core, "cg \"Main Gain\"\n");
-        await ReadUntilAsync(core.GetStream(), "cv \"Main Gain\" \"0.25\" 0.25 0.25");
+        // the core's poll writes each control's line apart: wait for both, or a late 0.25 is taken for the update below
+        await WaitForAsync(() => manager.GetControlData("Mute")?.Value == 0 && manager.GetControlData("Main Gain") is { Position: 0.25, StringValue: "0.25" });
 
         var update = manager.ControlDataUpdated.FirstAsync(x => x.controlId == "Main Gain").Timeout(TimeSpan.FromSeconds(10)).ToTask();
         await SendAsync(core, "csp \"Main Gain\" 0.75\n");
