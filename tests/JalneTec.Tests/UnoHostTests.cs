@@ -157,6 +157,7 @@ public class UnoHostTests : IAsyncLifetime
     {
         using var hosts = new StandInHosts();
         await hosts.StartAsync("dotnet", [StandInHosts.StandIns, "balena", "--port", hosts.Port.ToString()], "ready");
+        var snapStore = Environment.GetEnvironmentVariable("SNAPCRAFT_INFO_URL");
         Environment.SetEnvironmentVariable("SNAPCRAFT_INFO_URL", $"http://127.0.0.1:{hosts.Port}/v2/snaps/info/ralritia");
         try
         {
@@ -174,7 +175,7 @@ public class UnoHostTests : IAsyncLifetime
         }
         finally
         {
-            Environment.SetEnvironmentVariable("SNAPCRAFT_INFO_URL", null);
+            Environment.SetEnvironmentVariable("SNAPCRAFT_INFO_URL", snapStore);
         }
     }
 
