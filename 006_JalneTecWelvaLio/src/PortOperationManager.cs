@@ -915,13 +915,14 @@ namespace JalneTec.WelvaLio
                     cuePlayer.StopPlayback();
                 }
                 timelinePlayer.StopAll();
-                // Only a full stop hands the output back to the fixture player. It does so at full
-                // dimmer, which cancels any fade that is still running.
-                if (cueId == null && fixturePlayer.HasAnyEnabledFixtures)
-                {
-                    fixturePlayer.ControllerFadeDimmer = 1.0; // Cancel any fading
-                    fixturePlayer.ResumePlayback(new Milliseconds(), true);
-                }
+            }
+            // Only a full stop hands the output back to the fixture player. It does so at full
+            // dimmer, which cancels any fade that is still running; outside the lock, as the
+            // fixture player's worker reports its status into it while holding its own lock.
+            if (cueId == null && fixturePlayer.HasAnyEnabledFixtures)
+            {
+                fixturePlayer.ControllerFadeDimmer = 1.0; // Cancel any fading
+                fixturePlayer.ResumePlayback(new Milliseconds(), true);
             }
         }
 

@@ -1,0 +1,217 @@
+using System.Net;
+using System.Net.Sockets;
+using JalneTec.PresetData.Types.Fixture;
+using JalneTec.RalriTia;
+using JalneTec.RalriTia.BusinessObject;
+using JalneTec.RalriTia.Interfaces;
+using JalneTec.RalriTia.Services;
+using JalneTec.WelvaLio;
+using JalneTec.WelvaLio.Contract;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using UsefulDotNet.Unit;
+
+namespace JalneTec.Tests;
+
+[CollectionDefinition(nameof(ArtNetPort), DisableParallelization = true)]
+public class ArtNetPort;
+
+/// <summary>
+/// Live control as the program builds and starts it (WebStartup): the program's Art-Net output
+/// (to UDP 6454) goes to a listener on 127.0.0.1; cosmos 1 and 2 are Art-Net universes 11 and 12.
+/// Fixtures of 4 channels (dimmer, red, green, blue) on cosmos 1: F1 in zone Z1 at channel 1, F2 without a zone at 5.
+/// </summary>
+[Collection(nameof(ArtNetPort))]
+public class StorageManagerLiveTests : IAsyncLifetime
+{
+    private readonly string dataFolder = Path.Combine(Path.GetTempPath(), "StorageManagerLiveTests-" + Guid.NewGuid().ToString("n"));
+    private readonly Socket listener = new(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+    private WebApplication app = null!;
+    private StorageManager sm = null!;
+    private Zone zone = null!;
+    private readonly Dictionary<string, int> ids = [];
+
+    public async Task InitializeAsync()
+    {
+        listener.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+        listener.Bind(new IPEndPoint(IPAddress.Loopback, 6454));
+        app = WebStartup.Build([$"--DataFolder={dataFolder}"]);
+        sm = app.Services.GetRequiredService<StorageManager>();
+        await sm.SaveOutput(new Output { Code = "A", Enabled = true, OutputType = StreamPortTypes.ArtNet, Destination = "127.0.0.1", StartCosmosId = 1, StartUniverseId = 11, UniverseCount = 2 });
+
+        var channels = new[] { FixtureFunctions.Dimmer, FixtureFunctions.Red, FixtureFunctions.Green, FixtureFunctions.Blue }
+            .Select((f, i) => new FixtureChannel { Channel = i + 1, Ranges = [new FixtureChannelRangeInt(f, new FixtureRange(), false)] }).ToList();
+        var profile = new FixtureProfile { Name = "RGBD", Personalities = [new Personality { Name = "4ch", Channels = channels }] };
+        await sm.SaveFixtureProfile(profile);
+        await sm.SaveZone(zone = new Zone { Code = "Z1" });
+        foreach (var (code, zoneId, start) in new[] { ("F1", (int?)zone.ZoneId, 1), ("F2", null, 5) })
+        {
+            var instance = new FixtureInstance { Code = code, ZoneId = zoneId, FixtureProfileId = profile.FixtureProfileId, PersonalityName = "4ch", Universe = 1, StartChannel = start };
+            await sm.SaveFixtureInstance(instance);
+            ids[code] = instance.FixtureInstanceId;
+        }
+    }
+
+    public async Task DisposeAsync()
+    {
+        await app.DisposeAsync();
+        listener.Dispose();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Directory.Delete(dataFolder, true);
+    }
+
+    /// <summary>The first ArtDmx data of the Art-Net universe whose channels from 1 start with the expected bytes, within 3 s.</summary>
+    private void WaitForDmx(int universe, params byte[] expected)
+    {
+        var buffer = new byte[600];
+        var last = Array.Empty<byte>();
+        listener.ReceiveTimeout = 3000;
+        var until = DateTime.UtcNow.AddSeconds(3);
+        while (DateTime.UtcNow < until)
+        {
+            var length = listener.Receive(buffer);
+            if (length < 18 || buffer[14] != universe - 1)
+                continue;
+            last = buffer[18..length];
+            if (last.Take(expected.Length).SequenceEqual(expected))
+                return;
+        }
+        Assert.Equal(expected, last.Take(expected.Length).ToArray());
+    }
+
+    private static async Task Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 60 && !condition(); i++)
+            await Task.Delay(50);
+        Assert.True(condition());
+    }
+
+    private FixtureControlData Control(string code) => app.Services.GetRequiredService<IFixtureManager>().GetFixtureControlData(ids[code]);
+
+    private static TriggerActionBase Action(TriggerActionTypes type, string? code = null, TriggerActionMode mode = TriggerActionMode.Normal) =>
+        new() { Type = type, PlayCode = code, Mode = mode, FadeInDurationMS = 0, FadeOutDurationMS = 0 };
+
+    [Fact]
+    public async Task ATriggerPlaysACue_ATogglePressOrAClearStopsIt()
+    {
+        var cue = new Cue { Code = "C1", CueType = CueTypes.Snapshot };
+        await sm.SaveCue(cue);
+        File.WriteAllText(sm.GetCueFullFileName(cue.CueId, cue.CueType), Newtonsoft.Json.JsonConvert.SerializeObject(new Dictionary<int, byte[]> { [2] = [10, 20, 30] }));
+        var operations = app.Services.GetRequiredService<PortOperationManager>();
+        bool Playing() => operations.IsCuePlaying(cue.CueId, 0, null, 0);
+
+        await sm.ProcessTriggerAction(Action(TriggerActionTypes.PlayCue, "C1"));
+        WaitForDmx(12, 10, 20, 30);
+        await sm.ProcessTriggerAction(Action(TriggerActionTypes.PlayCue, "C1", TriggerActionMode.Toggle));
+        await Until(() => !Playing());
+
+        await sm.ProcessTriggerAction(Action(TriggerActionTypes.PlayCue, "C1", TriggerActionMode.Toggle));
+        await Until(Playing);
+        await sm.ProcessTriggerAction(Action(TriggerActionTypes.Clear));
+        await Until(() => !Playing());
+    }
+
+    [Fact]
+    public async Task PresetsResolvePerFixture_NormalHolds_ToggleFlips_FlashLastsWhilePressed()
+    {
+        // An entry for a fixture wins over its zone's, which wins over the one for all ("")
+        var preset = new Preset { Code = "P1", Entries = new FixtureState { IntensityModifiers = new() { [""] = new() { Intensity = 0.2 }, ["Z1"] = new() { Intensity = 1 } } } };
+        await sm.SavePreset(preset);
+        var normal = Action(TriggerActionTypes.Preset, "P1");
+        await sm.ProcessTriggerAction(normal);
+        WaitForDmx(11, 255, 0, 0, 0, 51);
+        Assert.Equal((ControlledBy.Preset, "P1"), (Control("F2").IntensityControlledBy, Control("F2").IntensityPresetCode));
+        await sm.ProcessTriggerRelease(normal);
+        await sm.ProcessTriggerAction(normal);
+        Assert.Equal(ControlledBy.Preset, Control("F1").IntensityControlledBy);
+
+        var toggle = Action(TriggerActionTypes.Preset, "P1", TriggerActionMode.Toggle);
+        await sm.ProcessTriggerAction(toggle);
+        Assert.Equal((0.0, ControlledBy.None), (Control("F1").Modifier.Intensity, Control("F1").IntensityControlledBy));
+        await sm.ProcessTriggerRelease(toggle);
+        await sm.ProcessTriggerAction(toggle);
+        Assert.Equal(1.0, Control("F1").Modifier.Intensity);
+        await sm.ProcessTriggerAction(toggle);
+
+        var flash = Action(TriggerActionTypes.Preset, "P1", TriggerActionMode.Flash);
+        await sm.ProcessTriggerAction(flash);
+        await sm.ProcessTriggerAction(flash);
+        Assert.Equal(ControlledBy.Preset, Control("F1").IntensityControlledBy);
+        await sm.ProcessTriggerRelease(flash);
+        await Until(() => Control("F1").IntensityControlledBy == ControlledBy.None);
+        WaitForDmx(11, 0, 0, 0, 0, 0);
+
+        // An ambient preset by toggle: a second press clears it; a preset not marked ambient is not applied
+        await sm.SavePreset(new Preset { Code = "AMB", IsAmbient = true, Entries = new FixtureState { ColorModifiers = new() { [""] = new() { Red = 1 } } } });
+        var ambient = Action(TriggerActionTypes.FadeAmbientPreset, "AMB", TriggerActionMode.Toggle);
+        await sm.ProcessTriggerAction(ambient);
+        Assert.Equal((1.0, ControlledBy.Ambient), (Control("F2").Modifier.Red, Control("F2").ColorControlledBy));
+        await sm.ProcessTriggerAction(ambient);
+        await Until(() => Control("F2").ColorControlledBy == ControlledBy.None);
+        await sm.ProcessTriggerAction(Action(TriggerActionTypes.FadeAmbientPreset, "P1"));
+        Assert.Equal(ControlledBy.None, Control("F1").IntensityControlledBy);
+    }
+
+    [Fact]
+    public async Task TriggersFlipMuteAndSchedules_SwitchBanks_TapTheTempo_PlaySoundsWithoutAudio()
+    {
+        await sm.ProcessTriggerAction(Action(TriggerActionTypes.SetMasterMute));
+        Assert.True(sm.MasterMute);
+        await sm.ProcessTriggerAction(Action(TriggerActionTypes.SetMasterMute));
+        Assert.False(sm.MasterMute);
+
+        var schedule = new Schedule { Code = "S1", Enabled = true, StartDate = DateTime.Today };
+        await sm.SaveSchedule(schedule);
+        await sm.ProcessTriggerAction(Action(TriggerActionTypes.ScheduleEnable, "S1"));
+        Assert.False((await sm.GetScheduleByCode("S1"))!.Enabled);
+
+        // An explicit surface wins over the caller's; the next bank wraps around; a bank the surface lacks is refused
+        var surface = new ControlSurface { Name = "Desk", Banks = [new(), new(), new()] };
+        await sm.SaveControlSurface(surface);
+        var id = surface.ControlSurfaceId;
+        await sm.ProcessTriggerAction(new() { Type = TriggerActionTypes.SwitchControlSurfaceBank, TargetControlSurfaceId = id, TargetBankIndex = 2 }, callerSurfaceId: 999);
+        Assert.Equal(2, sm.ControlSurfaceActiveBanks[id]);
+        await sm.ProcessTriggerAction(new() { Type = TriggerActionTypes.NextControlSurfaceBank }, callerSurfaceId: id);
+        Assert.Equal(0, sm.ControlSurfaceActiveBanks[id]);
+        await sm.ProcessTriggerAction(new() { Type = TriggerActionTypes.SwitchControlSurfaceBank, TargetBankIndex = 3 }, callerSurfaceId: id);
+        Assert.Equal(0, sm.ControlSurfaceActiveBanks[id]);
+
+        // Two taps 300 ms apart set 200 BPM
+        await sm.ProcessTriggerAction(Action(TriggerActionTypes.MetronomeTap));
+        await Task.Delay(300);
+        await sm.ProcessTriggerAction(Action(TriggerActionTypes.MetronomeTap));
+        Assert.InRange(app.Services.GetRequiredService<IMetronomeManager>().CurrentBpm, 170, 201);
+
+        // No audio output: the sound is found, nothing plays
+        var sound = new Sound { Code = "SND", Name = "Rain", FileFormat = SoundFileFormats.Wav };
+        await sm.SaveSound(sound);
+        await sm.ProcessTriggerAction(Action(TriggerActionTypes.Sound, "SND", TriggerActionMode.Toggle));
+        Assert.Null(await sm.PlaySound(sound.SoundId));
+        Assert.IsType<NullAudioManager>(app.Services.GetRequiredService<IAudioManager>());
+
+        await Assert.ThrowsAsync<NotSupportedException>(() => sm.ProcessTriggerAction(new() { Type = (TriggerActionTypes)99 }));
+    }
+
+    [Fact]
+    public async Task FixturesControlledByCodeAreOutputAndReported_MasterAndZoneDimmersFadeThem()
+    {
+        sm.UpdateFixtureControl("F1", new FixtureModifier { Intensity = 1, Red = 1 }, "test");
+        sm.UpdateFixtureControl("F2", new FixtureModifier { Intensity = 1, Green = 1, Blue = 0.5 }, "test");
+        sm.UpdateFixtureControl("NONE", new FixtureModifier { Intensity = 1 }, "test");
+        WaitForDmx(11, 255, 255, 0, 0, 255, 0, 255, 127);
+        var status = await sm.GetFixtureControlData(ids["F2"]);
+        Assert.Equal((1.0, ControlledBy.Manual, ControlledBy.Manual), (status.Modifier.Green, status.IntensityControlledBy, status.ColorControlledBy));
+
+        await sm.FadeMasterDimmer(Milliseconds.FromMS(200), 0.5);
+        WaitForDmx(11, 127, 255, 0, 0, 127);
+        Assert.Equal(0.5, sm.MasterDimmer);
+        await sm.FadeZoneDimmer(zone.ZoneId, Milliseconds.Zero, 0);
+        WaitForDmx(11, 0, 255, 0, 0, 127);
+        Assert.Equal(0.0, sm.GetZoneDimmer(zone.ZoneId));
+
+        // Master volume and mute are part of the state sent to clients
+        sm.MasterVolume = 0.3;
+        sm.MasterMute = true;
+        await Until(() => sm.CurrentStateChanged.Value is { MasterVolume: 0.3, MasterMute: true });
+    }
+}
