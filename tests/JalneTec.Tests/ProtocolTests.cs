@@ -309,11 +309,13 @@ public class ProtocolTests(MosquittoBroker broker) : IClassFixture<MosquittoBrok
         metronome.SetBpm(500);
         var beats = new ConcurrentQueue<(int Number, long At)>();
         using var subscription = metronome.Beats.Subscribe(b => beats.Enqueue((b.BeatNumber, Stopwatch.GetTimestamp())));
+        var running = Stopwatch.StartNew();
         await Task.Delay(1150);
         metronome.Stop();
 
         var list = beats.ToArray();
-        Assert.InRange(list.Length, 4, 6);
+        // One beat each 200 ms of the time it really ran (a loaded machine wakes the delay late)
+        Assert.InRange(list.Length, (int)(running.ElapsedMilliseconds / 200) - 1, (int)(running.ElapsedMilliseconds / 200) + 1);
         Assert.All(list.Zip(list.Skip(1)), p => Assert.Equal(p.First.Number % 4 + 1, p.Second.Number));
         var averageMs = (list[^1].At - list[0].At) * 1000.0 / Stopwatch.Frequency / (list.Length - 1);
         Assert.InRange(averageMs, 170, 230);

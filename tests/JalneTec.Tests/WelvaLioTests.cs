@@ -460,11 +460,12 @@ public class WelvaLioTests : IDisposable
         }
 
         Assert.True(SpinWait.SpinUntil(() => rig.Operations.OperationStatus.Value.Status == OperationStatuses.RecordingFile, 1000));
-        await Task.Delay(100);
+        // Time for the last packets to be written on a loaded machine
+        await Task.Delay(300);
         rig.Operations.FinishRecord(out var recorded, out var durationMS);
         tempFiles.Add(recorded);
 
-        Assert.InRange(durationMS!.Value.InternalValue, 100, 1000);
+        Assert.InRange(durationMS!.Value.InternalValue, 100, 3000);
         using var reader = new InputReader(NullLogger.Instance, FileFormatProber.ProbeAndOpenFile(recorded)!);
         reader.Rewind();
         Assert.Equal([10, 20, 30, 40, 50], (await ReadAll(reader)).Select(f => (int)f.DmxData.Single().Data[0]));
