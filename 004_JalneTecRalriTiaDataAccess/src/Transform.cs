@@ -16,19 +16,6 @@ namespace JalneTec.RalriTia.DataAccess
 
         private static string ToJson(object value) => JsonConvert.SerializeObject(value, jsonSettings);
 
-        /// <summary>
-        /// Milliseconds has no setter Json.NET could fill, so it is kept as a plain number.
-        /// </summary>
-        private class MillisecondsConverter : JsonConverter
-        {
-            public override bool CanConvert(Type objectType) => objectType == typeof(Milliseconds) || objectType == typeof(Milliseconds?);
-
-            public override object? ReadJson(JsonReader reader, Type objectType, object? existingValue, JsonSerializer serializer) =>
-                reader.Value == null ? null : Milliseconds.FromMS(Convert.ToDouble(reader.Value));
-
-            public override void WriteJson(JsonWriter writer, object? value, JsonSerializer serializer) => writer.WriteValue(((Milliseconds)value!).InternalValue);
-        }
-
         private static TEnum ParseEnum<TEnum>(string? value) where TEnum : struct, Enum => Enum.TryParse(value, true, out TEnum result) ? result : default;
 
         public static Role Role(DataModel.Role dm) => new() { RoleId = dm.RoleId, Name = dm.Name, Permissions = FromJson<HashSet<UserPermissions>>(dm.Permissions) };

@@ -8,7 +8,7 @@ namespace JalneTec.RalriTia.Services.Generated;
 /// </summary>
 public static class RemotingArg
 {
-    public static readonly JsonSerializer Serializer = JsonSerializer.Create(new() { Converters = { new MillisecondsJsonConverter() } });
+    public static readonly JsonSerializer Serializer = JsonSerializer.Create(new() { Converters = { new DataAccess.MillisecondsConverter() } });
 
     public static T? Arg<T>(object? value) => Arg(value, typeof(T)) is T t ? t : default;
 
