@@ -1,21 +1,26 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Reactive.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using JalneTec.RalriTia.BalenaDBus;
 using JalneTec.RalriTia.BusinessObject;
+using JalneTec.RalriTia.BusinessObject.Interfaces;
 using JalneTec.RalriTia.Common;
 using JalneTec.RalriTia.Models;
 using JalneTec.RalriTia.Services;
+using Meadow.Peripherals.Displays;
 using Microsoft.Extensions.Logging;
 using Microsoft.VisualStudio.Threading;
 using NetworkManager.DBus;
 using Newtonsoft.Json;
 using Tmds.DBus;
+using UnitsNet;
 using IConnection = NetworkManager.DBus.IConnection;
 
 namespace JalneTec.RalriTia {
@@ -23,7 +28,7 @@ namespace JalneTec.RalriTia {
 /// <summary>
 /// Manager of Balena capabilities
 /// </summary>
-public class BalenaManager : BaseIoManager {
+public class BalenaManager : BaseIoManager, IIoManager {
 
     private readonly HttpClient httpClient = HttpClientHelper.CreateClient();
 
@@ -1029,5 +1034,93 @@ public class BalenaManager : BaseIoManager {
         // This device has no user-activity handling, so any call throws.
         throw new NotImplementedException();
     }
+
+
+    #region IIoManager
+
+    public IObservable<bool> RotaryPress => Observable.Never<bool>();
+
+    public IObservable<int> Rotate => Observable.Never<int>();
+
+    public IObservable<bool> DisplayActive => Observable.Never<bool>();
+
+    public IObservable<bool> DevicePlug => Observable.Never<bool>();
+
+    /// <summary>
+    /// No user activity is tracked, so the screen never locks for lack of it
+    /// </summary>
+    public TimeSpan TimeSinceLastUserActivity => TimeSpan.Zero;
+
+    public byte CurrentBacklightBrightness { get => 0; set { } }
+
+    public byte BacklightBrightness { get; set; }
+
+    public float FrontPanelLedBrightness { get; set; }
+
+    public TimeSpan BacklightDuration1 { get; set; }
+
+    public TimeSpan BacklightDuration2 { get; set; }
+
+    public string[] OneWireDeviceIds => Array.Empty<string>();
+
+    public IPixelDisplay ExternalDisplay => null!;
+
+    public string HardwareModel => "Linux";
+
+    public Temperature? ReadBoardTemperature () => null;
+
+    public Temperature? ReadCpuTemperature () => LinuxIoHelper.ReadCpuTemperature(log);
+
+    public (int?, int?, bool?) ReadFanData () => (null, null, null);
+
+    public Task<(string, string)> GetChronyStatus () => Task.FromResult<(string, string)>((null!, null!));
+
+    public Task<DeviceStatus> GetDeviceStatus () =>
+        Task.FromResult(new DeviceStatus { HostName = Environment.MachineName, CpuTemperature = ReadCpuTemperature() });
+
+    public IList<SerialPortInfo> ListSerialPorts () => new List<SerialPortInfo>();
+
+    public Task<IList<ConfigIssue>> VerifyGlobalConfig () => Task.FromResult<IList<ConfigIssue>>(new List<ConfigIssue>());
+
+    public Task SetHardwareTags (IEnumerable<(string pixelOutputName, string rs485Type, string hardware)> outputs) => Task.CompletedTask;
+
+    public Task Test (bool value) => Task.CompletedTask;
+
+    public void SetFrontpanelLed (Color color) {
+    }
+
+    public void SetBlink (bool value) {
+        log.LogDebug("Set blink = {Value}", value);
+    }
+
+    public void SystemReady () {
+    }
+
+    public void SetupExternalDisplay (ExternalDisplays externalDisplayType) {
+    }
+
+    public void UpdateNtpSource (string ntpServer) {
+    }
+
+    /// <summary>
+    /// Set the clock with the date command (MMddHHmmyyyy); a failure is logged
+    /// </summary>
+    public void SetSystemDateTime (DateTime newDateTime) {
+        try {
+            Process date = Process.Start(new ProcessStartInfo("date", newDateTime.ToString("MMddHHmmyyyy")) {
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            })!;
+            date.WaitForExit();
+            if (date.ExitCode != 0) {
+                throw new Exception($"Failed to set date: {date.StandardError.ReadToEnd()}");
+            }
+        }
+        catch (Exception e) {
+            log.LogError(e, "Failed to set date/time: {Message}", e.Message);
+        }
+    }
+
+    #endregion
 }
 }

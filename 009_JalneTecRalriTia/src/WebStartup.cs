@@ -1,6 +1,7 @@
 using JalneTec.RalriTia.BusinessObject;
 using System.Reactive.Concurrency;
 using JalneTec.RalriTia.BusinessObject.Interfaces;
+using JalneTec.RalriTia.Common;
 using JalneTec.RalriTia.DataAccess;
 using JalneTec.RalriTia.Extensions;
 using JalneTec.RalriTia.Interfaces;
@@ -53,7 +54,16 @@ public class WebStartup
         services.AddAuthorization();
         services.AddSingleton<IOutputManager, OutputManager>();
         services.AddSingleton<IConfigManager, ConfigManager>();
-        services.AddSingleton<IIoManager, LinuxIoManager>();
+        if (PlatformEnvironment.Current.Deployment == DeploymentEnvironment.Balena)
+            services.AddSingleton<IIoManager>(sp =>
+            {
+                var balenaManager = new BalenaManager(sp.GetRequiredService<ILogger<BalenaManager>>());
+                // The panel's network rows edit the settings the device has now
+                balenaManager.ProposedNetworkSettings = Task.Run(balenaManager.GetNetworkSettings).GetAwaiter().GetResult();
+                return balenaManager;
+            });
+        else
+            services.AddSingleton<IIoManager, LinuxIoManager>();
         services.AddHostedService<NetworkChangeMonitorService>();
         services.AddSingleton<RemoteClient>();
         services.AddSingleton<IRemoteClientTransport, NettyRemoteClientTransport>();

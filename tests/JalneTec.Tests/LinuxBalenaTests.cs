@@ -3,12 +3,18 @@ using System.Reflection;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using System.Runtime.Loader;
 using JalneTec.RalriTia;
 using JalneTec.RalriTia.BusinessObject;
 using JalneTec.RalriTia.BusinessObject.Interfaces;
 using JalneTec.RalriTia.Common;
+using JalneTec.RalriTia.Models;
 using JalneTec.RalriTia.Services;
+using JalneTec.RalriTia.UnoHost;
+using JalneTec.RalriTia.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.UI.Xaml;
 using Newtonsoft.Json.Linq;
 using Tmds.DBus;
 
@@ -330,6 +336,90 @@ public class LinuxBalenaTests
             program.WaitForExit(5000);
             Directory.Delete(root);
         }
+    }
+
+    /// <summary>
+    /// The front panel on the program's host on a Balena device (BALENA_DEVICE_UUID set, as the program decides it):
+    /// its network rows read NetworkManager and apply a static address, then DHCP; the NTP status comes from
+    /// timedated; the update page lists the releases and an upgrade reaches the supervisor. The platform is worked
+    /// out once a process, so the host runs in a load context with the program's assemblies of its own.
+    /// </summary>
+    [Fact]
+    public async Task PanelOnBalenaReachesNetworkManagerTimedatedAndTheSupervisor()
+    {
+        using var hosts = await StandInHosts.StartAsync("auto");
+        await hosts.StartAsync("/lib/systemd/systemd-timedated", [], null, hosts.Environment);
+        var context = new ProgramLoadContext();
+        using (context.EnterContextualReflection())
+        {
+            var tests = context.LoadFromAssemblyName(typeof(LinuxBalenaTests).Assembly.GetName()).GetType(typeof(LinuxBalenaTests).FullName!)!;
+            await (Task)tests.GetMethod(nameof(PanelOnBalenaAsync), BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [Path.Combine(hosts.Folder, "data")])!;
+        }
+        var state = await hosts.StateAsync();
+        Assert.Equal(103, (long)state["targetRelease"]!);
+        Assert.Contains("POST /v1/update", state["events"]!.Select(x => (string)x!));
+    }
+
+    // The program's assemblies, this one and Tmds.DBus (its proxies are built for the program's interfaces) loaded anew;
+    // entered as the contextual one, so assemblies loaded by name (EF's migrations) come from it too
+    sealed class ProgramLoadContext() : AssemblyLoadContext(nameof(ProgramLoadContext))
+    {
+        protected override Assembly? Load(AssemblyName name) =>
+            (name.Name!.StartsWith("JalneTec.") || name.Name.StartsWith("Tmds.DBus")) && File.Exists(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll"))
+                ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll")) : null;
+    }
+
+    static async Task PanelOnBalenaAsync(string dataFolder)
+    {
+        Assert.Equal(DeploymentEnvironment.Balena, PlatformEnvironment.Current.Deployment);
+        var app = WebStartup.Build([$"--DataFolder={dataFolder}"], services => services.AddFrontPanel());
+        await using var _ = app;
+        app.UseFrontPanel();
+        var navigator = (PanelNavigator)app.Services.GetRequiredService<IMyNavigator>();
+        var storage = app.Services.GetRequiredService<StorageManager>();
+        var role = new Role { Name = "Panel", Permissions = [UserPermissions.SystemSettings] };
+        await storage.SaveRole(role);
+        var user = new User { Name = "panel", FriendlyName = "Panel", Pin = "1234", RoleId = role.RoleId };
+        await storage.SaveUser(user);
+        await app.Services.GetRequiredService<ISessionManager>().LogOnUser(user.UserId);
+
+        var ioManager = app.Services.GetRequiredService<IIoManager>();
+        var ntp = await ioManager.GetNtpStatus();
+        for (int i = 0; i < 200 && ntp == null; i++)
+        {
+            await Task.Delay(100);
+            ntp = await ioManager.GetNtpStatus();
+        }
+        Assert.NotNull(ntp);
+        var menus = app.Services.GetRequiredService<IMenuManager>();
+        var populator = new SettingsListPopulator(() => menus.GetSettingsMenu(navigator));
+        await populator.Populate();
+        await navigator.NavigateViewModelAsync<SettingsViewModel>(navigator, data: populator);
+        var rows = ((SettingsViewModel)navigator.CurrentPage!).SettingItems;
+        SettingItem Row(string title) => rows.Single(i => i.Title == title);
+        Assert.Equal(ntp == false, rows.Any(i => i.Title == "Date / Time"));
+        Assert.Equal(["True", "192.0.2.50", "255.255.255.0 (/24)", "192.0.2.1"], new[] { "Use DHCP", "IP Address", "Netmask", "Gateway" }.Select(t => Row(t).ValueText));
+
+        navigator.Dialogs = (route, data) => route switch { "InputText" => "192.0.2.77", "ConfirmYesNo" => true, _ => null };
+        await Row("Use DHCP").TapAsync();
+        await Row("IP Address").TapAsync();
+        await Row("Apply Network Changes").TapAsync();
+        var applied = await ioManager.GetNetworkSettings();
+        Assert.Equal((false, "192.0.2.77", 24, "192.0.2.1"), (applied.UseDHCP, applied.Address, applied.NetmaskLength, applied.Gateway));
+        await Row("Use DHCP").TapAsync();
+        await Row("Apply Network Changes").TapAsync();
+        Assert.True((await ioManager.GetNetworkSettings()).UseDHCP);
+
+        await navigator.NavigateViewModelAsync<UpdateViewModel>(navigator);
+        var update = (UpdateViewModel)navigator.CurrentPage!;
+        for (int i = 0; i < 200 && update.ReleaseItems == null; i++)
+        {
+            await Task.Delay(50);
+        }
+        Assert.Equal([103L, 102, 101], update.ReleaseItems.Select(r => r.Id));
+        var knob = (MenuFocusManager)app.Services.GetRequiredService<IMenuFocusManager>();
+        knob.FocusedItem = new FrameworkElement { DataContext = update.ReleaseItems[0] };
+        await knob.PressAsync(false);
     }
 
     [Fact]
