@@ -34,6 +34,7 @@ internal sealed class StandInHosts : IDisposable
     static readonly string Config = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')))!;
     public static readonly string StandIns = Path.Combine(Root, "stubs/StandIns/bin", Config, "net10.0/StandIns.dll");
     public static readonly string ProgramDll = Path.Combine(Root, "009_JalneTecRalriTia/bin", Config, "net10.0/JalneTec.RalriTia.dll");
+    public static readonly string ExampleDll = Path.Combine(Root, "008_JalneTecRalriTia.Example/bin", Config, "net10.0/JalneTec.RalriTia.UnoHost.Example.dll");
 
     readonly List<Process> processes = new();
     public string Folder { get; } = Directory.CreateTempSubdirectory("rt-linux-").FullName;

@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.Net.Http.Headers;
 using System.Reactive.Subjects;
 using CommunityToolkit.Mvvm.Input;
 using JalneTec.RalriTia;
@@ -12,6 +14,7 @@ using JalneTec.RalriTia.ViewModels;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml;
+using DataModel = JalneTec.RalriTia.DataModel;
 
 namespace JalneTec.Tests;
 
@@ -203,5 +206,81 @@ public class UnoHostTests : IAsyncLifetime
         knob.Turn(5);
         await WaitForAsync(() => dsp.GetControlData("1")?.Value == 3277);
         Assert.Equal(5, ((ExtCtrlFaderViewModel)page.ColumnItems.Single()).Level);
+    }
+
+    [Fact]
+    public async Task AutoLogonSetInTheMenuLogsTheUserOnAtThePanelsStart()
+    {
+        await LogOn(UserPermissions.UserManagement);
+        var settings = await OpenSettings();
+        navigator.Dialogs = (route, data) => route == "MessageDialog" ? true : null;
+        await settings.SettingItems.Single(i => i.Title == "Auto logon current user").TapAsync();
+        var userId = app.Services.GetRequiredService<ISessionManager>().CurrentUser.Value.UserId;
+
+        await Restart();
+        Assert.Equal(userId, app.Services.GetRequiredService<ISessionManager>().CurrentUser.Value?.UserId);
+    }
+
+    [Fact]
+    public async Task PinChangeOnThePanelIsAuditedUnderThePanelUserAfterAWebUsersRequest()
+    {
+        app.Urls.Add("http://127.0.0.1:0");
+        await app.StartAsync();
+        await using (var db = new DataModel.MainDbContext { DatabaseFolder = app.Services.GetRequiredService<IConfigManager>().CurrentHostConfig.DatabaseFolder })
+        {
+            db.UserToken.Add(new DataModel.UserToken { User = new() { Name = "web", Created = DateTimeOffset.UtcNow }, Token = "web-token", Created = DateTimeOffset.UtcNow });
+            await db.SaveChangesAsync();
+        }
+        using var http = new HttpClient { BaseAddress = new Uri(app.Urls.First()), Timeout = TimeSpan.FromSeconds(30) };
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "web-token");
+        (await http.GetAsync("/api/ApiAccount")).EnsureSuccessStatusCode();
+
+        await LogOn(UserPermissions.UserManagement);
+        await navigator.NavigateViewModelAsync<EditUserPinViewModel>(this);
+        var editPin = (EditUserPinViewModel)navigator.CurrentPage!;
+        (editPin.CurrentPin, editPin.NewPin) = ("1234", "4321");
+        await ((IAsyncRelayCommand)editPin.SaveCommand).ExecuteAsync(null);
+
+        var audit = (await app.Services.GetRequiredService<StorageManager>().ListAudits(1)).Single();
+        var userId = app.Services.GetRequiredService<ISessionManager>().CurrentUser.Value.UserId;
+        Assert.Equal((AuditTypes.PinChanged, AuditSources.UserLocal, userId, null), (audit.Type, audit.Source, audit.UserId, audit.ClientIP));
+    }
+
+    [Fact]
+    public async Task FrontLedKeysStepTheBrightnessUpAndDownOnAnEmbeddedDevice()
+    {
+        // Only an embedded (Balena) device has the row, and a process is one from its start: the example program
+        // runs the panel there, logging the user on at its start
+        await LogOn(UserPermissions.ChangePreferenceSettings);
+        var config = app.Services.GetRequiredService<IConfigManager>();
+        config.CurrentHostConfig.AutoLogonUserId = app.Services.GetRequiredService<ISessionManager>().CurrentUser.Value.UserId;
+        config.CurrentHostConfig.FrontLedBrightness = 50;
+        await config.SetHostConfig();
+        await app.DisposeAsync();
+
+        var startInfo = new ProcessStartInfo("dotnet", [StandInHosts.ExampleDll, $"--DataFolder={dataFolder}", "--urls=http://127.0.0.1:0"])
+            { RedirectStandardInput = true, RedirectStandardOutput = true, Environment = { ["BALENA_DEVICE_UUID"] = StandInHosts.Uuid } };
+        using var example = Process.Start(startInfo)!;
+        try
+        {
+            // Each command prints the page again, the focused row marked with '>'
+            async Task<string> SendAsync(string command)
+            {
+                await example.StandardInput.WriteLineAsync(command);
+                string line;
+                while (!(line = (await example.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(60)))!).StartsWith('>')) { }
+                return line;
+            }
+
+            for (int i = 0; i < 30 && !(await SendAsync("+")).Contains("Front LED brightness"); i++) { }
+            Assert.Equal(">   Front LED brightness: 55", await SendAsync("k+"));
+            await SendAsync("k-");
+            Assert.Equal(">   Front LED brightness: 45", await SendAsync("k-"));
+        }
+        finally
+        {
+            example.Kill(true);
+            await example.WaitForExitAsync();
+        }
     }
 }

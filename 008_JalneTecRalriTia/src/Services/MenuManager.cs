@@ -231,7 +231,7 @@ public partial class MenuManager : IMenuManager
                 }));
                 result.Items.Add(SettingItem.Create(navigator, "Front LED brightness", hostConfig, x => x.FrontLedBrightness, async () => await configManager.SetHostConfig(), setterCommandAction: (dir, routedEventArgs) =>
                 {
-                    if (routedEventArgs is "+")
+                    if (routedEventArgs is "-")
                     {
                         if (hostConfig.FrontLedBrightness >= 100)
                         {

@@ -43,6 +43,7 @@ public class SessionManager : ISessionManager, IDisposable
     {
         var user = await storageManager.GetFullUser(userId) ?? throw new ArgumentException($"Unknown user {userId}");
         log.LogInformation("User {Name} logged on{Auto}", user.Name, autoLogon ? " automatically" : "");
+        storageManager.SetAuditInfo(user.UserId, AuditSources.UserLocal, null!);
         SetUser(user);
         lockScreen.OnNext(false);
     }
@@ -50,6 +51,7 @@ public class SessionManager : ISessionManager, IDisposable
     public void LogOffUser()
     {
         log.LogInformation("User logged off");
+        storageManager.SetAuditInfo(null, AuditSources.UserLocal, null!);
         SetUser(null);
     }
 

@@ -44,6 +44,8 @@ public static class FrontPanelServices
     {
         App.Host = host;
         host.Services.GetRequiredService<IConfigManager>().SessionManager = host.Services.GetRequiredService<ISessionManager>();
+        if (host.Services.GetRequiredService<IConfigManager>().CurrentHostConfig.AutoLogonUserId is { } userId)
+            Task.Run(() => host.Services.GetRequiredService<ISessionManager>().LogOnUser(userId, true)).GetAwaiter().GetResult();
         App.HostNavInitializeTcs.TrySetResult();
     }
 }
