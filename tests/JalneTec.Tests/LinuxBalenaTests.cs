@@ -378,11 +378,12 @@ public class LinuxBalenaTests
         app.UseFrontPanel();
         var navigator = (PanelNavigator)app.Services.GetRequiredService<IMyNavigator>();
         var storage = app.Services.GetRequiredService<StorageManager>();
-        var role = new Role { Name = "Panel", Permissions = [UserPermissions.SystemSettings] };
+        var role = new Role { Name = "Panel", Permissions = [UserPermissions.SystemSettings, UserPermissions.Themes] };
         await storage.SaveRole(role);
         var user = new User { Name = "panel", FriendlyName = "Panel", Pin = "1234", RoleId = role.RoleId };
         await storage.SaveUser(user);
         await app.Services.GetRequiredService<ISessionManager>().LogOnUser(user.UserId);
+        app.Services.GetRequiredService<IConfigManager>().CurrentHostConfig.FrontLedBrightness = 50;
 
         var ioManager = app.Services.GetRequiredService<IIoManager>();
         var ntp = await ioManager.GetNtpStatus();
@@ -400,6 +401,12 @@ public class LinuxBalenaTests
         SettingItem Row(string title) => rows.Single(i => i.Title == title);
         Assert.Equal(ntp == false, rows.Any(i => i.Title == "Date / Time"));
         Assert.Equal(["True", "192.0.2.50", "255.255.255.0 (/24)", "192.0.2.1"], new[] { "Use DHCP", "IP Address", "Netmask", "Gateway" }.Select(t => Row(t).ValueText));
+        // The front LED keys: + brightens, - dims
+        await Row("Front LED brightness").StepAsync("+");
+        Assert.Equal("55", Row("Front LED brightness").ValueText);
+        await Row("Front LED brightness").StepAsync("-");
+        await Row("Front LED brightness").StepAsync("-");
+        Assert.Equal("45", Row("Front LED brightness").ValueText);
 
         navigator.Dialogs = (route, data) => route switch { "InputText" => "192.0.2.77", "ConfirmYesNo" => true, _ => null };
         await Row("Use DHCP").TapAsync();

@@ -247,19 +247,17 @@ public class UnoHostTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task FrontLedKeysStepTheBrightnessUpAndDownOnAnEmbeddedDevice()
+    public async Task ExampleWalksTheSettingsMenuAndChangesASettingFromTheConsole()
     {
-        // Only an embedded (Balena) device has the row, and a process is one from its start: the example program
-        // runs the panel there, logging the user on at its start
+        // The example program runs the panel on the program's host, logging the user on at its start
         await LogOn(UserPermissions.ChangePreferenceSettings);
         var config = app.Services.GetRequiredService<IConfigManager>();
         config.CurrentHostConfig.AutoLogonUserId = app.Services.GetRequiredService<ISessionManager>().CurrentUser.Value.UserId;
-        config.CurrentHostConfig.FrontLedBrightness = 50;
         await config.SetHostConfig();
         await app.DisposeAsync();
 
         var startInfo = new ProcessStartInfo("dotnet", [StandInHosts.ExampleDll, $"--DataFolder={dataFolder}", "--urls=http://127.0.0.1:0"])
-            { RedirectStandardInput = true, RedirectStandardOutput = true, Environment = { ["BALENA_DEVICE_UUID"] = StandInHosts.Uuid } };
+            { RedirectStandardInput = true, RedirectStandardOutput = true };
         using var example = Process.Start(startInfo)!;
         try
         {
@@ -272,15 +270,16 @@ public class UnoHostTests : IAsyncLifetime
                 return line;
             }
 
-            for (int i = 0; i < 30 && !(await SendAsync("+")).Contains("Front LED brightness"); i++) { }
-            Assert.Equal(">   Front LED brightness: 55", await SendAsync("k+"));
-            await SendAsync("k-");
-            Assert.Equal(">   Front LED brightness: 45", await SendAsync("k-"));
+            for (int i = 0; i < 30 && !(await SendAsync("+")).Contains("Display Host Name"); i++) { }
+            Assert.Equal(">   Display Host Name: True", await SendAsync("p"));
+            await example.StandardInput.WriteLineAsync("q");
+            await example.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(60));
         }
         finally
         {
             example.Kill(true);
-            await example.WaitForExitAsync();
         }
+        Start();
+        Assert.True(app.Services.GetRequiredService<IConfigManager>().CurrentHostConfig.DisplayHostName);
     }
 }
