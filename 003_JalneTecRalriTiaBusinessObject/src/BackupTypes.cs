@@ -7,6 +7,7 @@ namespace JalneTec.RalriTia.BusinessObject
         Cue,
         Sound,
         Timelines,
+        Preset,
         Cues = Cue,
         Sounds = Sound,
     }

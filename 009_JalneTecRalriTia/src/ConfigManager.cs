@@ -9,6 +9,7 @@ using JalneTec.RalriTia.Common;
 using JalneTec.RalriTia.Converters;
 using JalneTec.RalriTia.Interfaces;
 using JalneTec.RalriTia.Services;
+using JalneTec.WelvaLio;
 using JalneTec.WelvaLio.Contract;
 using JalneTec.WelvaLio.StreamIO;
 using Newtonsoft.Json;
@@ -174,12 +175,20 @@ public partial class ConfigManager : IConfigManager
         outputManager.OptimizeSend = CurrentOutputConfig.OptimizeSend;
         outputManager.SerialPassthruFunction = CurrentOutputConfig.SerialPassthruFunction;
         outputManager.DemoLicense = HasDemoLicense;
+        if (services?.GetService<PortOperationManager>() is { } portOperationManager)
+        {
+            // None keeps the engine's own end of data (stopping the output)
+            portOperationManager.EndOfDataOperation = CurrentOutputConfig.EndOfDataOperation == EndOfDataOperations.None ? EndOfDataOperations.StoppingOutput : CurrentOutputConfig.EndOfDataOperation;
+            portOperationManager.SetOutputPeriodMS(Milliseconds.FromMS(1000.0 / CurrentOutputConfig.OutputFrequencyInt));
+        }
+
         configUpdated.OnNext(true);
     }
 
     public void InitializeOutputs()
     {
         outputManager.SetOutput(new ArtNetStream(loggerFactory) { DefaultSendPriority = (byte)CurrentOutputConfig.SendPriority });
+        outputManager.SetOutput(new VirtualStream(loggerFactory, StreamPortTypes.VirtualOutput));
     }
 
     /// <summary>

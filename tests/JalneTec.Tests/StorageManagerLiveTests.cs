@@ -1,14 +1,17 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using JalneTec.PresetData.Types.Fixture;
 using JalneTec.RalriTia;
 using JalneTec.RalriTia.BusinessObject;
+using JalneTec.RalriTia.BusinessObject.Interfaces;
 using JalneTec.RalriTia.Interfaces;
 using JalneTec.RalriTia.Services;
 using JalneTec.WelvaLio;
 using JalneTec.WelvaLio.Contract;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
+using MQTTnet;
 using UsefulDotNet.Unit;
 
 namespace JalneTec.Tests;
@@ -20,9 +23,10 @@ public class ArtNetPort;
 /// Live control as the program builds and starts it (WebStartup): the program's Art-Net output
 /// (to UDP 6454) goes to a listener on 127.0.0.1; cosmos 1 and 2 are Art-Net universes 11 and 12.
 /// Fixtures of 4 channels (dimmer, red, green, blue) on cosmos 1: F1 in zone Z1 at channel 1, F2 without a zone at 5.
+/// The program's MQTT broker is a mosquitto on 127.0.0.1.
 /// </summary>
 [Collection(nameof(ArtNetPort))]
-public class StorageManagerLiveTests : IAsyncLifetime
+public class StorageManagerLiveTests(MosquittoBroker broker) : IAsyncLifetime, IClassFixture<MosquittoBroker>
 {
     private readonly string dataFolder = Path.Combine(Path.GetTempPath(), "StorageManagerLiveTests-" + Guid.NewGuid().ToString("n"));
     private readonly Socket listener = new(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
@@ -35,7 +39,7 @@ public class StorageManagerLiveTests : IAsyncLifetime
     {
         listener.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
         listener.Bind(new IPEndPoint(IPAddress.Loopback, 6454));
-        app = WebStartup.Build([$"--DataFolder={dataFolder}"]);
+        app = WebStartup.Build([$"--DataFolder={dataFolder}", "--Mqtt:Server=127.0.0.1", $"--Mqtt:Port={broker.Port}"]);
         sm = app.Services.GetRequiredService<StorageManager>();
         await sm.SaveOutput(new Output { Code = "A", Enabled = true, OutputType = StreamPortTypes.ArtNet, Destination = "127.0.0.1", StartCosmosId = 1, StartUniverseId = 11, UniverseCount = 2 });
 
@@ -79,6 +83,21 @@ public class StorageManagerLiveTests : IAsyncLifetime
         Assert.Equal(expected, last.Take(expected.Length).ToArray());
     }
 
+    /// <summary>The ArtDmx packets of the Art-Net universe that arrive within 2 s from now.</summary>
+    private int CountDmx(int universe)
+    {
+        var buffer = new byte[600];
+        while (listener.Available > 0)
+            listener.Receive(buffer);
+        var count = 0;
+        for (var watch = Stopwatch.StartNew(); watch.ElapsedMilliseconds < 2000;)
+        {
+            if (listener.Poll(100_000, SelectMode.SelectRead) && listener.Receive(buffer) >= 18 && buffer[14] == universe - 1)
+                count++;
+        }
+        return count;
+    }
+
     private static async Task Until(Func<bool> condition)
     {
         for (var i = 0; i < 60 && !condition(); i++)
@@ -109,6 +128,51 @@ public class StorageManagerLiveTests : IAsyncLifetime
         await Until(Playing);
         await sm.ProcessTriggerAction(Action(TriggerActionTypes.Clear));
         await Until(() => !Playing());
+    }
+
+    [Fact]
+    public async Task ASnapshotCueIsSavedWithItsContent_ItPlaysToArtNetAndToAShellyOutput()
+    {
+        var received = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var shelly = new MqttClientFactory().CreateMqttClient();
+        shelly.ApplicationMessageReceivedAsync += e =>
+        {
+            received.TrySetResult(e.ApplicationMessage.ConvertPayloadToString());
+            return Task.CompletedTask;
+        };
+        await shelly.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", broker.Port).Build());
+        await shelly.SubscribeAsync("shellies/kitchen/color/0/set");
+        await sm.SaveOutput(new Output { Code = "S", Enabled = true, OutputType = StreamPortTypes.VirtualOutput, OutputProtocol = OutputProtocols.ShellyRGB, DestinationAddress = "kitchen", StartCosmosId = 2 });
+
+        var cue = (await sm.SaveCueSnapshot(new Dictionary<int, byte[]> { [2] = [10, 20, 30, 40] }, "Look", null))!;
+        Assert.True(File.Exists(sm.GetCueFullFileName(cue.CueId, cue.CueType)));
+        await sm.PlayCue(cue.CueId);
+        WaitForDmx(12, 10, 20, 30, 40);
+        Assert.Contains("\"red\":10,\"green\":20,\"blue\":30,\"white\":40", await received.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    [Fact]
+    public async Task TheOutputConfigsEndOfDataAndFrequencyReachTheOutput()
+    {
+        app.Services.GetRequiredService<IConfigManager>().UpdateOutputConfig(new OutputConfig { EndOfDataOperation = EndOfDataOperations.RepeatLastFrame, OutputFrequencyInt = 20 });
+        var cue = await sm.ImportCue(StorageManagerTests.ArtNetCapture(dataFolder, (0, 2, 10), (40, 2, 20)), "Short");
+        var operations = app.Services.GetRequiredService<PortOperationManager>();
+        await sm.PlayCue(cue.CueId, loop: 1);
+        await Until(() => !operations.IsCuePlaying(cue.CueId, 0, null, 0));
+
+        // After the end of data the last frame repeats, 20 times a second
+        Assert.InRange(CountDmx(12), 25, 55);
+    }
+
+    [Fact]
+    public async Task AProcessedCuePlaysFromAPositionThroughItsNewIndex()
+    {
+        // Black for 400 ms, then 1, 2, 3, ... every 40 ms: trimmed, 8 is the first after 250 ms
+        var capture = StorageManagerTests.ArtNetCapture(dataFolder, Enumerable.Range(0, 30).Select(i => (i * 40, 2, (byte)Math.Max(0, i - 9))).ToArray());
+        var cue = await sm.ImportCue(capture, "Capture");
+        await sm.ProcessCue(cue, CueProcessTypes.TrimBlack);
+        await sm.PlayCue(cue.CueId, loop: 1, startPos: Milliseconds.FromMS(250));
+        WaitForDmx(12, 8);
     }
 
     [Fact]

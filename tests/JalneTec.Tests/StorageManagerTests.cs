@@ -53,9 +53,9 @@ public class StorageManagerTests : IAsyncLifetime
         Directory.Delete(dataFolder, true);
     }
 
-    private string ArtNetCapture(params (int TimestampMS, int Universe, byte Value)[] frames)
+    internal static string ArtNetCapture(string folder, params (int TimestampMS, int Universe, byte Value)[] frames)
     {
-        var path = Path.Combine(dataFolder, Guid.NewGuid().ToString("n") + ".pcap");
+        var path = Path.Combine(folder, Guid.NewGuid().ToString("n") + ".pcap");
         var writer = OutputProcessor.CreateDataWriter(FileOutputOptions.PcapArtNet, path, Guid.NewGuid(), "test");
         foreach (var (ts, universe, value) in frames)
             writer.Output(DmxDataOutputPacket.CreateFullFrame(0, ts, 0, universe, IPAddress.Loopback, [value, 0], 0));
@@ -116,7 +116,7 @@ public class StorageManagerTests : IAsyncLifetime
     [Fact]
     public async Task CueFilesAreImportedProcessedAndStored_AJsonCueIsNormalized()
     {
-        var pcap = ArtNetCapture((0, 3, 0), (40, 3, 50), (80, 4, 60), (120, 3, 0), (160, 3, 0));
+        var pcap = ArtNetCapture(dataFolder, (0, 3, 0), (40, 3, 50), (80, 4, 60), (120, 3, 0), (160, 3, 0));
         var cue = await sm.ImportCue(pcap, "Capture");
         var stored = sm.GetCueFullFileName(cue.CueId, cue.CueType);
         Assert.True(File.Exists(stored));
@@ -234,7 +234,7 @@ public class StorageManagerTests : IAsyncLifetime
     [Fact]
     public async Task FullBackupIsRestored_OneCueIsImportedFromACueBackup_OldDeletedFilesAreCleanedUp()
     {
-        var cue = await sm.ImportCue(ArtNetCapture((0, 1, 10), (40, 1, 20)), "Keep");
+        var cue = await sm.ImportCue(ArtNetCapture(dataFolder, (0, 1, 10), (40, 1, 20)), "Keep");
         File.WriteAllBytes(Path.Combine(Host.ImageFolder, "logo.png"), [9]);
         var full = await sm.CreateBackup(BackupDestinationTypes.Local);
         var cueBackup = await sm.CreateCueBackup(cue.CueId);
@@ -256,12 +256,37 @@ public class StorageManagerTests : IAsyncLifetime
         var imported = await sm.ImportBackupCue(cueBackup, item.FileName, item.Folder!);
         Assert.NotEqual(cue.Code, imported.Code);
         Assert.Equal(cue.ContentHash, imported.ContentHash);
+        var importedFile = sm.GetCueFullFileName(imported.CueId, imported.CueType);
+        Assert.True(File.Exists(importedFile) && File.Exists(Path.ChangeExtension(importedFile, ".idx")));
 
         var deleted = Path.Combine(Host.CueFolder, "9.cap.deleted");
         File.WriteAllBytes(deleted, [1]);
         File.SetLastWriteTime(deleted, DateTime.Now.AddDays(-2));
         Assert.Equal((1, 1L), sm.DeleteOldDeletedFiles(DateTime.Now.AddDays(-1)));
         Assert.True(File.Exists(sm.GetCueFullFileName(cue.CueId, cue.CueType)));
+    }
+
+    [Fact]
+    public async Task FullBackupIsEstimated_PresetsAreBackedUpOneOrAll()
+    {
+        await sm.ImportCue(ArtNetCapture(dataFolder, (0, 1, 10), (40, 1, 20)), "Keep");
+        var estimate = await sm.EstimateBackup();
+        using (var full = ZipFile.OpenRead(await sm.CreateBackup(BackupDestinationTypes.Local)))
+        {
+            Assert.Equal(full.Entries.Count - 1, estimate.FileCount);
+            Assert.InRange(full.Entries.Where(x => x.Name != "backup.json").Sum(x => x.Length), estimate.MinBytes, estimate.MaxBytes);
+        }
+
+        var warm = new Preset { Code = "P1", Name = "Warm", Entries = new FixtureState { IntensityModifiers = new() { [""] = new() { Intensity = 0.5 } } } };
+        await sm.SavePreset(warm);
+        await sm.SavePreset(new Preset { Code = "P2", Name = "Cold" });
+        var one = await sm.CreatePresetBackup(warm.PresetId);
+        var details = await sm.GetBackupDetails(one);
+        Assert.Equal((BackupTypes.Preset, "P1"), (details.BackupType, Assert.Single(details.Presets!).Code));
+        using (var zip = ZipFile.OpenRead(one))
+        using (var reader = new StreamReader(zip.GetEntry($"P1-{warm.PresetId}.json")!.Open()))
+            Assert.Equal(0.5, JsonConvert.DeserializeObject<Preset>(reader.ReadToEnd())!.Entries!.IntensityModifiers[""].Intensity);
+        Assert.Equal(["P1", "P2"], (await sm.GetBackupDetails(await sm.CreatePresetBackup(null))).Presets!.Select(x => x.Code).Order());
     }
 
     [Fact]
@@ -274,6 +299,11 @@ public class StorageManagerTests : IAsyncLifetime
         await sm.GetAndPopulatePluginSettings("QSYS", read);
         Assert.Equal("Main", Assert.Single(read.Pages).Title);
         Assert.Equal(["QSYS"], updates);
+        // A plugin's live settings take each saved value as it is
+        var qsys = app.Services.GetRequiredService<QSysManager>();
+        await sm.SavePluginSettings("QSYS", new Settings { Pages = { new Page { Title = "Stage" }, new Page { Title = "Lobby" } } });
+        await sm.SavePluginSettings("QSYS", new Settings { Pages = { new Page { Title = "Stage" }, new Page { Title = "Lobby" }, new Page { Title = "Bar" } } });
+        Assert.Equal(["Stage", "Lobby", "Bar"], qsys.Settings.Pages.Select(x => x.Title));
 
         var menuUpdated = false;
         using var __ = sm.CustomMenuUpdated.Subscribe(_ => menuUpdated = true);

@@ -14,9 +14,10 @@ namespace JalneTec.RalriTia.BusinessObject.Storage
         public List<SubItem>? Cues { get; set; }
         public List<SubItem>? Sounds { get; set; }
         public List<SubItem>? Timelines { get; set; }
+        public List<SubItem>? Presets { get; set; }
 
         /// <summary>
-        /// One cue, sound or timeline: its JSON file in the zip, in a folder or at the root
+        /// One cue, sound, timeline or preset: its JSON file in the zip, in a folder or at the root
         /// </summary>
         public class SubItem
         {

@@ -14,7 +14,8 @@ namespace JalneTec.RalriTia.Services;
 /// <summary>
 /// The server operations of this host: the show database, and backups of it with the configuration
 /// and the cue, sound and image files. A full backup holds the folders as they are; a cue or sound
-/// backup holds each file with its record (CueVersion1/SoundVersion1) as "{code}-{id}.json".
+/// backup holds each file with its record (CueVersion1/SoundVersion1) as "{code}-{id}.json", a
+/// preset backup only the records.
 /// </summary>
 public class ServerOperations : DataManager, IServerOperations
 {
@@ -46,15 +47,45 @@ public class ServerOperations : DataManager, IServerOperations
             }
             zip.CreateEntryFromFile(copy, "MainDb.sqlite");
             File.Delete(copy);
-            foreach (var file in new[] { configManager.HostConfigFilename, configManager.OutputConfigFilename }.Where(File.Exists))
-                zip.CreateEntryFromFile(file, Path.GetFileName(file));
-            foreach (var (folder, name) in new[] { (host.CueFolder, "cues"), (host.SoundFolder, "sounds"), (host.ImageFolder, "images") })
-            {
-                foreach (var file in Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories)
-                    .Where(x => !x.EndsWith(".deleted") && !x.EndsWith(".archive")))
-                    zip.CreateEntryFromFile(file, name + "/" + Path.GetRelativePath(folder, file).Replace('\\', '/'));
-            }
+            foreach (var (file, entryName) in FullBackupFiles())
+                zip.CreateEntryFromFile(file, entryName);
         }));
+    }
+
+    /// <summary>
+    /// The files of a full backup besides the database, with their names in the zip
+    /// </summary>
+    private IEnumerable<(string File, string EntryName)> FullBackupFiles()
+    {
+        var host = configManager.CurrentHostConfig;
+        foreach (var file in new[] { configManager.HostConfigFilename, configManager.OutputConfigFilename }.Where(File.Exists))
+            yield return (file, Path.GetFileName(file));
+        foreach (var (folder, name) in new[] { (host.CueFolder, "cues"), (host.SoundFolder, "sounds"), (host.ImageFolder, "images") })
+        {
+            foreach (var file in Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories)
+                .Where(x => !x.EndsWith(".deleted") && !x.EndsWith(".archive")))
+                yield return (file, name + "/" + Path.GetRelativePath(folder, file).Replace('\\', '/'));
+        }
+    }
+
+    /// <summary>
+    /// A full backup's size: its database copy holds what is still in the write-ahead log, so it
+    /// lies between the database file and that plus the log
+    /// </summary>
+    Task<(long MinBytes, long MaxBytes, int FileCount)> IServerOperations.EstimateBackup()
+    {
+        var database = new FileInfo(Path.Combine(configManager.CurrentHostConfig.DatabaseFolder, "MainDb.sqlite"));
+        var files = FullBackupFiles().Select(x => new FileInfo(x.File)).Append(database).ToList();
+        long bytes = files.Sum(x => x.Length);
+        var writeAheadLog = new FileInfo(database.FullName + "-wal");
+        return Task.FromResult((bytes, bytes + (writeAheadLog.Exists ? writeAheadLog.Length : 0), files.Count));
+    }
+
+    async Task<string> IServerOperations.CreatePresetBackup(int? presetId)
+    {
+        var presets = presetId.HasValue ? [await Data.GetPreset(presetId.Value)] : await Data.ListPresets(null, true, false);
+        var data = NewBackupData(BackupTypes.Preset);
+        return WriteBackup(data, zip => data.Presets = presets.Select(preset => AddItem(zip, preset.Code, preset.Name, preset.PresetId, null, preset)).ToList());
     }
 
     async Task<string> IServerOperations.CreateCueBackup(int? cueId)
@@ -78,10 +109,11 @@ public class ServerOperations : DataManager, IServerOperations
 
     private BackupData NewBackupData(BackupTypes type) => new() { BackupType = type, MachineName = configManager.DeviceName, Timestamp = DateTimeOffset.UtcNow };
 
-    private static BackupData.SubItem AddItem(ZipArchive zip, string code, string? name, int id, string contentFile, object record)
+    private static BackupData.SubItem AddItem(ZipArchive zip, string code, string? name, int id, string? contentFile, object record)
     {
         var item = new BackupData.SubItem { Code = code, Name = name, FileName = $"{code}-{id}.json" };
-        zip.CreateEntryFromFile(contentFile, Path.GetFileName(contentFile));
+        if (contentFile != null)
+            zip.CreateEntryFromFile(contentFile, Path.GetFileName(contentFile));
         using (var writer = new StreamWriter(zip.CreateEntry(item.FileName).Open()))
             writer.Write(JsonConvert.SerializeObject(record));
         return item;

@@ -397,6 +397,7 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
                 // saved cue describes what is now on disk.
                 cue.Bytes = new FileInfo(filename).Length;   
                 var result = await PreparePlayingFile(loggerFactory, ProbeFileReader(filename), filename);
+                File.Move(result.IndexFilename, IndexBuilder.GetIndexFilename(filename), true);
                 cue.FileDurationMS = result.Length;
                 cue.UsedCosmosIds = result.Universes;
                 cue.ContentHash = FileUtility.CalculateSHA256FromFile(filename);

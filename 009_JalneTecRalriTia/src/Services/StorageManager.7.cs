@@ -97,7 +97,8 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
 		{
 			try
 			{
-				JsonConvert.PopulateObject(stringValue, objectValue, jsonSettings);
+				// The lists are replaced, not appended to, as the object may already hold them
+				JsonConvert.PopulateObject(stringValue, objectValue, new JsonSerializerSettings(jsonSettings) { ObjectCreationHandling = ObjectCreationHandling.Replace });
 			}
 			catch (Exception ex)
 			{

@@ -128,20 +128,20 @@ namespace JalneTec.RalriTia.Services
         }
 
         /// <summary>
-        /// Audio cues are analysed and indexed before saving; video cues are copied as they are.
-        /// Any other cue type is left unsaved.
+        /// Captures (File cues) are analysed and indexed before saving; video and snapshot cues are
+        /// copied as they are.
         /// </summary>
         private async Task SaveCueContentAfterAnalysis(string tempFilename, Cue cue, bool checkContentHash)
         {
             log.LogDebug("Saving cue content from file {File}", tempFilename);
 
             // Create an index file with all needed info. Needed when sending the cue to the client
-            if (cue.CueType == CueTypes.Audio)
+            if (cue.CueType == CueTypes.File)
             {
                 var file = FileFormatProber.ProbeAndOpenFile(tempFilename);
                 if (file == null)
                 {
-                    // Audio that no prober recognises is rejected before any analysis or index
+                    // A capture that no prober recognises is rejected before any analysis or index
                     // file is created.
                     throw new ArgumentException("Unknown file format");
                 }
@@ -172,7 +172,7 @@ namespace JalneTec.RalriTia.Services
 
                 await SaveCueContent(cue, tempFilename, analyzer, indexBuilder.IndexFilename, checkContentHash);
             }
-            else if (cue.CueType == CueTypes.Video)
+            else if (cue.CueType is CueTypes.Video or CueTypes.Snapshot)
             {
                 var dest = Path.Combine(CueFolder, Cue.GetCueFileName(cue.CueId, cue.CueType));
                 // An existing file for the same cue id and type is overwritten.

@@ -21,8 +21,9 @@ public sealed class HighResolutionTimer : IDisposable
     {
         lock (this.sync)
         {
-            this.stopwatch.Restart();
-            this.nextTriggerMS = this.periodMS;
+            // The clock runs on, so a caller already waiting keeps a near trigger time
+            this.stopwatch.Start();
+            this.nextTriggerMS = this.stopwatch.Elapsed.TotalMilliseconds + this.periodMS;
         }
     }
 
