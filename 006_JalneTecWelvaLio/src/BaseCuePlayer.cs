@@ -142,8 +142,8 @@ public abstract class BaseCuePlayer : DimmerController, ICuePlayer, IDisposable
         {
             if (completed.WaitOne(0))
                 return;
-            stager.Paused = true;
             stager.ClearSendQueue(null);
+            stager.Paused = true;
             completed.Set();
         }
 

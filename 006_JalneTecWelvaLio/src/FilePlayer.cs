@@ -61,7 +61,7 @@ public class FilePlayer(ILoggerFactory loggerFactory, StreamScheduler scheduler,
             fadeOutTrigger = stager.DataOperator.Subscribe(x =>
             {
                 if (x.Operation == TriggerDataOperations.MarkTrigger && x.Position == fadeAt)
-                    FadeOutNow();
+                    ThreadPool.QueueUserWorkItem(_ => FadeOutNow());
             });
         }
 

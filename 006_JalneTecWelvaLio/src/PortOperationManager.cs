@@ -538,12 +538,12 @@ namespace JalneTec.WelvaLio
                 filePlayer.SetFadeOut(fadeOutDuration, f => FadeInFixture(f));
                 // The returned signal lets the update task start sending data. It is set only
                 // after the player is fully configured.
-                filePlayer.RestartPlayback(true, bounce, loop, new Milliseconds(), startPos)
+                filePlayer.RestartPlayback(false, bounce, loop, new Milliseconds(), startPos)
                         ?.Set(); // Cue that the update task can start sending data
             }
             else if (cuePlayer is StaticPlayer staticPlayer)
             {
-                staticPlayer.ResumePlayback(true, new Milliseconds());
+                staticPlayer.ResumePlayback(false, new Milliseconds());
             }
             // The current status is sent again so listeners and the operation status see the new
             // player.
@@ -561,7 +561,7 @@ namespace JalneTec.WelvaLio
                 // A player conflicts when it has the same channel offset, zone and playback layer
                 // as the new one. The new player itself is left out.
                 var existingPlayers = cuePlayers.Where(x => x != newPlayer && x != null &&
-                                                            x.ChannelOffset == newPlayer.ChannelOffset && x.ZoneId == newPlayer.ZoneId && x.PlaybackLayer == newPlayer.PlaybackLayer);
+                                                            x.ChannelOffset == newPlayer.ChannelOffset && x.ZoneId == newPlayer.ZoneId && x.PlaybackLayer == newPlayer.PlaybackLayer).ToList();
                 foreach (var player in existingPlayers)
                 {
                     if (player.PlaybackActive.Value == PlayerStatuses.Playing || player.PlaybackActive.Value == PlayerStatuses.Paused)

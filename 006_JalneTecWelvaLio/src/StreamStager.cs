@@ -354,11 +354,12 @@ public class StreamStager : IStreamStager
                         break;
 
                     // A Loop frame jumps the source time backwards, so the offset is re-based so
-                    // that this frame plays at the current tick instead of waiting for its old
-                    // timeline position.
+                    // that this frame plays at the current tick (the next one when this tick
+                    // already holds the frame before it) instead of waiting for its old timeline
+                    // position.
                     if (data.Operation == FrameDataOperations.Loop && masterClockOffset is not null)
                     {
-                        masterClockOffset = playTimestamp - data.SourceTimestampMS;
+                        masterClockOffset = playTimestamp + (sendData.Count != 0 ? sourcePeriodMS : Milliseconds.Zero) - data.SourceTimestampMS;
                         operation = data.Operation;
                         this.log.LogTrace("Operation {DataOperation}, setting master clock offset: {Offset:N0}, new pos {NewPos:N0} ms", data.Operation, masterClockOffset, PositionMS?.InternalValue);
                     }
@@ -807,7 +808,7 @@ public class StreamStager : IStreamStager
             lock (lockObject) {
                 // Marks fire only in the loop they were registered for, once the position reaches
                 // them. Each mark is removed after it fires, so it fires once.
-                foreach (var mt in markTriggers.Where(x => x.Loop == LoopCount && x.Position <= timestampMS).ToList()) {
+                foreach (var mt in markTriggers.Where(x => x.Loop == LoopCount && x.Position <= NonLoopPositionMS).ToList()) {
                     dataOperatorSubject.OnNext((mt.Position, TriggerDataOperations.MarkTrigger, null));
                     markTriggers.Remove(mt);
                 }

@@ -9,7 +9,8 @@ namespace JalneTec.WelvaLio;
 /// <summary>
 /// Runs loaded timelines: each event is preloaded, then triggered when the master clock reaches
 /// its start; a pass lasts the timeline's duration and repeats for the loop count (0 = until
-/// stopped). Light events take the output from the fixture player.
+/// stopped). Cue events take the output from the fixture player until the timeline ends, unless
+/// preset events need it running.
 /// </summary>
 public class TimelinePlayer(ILoggerFactory loggerFactory, IHighAccuracyTimer timer, FixturePlayer fixturePlayer, IMasterClock masterClock) : IDisposable
 {
@@ -59,11 +60,14 @@ public class TimelinePlayer(ILoggerFactory loggerFactory, IHighAccuracyTimer tim
         if (!runs.TryGetValue(instanceId, out var run))
             return false;
 
-        if (run.Timeline.HasLightEvents)
+        if (PausesFixtures(run.Timeline))
             fixturePlayer.PausePlayback();
         Task.Factory.StartNew(() => RunTimeline(instanceId, run, loop), TaskCreationOptions.LongRunning);
         return true;
     }
+
+    private static bool PausesFixtures(Timeline timeline) =>
+        timeline.HasLightEvents && timeline.Events.All(x => x.Event.MainType != TimelineEventMainTypes.Preset);
 
     private async Task RunTimeline(int instanceId, Run run, int loop)
     {
@@ -102,6 +106,8 @@ public class TimelinePlayer(ILoggerFactory loggerFactory, IHighAccuracyTimer tim
 
         StopInstances(run);
         runs.TryRemove(instanceId, out _);
+        if (PausesFixtures(run.Timeline))
+            fixturePlayer.ResumePlayback();
         SetStatus(instanceId, run, run.Cts.IsCancellationRequested ? PlayerStatuses.Stopped : PlayerStatuses.Ended);
     }
 

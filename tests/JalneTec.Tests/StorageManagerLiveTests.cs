@@ -10,6 +10,7 @@ using JalneTec.WelvaLio.Contract;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using UsefulDotNet.Unit;
+using Timeline = JalneTec.RalriTia.BusinessObject.Timeline;
 
 namespace JalneTec.Tests;
 
@@ -86,6 +87,45 @@ public class StorageManagerLiveTests : IAsyncLifetime
         Assert.True(condition());
     }
 
+    /// <summary>Channel 1 of the ArtDmx frames of Art-Net universe 12 from the action on, until the cue has stopped playing (at most 8 s).</summary>
+    private async Task<List<byte>> Levels(Cue cue, Func<Task> action)
+    {
+        var operations = app.Services.GetRequiredService<PortOperationManager>();
+        var buffer = new byte[600];
+        while (listener.Available > 0)
+            listener.Receive(buffer);
+        await action();
+        var levels = new List<byte>();
+        var until = DateTime.UtcNow.AddSeconds(8);
+        while ((operations.IsCuePlaying(cue.CueId, 0, null, 0) && DateTime.UtcNow < until) || listener.Available > 0)
+        {
+            if (listener.Available == 0)
+                await Task.Delay(10);
+            else if (listener.Receive(buffer) > 18 && buffer[14] == 11)
+                levels.Add(buffer[18]);
+        }
+        return levels;
+    }
+
+    /// <summary>An Art-Net capture of cosmos 2 with a frame each 25 ms (channel 1 at the levels), imported as a cue.</summary>
+    private async Task<Cue> CaptureCue(params byte[] levels)
+    {
+        var path = Path.Combine(dataFolder, Guid.NewGuid().ToString("n") + ".pcap");
+        var writer = OutputProcessor.CreateDataWriter(FileOutputOptions.PcapArtNet, path, Guid.NewGuid(), "test");
+        for (var i = 0; i < levels.Length; i++)
+            writer.Output(DmxDataOutputPacket.CreateFullFrame(0, i * 25, 0, 2, IPAddress.Loopback, [levels[i], 0], 0));
+        ((IDisposable)writer).Dispose();
+        return await sm.ImportCue(path);
+    }
+
+    private async Task<Cue> SnapshotCue(string code, params byte[] cosmos2)
+    {
+        var cue = new Cue { Code = code, CueType = CueTypes.Snapshot };
+        await sm.SaveCue(cue);
+        File.WriteAllText(sm.GetCueFullFileName(cue.CueId, cue.CueType), Newtonsoft.Json.JsonConvert.SerializeObject(new Dictionary<int, byte[]> { [2] = cosmos2 }));
+        return cue;
+    }
+
     private FixtureControlData Control(string code) => app.Services.GetRequiredService<IFixtureManager>().GetFixtureControlData(ids[code]);
 
     private static TriggerActionBase Action(TriggerActionTypes type, string? code = null, TriggerActionMode mode = TriggerActionMode.Normal) =>
@@ -109,6 +149,77 @@ public class StorageManagerLiveTests : IAsyncLifetime
         await Until(Playing);
         await sm.ProcessTriggerAction(Action(TriggerActionTypes.Clear));
         await Until(() => !Playing());
+    }
+
+    [Fact]
+    public async Task CuesFadeInAndOut_ASecondCueOnTheLayerTakesOver_AFadeOutEndsAtZero_EachLoopPlaysItsLastFrame()
+    {
+        var low = await CaptureCue([.. Enumerable.Repeat((byte)100, 48)]);
+        var high = await CaptureCue([.. Enumerable.Repeat((byte)200, 48)]);
+        var ramp = await CaptureCue([.. Enumerable.Range(100, 64).Select(x => (byte)x)]);
+        var still = await SnapshotCue("S", 200);
+        var loop = await CaptureCue(150, 160, 170, 180, 190);
+
+        // A fade-in starts dark, for a recorded cue and for a static one (which then fades out by hand)
+        var fadeIn = await Levels(high, () => sm.PlayCue(high.CueId, 1, Milliseconds.FromMS(600), Milliseconds.Zero));
+        var staticFadeIn = await Levels(still, async () =>
+        {
+            await sm.PlayCue(still.CueId, 1, Milliseconds.FromMS(600), Milliseconds.Zero);
+            await Task.Delay(900);
+            await sm.FadeOutCue(Milliseconds.FromMS(100));
+        });
+        Assert.All([fadeIn, staticFadeIn], x => Assert.True(x.First(l => l != 0) < 100 && x.Contains(200), string.Join(",", x)));
+
+        // A second cue on the layer takes over from the playing one
+        await sm.PlayCue(low.CueId, 1, Milliseconds.Zero, Milliseconds.Zero);
+        WaitForDmx(12, 100);
+        await sm.PlayCue(high.CueId, 1, Milliseconds.Zero, Milliseconds.Zero);
+        WaitForDmx(12, 200);
+
+        // The 1.6 s ramp (100 up) fades out over its last 400 ms: at full well past its first second, dark at its end
+        var fadeOut = await Levels(ramp, () => sm.PlayCue(ramp.CueId, 1, Milliseconds.Zero, Milliseconds.FromMS(400)));
+        Assert.True(fadeOut.Any(x => x is >= 130 and < 164) && fadeOut[^1] < 100, string.Join(",", fadeOut));
+
+        // A fade-out by hand ends at 0, also while the thread pool is busy (which ran the cue's stop before its last step was sent)
+        using var busy = new CancellationTokenSource();
+        var spinner = Task.Run(async () => { while (!busy.IsCancellationRequested) await Task.Yield(); });
+        for (var i = 0; i < 3; i++)
+        {
+            await sm.PlayCue(still.CueId, 1, Milliseconds.Zero, Milliseconds.Zero);
+            WaitForDmx(12, 200);
+            Assert.Equal(0, (await Levels(still, () => sm.FadeOutCue(Milliseconds.FromMS(100))))[^1]);
+        }
+        await busy.CancelAsync();
+        await spinner;
+
+        // Each of three loops ends on the cue's last frame, not only the last loop
+        var loops = await Levels(loop, () => sm.PlayCue(loop.CueId, 3, Milliseconds.Zero, Milliseconds.Zero));
+        Assert.True(loops.Where((x, i) => x == 190 && (i == 0 || loops[i - 1] != 190)).Count() >= 2, string.Join(",", loops));
+    }
+
+    [Fact]
+    public async Task TimelinePresetEventsReachTheFixtures_FixturesPlayAgainAfterATimelineOfCues()
+    {
+        await SnapshotCue("C1", 77);
+        await sm.SavePreset(new Preset { Code = "WARM", Entries = new FixtureState { IntensityModifiers = new() { [""] = new() { Intensity = 1 } } } });
+        await sm.SavePreset(new Preset { Code = "COOL", Entries = new FixtureState { IntensityModifiers = new() { [""] = new() { Intensity = 0.5 } } } });
+        var withPresets = new Timeline { Code = "T1", DurationMS = 1500, Loop = 1, Events = [new() { Type = TimelineEventTypes.Cue, PlayCode = "C1" },
+            new() { Type = TimelineEventTypes.Preset, PlayCode = "WARM", StartMS = 300 }, new() { Type = TimelineEventTypes.Preset, PlayCode = "COOL", StartMS = 900 }] };
+        var cuesOnly = new Timeline { Code = "T2", DurationMS = 300, Loop = 1, Events = [new() { Type = TimelineEventTypes.Cue, PlayCode = "C1" }] };
+        await sm.SaveTimeline(withPresets);
+        await sm.SaveTimeline(cuesOnly);
+        var status = app.Services.GetRequiredService<PortOperationManager>().OperationStatus;
+
+        await sm.PlayTimeline(withPresets.TimelineId);
+        WaitForDmx(11, 255, 0, 0, 0, 255);
+        WaitForDmx(11, 127, 0, 0, 0, 127);
+        WaitForDmx(12, 77);
+        await Until(() => !status.Value.IsPlaying(PlayingDataTypes.Timeline, withPresets.TimelineId));
+
+        await sm.PlayTimeline(cuesOnly.TimelineId);
+        await Until(() => !status.Value.IsPlaying(PlayingDataTypes.Timeline, cuesOnly.TimelineId));
+        sm.UpdateFixtureControl("F2", new FixtureModifier { Intensity = 1 }, "test");
+        WaitForDmx(11, 0, 0, 0, 0, 255);
     }
 
     [Fact]
