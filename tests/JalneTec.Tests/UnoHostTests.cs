@@ -205,7 +205,8 @@ public class UnoHostTests : IAsyncLifetime
         knob.FocusedItem = null;
         knob.Turn(5);
         await WaitForAsync(() => dsp.GetControlData("1")?.Value == 3277);
-        Assert.Equal(5, ((ExtCtrlFaderViewModel)page.ColumnItems.Single()).Level);
+        // The page may be rebuilt for the saved settings meanwhile: its fader follows the DSP
+        await WaitForAsync(() => ((ExtCtrlFaderViewModel)page.ColumnItems.Single()).Level == 5);
     }
 
     [Fact]

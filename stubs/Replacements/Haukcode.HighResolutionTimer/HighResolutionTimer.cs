@@ -57,7 +57,8 @@ public sealed class HighResolutionTimer : IDisposable
                 Thread.SpinWait(50);
         }
 
-        if (!this.stopwatch.IsRunning && !this.disposed)
+        // A stopped or disposed timer still paces its caller, a period a call
+        if (!this.stopwatch.IsRunning)
             Thread.Sleep((int)Math.Max(1, this.periodMS));
     }
 
