@@ -1102,25 +1102,6 @@ public class BalenaManager : BaseIoManager, IIoManager {
     public void UpdateNtpSource (string ntpServer) {
     }
 
-    /// <summary>
-    /// Set the clock with the date command (MMddHHmmyyyy); a failure is logged
-    /// </summary>
-    public void SetSystemDateTime (DateTime newDateTime) {
-        try {
-            Process date = Process.Start(new ProcessStartInfo("date", newDateTime.ToString("MMddHHmmyyyy")) {
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
-            })!;
-            date.WaitForExit();
-            if (date.ExitCode != 0) {
-                throw new Exception($"Failed to set date: {date.StandardError.ReadToEnd()}");
-            }
-        }
-        catch (Exception e) {
-            log.LogError(e, "Failed to set date/time: {Message}", e.Message);
-        }
-    }
-
     #endregion
 }
 }

@@ -895,47 +895,6 @@ namespace JalneTec.RalriTia
             }
         }
 
-        public void SetSystemDateTime(DateTime newDateTime)
-        {
-            try
-            {
-                // Format: MMddHHmmyyyy (month, day, hour, minute, year)
-                var dateString = newDateTime.ToString("MMddHHmmyyyy");
-
-                // Use the date command with specific date/time
-                var command = $"date {dateString}";
-
-                // The date command is run through the shell. The exit code decides success, and
-                // stderr becomes part of the message that is logged.
-                using var proc = Process.Start(new ProcessStartInfo
-                {
-                    FileName = "/bin/sh",
-                    Arguments = $"-c \"{command}\"",
-                    RedirectStandardOutput = true,
-                    RedirectStandardError = true,
-                    UseShellExecute = false,
-                    CreateNoWindow = true
-                });
-
-                proc.WaitForExit();
-                var output = proc.StandardOutput.ReadToEnd();
-                var error = proc.StandardError.ReadToEnd();
-
-                if (proc.ExitCode != 0)
-                {
-                    // This exception is caught just below and logged, so callers never see a
-                    // failure.
-                    throw new Exception($"Failed to set date: {error}");
-                }
-
-                log.LogInformation("Date set successfully: {Result}", output);
-            }
-            catch (Exception ex)
-            {
-                log.LogError(ex, "Failed to set date/time: {Message}", ex.Message);
-            }
-        }
-
         public Task<bool?> GetNtpStatus()
         {
             return Task.FromResult((bool?)null);
