@@ -146,9 +146,7 @@ public class StorageManagerLiveTests(MosquittoBroker broker) : IAsyncLifetime, I
     [Fact]
     public async Task ATriggerPlaysACue_ATogglePressOrAClearStopsIt()
     {
-        var cue = new Cue { Code = "C1", CueType = CueTypes.Snapshot };
-        await sm.SaveCue(cue);
-        File.WriteAllText(sm.GetCueFullFileName(cue.CueId, cue.CueType), Newtonsoft.Json.JsonConvert.SerializeObject(new Dictionary<int, byte[]> { [2] = [10, 20, 30] }));
+        var cue = await SnapshotCue("C1", 10, 20, 30);
         var operations = app.Services.GetRequiredService<PortOperationManager>();
         bool Playing() => operations.IsCuePlaying(cue.CueId, 0, null, 0);
 
