@@ -14,7 +14,8 @@ public class FilePlayer(ILoggerFactory loggerFactory, StreamScheduler scheduler,
     private readonly Lock readLock = new();
     private IInputReader? inputReader;
     private Milliseconds? fadeOutDuration;
-    private Func<Milliseconds?, IFader?>? fadeInOthers;
+    private Func<IFader, ILinkedFader?>? fadeInOthers;
+    private Milliseconds periodMS;
     private IDisposable? fadeOutTrigger;
 
     public void LoadFile(IInputReader inputReader, Milliseconds? filePeriodMS, Milliseconds maxDurationMS, int channelOffset)
@@ -22,13 +23,14 @@ public class FilePlayer(ILoggerFactory loggerFactory, StreamScheduler scheduler,
         this.inputReader = inputReader;
         ChannelOffset = channelOffset;
         MaxDurationMS = maxDurationMS > Milliseconds.Zero ? maxDurationMS : null;
+        periodMS = filePeriodMS ?? scheduler.PeriodMS;
         stager.SetSourcePeriodMS(filePeriodMS);
     }
 
     /// <summary>
-    /// With a duration, the cue fades out that long before its end while others fade in.
+    /// With a duration, the cue fades out that long before its end while others fade in, linked to its fade.
     /// </summary>
-    public void SetFadeOut(Milliseconds? fadeOutDuration, Func<Milliseconds?, IFader?> fadeInOthers)
+    public void SetFadeOut(Milliseconds? fadeOutDuration, Func<IFader, ILinkedFader?> fadeInOthers)
     {
         this.fadeOutDuration = fadeOutDuration > Consts.MinimumFadeDuration ? fadeOutDuration : null;
         this.fadeInOthers = fadeInOthers;
@@ -61,7 +63,7 @@ public class FilePlayer(ILoggerFactory loggerFactory, StreamScheduler scheduler,
             fadeOutTrigger = stager.DataOperator.Subscribe(x =>
             {
                 if (x.Operation == TriggerDataOperations.MarkTrigger && x.Position == fadeAt)
-                    ThreadPool.QueueUserWorkItem(_ => FadeOutNow());
+                    ThreadPool.QueueUserWorkItem(_ => FadeOutNow(fadeAt));
             });
         }
 
@@ -73,14 +75,12 @@ public class FilePlayer(ILoggerFactory loggerFactory, StreamScheduler scheduler,
         return start;
     }
 
-    private void FadeOutNow()
+    private void FadeOutNow(Milliseconds fadeAt)
     {
         var duration = fadeOutDuration!.Value;
-        var fader = fadeInOthers?.Invoke(duration);
-        if (fader != null)
-            AddLinkedFader(fader, "CUE_INTENSITY", p => ControllerFadeDimmer = p, ControllerFadeDimmer, 0, () => SyncItem?.FadeOut(duration));
-        else
-            AddFader("CUE_INTENSITY", null, duration, p => ControllerFadeDimmer = p, ControllerFadeDimmer, 0, () => SyncItem?.FadeOut(duration));
+        // The cue's last frame (a period before its end) goes out up to a period early, so the fade reaches 0 by then
+        var fader = AddFader("CUE_INTENSITY", null, fadeAt + duration - periodMS * 2.0 - NonLoopPositionMS.GetValueOrDefault(), p => ControllerFadeDimmer = p, ControllerFadeDimmer, 0, () => SyncItem?.FadeOut(duration));
+        fadeInOthers?.Invoke(fader);
     }
 
     private async Task Worker(ManualResetEvent start)

@@ -550,9 +550,9 @@ public class StreamStager : IStreamStager
                     scheduler.StagersHaveData.Set();
             }
 
-            // At the high mark the producer is paused until GetSendData drains the queue below the
-            // low mark.
-            if (!stopPending && IsQueueAboveHighMark)
+            // At the high mark, or while a clear is pending, the producer is paused until GetSendData
+            // drains the queue below the low mark.
+            if (stopPending || IsQueueAboveHighMark)
             {
                 if (sendQueue.Count != 0)
                     dataIsFed = true;

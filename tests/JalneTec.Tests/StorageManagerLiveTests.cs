@@ -34,7 +34,7 @@ public class StorageManagerLiveTests(MosquittoBroker broker) : IAsyncLifetime, I
     private WebApplication app = null!;
     private StorageManager sm = null!;
     private Zone zone = null!;
-    private readonly Dictionary<string, int> ids = [];
+    private readonly Dictionary<string, FixtureInstance> fixtures = [];
 
     public async Task InitializeAsync()
     {
@@ -53,7 +53,7 @@ public class StorageManagerLiveTests(MosquittoBroker broker) : IAsyncLifetime, I
         {
             var instance = new FixtureInstance { Code = code, ZoneId = zoneId, FixtureProfileId = profile.FixtureProfileId, PersonalityName = "4ch", Universe = 1, StartChannel = start };
             await sm.SaveFixtureInstance(instance);
-            ids[code] = instance.FixtureInstanceId;
+            fixtures[code] = instance;
         }
     }
 
@@ -126,9 +126,9 @@ public class StorageManagerLiveTests(MosquittoBroker broker) : IAsyncLifetime, I
         return levels;
     }
 
-    /// <summary>An Art-Net capture of cosmos 2 with a frame each 25 ms (channel 1 at the levels), imported as a cue.</summary>
-    private Task<Cue> CaptureCue(params byte[] levels) =>
-        sm.ImportCue(StorageManagerTests.ArtNetCapture(dataFolder, [.. levels.Select((level, i) => (i * 25, 2, level))]));
+    /// <summary>An Art-Net capture of cosmos 2 with a frame each period (channel 1 at the levels), imported as a cue.</summary>
+    private Task<Cue> CaptureCue(byte[] levels, int periodMS = 25) =>
+        sm.ImportCue(StorageManagerTests.ArtNetCapture(dataFolder, [.. levels.Select((level, i) => (i * periodMS, 2, level))]));
 
     private async Task<Cue> SnapshotCue(string code, params byte[] cosmos2)
     {
@@ -138,7 +138,7 @@ public class StorageManagerLiveTests(MosquittoBroker broker) : IAsyncLifetime, I
         return cue;
     }
 
-    private FixtureControlData Control(string code) => app.Services.GetRequiredService<IFixtureManager>().GetFixtureControlData(ids[code]);
+    private FixtureControlData Control(string code) => app.Services.GetRequiredService<IFixtureManager>().GetFixtureControlData(fixtures[code].FixtureInstanceId);
 
     private static TriggerActionBase Action(TriggerActionTypes type, string? code = null, TriggerActionMode mode = TriggerActionMode.Normal) =>
         new() { Type = type, PlayCode = code, Mode = mode, FadeInDurationMS = 0, FadeOutDurationMS = 0 };
@@ -212,8 +212,9 @@ public class StorageManagerLiveTests(MosquittoBroker broker) : IAsyncLifetime, I
         var low = await CaptureCue([.. Enumerable.Repeat((byte)100, 48)]);
         var high = await CaptureCue([.. Enumerable.Repeat((byte)200, 48)]);
         var ramp = await CaptureCue([.. Enumerable.Range(100, 64).Select(x => (byte)x)]);
+        var slowRamp = await CaptureCue([.. Enumerable.Range(25, 20).Select(x => (byte)(x * 4))], 100);
         var still = await SnapshotCue("S", 200);
-        var loop = await CaptureCue(150, 160, 170, 180, 190);
+        var loop = await CaptureCue([150, 160, 170, 180, 190]);
 
         // A fade-in starts dark, for a recorded cue and for a static one (which then fades out by hand)
         var fadeIn = await Levels(high, () => sm.PlayCue(high.CueId, 1, Milliseconds.FromMS(600), Milliseconds.Zero));
@@ -231,9 +232,15 @@ public class StorageManagerLiveTests(MosquittoBroker broker) : IAsyncLifetime, I
         await sm.PlayCue(high.CueId, 1, Milliseconds.Zero, Milliseconds.Zero);
         WaitForDmx(12, 200);
 
-        // The 1.6 s ramp (100 up) fades out over its last 400 ms: at full well past its first second, dark at its end
-        var fadeOut = await Levels(ramp, () => sm.PlayCue(ramp.CueId, 1, Milliseconds.Zero, Milliseconds.FromMS(400)));
-        Assert.True(fadeOut.Any(x => x is >= 130 and < 164) && fadeOut[^1] < 100, string.Join(",", fadeOut));
+        // The ramps from 100 (1.6 s at 40 Hz, 2 s at 10 Hz) fade out over their last 400 ms: at full well past their first
+        // second, dark at their end; the fixtures, faded out by their fade-in, fade back in with the fade-out
+        sm.UpdateFixtureControl("F2", new FixtureModifier { Intensity = 1 }, "test");
+        foreach (var cue in new[] { ramp, slowRamp })
+        {
+            var fadeOut = await Levels(cue, () => sm.PlayCue(cue.CueId, 1, Milliseconds.FromMS(200), Milliseconds.FromMS(400)));
+            Assert.True(fadeOut.Any(x => x is >= 130 and < 164) && fadeOut[^1] == 0, string.Join(",", fadeOut));
+            WaitForDmx(11, 0, 0, 0, 0, 255);
+        }
 
         // A fade-out by hand ends at 0, also while the thread pool is busy (which ran the cue's stop before its last step was sent)
         using var busy = new CancellationTokenSource();
@@ -251,6 +258,7 @@ public class StorageManagerLiveTests(MosquittoBroker broker) : IAsyncLifetime, I
         var loops = await Levels(loop, () => sm.PlayCue(loop.CueId, 3, Milliseconds.Zero, Milliseconds.Zero));
         Assert.True(loops.Where((x, i) => x == 190 && (i == 0 || loops[i - 1] != 190)).Count() >= 2, string.Join(",", loops));
     }
+
 
     [Fact]
     public async Task TimelinePresetEventsReachTheFixtures_FixturesPlayAgainAfterATimelineOfCues()
@@ -319,6 +327,23 @@ public class StorageManagerLiveTests(MosquittoBroker broker) : IAsyncLifetime, I
     }
 
     [Fact]
+    public async Task APresetReachesTheWireAfterBackToBackFixturePlayerRestarts()
+    {
+        await sm.SavePreset(new Preset { Code = "ON", Entries = new FixtureState { IntensityModifiers = new() { [""] = new() { Intensity = 1 } } } });
+        await sm.SavePreset(new Preset { Code = "OFF", Entries = new FixtureState { IntensityModifiers = new() { [""] = new() { Intensity = 0 } } } });
+        var operations = app.Services.GetRequiredService<PortOperationManager>();
+        for (var i = 0; i < 4; i++)
+        {
+            // As two fixture saves close together restart it
+            operations.RestartFixturePlayer();
+            operations.RestartFixturePlayer();
+            await sm.ProcessTriggerAction(Action(TriggerActionTypes.Preset, i % 2 == 0 ? "ON" : "OFF"));
+            var level = (byte)(i % 2 == 0 ? 255 : 0);
+            WaitForDmx(11, level, 0, 0, 0, level);
+        }
+    }
+
+    [Fact]
     public async Task TriggersFlipMuteAndSchedules_SwitchBanks_TapTheTempo_PlaySoundsWithoutAudio()
     {
         await sm.ProcessTriggerAction(Action(TriggerActionTypes.SetMasterMute));
@@ -365,7 +390,7 @@ public class StorageManagerLiveTests(MosquittoBroker broker) : IAsyncLifetime, I
         sm.UpdateFixtureControl("F2", new FixtureModifier { Intensity = 1, Green = 1, Blue = 0.5 }, "test");
         sm.UpdateFixtureControl("NONE", new FixtureModifier { Intensity = 1 }, "test");
         WaitForDmx(11, 255, 255, 0, 0, 255, 0, 255, 127);
-        var status = await sm.GetFixtureControlData(ids["F2"]);
+        var status = await sm.GetFixtureControlData(fixtures["F2"].FixtureInstanceId);
         Assert.Equal((1.0, ControlledBy.Manual, ControlledBy.Manual), (status.Modifier.Green, status.IntensityControlledBy, status.ColorControlledBy));
 
         await sm.FadeMasterDimmer(Milliseconds.FromMS(200), 0.5);
