@@ -401,12 +401,22 @@ public class LinuxBalenaTests
         SettingItem Row(string title) => rows.Single(i => i.Title == title);
         Assert.Equal(ntp == false, rows.Any(i => i.Title == "Date / Time"));
         Assert.Equal(["True", "192.0.2.50", "255.255.255.0 (/24)", "192.0.2.1"], new[] { "Use DHCP", "IP Address", "Netmask", "Gateway" }.Select(t => Row(t).ValueText));
-        // The front LED keys: + brightens, - dims
+        // The front LED keys: + brightens, - dims; at the ends + goes to 100 then wraps to 0, - to 0 then wraps to 100, saved
         await Row("Front LED brightness").StepAsync("+");
         Assert.Equal("55", Row("Front LED brightness").ValueText);
         await Row("Front LED brightness").StepAsync("-");
         await Row("Front LED brightness").StepAsync("-");
         Assert.Equal("45", Row("Front LED brightness").ValueText);
+        var steps = new List<string>();
+        foreach (var (from, key) in new[] { (95, "+"), (100, "+"), (5, "-"), (0, "-") })
+        {
+            app.Services.GetRequiredService<IConfigManager>().CurrentHostConfig.FrontLedBrightness = (byte)from;
+            await Row("Front LED brightness").StepAsync(key);
+            steps.Add(Row("Front LED brightness").ValueText);
+        }
+        Assert.Equal(["100", "0", "0", "100"], steps);
+        var saved = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(dataFolder, "config", "host-config.json")));
+        Assert.Equal(100, (int)saved.GetValue("FrontLedBrightness", StringComparison.OrdinalIgnoreCase)!);
 
         navigator.Dialogs = (route, data) => route switch { "InputText" => "192.0.2.77", "ConfirmYesNo" => true, _ => null };
         await Row("Use DHCP").TapAsync();

@@ -220,6 +220,11 @@ public class UnoHostTests : IAsyncLifetime
 
         await Restart();
         Assert.Equal(userId, app.Services.GetRequiredService<ISessionManager>().CurrentUser.Value?.UserId);
+
+        // Once the user is deleted the panel starts with nobody logged on
+        await app.Services.GetRequiredService<StorageManager>().DeleteUser(userId);
+        await Restart();
+        Assert.Null(app.Services.GetRequiredService<ISessionManager>().CurrentUser.Value);
     }
 
     [Fact]

@@ -233,13 +233,13 @@ public partial class MenuManager : IMenuManager
                 {
                     if (routedEventArgs is "-")
                     {
-                        if (hostConfig.FrontLedBrightness >= 100)
-                        {
-                            hostConfig.FrontLedBrightness = 0;
-                        }
-                        else if (hostConfig.FrontLedBrightness >= 95)
+                        if (hostConfig.FrontLedBrightness <= 0)
                         {
                             hostConfig.FrontLedBrightness = 100;
+                        }
+                        else if (hostConfig.FrontLedBrightness <= 5)
+                        {
+                            hostConfig.FrontLedBrightness = 0;
                         }
                         else
                         {
@@ -248,13 +248,13 @@ public partial class MenuManager : IMenuManager
                     }
                     else
                     {
-                        if (hostConfig.FrontLedBrightness <= 0)
-                        {
-                            hostConfig.FrontLedBrightness = 100;
-                        }
-                        else if (hostConfig.FrontLedBrightness <= 5)
+                        if (hostConfig.FrontLedBrightness >= 100)
                         {
                             hostConfig.FrontLedBrightness = 0;
+                        }
+                        else if (hostConfig.FrontLedBrightness >= 95)
+                        {
+                            hostConfig.FrontLedBrightness = 100;
                         }
                         else
                         {

@@ -41,7 +41,15 @@ public class SessionManager : ISessionManager, IDisposable
 
     public async Task LogOnUser(int userId, bool autoLogon = false)
     {
-        var user = await storageManager.GetFullUser(userId) ?? throw new ArgumentException($"Unknown user {userId}");
+        var user = await storageManager.GetFullUser(userId);
+        if (user == null)
+        {
+            // A deleted or unknown auto log-on user leaves nobody logged on, and the start goes on
+            if (!autoLogon)
+                throw new ArgumentException($"Unknown user {userId}");
+            log.LogWarning("Auto logon user {UserId} is unknown or deleted: nobody is logged on", userId);
+            return;
+        }
         log.LogInformation("User {Name} logged on{Auto}", user.Name, autoLogon ? " automatically" : "");
         storageManager.SetAuditInfo(user.UserId, AuditSources.UserLocal, null!);
         SetUser(user);
