@@ -317,8 +317,9 @@ public class ProtocolTests(MosquittoBroker broker) : IClassFixture<MosquittoBrok
         // One beat each 200 ms of the time it really ran (a loaded machine wakes the delay late)
         Assert.InRange(list.Length, (int)(running.ElapsedMilliseconds / 200) - 1, (int)(running.ElapsedMilliseconds / 200) + 1);
         Assert.All(list.Zip(list.Skip(1)), p => Assert.Equal(p.First.Number % 4 + 1, p.Second.Number));
-        var averageMs = (list[^1].At - list[0].At) * 1000.0 / Stopwatch.Frequency / (list.Length - 1);
-        Assert.InRange(averageMs, 170, 230);
+        // The median interval: a late wake-up on a loaded machine delays one beat, and the beat grid brings the next back
+        var intervalsMs = list.Zip(list.Skip(1), (a, b) => (b.At - a.At) * 1000.0 / Stopwatch.Frequency).Order().ToArray();
+        Assert.InRange(intervalsMs[intervalsMs.Length / 2], 170, 230);
         await Task.Delay(400);
         Assert.Equal(list.Length, beats.Count);
 

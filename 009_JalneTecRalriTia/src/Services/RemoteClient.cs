@@ -167,6 +167,6 @@ public sealed class RemoteClient : IAsyncDisposable
         cts.Cancel();
         if (channel != null)
             await channel.CloseAsync();
-        await group.ShutdownGracefullyAsync(TimeSpan.Zero, TimeSpan.FromSeconds(1));
+        await group.ShutdownGracefullyAsync(TimeSpan.FromMilliseconds(10), TimeSpan.FromMilliseconds(200));
     }
 }

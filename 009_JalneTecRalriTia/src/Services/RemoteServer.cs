@@ -145,6 +145,6 @@ public sealed class RemoteServer : IAsyncDisposable
         stateSubscription?.Dispose();
         if (serverChannel != null)
             await serverChannel.CloseAsync();
-        await Task.WhenAll(bossGroup.ShutdownGracefullyAsync(TimeSpan.Zero, TimeSpan.FromSeconds(1)), workerGroup.ShutdownGracefullyAsync(TimeSpan.Zero, TimeSpan.FromSeconds(1)));
+        await Task.WhenAll(bossGroup.ShutdownGracefullyAsync(TimeSpan.FromMilliseconds(10), TimeSpan.FromMilliseconds(200)), workerGroup.ShutdownGracefullyAsync(TimeSpan.FromMilliseconds(10), TimeSpan.FromMilliseconds(200)));
     }
 }
