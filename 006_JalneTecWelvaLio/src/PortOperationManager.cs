@@ -516,8 +516,16 @@ namespace JalneTec.WelvaLio
                 fader = cuePlayer.AddFadeInDimmer(null, fadeInDuration.Value, () => syncItem?.FadeTo(fadeInDuration.Value, 1.0));
                 if (fixturePlayer.HasAnyEnabledFixtures)
                 {
-                    // We have something playing in the background, so fade that in as well.
-                    fixturePlayer.AddLinkedFader(fader, "CUE_INTENSITY", p => fixturePlayer.PlayerFadeDimmer = p, fixturePlayer.PlayerFadeDimmer, 0, null, () => fixturePlayer.PausePlayback());
+                    // We have something playing in the background, so fade that in as well. It is
+                    // paused once the frames it staged ahead before the fade's end (at most six
+                    // periods) have gone out, so its last frame is at the final dimmer; not when a
+                    // stop has given the fixtures back their dimmer by then.
+                    fixturePlayer.AddLinkedFader(fader, "CUE_INTENSITY", p => fixturePlayer.PlayerFadeDimmer = p, fixturePlayer.PlayerFadeDimmer, 0, null,
+                        () => fixturePlayer.AddFader("CUE_INTENSITY", null, scheduler.PeriodMS * 6.0, new List<FaderData>(), null, () =>
+                        {
+                            if (fixturePlayer.PlayerFadeDimmer == 0)
+                                fixturePlayer.PausePlayback();
+                        }));
                 }
             }
             else
@@ -921,7 +929,7 @@ namespace JalneTec.WelvaLio
             // fixture player's worker reports its status into it while holding its own lock.
             if (cueId == null && fixturePlayer.HasAnyEnabledFixtures)
             {
-                fixturePlayer.ControllerFadeDimmer = 1.0; // Cancel any fading
+                fixturePlayer.PlayerFadeDimmer = 1.0; // Cancel any fading
                 fixturePlayer.ResumePlayback(new Milliseconds(), true);
             }
         }

@@ -242,6 +242,17 @@ public class StorageManagerLiveTests(MosquittoBroker broker) : IAsyncLifetime, I
             WaitForDmx(11, 0, 0, 0, 0, 255);
         }
 
+        // A fade-in over the lit fixtures takes them to 0 while the cue plays; a stop, after the fade or in its middle, gives them back
+        foreach (var stopAfter in new[] { 0, 300 })
+        {
+            await sm.PlayCue(still.CueId, 1, Milliseconds.FromMS(1000), Milliseconds.Zero);
+            if (stopAfter == 0)
+                WaitForDmx(11, 0, 0, 0, 0, 0);
+            await Task.Delay(stopAfter);
+            await sm.StopFilePlayback();
+            WaitForDmx(11, 0, 0, 0, 0, 255);
+        }
+
         // A fade-out by hand ends at 0, also while the thread pool is busy (which ran the cue's stop before its last step was sent)
         using var busy = new CancellationTokenSource();
         var spinner = Task.Run(async () => { while (!busy.IsCancellationRequested) await Task.Yield(); });
