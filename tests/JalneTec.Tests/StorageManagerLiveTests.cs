@@ -34,7 +34,7 @@ public class StorageManagerLiveTests(MosquittoBroker broker) : IAsyncLifetime, I
     private WebApplication app = null!;
     private StorageManager sm = null!;
     private Zone zone = null!;
-    private readonly Dictionary<string, FixtureInstance> fixtures = [];
+    private readonly Dictionary<string, int> ids = [];
 
     public async Task InitializeAsync()
     {
@@ -53,7 +53,7 @@ public class StorageManagerLiveTests(MosquittoBroker broker) : IAsyncLifetime, I
         {
             var instance = new FixtureInstance { Code = code, ZoneId = zoneId, FixtureProfileId = profile.FixtureProfileId, PersonalityName = "4ch", Universe = 1, StartChannel = start };
             await sm.SaveFixtureInstance(instance);
-            fixtures[code] = instance;
+            ids[code] = instance.FixtureInstanceId;
         }
     }
 
@@ -138,7 +138,7 @@ public class StorageManagerLiveTests(MosquittoBroker broker) : IAsyncLifetime, I
         return cue;
     }
 
-    private FixtureControlData Control(string code) => app.Services.GetRequiredService<IFixtureManager>().GetFixtureControlData(fixtures[code].FixtureInstanceId);
+    private FixtureControlData Control(string code) => app.Services.GetRequiredService<IFixtureManager>().GetFixtureControlData(ids[code]);
 
     private static TriggerActionBase Action(TriggerActionTypes type, string? code = null, TriggerActionMode mode = TriggerActionMode.Normal) =>
         new() { Type = type, PlayCode = code, Mode = mode, FadeInDurationMS = 0, FadeOutDurationMS = 0 };
@@ -270,7 +270,6 @@ public class StorageManagerLiveTests(MosquittoBroker broker) : IAsyncLifetime, I
         Assert.True(loops.Where((x, i) => x == 190 && (i == 0 || loops[i - 1] != 190)).Count() >= 2, string.Join(",", loops));
     }
 
-
     [Fact]
     public async Task TimelinePresetEventsReachTheFixtures_FixturesPlayAgainAfterATimelineOfCues()
     {
@@ -401,7 +400,7 @@ public class StorageManagerLiveTests(MosquittoBroker broker) : IAsyncLifetime, I
         sm.UpdateFixtureControl("F2", new FixtureModifier { Intensity = 1, Green = 1, Blue = 0.5 }, "test");
         sm.UpdateFixtureControl("NONE", new FixtureModifier { Intensity = 1 }, "test");
         WaitForDmx(11, 255, 255, 0, 0, 255, 0, 255, 127);
-        var status = await sm.GetFixtureControlData(fixtures["F2"].FixtureInstanceId);
+        var status = await sm.GetFixtureControlData(ids["F2"]);
         Assert.Equal((1.0, ControlledBy.Manual, ControlledBy.Manual), (status.Modifier.Green, status.IntensityControlledBy, status.ColorControlledBy));
 
         await sm.FadeMasterDimmer(Milliseconds.FromMS(200), 0.5);
