@@ -91,8 +91,8 @@ namespace JalneTec.RalriTia.DataAccess
                 if (sat.Buttons.Count > 0) continue; // Already migrated
 
                 // A parse or mapping failure is logged per satellite and the loop goes on. Rows
-                // already added for a satellite that failed partway are still tracked, so the
-                // single save below writes them.
+                // already added for a satellite that failed partway are detached, so it keeps its
+                // settings and the next run tries it again.
                 try
                 {
                     var root = JObject.Parse(sat.SettingsValue);
@@ -119,6 +119,14 @@ namespace JalneTec.RalriTia.DataAccess
                 {
                     log.LogError(ex, "Failed to migrate buttons for satellite {SatelliteId}: {Message}",
                         sat.SatelliteId, ex.Message);
+                    var added = sat.Buttons.ToList();
+                    sat.Buttons.Clear();
+                    foreach (var button in added)
+                    {
+                        db.Entry(button).State = EntityState.Detached;
+                        db.Entry(button.TriggerAction!).State = EntityState.Detached;
+                        db.Entry(button.ButtonAppearance!).State = EntityState.Detached;
+                    }
                 }
             }
 
@@ -229,16 +237,15 @@ namespace JalneTec.RalriTia.DataAccess
 
                 // Parse label: @icon name or direct text
                 var iconName = label;
-                var text = string.Empty;
-                // A leading '@' is treated as an icon reference only when the stored font size is
-                // 0; the name after '@' goes into Icon and the font size falls back to 12. Any
-                // other label, including one with '@' and a non-zero size, leaves Icon empty, so
-                // plain label text is not carried into the appearance.
-                if (iconName.StartsWith('@') && fontSize == 0)
+                var text = label;
+                // A leading '@' is treated as an icon reference: the name after '@' goes into Icon
+                // and a stored font size of 0 falls back to 12. Any other label is carried into
+                // Icon as it is.
+                if (iconName.StartsWith('@'))
                 {
                     text = iconName.Substring(1);
                     iconName = string.Empty;
-                    fontSize = 12;
+                    if (fontSize == 0) fontSize = 12;
                 }
 
                 // Create ButtonAppearance — colors and FontSize stored here now

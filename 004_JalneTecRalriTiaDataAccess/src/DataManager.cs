@@ -139,10 +139,9 @@ namespace JalneTec.RalriTia.DataAccess
 
             try
             {
-                // A PIN is the only credential here, so it must be unique across users.
-                // SingleOrDefault throws if two users share a PIN. Deleted users are not filtered
-                // out by this query.
-                var dbItem = await db.User.Include(x => x.Role).Where(x => x.Pin == pin).SingleOrDefaultAsync();
+                // A PIN is the only credential here, so it must be unique across live users.
+                // SingleOrDefault throws if two of them share a PIN. Deleted users never match.
+                var dbItem = await db.User.Include(x => x.Role).Where(x => x.Pin == pin && !x.Deleted.HasValue).SingleOrDefaultAsync();
 
                 // An unknown PIN returns null rather than throwing, so callers must check the
                 // result.

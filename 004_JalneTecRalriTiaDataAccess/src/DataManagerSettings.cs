@@ -374,70 +374,70 @@ namespace JalneTec.RalriTia.DataAccess
         /// The count queries consider only rows whose Deleted is null, so soft-deleted records are
         /// never counted.
         /// </summary>
-        public Task<int> GetPresetCount()
+        public async Task<int> GetPresetCount()
         {
             using var db = this.GetDbContext();
-            return db.Preset.Where(x => x.Deleted == null).CountAsync();
+            return await db.Preset.Where(x => x.Deleted == null).CountAsync();
         }
 
-        public Task<int> GetCueCount()
+        public async Task<int> GetCueCount()
         {
             using var db = this.GetDbContext();
-            return db.Cue.Where(x => x.Deleted == null).CountAsync();
+            return await db.Cue.Where(x => x.Deleted == null).CountAsync();
         }
 
-        public Task<int> GetSoundCount()
+        public async Task<int> GetSoundCount()
         {
             using var db = this.GetDbContext();
-            return db.Sound.Where(x => x.Deleted == null).CountAsync();
+            return await db.Sound.Where(x => x.Deleted == null).CountAsync();
         }
 
-        public Task<int> GetTimelineCount()
+        public async Task<int> GetTimelineCount()
         {
             using var db = this.GetDbContext();
-            return db.Timeline.Where(x => x.Deleted == null).CountAsync();
+            return await db.Timeline.Where(x => x.Deleted == null).CountAsync();
         }
 
-        public Task<int> GetInputTriggerCount()
+        public async Task<int> GetInputTriggerCount()
         {
             using var db = this.GetDbContext();
-            return db.InputTrigger.Where(x => x.Deleted == null).CountAsync();
+            return await db.InputTrigger.Where(x => x.Deleted == null).CountAsync();
         }
 
-        public Task<int> GetOutputEventCount()
+        public async Task<int> GetOutputEventCount()
         {
             using var db = this.GetDbContext();
-            return db.OutputEvent.Where(x => x.Deleted == null).CountAsync();
+            return await db.OutputEvent.Where(x => x.Deleted == null).CountAsync();
         }
 
-        public Task<int> GetFixtureCount()
+        public async Task<int> GetFixtureCount()
         {
             using var db = this.GetDbContext();
-            return db.FixtureInstance.Where(x => x.Deleted == null).CountAsync();
+            return await db.FixtureInstance.Where(x => x.Deleted == null).CountAsync();
         }
 
-        public Task<bool> HasAnyCues()
+        public async Task<bool> HasAnyCues()
         {
             using var db = this.GetDbContext();
-            return db.Cue.Where(x => x.Deleted == null).AnyAsync();
+            return await db.Cue.Where(x => x.Deleted == null).AnyAsync();
         }
 
-        public Task<bool> HasAnySounds()
+        public async Task<bool> HasAnySounds()
         {
             using var db = this.GetDbContext();
-            return db.Sound.Where(x => x.Deleted == null).AnyAsync();
+            return await db.Sound.Where(x => x.Deleted == null).AnyAsync();
         }
 
-        public Task<bool> HasAnyTimelines()
+        public async Task<bool> HasAnyTimelines()
         {
             using var db = this.GetDbContext();
-            return db.Timeline.Where(x => x.Deleted == null).AnyAsync();
+            return await db.Timeline.Where(x => x.Deleted == null).AnyAsync();
         }
 
-        public Task<bool> HasAnyPresets()
+        public async Task<bool> HasAnyPresets()
         {
             using var db = this.GetDbContext();
-            return db.Preset.Where(x => x.Deleted == null).AnyAsync();
+            return await db.Preset.Where(x => x.Deleted == null).AnyAsync();
         }
     }
 }

@@ -50,7 +50,7 @@ namespace JalneTec.RalriTia.DataAccess
                 {
                     // Each attempt gets its own 20-second budget; expiry surfaces as a
                     // cancellation exception handled below.
-                    var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+                    using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
                     await dbContext.Database.MigrateAsync(cts.Token);
                     break;
                 }
@@ -99,8 +99,10 @@ namespace JalneTec.RalriTia.DataAccess
 
                         log.LogWarning("Database migration failed, backing up and creating a new database");
                         DateTime now = hostConfig.CurrentTime;
-                        // One backup folder per failure, named from the host clock to the second.
+                        // One backup folder per failure, named from the host clock to the second, and
+                        // by the attempt as well when an earlier failure took that name.
                         string backupFolder = Path.Combine(dbContext.DatabaseFolder, $"{now:yyyyMMdd-HHmmss}");
+                        if (Directory.Exists(backupFolder)) backupFolder += $"-{retries}";
                         Directory.CreateDirectory(backupFolder);
 
                         List<string> FilesToMove = new();

@@ -73,6 +73,7 @@ public class DataAccessTests : IAsyncLifetime
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => dm.DeleteRole(role.RoleId));
         await dm.DeleteUser(user.UserId);
+        Assert.Null(await dm.AuthenticatePin("4321"));
         await dm.DeleteRole(role.RoleId);
         Assert.Empty(await dm.ListRoles());
     }
@@ -266,7 +267,8 @@ public class DataAccessTests : IAsyncLifetime
         using (var db = new MainDbContext { DatabaseFolder = folder })
         {
             db.Satellite.Add(new Satellite { Created = DateTimeOffset.UtcNow, Type = "KeyDigital8", SettingsValue = "{\"Button3\":{\"ActionType\":\"cue\",\"PlayCode\":\"5\",\"IsToggle\":true}}" });
-            db.Satellite.Add(new Satellite { Created = DateTimeOffset.UtcNow, Type = "StreamDeckMK2", SettingsValue = "{\"Brightness\":50,\"Button2x3\":{\"Label\":\"@star\",\"FontSize\":0}}" });
+            db.Satellite.Add(new Satellite { Created = DateTimeOffset.UtcNow, Type = "StreamDeckMK2", SettingsValue = "{\"Brightness\":50,\"Button1x1\":{\"Label\":\"Go\"},\"Button1x2\":{\"Label\":\"@stop\",\"FontSize\":14},\"Button2x3\":{\"Label\":\"@star\",\"FontSize\":0}}" });
+            db.Satellite.Add(new Satellite { Created = DateTimeOffset.UtcNow, Type = "StreamDeckMK2", SettingsValue = "{\"Button1x1\":{\"PlayCode\":\"1\"},\"Button3x1\":{\"IsToggle\":\"maybe\"}}" });
             db.SaveChanges();
         }
         await dm.MigrateSatelliteButtonsFromJson();
@@ -275,11 +277,11 @@ public class DataAccessTests : IAsyncLifetime
         using (var db = new MainDbContext { DatabaseFolder = folder })
         {
             var sats = db.Satellite.Include(x => x.Buttons).ThenInclude(x => x.TriggerAction).Include(x => x.Buttons).ThenInclude(x => x.ButtonAppearance).OrderBy(x => x.SatelliteId).ToList();
-            Assert.Equal((8, 15), (sats[0].Buttons.Count, sats[1].Buttons.Count));
+            Assert.Equal((8, 15, 0, 23), (sats[0].Buttons.Count, sats[1].Buttons.Count, sats[2].Buttons.Count, db.TriggerAction.Count()));
             var key3 = sats[0].Buttons.Single(x => x.ButtonIndex == 3).TriggerAction!;
             Assert.Equal(("CUE", "5", "TOGGLE"), (key3.Type, key3.PlayCode, key3.Mode));
             Assert.Null(sats[0].SettingsValue);
-            Assert.Equal("star", sats[1].Buttons.Single(x => x.ButtonIndex == 23).ButtonAppearance!.Icon);
+            Assert.Equal(["Go", "stop", "star"], new[] { 11, 12, 23 }.Select(i => sats[1].Buttons.Single(x => x.ButtonIndex == i).ButtonAppearance!.Icon));
             Assert.Equal("{\"Brightness\":50,\"SleepTimeoutS\":60}", sats[1].SettingsValue);
         }
     }
