@@ -730,6 +730,7 @@ namespace JalneTec.WelvaLio
         /// </summary>
         public async Task SendSync(Milliseconds timestampMS, Func<StreamPortTypes, bool>? predicate = null)
         {
+            var synced = new HashSet<int>();
             foreach (var group in outputMapPerCosmosId.Values.SelectMany(x => x).GroupBy(x => (x.OutputInstanceId, x.Destination)))
             {
                 if (outputs.TryGetValue(group.Key.OutputInstanceId, out var dmxCommunication))
@@ -762,7 +763,7 @@ namespace JalneTec.WelvaLio
                                     continue;
                                 }
 
-                                syncAddressesNeedSync.TryRemove(syncAddress, out _);
+                                synced.Add(syncAddress);
                             }
 
                             await syncOutput.SendSync(timestampMS, group.Key.Destination!, syncAddress);
@@ -770,11 +771,15 @@ namespace JalneTec.WelvaLio
                     }
                 }
             }
+
+            foreach (var syncAddress in synced)
+            {
+                syncAddressesNeedSync.TryRemove(syncAddress, out _);
+            }
         }
 
         /// <summary>
-        /// Re-adding an instance already registered disposes it and gives it a new id. Any mapping
-        /// that held the old id stops resolving.
+        /// Re-adding an instance already registered leaves it as it is, under its id.
         /// </summary>
         public void SetOutput(IDmxCommunication output)
         {                
@@ -782,9 +787,7 @@ namespace JalneTec.WelvaLio
             {
                 if (pair.Value == output)
                 {
-                    pair.Value.Dispose();
-
-                    outputs.TryRemove(pair.Key, out _);
+                    return;
                 }
             }
 

@@ -497,7 +497,7 @@ namespace JalneTec.WelvaLio
 
             log.LogInformation("Play cue {Code}, internal id {CueId} with channel offset {ChannelOffset}", code,
                 internalCueId, channelOffset);
-            var cuePlayer = await LoadPlayer(fullCueFilename, filePeriodMS, null, internalCueId, cueType, bounce,
+            var cuePlayer = await LoadPlayer(fullCueFilename, filePeriodMS, fileDurationMS, internalCueId, cueType, bounce,
                 channelOffset, inPoint, outPoint);
 
             cuePlayer.ZoneId = zoneId;

@@ -128,8 +128,8 @@ public class StreamStager : IStreamStager
         lock (lockObject) {
             InternalCancelFader(key);
             // The offset is null until the first frame plays. In that case the last master clock
-            // reading is used, and that reading must already exist.
-            var startLog = startTimestampMS.HasValue ? (startTimestampMS.Value + (masterClockOffset ?? lastUsedMasterClockMS!.Value) + localClockOffset).ToString("N0") : "ASAP";
+            // reading is used; before the first reading the start is logged as null.
+            var startLog = startTimestampMS.HasValue ? (startTimestampMS.Value + (masterClockOffset ?? lastUsedMasterClockMS) + localClockOffset)?.ToString("N0") : "ASAP";
             var fader = new Fader(key, duration, startTimestampMS, action, startValue, endValue, preAction, postAction);
             faders.Add(fader.FadeId, fader);
             log.LogDebug("Adding fade {FadeId} with key {FadeKey}, start at {StartTimestampMS} (cur {TimestampMS}), duration {FadeDuration} ({StartValue:P0} - {EndValue:P0})", fader.FadeId, fader.FadeKey, startLog, lastUsedMasterClockMS, duration, startValue, endValue);
@@ -148,7 +148,7 @@ public class StreamStager : IStreamStager
     {
         lock (lockObject) {
             InternalCancelFader(key);
-            var startLog = startTimestampMS.HasValue ? (startTimestampMS.Value + (masterClockOffset ?? lastUsedMasterClockMS!.Value) + localClockOffset).ToString("N0") : "ASAP";
+            var startLog = startTimestampMS.HasValue ? (startTimestampMS.Value + (masterClockOffset ?? lastUsedMasterClockMS) + localClockOffset)?.ToString("N0") : "ASAP";
 
             var fader = new Fader(key, duration, startTimestampMS, data, preAction, postAction);
             faders.Add(fader.FadeId, fader);

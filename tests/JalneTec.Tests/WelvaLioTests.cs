@@ -167,6 +167,22 @@ public class WelvaLioTests : IDisposable
     }
 
     [Fact]
+    public void TimedFadersAddedBeforeTheFirstFrameRunToTheirEnd()
+    {
+        using var rig = new Rig();
+        using var player = new FixturePlayer(NullLoggerFactory.Instance, rig.Scheduler);
+        var stager = StageFrames(rig.Scheduler, player, 10, _ => [100]);
+        var dimmer = 1.0;
+        // The stager has played nothing yet, so it has no clock reading
+        var faders = new[] { stager.AddFader("A", Milliseconds.Zero, 100, v => dimmer = v, 1, 0), stager.AddFader("B", Milliseconds.Zero, 100, [new FaderData(1, 0, _ => { })]) };
+        stager.Disabled = false;
+
+        Assert.Equal(10, rig.Receive(10).Count);
+        Assert.All(faders, f => Assert.True(f.Completed));
+        Assert.Equal(0, dimmer);
+    }
+
+    [Fact]
     public void FixturePlayerPlaysRealtimeWithMasterAndFaderDimming()
     {
         using var rig = new Rig();
@@ -179,6 +195,32 @@ public class WelvaLioTests : IDisposable
         player.AddFader("FADE", null, 100, v => player.PlayerFadeDimmer = v, 1.0, 0.0);
 
         Assert.Contains(rig.Receive(20), f => f[0] == 0 && f[2] == 0);
+    }
+
+    [Fact]
+    public async Task OutputAddedAgainKeepsSendingAndOptimizedSyncReachesEveryDestination()
+    {
+        using var first = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var port = ((IPEndPoint)first.Client.LocalEndPoint!).Port;
+        using var second = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), port));
+        var output = new OutputManager(NullLogger<OutputManager>.Instance) { OptimizeSend = true };
+        var artNet = new ArtNetStream(NullLoggerFactory.Instance, port);
+        output.SetOutput(artNet);
+        foreach (var listener in new[] { first, second })
+            output.AddMapping(1, StreamPortTypes.ArtNet, null, null, ((IPEndPoint)listener.Client.LocalEndPoint!).Address, 1, 1, null, 0, null, sendSync: true);
+        output.SetOutput(artNet);
+
+        await output.SendDmx(Milliseconds.Zero, 1, new byte[] { 5, 0 });
+        await output.SendSync(Milliseconds.Zero);
+
+        foreach (var listener in new[] { first, second })
+        {
+            listener.Client.ReceiveTimeout = 1000;
+            var buffer = new byte[600];
+            // ArtDmx, then ArtSync
+            Assert.Equal([0x50, 0x52], Enumerable.Range(0, 2).Select(_ => listener.Client.Receive(buffer) > 0 ? buffer[9] : (byte)0));
+        }
+        output.DisposeAllOutputs();
     }
 
     [Fact]
@@ -368,8 +410,20 @@ public class WelvaLioTests : IDisposable
         Assert.Equal("{\"1\":[true,false" + string.Concat(Enumerable.Repeat(",false", 510)) + "]}", await Run(new BuildCueFadeMasks()));
     }
 
-    private static Task<ICuePlayer> PlayCue(Rig rig, string path, CueTypes type, int loop = 1, Milliseconds? startPos = null) =>
-        rig.Operations.PlayCue(path, 25, null, loop, 1, "C1", "Cue 1", type, false, 1.0, startPos: startPos);
+    private static Task<ICuePlayer> PlayCue(Rig rig, string path, CueTypes type, int loop = 1, Milliseconds? startPos = null, Milliseconds? durationMS = null) =>
+        rig.Operations.PlayCue(path, 25, durationMS, loop, 1, "C1", "Cue 1", type, false, 1.0, startPos: startPos);
+
+    [Fact]
+    public async Task FileCueWithADurationLimitEndsAtIt()
+    {
+        using var rig = new Rig(operations: true);
+        var path = WriteArtNetCapture(Enumerable.Range(0, 40).Select(i => (i * 25, 1, new byte[] { (byte)(i + 1), 0 })).ToArray());
+
+        await PlayCue(rig, path, CueTypes.File, durationMS: 250);
+
+        // The last frame within 250 ms holds 10; after it the output stops
+        Assert.InRange(rig.Receive(50).Max(f => f[0]), 1, 10);
+    }
 
     [Fact]
     public async Task FileCuePlaysToArtNetInOrderAndSecondPlayUsesTheIndex()

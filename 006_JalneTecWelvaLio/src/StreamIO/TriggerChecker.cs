@@ -32,7 +32,7 @@ static class TriggerChecker
 
         foreach (var trigger in triggerList)
         {
-            var receivedData = dmxData.DataOwner!.Memory.Span;
+            var receivedData = dmxData.DataOwner != null ? dmxData.DataOwner.Memory.Span : Span<byte>.Empty;
             var totalChannels = receivedData.Length;
 
             // Channel is 1-based. Channel 0 or a channel past the received length is skipped
