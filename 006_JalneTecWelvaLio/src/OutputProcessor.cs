@@ -32,7 +32,7 @@ namespace JalneTec.WelvaLio
 		readonly ISubject<RawDmxData>		receivedDataSubject = new Subject<RawDmxData>();
 		readonly MemoryPool<byte>			memoryPool = MemoryPool<byte>.Shared;
 		readonly ManualResetEvent			cancelRequested = new ManualResetEvent(false);
-		readonly Stopwatch					lastSampleLogging = new Stopwatch();
+		readonly Stopwatch					lastSampleLogging = Stopwatch.StartNew();
 		int 								reportingIntervalMS = 1000;
 
 		public					OutputProcessor(ILoggerFactory loggerFactory, IDictionary<int, int> universeToCosmosMapping)

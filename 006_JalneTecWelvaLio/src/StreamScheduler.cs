@@ -1143,7 +1143,10 @@ namespace JalneTec.WelvaLio
             foreach (var cosmosId in completed)
             {
                 droppedCosmosIds.Remove(cosmosId);
-                usedCosmosIds.Remove(cosmosId);
+                if (!presentCosmosIds.Contains(cosmosId))
+                {
+                    usedCosmosIds.Remove(cosmosId);
+                }
             }
 
             return anythingSent;
@@ -1168,8 +1171,10 @@ namespace JalneTec.WelvaLio
             {
                 log.LogWarning("StreamScheduler.senderTask Wait timed out");
             }
-
-            senderTask.Dispose();
+            else
+            {
+                senderTask.Dispose();
+            }
             GC.SuppressFinalize(this);
         }
 

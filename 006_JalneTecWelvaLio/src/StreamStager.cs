@@ -682,6 +682,7 @@ public class StreamStager : IStreamStager
     public void Dispose()
     {
         scheduler.RemoveStager(this);
+        QueueStagedData();
         ClearQueue();
         // Last-sent buffers are owned by this stager and released only here.
         foreach (var kvp in lastData)

@@ -53,7 +53,7 @@ public class UniverseKey : IComparable<UniverseKey>, IEquatable<UniverseKey>
         var b2 = other.Destination.GetAddressBytes();
         if (b1.Length != b2.Length)
         {
-            return 0;
+            return b1.Length.CompareTo(b2.Length);
         }
         for(var i=0;i<b1.Length;i++)
         {
