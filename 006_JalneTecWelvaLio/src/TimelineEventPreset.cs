@@ -1,4 +1,5 @@
 using System;
+using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -60,14 +61,14 @@ public class TimelineEventPreset : DimmableTimelineEvent, ITimelineEventHasPrelo
 
 		Milliseconds? fadeOutDuration = FadeOutDuration;
 		// Any controller fade below full stops the look once, with the event's fade-out; later
-		// values are ignored by the stopped flag.
-		ControllerFadeDimmer.Subscribe(v =>
+		// values are ignored by the stopped flag. The instance drops the subscription when disposed.
+		inst.Subscriptions.Add(ControllerFadeDimmer.Subscribe(v =>
 		{
 			if (v < 1)
 			{
 				inst.StopWithFade(fadeOutDuration);
 			}
-		});
+		}));
 
 		inst.PreloadComplete();
 		return Task.CompletedTask;
@@ -145,6 +146,8 @@ public class TimelineEventPreset : DimmableTimelineEvent, ITimelineEventHasPrelo
 		public Milliseconds? MaxDurationMS { get; set; }
 		public bool SkipTrigger { get; set; }
 
+		internal CompositeDisposable Subscriptions { get; } = new();
+
 		public CancellationToken DurationCancellationToken => durationCts.Token;
 
 		private readonly ManualResetEvent preloadEvent = new(false);
@@ -165,12 +168,11 @@ public class TimelineEventPreset : DimmableTimelineEvent, ITimelineEventHasPrelo
 		/// </summary>
 		internal void StopWithFade(Milliseconds? fadeDuration)
 		{
-			if (stopped)
+			if (Interlocked.Exchange(ref stopped, true))
 			{
 				return;
 			}
 
-			stopped = true;
 			stopAction(fadeDuration);
 		}
 
@@ -188,6 +190,7 @@ public class TimelineEventPreset : DimmableTimelineEvent, ITimelineEventHasPrelo
 			try { durationCts.Cancel(); }
 			catch (ObjectDisposedException) { }
 			durationCts.Dispose();
+			Subscriptions.Dispose();
 			InternalFinished();
 		}
 

@@ -1,4 +1,5 @@
 using System;
+using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using JalneTec.WelvaLio.Contract;
@@ -35,7 +36,17 @@ namespace JalneTec.WelvaLio
                 throw new ArgumentException("Invalid preload instance", nameof(preloadInstance));
             }
 
-            StaticPlayer player = await loader();
+            StaticPlayer player;
+            try
+            {
+                player = await loader();
+            }
+            catch
+            {
+                // A failed load still completes preload, so the trigger finishes the event at once.
+                inst.PreloadComplete();
+                throw;
+            }
 
             // The shorter limit wins; a null instance limit leaves the player's own limit as it
             // is.
@@ -52,9 +63,10 @@ namespace JalneTec.WelvaLio
                 inst.InternalFinished();
             });
 
-            Dimmer.Subscribe(v => player.ControllerDimmer = v);
-            EventDimmer.Subscribe(v => player.ControllerDimmer2 = v);
-            ControllerFadeDimmer.Subscribe(v => player.ControllerFadeDimmer = v);
+            // The instance drops these subscriptions when disposed.
+            inst.Subscriptions.Add(Dimmer.Subscribe(v => player.ControllerDimmer = v));
+            inst.Subscriptions.Add(EventDimmer.Subscribe(v => player.ControllerDimmer2 = v));
+            inst.Subscriptions.Add(ControllerFadeDimmer.Subscribe(v => player.ControllerFadeDimmer = v));
 
             // Pushes the current dimmer values so the player starts at the right levels before any
             // change arrives.
@@ -139,6 +151,8 @@ namespace JalneTec.WelvaLio
 
             public Milliseconds? MaxDurationMS { get; set; }
 
+            internal CompositeDisposable Subscriptions { get; } = new();
+
             internal void InternalFinished() => finished.Set();
             internal void PreloadComplete() => preloadEvent.Set();
 
@@ -147,6 +161,7 @@ namespace JalneTec.WelvaLio
             public void Dispose()
             {
                 InternalFinished();
+                Subscriptions.Dispose();
                 Player?.Dispose();
             }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using JalneTec.WelvaLio.Contract;
@@ -38,7 +39,17 @@ namespace JalneTec.WelvaLio
             }
 
             // The instance limit goes to the loader; the event has no limit of its own for sound.
-            ISoundPlayer? player = await loader(inst.MaxDurationMS);
+            ISoundPlayer? player;
+            try
+            {
+                player = await loader(inst.MaxDurationMS);
+            }
+            catch
+            {
+                // A failed load still completes preload, so the trigger finishes the event at once.
+                inst.PreloadComplete();
+                throw;
+            }
 
             // When the loader gives no player, preload still completes and the trigger finishes
             // the event at once.
@@ -47,10 +58,10 @@ namespace JalneTec.WelvaLio
                 player.DonePlayingObservable.Subscribe(_ => inst.InternalFinished());
 
                 // All three dimmers feed a single volume, so a change to any one of them
-                // recalculates the product.
-                Dimmer.Subscribe(v => SetVolume(player));
-                EventDimmer.Subscribe(v => SetVolume(player));
-                ControllerFadeDimmer.Subscribe(v => SetVolume(player));
+                // recalculates the product. The instance drops these subscriptions when disposed.
+                inst.Subscriptions.Add(Dimmer.Subscribe(v => SetVolume(player)));
+                inst.Subscriptions.Add(EventDimmer.Subscribe(v => SetVolume(player)));
+                inst.Subscriptions.Add(ControllerFadeDimmer.Subscribe(v => SetVolume(player)));
 
                 // Pushes the current values so the volume is set before playback starts.
                 Dimmer.OnNextCurrent();
@@ -125,6 +136,8 @@ namespace JalneTec.WelvaLio
 
             public Milliseconds? MaxDurationMS { get; set; }
 
+            internal CompositeDisposable Subscriptions { get; } = new();
+
             internal void InternalFinished() => finished.Set();
             internal void PreloadComplete() => preloadEvent.Set();
 
@@ -133,6 +146,7 @@ namespace JalneTec.WelvaLio
             public void Dispose()
             {
                 InternalFinished();
+                Subscriptions.Dispose();
                 Player?.Dispose();
             }
 

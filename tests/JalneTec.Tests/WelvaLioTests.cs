@@ -447,6 +447,44 @@ public class WelvaLioTests : IDisposable
     }
 
     [Fact]
+    public async Task TimelineEventsWhoseLoadFailsFinishAtTheirTrigger()
+    {
+        ITimelineEventHasPreload[] events = [new TimelineEventSnapshotCue("snap", () => Task.FromException<StaticPlayer>(new FileNotFoundException())),
+            new TimelineEventSound("sound", _ => throw new FileNotFoundException())];
+        foreach (var timelineEvent in events)
+        {
+            var instance = timelineEvent.CreateInstance();
+            await Assert.ThrowsAsync<FileNotFoundException>(() => timelineEvent.Preload(instance, 0, null!, 0));
+            await Task.Run(() => timelineEvent.TriggerAsync(instance, 0, 0)).WaitAsync(TimeSpan.FromSeconds(2));
+            Assert.True(((ITimelineEventBackground)instance).Finished.WaitOne(0));
+        }
+    }
+
+    [Fact]
+    public async Task ALoopedTimelineCueDimsOnlyThePlayerOfItsCurrentPass()
+    {
+        using var rig = new Rig(operations: true);
+        var players = new List<StaticPlayer>();
+        TimelineEventSnapshotCue cue = null!;
+        cue = new TimelineEventSnapshotCue("snap", () =>
+        {
+            // The second pass's preload comes after the first pass's player was stopped and disposed
+            if (players.Count == 1)
+                cue.Dimmer.OnNext(0.5);
+            players.Add(new StaticPlayer(NullLoggerFactory.Instance, rig.Operations.StreamScheduler, 100 + players.Count, null));
+            return Task.FromResult(players[^1]);
+        });
+        var timeline = new Timeline { InternalId = 6, Code = "T6", DurationMS = 200 };
+        timeline.Events.Add((0, cue));
+
+        Assert.NotNull(await rig.Operations.PlayTimeline(6, "T6", "Timeline", timeline, 2));
+        Assert.True(SpinWait.SpinUntil(() => players.Count == 2 && !rig.Operations.OperationStatus.Value.IsPlaying(PlayingDataTypes.Timeline, 6), 3000));
+        cue.Dimmer.OnNext(0.25);
+
+        Assert.Equal([1, 0.5], players.Select(x => x.ControllerDimmer));
+    }
+
+    [Fact]
     public async Task PreviewedArtNetInputIsRecordedToAPlayableCue()
     {
         using var rig = new Rig(operations: true);
