@@ -1,4 +1,5 @@
 using System.Buffers;
+using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using JalneTec.WelvaLio.Contract;
 using Haukcode.Reactive.Linq;
@@ -28,6 +29,7 @@ public class FixturePlayer : DimmerController, IPlayer, IDisposable
     private readonly Dictionary<int, byte[]> backgroundData = [];
     private readonly Dictionary<int, bool[]> dmxFadeMasking = [];
     private readonly SyncItemHelper syncItemHelper = new();
+    private readonly CompositeDisposable subscriptions = new();
 
     /// <summary>
     /// Handles playback for remote fixtures.
@@ -40,10 +42,10 @@ public class FixturePlayer : DimmerController, IPlayer, IDisposable
 
         // Every data operation the stager reports is forwarded to the sync item, so observers see
         // staged output in the same order it is queued.
-        stager.DataOperator.Subscribe(dataOp => syncItemHelper.TriggerSyncItem(log, SyncItem, dataOp.Item1, dataOp.Item2));
+        subscriptions.Add(stager.DataOperator.Subscribe(dataOp => syncItemHelper.TriggerSyncItem(log, SyncItem, dataOp.Item1, dataOp.Item2)));
         // Only non-active statuses are forwarded here; the active state is signalled through the
         // data operations instead.
-        playbackActive.Where(x => x != PlayerStatuses.Active).Subscribe(x => syncItemHelper.TriggerSyncItem(log, SyncItem, x));
+        subscriptions.Add(playbackActive.Where(x => x != PlayerStatuses.Active).Subscribe(x => syncItemHelper.TriggerSyncItem(log, SyncItem, x)));
         // LongRunning gives the worker its own thread, since it blocks on wait handles for the
         // player's whole lifetime.
         runnerTask = Task.Factory.StartNew(Worker, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
@@ -206,8 +208,15 @@ public class FixturePlayer : DimmerController, IPlayer, IDisposable
         {
             log.LogWarning("FixturePlayer.runnerTask Wait timed out");
         }
+        else
+        {
+            // Only a finished worker's task and the handles it waits on can be disposed.
+            runnerTask?.Dispose();
+            playDataAvailable.Dispose();
+            cts.Dispose();
+        }
 
-        runnerTask?.Dispose();
+        subscriptions.Dispose();
         stager.Dispose();
 
         GC.SuppressFinalize(this);

@@ -60,7 +60,13 @@ public abstract class PCapFileReader : IDisposable
         catch (ArgumentException exc)
         {
             // An ArgumentException while opening or peeking is reported as InvalidDataException.
+            reader?.Dispose();
             throw new InvalidDataException("Not a PCap file", exc);
+        }
+        catch
+        {
+            reader?.Dispose();
+            throw;
         }
     }
 

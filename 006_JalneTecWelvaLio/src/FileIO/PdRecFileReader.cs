@@ -65,27 +65,36 @@ public class PdRecFileReader : IFileReader, IDisposable
         }
         Directory.CreateDirectory(extractFolder);
 
-        ExtractPdRec(filename);
-
-        Metadata = JsonConvert.DeserializeObject<PdRecMetadata>(File.ReadAllText(Path.Combine(extractFolder, "metadata")));
-
-        var files = Directory.GetFiles(Path.Combine(extractFolder, "recording"));
-        combinedFileLength = 0;
-        foreach (var file in files)
+        // A failed read releases the streams opened so far and the extraction folder, as Dispose does.
+        try
         {
-            var fileSize = new FileInfo(file).Length;
-            // Empty files get no universe entry.
-            if (fileSize == 0) continue;
+            ExtractPdRec(filename);
 
-            combinedFileLength += fileSize;
-            var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read);
-            // File names must parse as integers. File 0 becomes universe 1.
-            recordings.Add(int.Parse(Path.GetFileNameWithoutExtension(file)) + 1, new StreamReaderWithPosition(stream, true));
+            Metadata = JsonConvert.DeserializeObject<PdRecMetadata>(File.ReadAllText(Path.Combine(extractFolder, "metadata")));
+
+            var files = Directory.GetFiles(Path.Combine(extractFolder, "recording"));
+            combinedFileLength = 0;
+            foreach (var file in files)
+            {
+                var fileSize = new FileInfo(file).Length;
+                // Empty files get no universe entry.
+                if (fileSize == 0) continue;
+
+                combinedFileLength += fileSize;
+                var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read);
+                // File names must parse as integers. File 0 becomes universe 1.
+                recordings.Add(int.Parse(Path.GetFileNameWithoutExtension(file)) + 1, new StreamReaderWithPosition(stream, true));
+            }
+
+            foreach (var rec in recordings)
+            {
+                AddToStaging(rec.Key);
+            }
         }
-
-        foreach (var rec in recordings)
+        catch
         {
-            AddToStaging(rec.Key);
+            Dispose();
+            throw;
         }
     }
 
