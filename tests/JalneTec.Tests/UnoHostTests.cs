@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using System.Net.Http.Headers;
+using System.Reactive.Concurrency;
+using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using CommunityToolkit.Mvvm.Input;
 using JalneTec.RalriTia;
@@ -207,6 +209,31 @@ public class UnoHostTests : IAsyncLifetime
         await WaitForAsync(() => dsp.GetControlData("1")?.Value == 3277);
         // The page may be rebuilt for the saved settings meanwhile: its fader follows the DSP
         await WaitForAsync(() => ((ExtCtrlFaderViewModel)page.ColumnItems.Single()).Level == 5);
+
+        // Back on the page without a fader, the knob moves no level of the page left
+        var fader = (ExtCtrlFaderViewModel)page.ColumnItems.Single();
+        page.Pages.Single(p => p.Text == "Power").OnClick();
+        knob.Turn(5);
+        Assert.Equal(5, fader.Level);
+    }
+
+    [Fact]
+    public async Task FaderSwitchesBackAfterItsTimeoutOnTheUiThread()
+    {
+        // The panel's own scheduler is an event loop (its UI thread); the fader switches back to Main 1 s after leaving it
+        using var ui = new EventLoopScheduler();
+        int uiThread = await Observable.Start(() => Environment.CurrentManagedThreadId, ui);
+        var fader = new ExtCtrlFaderViewModel(app.Services.GetRequiredService<SymetrixManager>(), ui);
+        fader.AddLevelControl("1", "Main", 1, null, null, true);
+        fader.AddLevelControl("3", "Aux", null, null, null, true);
+        fader.SwitchCommand.Execute(null);
+        Assert.Equal("Aux", fader.SwitchHeader);
+
+        var threads = new List<int>();
+        fader.PropertyChanged += (s, e) => { lock (threads) threads.Add(Environment.CurrentManagedThreadId); };
+        await WaitForAsync(() => { lock (threads) return threads.Count == 5; });
+        Assert.Equal("Main", fader.SwitchHeader);
+        Assert.All(threads, t => Assert.Equal(uiThread, t));
     }
 
     [Fact]

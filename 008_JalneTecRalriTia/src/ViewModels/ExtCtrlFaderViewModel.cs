@@ -12,6 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Reactive.Concurrency;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
@@ -29,6 +30,7 @@ public class ExtCtrlFaderViewModel : ObservableObject
 
     #region Constructors
     private readonly IExtCtrlManager extCtrlManager;
+    private readonly IScheduler scheduler;
     private LevelInfo currentLevelInfo;
     /// <summary>
     /// Both switchTimeout and switchLevelInfo are set by the last control added with a timeout, so
@@ -39,9 +41,10 @@ public class ExtCtrlFaderViewModel : ObservableObject
     private readonly Timer switchBackTimer;
     private readonly List<LevelInfo> levelControls = new List<LevelInfo>();
 
-    public ExtCtrlFaderViewModel(IExtCtrlManager extCtrlManager)
+    public ExtCtrlFaderViewModel(IExtCtrlManager extCtrlManager, IScheduler scheduler)
     {
         this.extCtrlManager = extCtrlManager;
+        this.scheduler = scheduler;
 
         SwitchCommand = new RelayCommand(() =>
         {
@@ -80,16 +83,20 @@ public class ExtCtrlFaderViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Runs on a thread-pool thread, so property change notifications come from off the UI thread.
+    /// Runs on a thread-pool thread, so the switch back and its property change notifications go
+    /// through the scheduler (the UI thread).
     /// </summary>
     private void SwitchBackTimerCallback(object state)
     {
-        // Switch back to previous level
-        if (currentLevelInfo != switchLevelInfo && switchLevelInfo != null)
+        scheduler.Schedule(() =>
         {
-            currentLevelInfo = switchLevelInfo;
-            UpdateControls();
-        }
+            // Switch back to previous level
+            if (currentLevelInfo != switchLevelInfo && switchLevelInfo != null)
+            {
+                currentLevelInfo = switchLevelInfo;
+                UpdateControls();
+            }
+        });
     }
 
     private void UpdateControls()

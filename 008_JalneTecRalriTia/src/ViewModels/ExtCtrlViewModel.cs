@@ -263,6 +263,9 @@ public class ExtCtrlViewModel
 
 		List<object> columnItems = [];
 		List<MenuItem> allMenuItems = [];
+		// The page's own fader and buttons take the knob and the control updates from here on
+		faderViewModel = null;
+		menuItemControlIdMapping.Clear();
 
 		HashSet<int> sectionsWithControls = []; // Used to determine number of columns for sizing
 
@@ -284,7 +287,7 @@ public class ExtCtrlViewModel
 			{
 				// Each fader section replaces the previous fader view model, so with several fader
 				// sections the knob and level updates go to the last one.
-				faderViewModel = new(extCtrlManager)
+				faderViewModel = new(extCtrlManager, scheduler)
 				{
 					SectionTitle = s.Title,
 				};
