@@ -185,6 +185,34 @@ public class UnoHostTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ReleaseListShowsTheRunningVersionOnceTheStoreHasAnswered()
+    {
+        var store = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        store.Start();
+        var snapStore = Environment.GetEnvironmentVariable("SNAPCRAFT_INFO_URL");
+        Environment.SetEnvironmentVariable("SNAPCRAFT_INFO_URL", $"http://127.0.0.1:{((System.Net.IPEndPoint)store.LocalEndpoint).Port}/v2/snaps/info/ralritia");
+        try
+        {
+            await navigator.NavigateViewModelAsync<ReleaseViewModel>(this);
+            var releases = (ReleaseViewModel)navigator.CurrentPage!;
+            var changed = new List<string>();
+            releases.PropertyChanged += (s, e) => { lock (changed) changed.Add(e.PropertyName!); };
+            // The store hangs up: the list is empty, the subtitle names the running version
+            using (await store.AcceptTcpClientAsync())
+                store.Stop();
+            await WaitForAsync(() => releases.ReleaseItems != null);
+            Assert.StartsWith("Currently running", releases.SubTitle);
+            lock (changed)
+                Assert.Contains("SubTitleVisibility", changed);
+        }
+        finally
+        {
+            store.Stop();
+            Environment.SetEnvironmentVariable("SNAPCRAFT_INFO_URL", snapStore);
+        }
+    }
+
+    [Fact]
     public async Task ExternalDspPageSwitchesPagesTapsButtonsAndTurnsTheFaderOnTheSymetrix()
     {
         using var hosts = new StandInHosts();

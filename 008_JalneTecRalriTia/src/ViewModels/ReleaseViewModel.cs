@@ -61,6 +61,7 @@ public class ReleaseViewModel : BaseViewModel, IItemSelector
                ? $"Currently running {releases.CurrentVersion}. Tap a release below to open download page."
                : $"Currently running {releases.CurrentVersion}.";
             OnPropertyChanged("SubTitle");
+            OnPropertyChanged("SubTitleVisibility");
          }
 
          ReleaseItems = releases.Releases.Select(x => new ReleaseModel(x)).ToList();
@@ -83,6 +84,7 @@ public class ReleaseViewModel : BaseViewModel, IItemSelector
          log.LogWarning(e, "Failed to get list of releases: {Message}", e.Message);
          SubTitle = "Unable to get list of releases, make sure you're connected to the internet.";
          OnPropertyChanged("SubTitle");
+         OnPropertyChanged("SubTitleVisibility");
       }
    }
 
