@@ -27,7 +27,10 @@ public class PlayDetailsModel : ObservableObject
         set
         {
             if (SetProperty(ref playerDurationMS, value))
+            {
                 OnPropertyChanged(nameof(PlayerDurationText));
+                OnPropertyChanged(nameof(PlayerPositionInt));
+            }
         }
     }
 

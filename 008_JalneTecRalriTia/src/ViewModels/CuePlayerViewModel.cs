@@ -167,7 +167,7 @@ public class CuePlayerViewModel : ObservableObject, IDisposable
         var model = new InputIntegerModel
         {
             Title = "Master Dimmer",
-            InitialValue = (int)(storageManager.MasterDimmer * 100),
+            InitialValue = (int)Math.Round(storageManager.MasterDimmer * 100),
             MinValue = 0,
             MaxValue = 100,
             RealtimeUpdateAction = (v) =>

@@ -32,7 +32,8 @@ namespace JalneTec.RalriTia.Views
             this.menuFocusManager = App.Host.Services.GetRequiredService<IMenuFocusManager>();
 
             // Runs on every DataContext change and adds a handler to each new view model; earlier
-            // view models keep their handlers, so they can still rewrite the flyout.
+            // view models keep their handlers, which leave the flyout alone once their view model
+            // is no longer the page's data context.
             this.DataContextChanged += (s, e) =>
             {
                 if (e.NewValue is ViewModels.ExtCtrlViewModel ViewModel)
@@ -43,7 +44,7 @@ namespace JalneTec.RalriTia.Views
 
                     ViewModel.PropertyChanged += (c, m) =>
                     {
-                        if (m.PropertyName == nameof(ViewModels.ExtCtrlViewModel.Pages))
+                        if (m.PropertyName == nameof(ViewModels.ExtCtrlViewModel.Pages) && DataContext == ViewModel)
                         {
                             // Closes the open menu first so it never shows stale page entries
                             // while its items are replaced.

@@ -14,6 +14,7 @@ namespace JalneTec.RalriTia.Views
     {
         private readonly ILogger log;
         private readonly IMenuFocusManager menuFocusManager;
+        private bool initialFocusPending = true;
 
         public MenuPage()
         {
@@ -40,6 +41,7 @@ namespace JalneTec.RalriTia.Views
                 }
 
                 this.renderDuration.Restart();
+                this.initialFocusPending = true;
             };
 
             // --- Tweak the Scrollbar
@@ -47,13 +49,17 @@ namespace JalneTec.RalriTia.Views
             // ---
         }
         /// <summary>
-        /// Runs on every arrange pass, so the back button is re-focused each time layout runs; the
-        /// returned task is discarded and not awaited.
+        /// The back button is focused on the first arrange pass after each data context, not on
+        /// later layout passes; the returned task is discarded and not awaited.
         /// </summary>
         protected override Size ArrangeOverride(Size finalSize)
         {
             // NOTE: This ensures that the Return button gets initial focus, on both touch and non-touch platforms
-            _ = FocusManager.TryFocusAsync(Footer.BackButton, FocusState.Keyboard);
+            if (initialFocusPending)
+            {
+                initialFocusPending = false;
+                _ = FocusManager.TryFocusAsync(Footer.BackButton, FocusState.Keyboard);
+            }
             return base.ArrangeOverride(finalSize);
         }
 
