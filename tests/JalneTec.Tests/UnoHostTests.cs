@@ -243,6 +243,14 @@ public class UnoHostTests : IAsyncLifetime
         page.Pages.Single(p => p.Text == "Power").OnClick();
         knob.Turn(5);
         Assert.Equal(5, fader.Level);
+
+        // A level the DSP holds as 19005 (29 %, the nearest step) comes back as 29
+        page.Pages.Single(p => p.Text == "Levels").OnClick();
+        knob.Turn(24);
+        await WaitForAsync(() => dsp.GetControlData("1")?.Value == 19005);
+        page.Pages.Single(p => p.Text == "Power").OnClick();
+        page.Pages.Single(p => p.Text == "Levels").OnClick();
+        Assert.Equal(29, ((ExtCtrlFaderViewModel)page.ColumnItems.Single()).Level);
     }
 
     [Fact]

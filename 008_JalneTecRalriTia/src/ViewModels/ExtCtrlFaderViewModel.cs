@@ -180,7 +180,7 @@ public class ExtCtrlFaderViewModel : ObservableObject
         {
             // An external position in 0..1 is stored as a percent without echoing it back to the
             // manager, for example 0.42 becomes 42.
-            levelControl.SetLevel(((int)(data.Position * 100)));
+            levelControl.SetLevel(((int)Math.Round(data.Position * 100)));
             OnPropertyChanged(nameof(Level));
         }
     }
@@ -337,7 +337,7 @@ public class ExtCtrlFaderViewModel : ObservableObject
             Header = header;
             // Starts from the control's current position, or 0 when the manager has no data for
             // it.
-            level = (int)((this.extCtrlManager.GetControlData(levelControlId)?.Position ?? 0) * 100);
+            level = (int)Math.Round((this.extCtrlManager.GetControlData(levelControlId)?.Position ?? 0) * 100);
 
             SolidColorBrush foreground = null;
             SolidColorBrush background = null;

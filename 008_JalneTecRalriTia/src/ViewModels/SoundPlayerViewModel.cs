@@ -123,7 +123,7 @@ public class SoundPlayerViewModel : ObservableObject, IDisposable
       var model = new InputIntegerModel
       {
          Title = "Master Volume",
-         InitialValue = (int)(storageManager.MasterVolume * 100),
+         InitialValue = (int)Math.Round(storageManager.MasterVolume * 100),
          MinValue = 0,
          MaxValue = 100,
          RealtimeUpdateAction = (value) =>
