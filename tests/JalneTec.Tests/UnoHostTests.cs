@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using System.Net.Http.Headers;
+using System.Reactive.Concurrency;
+using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using CommunityToolkit.Mvvm.Input;
 using JalneTec.RalriTia;
@@ -183,6 +185,34 @@ public class UnoHostTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ReleaseListShowsTheRunningVersionOnceTheStoreHasAnswered()
+    {
+        var store = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        store.Start();
+        var snapStore = Environment.GetEnvironmentVariable("SNAPCRAFT_INFO_URL");
+        Environment.SetEnvironmentVariable("SNAPCRAFT_INFO_URL", $"http://127.0.0.1:{((System.Net.IPEndPoint)store.LocalEndpoint).Port}/v2/snaps/info/ralritia");
+        try
+        {
+            await navigator.NavigateViewModelAsync<ReleaseViewModel>(this);
+            var releases = (ReleaseViewModel)navigator.CurrentPage!;
+            var changed = new List<string>();
+            releases.PropertyChanged += (s, e) => { lock (changed) changed.Add(e.PropertyName!); };
+            // The store hangs up: the list is empty, the subtitle names the running version
+            using (await store.AcceptTcpClientAsync())
+                store.Stop();
+            await WaitForAsync(() => releases.ReleaseItems != null);
+            Assert.StartsWith("Currently running", releases.SubTitle);
+            lock (changed)
+                Assert.Contains("SubTitleVisibility", changed);
+        }
+        finally
+        {
+            store.Stop();
+            Environment.SetEnvironmentVariable("SNAPCRAFT_INFO_URL", snapStore);
+        }
+    }
+
+    [Fact]
     public async Task ExternalDspPageSwitchesPagesTapsButtonsAndTurnsTheFaderOnTheSymetrix()
     {
         using var hosts = new StandInHosts();
@@ -207,6 +237,39 @@ public class UnoHostTests : IAsyncLifetime
         await WaitForAsync(() => dsp.GetControlData("1")?.Value == 3277);
         // The page may be rebuilt for the saved settings meanwhile: its fader follows the DSP
         await WaitForAsync(() => ((ExtCtrlFaderViewModel)page.ColumnItems.Single()).Level == 5);
+
+        // Back on the page without a fader, the knob moves no level of the page left
+        var fader = (ExtCtrlFaderViewModel)page.ColumnItems.Single();
+        page.Pages.Single(p => p.Text == "Power").OnClick();
+        knob.Turn(5);
+        Assert.Equal(5, fader.Level);
+
+        // A level the DSP holds as 19005 (29 %, the nearest step) comes back as 29
+        page.Pages.Single(p => p.Text == "Levels").OnClick();
+        knob.Turn(24);
+        await WaitForAsync(() => dsp.GetControlData("1")?.Value == 19005);
+        page.Pages.Single(p => p.Text == "Power").OnClick();
+        page.Pages.Single(p => p.Text == "Levels").OnClick();
+        Assert.Equal(29, ((ExtCtrlFaderViewModel)page.ColumnItems.Single()).Level);
+    }
+
+    [Fact]
+    public async Task FaderSwitchesBackAfterItsTimeoutOnTheUiThread()
+    {
+        // The panel's own scheduler is an event loop (its UI thread); the fader switches back to Main 1 s after leaving it
+        using var ui = new EventLoopScheduler();
+        int uiThread = await Observable.Start(() => Environment.CurrentManagedThreadId, ui);
+        var fader = new ExtCtrlFaderViewModel(app.Services.GetRequiredService<SymetrixManager>(), ui);
+        fader.AddLevelControl("1", "Main", 1, null, null, true);
+        fader.AddLevelControl("3", "Aux", null, null, null, true);
+        fader.SwitchCommand.Execute(null);
+        Assert.Equal("Aux", fader.SwitchHeader);
+
+        var threads = new List<int>();
+        fader.PropertyChanged += (s, e) => { lock (threads) threads.Add(Environment.CurrentManagedThreadId); };
+        await WaitForAsync(() => { lock (threads) return threads.Count == 5; });
+        Assert.Equal("Main", fader.SwitchHeader);
+        Assert.All(threads, t => Assert.Equal(uiThread, t));
     }
 
     [Fact]
