@@ -201,6 +201,9 @@ public class StorageManagerTests : IAsyncLifetime
         await sm.SaveSchedule(schedule);
         Assert.Equal(schedule.ScheduleId, (await sm.GetScheduleByCode(schedule.Code))!.ScheduleId);
 
+        // with no display time zone set the server's local time is the machine's
+        Assert.Equal(DateTimeKind.Local, sm.LocalNow.Kind);
+        Assert.True((DateTime.Now - sm.LocalNow).Duration() < TimeSpan.FromSeconds(5));
         await sm.SnoozeSchedules(TimeSpan.FromHours(1));
         var serverOperations = app.Services.GetRequiredService<JalneTec.RalriTia.Interfaces.IServerOperations>();
         Assert.NotNull(await serverOperations.GetScheduleSnooze(sm.LocalNow));
@@ -259,6 +262,11 @@ public class StorageManagerTests : IAsyncLifetime
         var importedFile = sm.GetCueFullFileName(imported.CueId, imported.CueType);
         Assert.True(File.Exists(importedFile) && File.Exists(Path.ChangeExtension(importedFile, ".idx")));
 
+        // restoring a cue backup adds its cue and keeps the other content, also with a content folder not there yet
+        Directory.Delete(Host.SoundFolder, true);
+        Assert.True(await sm.RestoreBackup(cueBackup));
+        Assert.True(File.Exists(Path.Combine(Host.ImageFolder, "logo.png")) && File.Exists(importedFile));
+
         var deleted = Path.Combine(Host.CueFolder, "9.cap.deleted");
         File.WriteAllBytes(deleted, [1]);
         File.SetLastWriteTime(deleted, DateTime.Now.AddDays(-2));
@@ -287,6 +295,19 @@ public class StorageManagerTests : IAsyncLifetime
         using (var reader = new StreamReader(zip.GetEntry($"P1-{warm.PresetId}.json")!.Open()))
             Assert.Equal(0.5, JsonConvert.DeserializeObject<Preset>(reader.ReadToEnd())!.Entries!.IntensityModifiers[""].Intensity);
         Assert.Equal(["P1", "P2"], (await sm.GetBackupDetails(await sm.CreatePresetBackup(null))).Presets!.Select(x => x.Code).Order());
+    }
+
+    [Fact]
+    public async Task AWebRecorderSessionTakesCallsWithItsTokenOnly()
+    {
+        sm.SetRecorderMonitorUniverseId(null, 1);
+        Assert.False(sm.IsWebRecorderActive(null!));
+        var token = await sm.ActivateWebRecorder("c1");
+        sm.SetRecorderMonitorUniverseId(null, 1);
+        sm.SetRecorderMonitorUniverseId(token, 2);
+        Assert.Equal(2, sm.MonitorUniverseId);
+        sm.ReleaseWebRecorder(token);
+        Assert.False(sm.IsWebRecorderActive(token));
     }
 
     [Fact]

@@ -1079,16 +1079,15 @@ namespace JalneTec.RalriTia.Services
             get
             {
                 // With a display time zone set, the UTC clock is converted to that zone. For
-                // example, 10:00 UTC in a zone at UTC+2 gives 12:00. Without one, the result stays
-                // in UTC. It is not the machine's local time, so callers cannot rely on a
-                // particular DateTimeKind.
+                // example, 10:00 UTC in a zone at UTC+2 gives 12:00. Without one, it is the
+                // machine's local time.
                 if (configManager.CurrentHostConfig.DisplayTimeZoneInfo != null)
                 {
                     return TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, configManager.CurrentHostConfig.DisplayTimeZoneInfo);
                 }
                 else
                 {
-                    return DateTime.UtcNow;
+                    return DateTime.Now;
                 }
             }
         }

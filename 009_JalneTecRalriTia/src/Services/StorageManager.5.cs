@@ -467,10 +467,13 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
             // Extract zip file
             await ZipFile.ExtractToDirectoryAsync(backupFilename, backupTempFolder);
 
-            // Remove existing content, it is replaced by the backup
-            Directory.Delete(configManager.CurrentHostConfig.ImageFolder, true);
-            Directory.Delete(configManager.CurrentHostConfig.CueFolder, true);
-            Directory.Delete(configManager.CurrentHostConfig.SoundFolder, true);
+            // Remove existing content, it is replaced by the backup (only a full backup holds the content folders)
+            if (backup.BackupType == BackupTypes.Full && Directory.Exists(configManager.CurrentHostConfig.ImageFolder))
+                Directory.Delete(configManager.CurrentHostConfig.ImageFolder, true);
+            if (backup.BackupType == BackupTypes.Full && Directory.Exists(configManager.CurrentHostConfig.CueFolder))
+                Directory.Delete(configManager.CurrentHostConfig.CueFolder, true);
+            if (backup.BackupType == BackupTypes.Full && Directory.Exists(configManager.CurrentHostConfig.SoundFolder))
+                Directory.Delete(configManager.CurrentHostConfig.SoundFolder, true);
 
             Directory.CreateDirectory(Path.GetDirectoryName(configManager.HostConfigFilename));
             Directory.CreateDirectory(Path.GetDirectoryName(configManager.OutputConfigFilename));

@@ -474,7 +474,7 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
 
 	public void SetRecorderMonitorUniverseId(string? token, int? universeId)
 	{
-		if (webRecorder?.Token == token)
+		if (webRecorder != null && webRecorder.Token == token)
 		{
 			webRecorder.MonitorUniverseId = universeId;
 			webRecorder.Touch();
@@ -483,7 +483,7 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
 
 	public void UpdateWebRecorderConnectionId(string token, string connectionId)
 	{
-		if (webRecorder?.Token == token)
+		if (webRecorder != null && webRecorder.Token == token)
 		{
 			webRecorder.ConnectionId = connectionId;
 			webRecorder.Touch();
@@ -492,7 +492,7 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
 
 	public void TouchWebRecorderToken(string token)
 	{
-		if (webRecorder?.Token == token)
+		if (webRecorder != null && webRecorder.Token == token)
 		{
 			webRecorder.Touch();
 		}
@@ -510,7 +510,7 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
 
 	public bool IsWebRecorderActive(string token)
 	{
-		return webRecorder?.Token == token;
+		return webRecorder != null && webRecorder.Token == token;
 	}
 
 	public async Task<(Cue? cue, string? filename)> SaveRecorderCue()
