@@ -93,7 +93,8 @@ public class ExtCtrlTests : IDisposable
 
         manager.SetValue("4", "65535");
         manager.SetLevel("1", 0.25);
-        await ReadUntilAsync(dsp.GetStream(), "#00004=65535", "#00001=16384");
+        manager.SetLevel("2", 0.25);
+        await ReadUntilAsync(dsp.GetStream(), "#00004=65535", "#00001=16384", "#00002=16384");
 
         var update = manager.ControlDataUpdated.FirstAsync(x => x.controlId == "3").Timeout(TimeSpan.FromSeconds(10)).ToTask();
         await SendAsync(dsp, "CS 3 43690\r");

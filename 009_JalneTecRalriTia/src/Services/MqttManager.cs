@@ -18,7 +18,7 @@ public class MqttManager : IAsyncDisposable, IMqttSender, IMqttManager
     /// Keyed by topic, case-sensitive as MQTT matches topics; each entry is either a forced argument or start/stop payloads,
     /// never both, as AddTrigger sets them.
     /// </summary>
-    private readonly ConcurrentDictionary<string, List<(TriggerInstance, bool? forcedArgument, string? startPayload, string? stopPayload)>> triggers = new();
+    private readonly ConcurrentDictionary<string, ConcurrentQueue<(TriggerInstance, bool? forcedArgument, string? startPayload, string? stopPayload)>> triggers = new();
     private readonly ConcurrentBag<string> subscribedTopics = new();
 
     public MqttManager(ILogger<MqttManager> logger)
@@ -272,13 +272,9 @@ public class MqttManager : IAsyncDisposable, IMqttSender, IMqttManager
     {
         var normalizedPattern = pattern;
 
-        if (!triggers.TryGetValue(normalizedPattern, out var triggerList))
-        {
-            triggerList = new List<(TriggerInstance, bool? forcedArgument, string? startPayload, string? stopPayload)>();
-            triggers.TryAdd(normalizedPattern, triggerList);
-        }
+        var triggerList = triggers.GetOrAdd(normalizedPattern, _ => new());
 
-        triggerList.Add((inputTrigger, forcedArgument, startPayload, stopPayload));
+        triggerList.Enqueue((inputTrigger, forcedArgument, startPayload, stopPayload));
         // When not yet connected, the topic is subscribed later by Connect.
         subscribedTopics.Add(normalizedPattern);
 

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net.Sockets;
 using System.Reactive.Disposables;
@@ -33,7 +34,7 @@ public class SymetrixManager : IExtCtrlManager, System.IAsyncDisposable
     private readonly ManualResetEvent dataReceived = new(false);
     private readonly ManualResetEvent sendEvent = new(false);
     private readonly ManualResetEvent receivedResponse = new(false);
-    private Queue<string> sendCommands = new();
+    private ConcurrentQueue<string> sendCommands = new();
     private string? symetrixServer;
     private Socket socket;
     private readonly Memory<byte> receiveBufferMem;
@@ -131,7 +132,8 @@ public class SymetrixManager : IExtCtrlManager, System.IAsyncDisposable
     }
     private void SubscribeControls()
     {
-        pushEnabled.Clear();
+        lock (pushEnabled)
+            pushEnabled.Clear();
 
         // Get all effects
         SendRawCommand("PUR");
@@ -141,9 +143,10 @@ public class SymetrixManager : IExtCtrlManager, System.IAsyncDisposable
         receivedResponse.WaitOne(5000);
 
         // Get value and subscribe for updates
-        foreach (var controlId in Settings.GetAllUsedControlIds())
-            if (!pushEnabled.Contains(controlId)) // Check if we have pushed control status already
-                sendCommands.Enqueue($"GS2 {controlId}");
+        lock (pushEnabled)
+            foreach (var controlId in Settings.GetAllUsedControlIds())
+                if (!pushEnabled.Contains(controlId)) // Check if we have pushed control status already
+                    sendCommands.Enqueue($"GS2 {controlId}");
 
         sendEvent.Set();
     }
@@ -329,9 +332,9 @@ public class SymetrixManager : IExtCtrlManager, System.IAsyncDisposable
                         sendEvent.Reset();
 
                         // Now get the next command and try to process it
-                        var command = sendCommands.Dequeue();
+                        sendCommands.TryDequeue(out var command);
 
-                        await SendRequest(command);
+                        await SendRequest(command!);
                         // CSQ gets no reply to wake us, so go on with the queue
                         if (sendCommands.Any())
                             sendEvent.Set();
@@ -419,7 +422,8 @@ public class SymetrixManager : IExtCtrlManager, System.IAsyncDisposable
                     if (id > 0)
                     {
                         UpdateValue(id.ToString(), value);
-                        pushEnabled.Add(id.ToString());
+                        lock (pushEnabled)
+                            pushEnabled.Add(id.ToString());
                     }
             }
             else
@@ -557,7 +561,8 @@ public class SymetrixManager : IExtCtrlManager, System.IAsyncDisposable
         SendCommand("CSQ", controlId, value);
 
         // Check if we have pushed control status already
-        if (!pushEnabled.Contains(controlId))
-            SendRawCommand($"GS2 {controlId}");
+        lock (pushEnabled)
+            if (!pushEnabled.Contains(controlId))
+                SendRawCommand($"GS2 {controlId}");
     }
 }
