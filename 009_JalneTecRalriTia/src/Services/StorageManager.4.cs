@@ -197,11 +197,17 @@ namespace JalneTec.RalriTia.Services
             // Rewinds so the quantize pass starts from the beginning of the input.
             inputReader.Rewind(true, false, 1, null);
             log.LogDebug("Importing cue using command {Command}", iprocessCommandInputOutput.GetType().Name);
-            await iprocessCommandInputOutput.Execute(processorContext, inputReader, outputWriter);
-            // Output is written and the writer is disposed before the size and hash below are read
-            // from outFilename.
-            await outputWriter.WriteOutput();
-            (dataWriter as IDisposable)?.Dispose();
+            try
+            {
+                await iprocessCommandInputOutput.Execute(processorContext, inputReader, outputWriter);
+                // Output is written and the writer is disposed before the size and hash below are read
+                // from outFilename.
+                await outputWriter.WriteOutput();
+            }
+            finally
+            {
+                (dataWriter as IDisposable)?.Dispose();
+            }
 
             bool save = false;
             if (cue.Bytes != new FileInfo(outFilename).Length)

@@ -379,11 +379,20 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
                     disposable.Dispose();
                 }
             }
+            catch
+            {
+                (dataWriter as IDisposable)?.Dispose();
+                File.Delete(tempRecorderFilename);
+                throw;
+            }
             finally
             {
                 inputReader?.Dispose();
             }
             (fileReader as IDisposable)?.Dispose();
+            // With no writer the temp file was never filled, so it does not replace the cue
+            if (dataWriter == null)
+                File.Delete(tempRecorderFilename);
 
             if (dataWriter != null)
             {

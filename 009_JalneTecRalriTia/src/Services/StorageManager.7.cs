@@ -569,11 +569,15 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
 			ChannelStart = channelStart,
 			ChannelEnd = channelEnd
 		};
-		await SaveCue(newCue);
-		await SaveCueContentAfterAnalysis(tempFilename, newCue, true);
-		// The temp file is removed only on success; if an earlier step throws, it is left in
-		// place.
-		File.Delete(tempFilename);
+		try
+		{
+			await SaveCue(newCue);
+			await SaveCueContentAfterAnalysis(tempFilename, newCue, true);
+		}
+		finally
+		{
+			File.Delete(tempFilename);
+		}
 
 		return newCue;
 	}

@@ -291,7 +291,15 @@ namespace JalneTec.RalriTia.Services
             inputReader.Rewind(true);
 
             Analyzer fileAnalyzer = new Analyzer(loggerFactory);
-            await fileAnalyzer.Analyze(inputReader, indexBuilder.WriteFrame);
+            try
+            {
+                await fileAnalyzer.Analyze(inputReader, indexBuilder.WriteFrame);
+            }
+            catch
+            {
+                indexBuilder.Close();
+                throw;
+            }
             // The index is closed before its file name is returned, so callers get a finished
             // file.
             indexBuilder.Close();

@@ -162,7 +162,16 @@ namespace JalneTec.RalriTia.Services
                     // frame.
                     reader.Rewind(true);
 
-                    await analyzer.Analyze(reader, indexBuilder.WriteFrame);
+                    try
+                    {
+                        await analyzer.Analyze(reader, indexBuilder.WriteFrame);
+                    }
+                    catch
+                    {
+                        indexBuilder.Close();
+                        File.Delete(indexBuilder.IndexFilename);
+                        throw;
+                    }
 
                     // Closed before SaveCueContent so the index is fully written when it is used.
                     indexBuilder.Close();
