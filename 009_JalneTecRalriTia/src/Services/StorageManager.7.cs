@@ -474,7 +474,7 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
 
 	public void SetRecorderMonitorUniverseId(string? token, int? universeId)
 	{
-		if (webRecorder?.Token == token)
+		if (webRecorder != null && webRecorder.Token == token)
 		{
 			webRecorder.MonitorUniverseId = universeId;
 			webRecorder.Touch();
@@ -483,7 +483,7 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
 
 	public void UpdateWebRecorderConnectionId(string token, string connectionId)
 	{
-		if (webRecorder?.Token == token)
+		if (webRecorder != null && webRecorder.Token == token)
 		{
 			webRecorder.ConnectionId = connectionId;
 			webRecorder.Touch();
@@ -492,7 +492,7 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
 
 	public void TouchWebRecorderToken(string token)
 	{
-		if (webRecorder?.Token == token)
+		if (webRecorder != null && webRecorder.Token == token)
 		{
 			webRecorder.Touch();
 		}
@@ -510,7 +510,7 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
 
 	public bool IsWebRecorderActive(string token)
 	{
-		return webRecorder?.Token == token;
+		return webRecorder != null && webRecorder.Token == token;
 	}
 
 	public async Task<(Cue? cue, string? filename)> SaveRecorderCue()
@@ -569,11 +569,15 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
 			ChannelStart = channelStart,
 			ChannelEnd = channelEnd
 		};
-		await SaveCue(newCue);
-		await SaveCueContentAfterAnalysis(tempFilename, newCue, true);
-		// The temp file is removed only on success; if an earlier step throws, it is left in
-		// place.
-		File.Delete(tempFilename);
+		try
+		{
+			await SaveCue(newCue);
+			await SaveCueContentAfterAnalysis(tempFilename, newCue, true);
+		}
+		finally
+		{
+			File.Delete(tempFilename);
+		}
 
 		return newCue;
 	}
