@@ -126,12 +126,12 @@ public class ExtConnManager : IExtConnManager, IAsyncDisposable
             foreach (var outputEvent in outputEvents)
             {
                 // Only enabled TcpClient events get a client. Events whose destination does not
-                // resolve to an IP are skipped.
+                // resolve to an IP, or whose port is not above 0, are skipped.
                 if (!outputEvent.Enabled || outputEvent.Type != OutputEventTypes.TcpClient)
                     continue;
 
                 var ipAddress = outputEvent.GetDestinationAsIP();
-                if (ipAddress == null)
+                if (ipAddress == null || outputEvent.Port <= 0)
                     continue;
 
                 GetOrCreateTcpClient(ipAddress.ToString(), outputEvent.Port, payloadDebugLogger: null, outputEventEndpoints);
