@@ -213,6 +213,23 @@ public class ProtocolTests(MosquittoBroker broker) : IClassFixture<MosquittoBrok
         Assert.Equal("hello", await Read(connector.GetStream()));
     }
 
+    [Fact]
+    public async Task TcpOutputEventsToOnePeerShareAConnectionThatClosesWithTheLastAndAPortZeroEventIsSkipped()
+    {
+        await using var rig = new Rig();
+        await using var ext = await rig.ExtConn(broker);
+        var peer = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        peer.Start();
+        OutputEvent Tcp(int port) => new() { Enabled = true, Type = OutputEventTypes.TcpClient, Address = "127.0.0.1", Port = port, Payload = "x" };
+        var peerPort = ((IPEndPoint)peer.LocalEndpoint).Port;
+        await ext.UpdateOutputEventManagers([Tcp(0), Tcp(peerPort), Tcp(peerPort)]);
+        using var connector = await peer.AcceptTcpClientAsync().WaitAsync(Wait);
+        peer.Stop();
+
+        await ext.UpdateOutputEventManagers([]);
+        Assert.Equal("", await Read(connector.GetStream()));
+    }
+
     private static async Task Until(Func<bool> condition)
     {
         var watch = Stopwatch.StartNew();
@@ -329,6 +346,27 @@ public class ProtocolTests(MosquittoBroker broker) : IClassFixture<MosquittoBrok
         metronome.Tap();
         var tapBpm = 60_000 / tap.Elapsed.TotalMilliseconds;
         Assert.True(metronome.IsRunning);
+        Assert.InRange(metronome.CurrentBpm, tapBpm * 0.95, tapBpm * 1.05);
+
+        // A tempo change on beat 2 starts the bar again
+        var afterChange = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var changed = false;
+        using (metronome.Beats.Subscribe(b =>
+        {
+            if (changed)
+                afterChange.TrySetResult(b.BeatNumber);
+            else if (changed = b.BeatNumber == 2)
+                metronome.SetBpm(200);
+        }))
+            Assert.Equal(1, await afterChange.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+
+        // Taps after a pause longer than the slowest beat set the tempo by themselves
+        await Task.Delay(3100);
+        metronome.Tap();
+        tap.Restart();
+        await Task.Delay(400);
+        metronome.Tap();
+        tapBpm = 60_000 / tap.Elapsed.TotalMilliseconds;
         Assert.InRange(metronome.CurrentBpm, tapBpm * 0.95, tapBpm * 1.05);
     }
 

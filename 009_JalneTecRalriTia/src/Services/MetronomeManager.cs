@@ -83,6 +83,10 @@ public class MetronomeManager : IMetronomeManager, IAsyncDisposable
 
         lock (tapLock)
         {
+            // A tap after a pause longer than the slowest tempo's beat starts a new tempo, so older
+            // taps leave the average.
+            if (tapTimestamps.Count > 0 && now - tapTimestamps[^1] > BpmToTicks(MinBpm))
+                tapTimestamps.Clear();
             tapTimestamps.Add(now);
             // Only the last MaxTapHistory taps count, so the average follows tempo changes instead
             // of the whole session.
@@ -150,14 +154,13 @@ public class MetronomeManager : IMetronomeManager, IAsyncDisposable
 
     private async Task RunBeatLoop(CancellationToken outerToken)
     {
-        // Each new run restarts the bar, so the first beat fired is beat 1.
-        beatNumber = 0;
-
         while (!outerToken.IsCancellationRequested)
         {
             // ── Each iteration = one uninterrupted beat-run ────────────────────
             // When Rephase fires, the iteration is cancelled and the outer loop starts a new one,
             // anchored at the current time with the updated interval.
+            // Each new run restarts the bar, so the first beat fired is beat 1.
+            beatNumber = 0;
             using var iterCts = CancellationTokenSource.CreateLinkedTokenSource(outerToken);
             loopCts = iterCts;
             var iterToken = iterCts.Token;
@@ -198,8 +201,8 @@ public class MetronomeManager : IMetronomeManager, IAsyncDisposable
             }
 
             // Clears the reference so a later Rephase does not cancel a source that the using
-            // block has already disposed.
-            loopCts = null;
+            // block has already disposed; a newer loop's source is left in place.
+            Interlocked.CompareExchange(ref loopCts, null, iterCts);
         }
     }
 
