@@ -93,8 +93,10 @@ public class WebTests : IAsyncLifetime
         Assert.Equal(("Booth", false), (read.GetProperty("name").GetString(), read.GetProperty("remoteControl").GetBoolean()));
         Assert.False(read.TryGetProperty("apiKey", out _));
 
-        // An error comes back as ErrorResponse
-        Assert.False(string.IsNullOrEmpty((await JsonAsync(await http.GetAsync("/api/ApiAccount/999"))).GetProperty("error").GetString()));
+        // An error comes back as ErrorResponse, with an error status
+        var missing = await http.GetAsync("/api/ApiAccount/999");
+        Assert.Equal(HttpStatusCode.InternalServerError, missing.StatusCode);
+        Assert.False(string.IsNullOrEmpty((await missing.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString()));
 
         // The last signed-in user's request left its user and IP for the audit
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "ann-token");

@@ -1,4 +1,5 @@
 using JalneTec.RalriTia.WebModel;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.Extensions.Logging;
@@ -30,13 +31,13 @@ namespace JalneTec.RalriTia.Extensions
             if (context.Exception is KeyNotFoundException)
             {
                 log.LogWarning(context.Exception, "Web request target not found: {Message}", context.Exception.Message);
-                context.Result = new ObjectResult(new ErrorResponse(context.Exception));
+                context.Result = new ObjectResult(new ErrorResponse(context.Exception)) { StatusCode = StatusCodes.Status404NotFound };
                 context.ExceptionHandled = true;
             }
             else if (context.Exception != null)
             {
                 log.LogError(context.Exception, "Error in web request: {Message}", context.Exception.Message);
-                context.Result = new ObjectResult(new ErrorResponse(context.Exception));
+                context.Result = new ObjectResult(new ErrorResponse(context.Exception)) { StatusCode = StatusCodes.Status500InternalServerError };
                 context.ExceptionHandled = true;
             }
         }
