@@ -963,7 +963,7 @@ public class BalenaManager : BaseIoManager, IIoManager {
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         };
-        Process check = Process.Start(checkPsi)!;
+        using Process check = Process.Start(checkPsi)!;
         check.WaitForExit();
         // findmnt exits with 0 only when the source is mounted.
         return check.ExitCode == 0;
@@ -987,7 +987,7 @@ public class BalenaManager : BaseIoManager, IIoManager {
         };
 
         // Start mount process
-        Process mount = Process.Start(mountPsi)!;
+        using Process mount = Process.Start(mountPsi)!;
         mount.WaitForExit();
         string output = mount.StandardOutput.ReadToEnd();
         string errorText = mount.StandardError.ReadToEnd();
@@ -1015,7 +1015,7 @@ public class BalenaManager : BaseIoManager, IIoManager {
         };
 
         // Start unmount process
-        Process unmount = Process.Start(unmountPsi)!;
+        using Process unmount = Process.Start(unmountPsi)!;
         unmount.WaitForExit();
         string output = unmount.StandardOutput.ReadToEnd();
         string errorText = unmount.StandardError.ReadToEnd();

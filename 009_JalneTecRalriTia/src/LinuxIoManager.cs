@@ -583,7 +583,7 @@ namespace JalneTec.RalriTia
         public override bool IsMounted(string deviceName)
         {
             // Use findmnt to check if the device is mounted
-            var proc = Process.Start(new ProcessStartInfo
+            using var proc = Process.Start(new ProcessStartInfo
             {
                 FileName = "/bin/findmnt",
                 ArgumentList = { "-rno", "SOURCE,TARGET", $"/dev/{deviceName}" },
@@ -607,7 +607,7 @@ namespace JalneTec.RalriTia
 
             // The mount point is fixed per device name, for example sda1 mounts at
             // /mnt/storage-sda1, read-write with the given file system type.
-            var proc = Process.Start(new ProcessStartInfo
+            using var proc = Process.Start(new ProcessStartInfo
             {
                 FileName = "/bin/mount",
                 ArgumentList = { "-t", fileSystem, "-o", "rw", $"/dev/{deviceName}", $"/mnt/storage-{deviceName}" },
@@ -635,7 +635,7 @@ namespace JalneTec.RalriTia
 
             // -f forces the unmount even if the target is busy or unreachable. The result is
             // reported through the exit code only.
-            var proc = Process.Start(new ProcessStartInfo
+            using var proc = Process.Start(new ProcessStartInfo
             {
                 FileName = "/bin/umount",
                 ArgumentList = { "-f", mountPoint },

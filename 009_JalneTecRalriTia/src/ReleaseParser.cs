@@ -84,9 +84,8 @@ public static class ReleaseParser
 
             if (releasedAt.Type == JTokenType.Date)
             {
-                // A token Json.NET already parsed as a date is re-read from its string form, so
-                // the offset depends on how ToString renders it; an unparsable result sorts last.
-                return DateTimeOffset.TryParse(releasedAt.ToString(), out DateTimeOffset value) ? value : DateTimeOffset.MinValue;
+                // A token Json.NET already parsed as a date is taken as it stands, keeping its zone.
+                return (DateTimeOffset)releasedAt;
             }
 
             return DateTimeOffset.TryParse(releasedAt.Value<string>(), out DateTimeOffset parsed) ? parsed : DateTimeOffset.MinValue;

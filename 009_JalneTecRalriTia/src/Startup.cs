@@ -50,7 +50,7 @@ namespace JalneTec.RalriTia
         {
             var jtf = new JoinableTaskFactory(new JoinableTaskContext());
 
-            var loggerFactory = LoggerFactory.Create(builder =>
+            using var loggerFactory = LoggerFactory.Create(builder =>
             builder
                 .SetMinimumLevel(LogLevel.Debug)
                 .AddConsole());

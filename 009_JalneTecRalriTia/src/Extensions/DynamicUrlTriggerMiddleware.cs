@@ -40,15 +40,9 @@ namespace JalneTec.RalriTia.Extensions
             if (!urlPattern.StartsWith('/'))
                 throw new ArgumentException("Must start with `/`");
 
-            // A lost TryAdd race leaves this list unregistered, and List.Add is not thread-safe
-            // across concurrent callers.
-            if (!triggers.TryGetValue(urlPattern.ToLower(), out var pathTriggers))
-            {
-                pathTriggers = [];
-                triggers.TryAdd(urlPattern.ToLower(), pathTriggers);
-            }
-
-            pathTriggers.Add(inputTrigger);
+            // The path's list is replaced, never changed, so concurrent adds are all kept and a
+            // request going through the old list is not disturbed.
+            triggers.AddOrUpdate(urlPattern.ToLower(), _ => [inputTrigger], (_, pathTriggers) => [.. pathTriggers, inputTrigger]);
         }
 
         public static void RemoveUrlPattern(string pattern)
@@ -88,7 +82,7 @@ namespace JalneTec.RalriTia.Extensions
                 {
                     try
                     {
-                        var reader = await JsonDocument.ParseAsync(context.Request.Body);
+                        using var reader = await JsonDocument.ParseAsync(context.Request.Body);
                         parsedValue = ConvertJsonElementToBool(reader?.RootElement);
                     }
                     catch (JsonException)

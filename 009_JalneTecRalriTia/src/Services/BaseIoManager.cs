@@ -11,6 +11,7 @@ public abstract class BaseIoManager
     protected readonly ILogger log;
     private int disableDisplaySleepCounter = 0;
     protected bool disableDisplaySleep = false;
+    private readonly object disableDisplaySleepLock = new();
     #endregion
 
     #region Constructors, Destructors and Clear
@@ -104,16 +105,16 @@ public abstract class BaseIoManager
             log.LogDebug("Dec Disable Display Sleep counter = {DisableDisplaySleepCounter}", count);
             if (count == 0)
             {
-                disableDisplaySleep = false;
+                // Read under the lock, so an acquire that came in meanwhile keeps the flag set.
+                lock (disableDisplaySleepLock) disableDisplaySleep = disableDisplaySleepCounter != 0;
                 UserActivity();
             }
         });
         // The release action is built before the increment, but nothing can run it until the token
         // is returned, so the count never drops below the number handed out.
         var count1 = System.Threading.Interlocked.Increment(ref disableDisplaySleepCounter);
-        // The flag is set on every acquire, not just the first, and is written without a lock, so
-        // it can briefly disagree with the counter when acquire and release race.
-        disableDisplaySleep = true;
+        // The flag is set on every acquire, not just the first.
+        lock (disableDisplaySleepLock) disableDisplaySleep = true;
         log.LogDebug("Inc Disable Display Sleep counter = {DisableDisplaySleepCounter}", count1);
         UserActivity();
         return token;

@@ -253,9 +253,9 @@ public class OscServer : IDisposable
         if (address.Contains("[payload]", StringComparison.OrdinalIgnoreCase))
         {
             if(!string.IsNullOrWhiteSpace(startPayload))
-                InternalAddPattern(address.Replace("[payload]", startPayload), inputTrigger, true, null, null);
+                InternalAddPattern(address.Replace("[payload]", startPayload, StringComparison.OrdinalIgnoreCase), inputTrigger, true, null, null);
             if(!string.IsNullOrWhiteSpace(stopPayload))
-                InternalAddPattern(address.Replace("[payload]", stopPayload), inputTrigger, false, null, null);
+                InternalAddPattern(address.Replace("[payload]", stopPayload, StringComparison.OrdinalIgnoreCase), inputTrigger, false, null, null);
         } 
         else
             InternalAddPattern(address, inputTrigger, null, startPayload, stopPayload);
@@ -323,6 +323,8 @@ public class OscServer : IDisposable
                 if (received.Address != "/ping")
                 {
                     OscAddressData data;
+                    // The master is checked and changed under the lock that state broadcasts hold
+                    // while they ask IsMaster.
                     lock(lockObject)
                     {
                         if(!masterData.TryGetValue(received.Address, out data!))
@@ -330,25 +332,25 @@ public class OscServer : IDisposable
                             data = new OscAddressData();
                             masterData.Add(received.Address, data);
                         }
-                    }
 
-                    // Check if current master has timed out (no data within MasterTimeout)
-                    if(data.BecameMaster.IsRunning && data.BecameMaster.Elapsed > MasterTimeout)
-                    {
-                        data.BecameMaster.Stop();
-                        data.MasterEndPoint = null; // Clear master
-                    }
-                    
-                    data.MasterEndPoint ??= endPoint;
-                    if (!data.MasterEndPoint.Equals(endPoint))
-                    {
-                        // We have a different master, ignore this message
-                        log.LogDebug("We have a different master {MasterEndPoint} than what we received from {ReceivedEndPoint}", data.MasterEndPoint,
-                            endPoint);
-                        continue;
-                    }
+                        // Check if current master has timed out (no data within MasterTimeout)
+                        if(data.BecameMaster.IsRunning && data.BecameMaster.Elapsed > MasterTimeout)
+                        {
+                            data.BecameMaster.Stop();
+                            data.MasterEndPoint = null; // Clear master
+                        }
+                        
+                        data.MasterEndPoint ??= endPoint;
+                        if (!data.MasterEndPoint.Equals(endPoint))
+                        {
+                            // We have a different master, ignore this message
+                            log.LogDebug("We have a different master {MasterEndPoint} than what we received from {ReceivedEndPoint}", data.MasterEndPoint,
+                                endPoint);
+                            continue;
+                        }
 
-                    data.BecameMaster.Restart();
+                        data.BecameMaster.Restart();
+                    }
                 }
 
                 if (shouldLog)
