@@ -358,15 +358,15 @@ public class ProtocolTests(MosquittoBroker broker) : IClassFixture<MosquittoBrok
             else if (changed = b.BeatNumber == 2)
                 metronome.SetBpm(200);
         }))
-            Assert.Equal(1, await afterChange.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+            Assert.Equal(1, await afterChange.Task.WaitAsync(Wait));
 
         // Taps after a pause longer than the slowest beat set the tempo by themselves
         await Task.Delay(3100);
-        metronome.Tap();
         tap.Restart();
-        await Task.Delay(400);
         metronome.Tap();
+        await Task.Delay(400);
         tapBpm = 60_000 / tap.Elapsed.TotalMilliseconds;
+        metronome.Tap();
         Assert.InRange(metronome.CurrentBpm, tapBpm * 0.95, tapBpm * 1.05);
     }
 
