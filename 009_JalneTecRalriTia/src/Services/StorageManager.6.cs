@@ -390,9 +390,6 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
                 inputReader?.Dispose();
             }
             (fileReader as IDisposable)?.Dispose();
-            // With no writer the temp file was never filled, so it does not replace the cue
-            if (dataWriter == null)
-                File.Delete(tempRecorderFilename);
 
             if (dataWriter != null)
             {
@@ -412,6 +409,11 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
                 cue.ContentHash = FileUtility.CalculateSHA256FromFile(filename);
                 log.LogInformation("Cue {CueId} has {Bytes} bytes and duration {Duration:N1} ms", cue.CueId, cue.Bytes, cue.FileDurationMS);
                 await serverOperations.SaveCue(cue);
+            }
+            else
+            {
+                // With no writer the temp file was never filled, so it does not replace the cue
+                File.Delete(tempRecorderFilename);
             }
 
             return context.ResultObject;

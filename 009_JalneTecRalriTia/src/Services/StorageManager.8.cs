@@ -295,14 +295,12 @@ namespace JalneTec.RalriTia.Services
             {
                 await fileAnalyzer.Analyze(inputReader, indexBuilder.WriteFrame);
             }
-            catch
+            finally
             {
+                // The index is closed before its file name is returned, so callers get a finished
+                // file.
                 indexBuilder.Close();
-                throw;
             }
-            // The index is closed before its file name is returned, so callers get a finished
-            // file.
-            indexBuilder.Close();
 
             // A set is used because the analyzer can report the same universe id under several
             // universe keys. Each id is kept once.
