@@ -39,8 +39,8 @@ internal sealed class StandInHosts : IDisposable
     public static readonly string Root = FindRoot();
     static readonly string Config = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')))!;
     public static readonly string StandIns = Path.Combine(Root, "stubs/StandIns/bin", Config, "net10.0/StandIns.dll");
-    public static readonly string ProgramDll = Path.Combine(Root, "009_JalneTecRalriTia/bin", Config, "net10.0/JalneTec.RalriTia.dll");
-    public static readonly string ExampleDll = Path.Combine(Root, "008_JalneTecRalriTia.Example/bin", Config, "net10.0/JalneTec.RalriTia.UnoHost.Example.dll");
+    public static readonly string ProgramDll = Path.Combine(Root, "JalneTec.RalriTia/bin", Config, "net10.0/JalneTec.RalriTia.dll");
+    public static readonly string ExampleDll = Path.Combine(Root, "JalneTec.RalriTia.UnoHost.Example/bin", Config, "net10.0/JalneTec.RalriTia.UnoHost.Example.dll");
 
     readonly List<Process> processes = new();
     public string Folder { get; } = Directory.CreateTempSubdirectory("rt-linux-").FullName;
