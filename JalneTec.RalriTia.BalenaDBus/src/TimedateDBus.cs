@@ -17,8 +17,7 @@ public static class TimedateClient
     public static async Task<bool?> GetNTPStatus(DBusConnection connection)
     {
         var proxy = new timedate1(connection, "org.freedesktop.timedate1", "/org/freedesktop/timedate1");
-        var status = await proxy.GetNTPSynchronizedAsync();
-        return status;
+        return await proxy.GetNTPSynchronizedAsync();
     }
 }
 
