@@ -180,10 +180,10 @@ internal sealed class timedate1Properties : Itimedate1Properties
     private string _timezone;
     private bool _localRTC;
     private bool _canNTP;
-    private bool _nTP;
-    private bool _nTPSynchronized;
+    private bool _ntp;
+    private bool _ntpSynchronized;
     private ulong _timeUSec;
-    private ulong _rTCTimeUSec;
+    private ulong _rtcTimeUSec;
 
     /// <summary>
     /// The public getters throw InvalidOperationException when the property was never set. Use them
@@ -236,11 +236,11 @@ internal sealed class timedate1Properties : Itimedate1Properties
         get
         {
             EnsureSet(timedate1Property.NTP);
-            return _nTP;
+            return _ntp;
         }
         set
         {
-            _nTP = value;
+            _ntp = value;
             __set |= Flag(timedate1Property.NTP);
         }
     }
@@ -250,11 +250,11 @@ internal sealed class timedate1Properties : Itimedate1Properties
         get
         {
             EnsureSet(timedate1Property.NTPSynchronized);
-            return _nTPSynchronized;
+            return _ntpSynchronized;
         }
         set
         {
-            _nTPSynchronized = value;
+            _ntpSynchronized = value;
             __set |= Flag(timedate1Property.NTPSynchronized);
         }
     }
@@ -278,11 +278,11 @@ internal sealed class timedate1Properties : Itimedate1Properties
         get
         {
             EnsureSet(timedate1Property.RTCTimeUSec);
-            return _rTCTimeUSec;
+            return _rtcTimeUSec;
         }
         set
         {
-            _rTCTimeUSec = value;
+            _rtcTimeUSec = value;
             __set |= Flag(timedate1Property.RTCTimeUSec);
         }
     }
@@ -294,10 +294,10 @@ internal sealed class timedate1Properties : Itimedate1Properties
     string? Itimedate1Properties.Timezone { get { if (!IsSet(timedate1Property.Timezone)) return null; return _timezone; } }
     bool? Itimedate1Properties.LocalRTC { get { if (!IsSet(timedate1Property.LocalRTC)) return null; return _localRTC; } }
     bool? Itimedate1Properties.CanNTP { get { if (!IsSet(timedate1Property.CanNTP)) return null; return _canNTP; } }
-    bool? Itimedate1Properties.NTP { get { if (!IsSet(timedate1Property.NTP)) return null; return _nTP; } }
-    bool? Itimedate1Properties.NTPSynchronized { get { if (!IsSet(timedate1Property.NTPSynchronized)) return null; return _nTPSynchronized; } }
+    bool? Itimedate1Properties.NTP { get { if (!IsSet(timedate1Property.NTP)) return null; return _ntp; } }
+    bool? Itimedate1Properties.NTPSynchronized { get { if (!IsSet(timedate1Property.NTPSynchronized)) return null; return _ntpSynchronized; } }
     ulong? Itimedate1Properties.TimeUSec { get { if (!IsSet(timedate1Property.TimeUSec)) return null; return _timeUSec; } }
-    ulong? Itimedate1Properties.RTCTimeUSec { get { if (!IsSet(timedate1Property.RTCTimeUSec)) return null; return _rTCTimeUSec; } }
+    ulong? Itimedate1Properties.RTCTimeUSec { get { if (!IsSet(timedate1Property.RTCTimeUSec)) return null; return _rtcTimeUSec; } }
 
     /// <summary>
     /// The Has...Changed properties are true when a signal carried a new value or named the
@@ -542,9 +542,9 @@ internal sealed class timedate1 : DBusObject
     {
         // GetAll must return every property. EnsureAllPropertiesSet turns a partial reply into
         // DBusUnexpectedValueException, so callers can use the throwing getters afterward.
-        var v = await Connection.CallMethodAsync(CreateGetAllPropertiesMessage(), (Message m, object? s) => ReadAllProperties(m), this).ConfigureAwait(false);
-        v.EnsureAllPropertiesSet();
-        return v;
+        var properties = await Connection.CallMethodAsync(CreateGetAllPropertiesMessage(), (Message m, object? s) => ReadAllProperties(m), this).ConfigureAwait(false);
+        properties.EnsureAllPropertiesSet();
+        return properties;
     }
     /// <summary>
     /// The handler receives partial property sets. Only the changed or invalidated properties are
