@@ -27,7 +27,7 @@ namespace JalneTec.RalriTia.BusinessLogic
         /// </summary>
         private readonly Func<DateTime, Schedule, Task<Func<Task>>> scheduleRunner;
         private DateTime? snoozeUntil = null;
-        private int? editModelScheduleId = null;
+        private int? editModeScheduleId = null;
         private bool blocked = false;
         private readonly Dictionary<int, ScheduleInstance> scheduleInstances = new();
         /// <summary>
@@ -81,8 +81,8 @@ namespace JalneTec.RalriTia.BusinessLogic
         /// </summary>
         public async Task<string> CheckSchedules(DateTime now)
         {
-            var schedulesCandidates = schedules?.Values.ToList();
-            if (schedulesCandidates == null)
+            var allSchedules = schedules?.Values.ToList();
+            if (allSchedules == null)
             {
                 return null;
             }
@@ -93,7 +93,7 @@ namespace JalneTec.RalriTia.BusinessLogic
             HashSet<int> usedScheduleIds = new();
             // Candidates are added lowest priority first, so LastOrDefault below picks the highest
             // priority due schedule, and among equal priorities the latest StartTime.
-            foreach (var schedule in schedulesCandidates.OrderBy(x => x.EffectivePriority).ThenBy(x => x.StartTime))
+            foreach (var schedule in allSchedules.OrderBy(x => x.EffectivePriority).ThenBy(x => x.StartTime))
             {
                 var schStatus = new ScheduleStatus() { NextEnd = schedule.NextEnd(now), State = ScheduleStates.NotRunning };
                 // The finally records the status even when a check exits with continue.
@@ -101,11 +101,11 @@ namespace JalneTec.RalriTia.BusinessLogic
                 {
                     if (Blocked) { schStatus.State = ScheduleStates.Blocked; continue; }
 
-                    if (schedule.ScheduleId == editModelScheduleId) { schStatus.State = ScheduleStates.InEdit; continue; }
+                    if (schedule.ScheduleId == editModeScheduleId) { schStatus.State = ScheduleStates.InEdit; continue; }
 
                     // The hold uses DateTime.UtcNow rather than now, because the hold time was
                     // stored from DateTime.UtcNow.
-                    if (schedulesInError.TryGetValue(schedule.ScheduleId, out DateTime c) && DateTime.UtcNow < c)
+                    if (schedulesInError.TryGetValue(schedule.ScheduleId, out DateTime retryAfter) && DateTime.UtcNow < retryAfter)
                     {
                         log.LogDebug("Schedule {ScheduleId} is in error snooze", schedule.ScheduleId); schStatus.State = ScheduleStates.ErrorSnooze; continue;
                     }
@@ -304,12 +304,12 @@ namespace JalneTec.RalriTia.BusinessLogic
         /// </summary>
         public void RemoveScheduleFromEditMode(int scheduleId)
         {
-            editModelScheduleId = null;
+            editModeScheduleId = null;
         }
 
         public void SetScheduleInEditMode(int scheduleId)
         {
-            editModelScheduleId = scheduleId;
+            editModeScheduleId = scheduleId;
         }
 
         /// <summary>
