@@ -87,9 +87,9 @@ namespace JalneTec.RalriTia.BusinessLogic
         /// </summary>
         private static string? GetClassName(IDictionary<string, object?> data)
         {
-            if (data.TryGetValue("$class", out object? valuel))
+            if (data.TryGetValue("$class", out object? classValue))
             {
-                if (valuel is IDictionary<string, object?> valueDict)
+                if (classValue is IDictionary<string, object?> valueDict)
                 {
                     return GetString(valueDict, "$classname");
                 }
@@ -166,9 +166,9 @@ namespace JalneTec.RalriTia.BusinessLogic
                     {
                         // Entries whose key is not a string are dropped. A repeated string key
                         // makes Add throw.
-                        if (keyArray[i] is string key1)
+                        if (keyArray[i] is string entryKey)
                         {
-                            result.Add(key1, valueArray[i]);
+                            result.Add(entryKey, valueArray[i]);
                         }
                     }
 
@@ -264,7 +264,7 @@ namespace JalneTec.RalriTia.BusinessLogic
 
                     foreach (IDictionary<string, object?> setting in settings.OfType<IDictionary<string, object?>>())
                     {
-                        string? className2 = GetClassName(setting);
+                        string? settingClassName = GetClassName(setting);
                         (int, int)? rangeTuple = GetRange(setting);
                         
                         // Without a "$0" range entry the setting covers the full DMX span, 0
@@ -272,7 +272,7 @@ namespace JalneTec.RalriTia.BusinessLogic
                         // check, so 300 becomes 44.
                         byte rangeStart = (byte)(rangeTuple?.Item1 ?? 0);
                         byte rangeEnd = (byte)(rangeTuple?.Item2 ?? 255);
-                        if (className2 == "LXSetting")
+                        if (settingClassName == "LXSetting")
                         {
                             Dictionary<string, object?>? valueDict = GetDictionary(setting, "params");
                             (FixtureRange Range, FixtureFunctions Function, bool IsFine)? fixtureChannel = GetFixtureChannel(log, className!, valueDict!);
@@ -287,7 +287,7 @@ namespace JalneTec.RalriTia.BusinessLogic
                         }
                         else
                         { 
-                            log.LogWarning("Unknown setting class: {ClassName}", className2);
+                            log.LogWarning("Unknown setting class: {ClassName}", settingClassName);
                         }
                     }
                 }
