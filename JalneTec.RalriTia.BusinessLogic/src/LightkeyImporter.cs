@@ -35,10 +35,10 @@ namespace JalneTec.RalriTia.BusinessLogic
                 return (int)valueLong;
 
             if (value is short valueShort)
-                return (int)valueShort;
+                return valueShort;
 
             if (value is byte valueByte)
-                return (int)valueByte;
+                return valueByte;
 
             return null;
         }
