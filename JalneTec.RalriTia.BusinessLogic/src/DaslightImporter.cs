@@ -1,6 +1,6 @@
 using System.Xml.Serialization;
 using JalneTec.PresetData.Types.Fixture;
-using JalneTec.RalriTia.BusinessLogic.DasligthModels;
+using JalneTec.RalriTia.BusinessLogic.DaslightModels;
 using JalneTec.RalriTia.BusinessObject;
 using Microsoft.Extensions.Logging;
 

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Xml.Serialization;
 
-namespace JalneTec.RalriTia.BusinessLogic.DasligthModels
+namespace JalneTec.RalriTia.BusinessLogic.DaslightModels
 {
     /// <summary>
     /// Root element of an imported lighting-library XML file, read with XmlSerializer; each

@@ -1,6 +1,6 @@
 using System.Xml.Serialization;
 
-namespace JalneTec.RalriTia.BusinessLogic.DasligthModels
+namespace JalneTec.RalriTia.BusinessLogic.DaslightModels
 {
     /// <summary>
     /// One fixture of the library: its names and its channel group.

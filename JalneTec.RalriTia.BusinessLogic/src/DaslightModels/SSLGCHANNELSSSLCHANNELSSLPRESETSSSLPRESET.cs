@@ -1,6 +1,6 @@
 using System.Xml.Serialization;
 
-namespace JalneTec.RalriTia.BusinessLogic.DasligthModels
+namespace JalneTec.RalriTia.BusinessLogic.DaslightModels
 {
     /// <summary>
     /// A named part of a channel's DMX span, from SSLPRESETMIN to SSLPRESETMAX.
