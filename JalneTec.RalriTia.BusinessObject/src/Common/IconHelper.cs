@@ -13,7 +13,7 @@ namespace JalneTec.RalriTia.Common
     {
         private static readonly ConcurrentDictionary<(string icon, string? folder, int w, int h), string> cache = new();
 
-        public static string? GetIconName(ILogger log, string? icon, string? imageFolder, int width, int height)
+        public static string? GetIconPath(ILogger log, string? icon, string? imageFolder, int width, int height)
         {
             if (string.IsNullOrEmpty(icon))
                 return null;

@@ -323,7 +323,7 @@ public class ExtCtrlViewModel
 							// affect column width.
 							sectionsWithControls.Add(sectionNo);
 
-							string iconPath = IconHelper.GetIconName(
+							string iconPath = IconHelper.GetIconPath(
 								log,
 								control.Icon,
 								configManager.CurrentHostConfig.ImageFolder,

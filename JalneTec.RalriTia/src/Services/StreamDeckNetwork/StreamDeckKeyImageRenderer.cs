@@ -53,7 +53,7 @@ public static class StreamDeckKeyImageRenderer
 
         if (!string.IsNullOrEmpty(appearance.Icon))
         {
-            var iconUrl = IconHelper.GetIconName(log, appearance.Icon, imageFolder, w, h);
+            var iconUrl = IconHelper.GetIconPath(log, appearance.Icon, imageFolder, w, h);
             if (!string.IsNullOrEmpty(iconUrl))
             {
                 var stream = IconHelper.GetFileStreamFromUri(iconUrl);
@@ -61,7 +61,7 @@ public static class StreamDeckKeyImageRenderer
                 {
                     var logoImage = Image.Load(stream);
                     // The icon is drawn at the top-left without scaling. The expectation is that
-                    // GetIconName picks a file matching w×h.
+                    // GetIconPath picks a file matching w×h.
                     image.Mutate(ctx => ctx.DrawImage(logoImage, 1f));
                 }
             }
