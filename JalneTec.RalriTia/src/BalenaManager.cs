@@ -430,11 +430,11 @@ public class BalenaManager : BaseIoManager, IIoManager {
             // No releases found
             UpdateAvailable = false;
         } else {
-            Release? currentRelease2 = result.FirstOrDefault(x => x.IsCurrent);
-            if (currentRelease2 != null) {
+            Release? currentListedRelease = result.FirstOrDefault(x => x.IsCurrent);
+            if (currentListedRelease != null) {
                 // An update exists only when some other release has a higher Id than the current
                 // one. When the current release is not among those fetched, no update is reported.
-                UpdateAvailable = result.Any(x => !x.IsCurrent && x.Id > currentRelease2.Id);
+                UpdateAvailable = result.Any(x => !x.IsCurrent && x.Id > currentListedRelease.Id);
             } else {
                 UpdateAvailable = false;
             }
@@ -540,14 +540,14 @@ public class BalenaManager : BaseIoManager, IIoManager {
         response.EnsureSuccessStatusCode();
         BalenaDevice device = JsonConvert.DeserializeObject<BalenaDeviceResponse>(responseBody)!.Devices.First();
 
-        BalenaDeviceUpdate request2 = new BalenaDeviceUpdate {
+        BalenaDeviceUpdate deviceUpdate = new BalenaDeviceUpdate {
             ShouldBeRunningRelease = releaseId
         };
         log.LogWarning("Will upgrade device id {DeviceId} to release {ReleaseId}",
             device.Id, releaseId);
         request = new HttpRequestMessage(HttpMethod.Patch, $"{ApiUrl}/v6/device({device.Id})");
         request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", balenaApiKey);
-        request.Content = new StringContent(JsonConvert.SerializeObject(request2), Encoding.UTF8, "application/json");
+        request.Content = new StringContent(JsonConvert.SerializeObject(deviceUpdate), Encoding.UTF8, "application/json");
         response = await httpClient.SendAsync(request);
         responseBody = await response.Content.ReadAsStringAsync();
         log.LogInformation("Device update data: {DeviceUpdateData}", responseBody);
@@ -747,11 +747,11 @@ public class BalenaManager : BaseIoManager, IIoManager {
                         activeConnection.ObjectPath).GetAsync<string>("Uuid");
 
         // Get current connection settings and version
-        IDevice[] devices = await dbusSystemConnection.CreateProxy<ISettings>("org.freedesktop.NetworkManager",
+        IDevice[] savedConnections = await dbusSystemConnection.CreateProxy<ISettings>("org.freedesktop.NetworkManager",
                         "/org/freedesktop/NetworkManager/Settings").ListConnectionsAsync();
-        foreach (IDevice di in devices) {
+        foreach (IDevice savedConnection in savedConnections) {
             IConnection connection = dbusSystemConnection.CreateProxy<IConnection>("org.freedesktop.NetworkManager",
-                            di.ObjectPath);
+                            savedConnection.ObjectPath);
             IDictionary<string, IDictionary<string, object>> settings = await connection.GetSettingsAsync();
 
             IDictionary<string, object> settingsConnection = settings["connection"];
@@ -917,12 +917,12 @@ public class BalenaManager : BaseIoManager, IIoManager {
                 if (balenaDeviceTagResponse.DeviceTags.First().Value != hardwareValue) {
 
                     // Update device tag
-                    BalenaDeviceTagUpdate request2 = new BalenaDeviceTagUpdate() {
+                    BalenaDeviceTagUpdate tagUpdate = new BalenaDeviceTagUpdate() {
                         Value = hardwareValue
                     };
                     request = new HttpRequestMessage(HttpMethod.Patch, $"{ApiUrl}/v6/device_tag?$filter=(tag_key%20eq%20'hw')%20and%20(device%20eq%20{balenaDeviceId})");
                     request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", balenaApiKey);
-                    request.Content = new StringContent(JsonConvert.SerializeObject(request2), Encoding.UTF8, "application/json");
+                    request.Content = new StringContent(JsonConvert.SerializeObject(tagUpdate), Encoding.UTF8, "application/json");
                     response = await httpClient.SendAsync(request);
                     responseBody = await response.Content.ReadAsStringAsync();
                     log.LogInformation("Device tag update data: {DeviceTagUpdateData}", responseBody);
@@ -931,14 +931,14 @@ public class BalenaManager : BaseIoManager, IIoManager {
             }
             else {
                 // Create device tag
-                BalenaDeviceTagUpdate request2 = new BalenaDeviceTagUpdate() {
+                BalenaDeviceTagUpdate tagUpdate = new BalenaDeviceTagUpdate() {
                     DeviceId = balenaDeviceId,
                     Key = "hw",
                     Value = hardwareValue
                 };
                 request = new HttpRequestMessage(HttpMethod.Post, $"{ApiUrl}/v6/device_tag");
                 request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", balenaApiKey);
-                request.Content = new StringContent(JsonConvert.SerializeObject(request2), Encoding.UTF8, "application/json");
+                request.Content = new StringContent(JsonConvert.SerializeObject(tagUpdate), Encoding.UTF8, "application/json");
                 response = await httpClient.SendAsync(request);
                 responseBody = await response.Content.ReadAsStringAsync();
                 log.LogInformation("Device tag update data: {DeviceTagUpdateData}", responseBody);

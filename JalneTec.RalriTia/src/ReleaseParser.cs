@@ -72,11 +72,11 @@ public static class ReleaseParser
     /// Never throws: a missing, malformed or unreadable date yields MinValue, which sorts such
     /// channels last and becomes a null ReleaseDate.
     /// </summary>
-    internal static DateTimeOffset TryGetReleasedAt(JObject? obj)
+    internal static DateTimeOffset TryGetReleasedAt(JObject? channelMap)
     {
         try
         {
-            JToken? releasedAt = obj?["channel"]?["released-at"];
+            JToken? releasedAt = channelMap?["channel"]?["released-at"];
             if (releasedAt is null)
             {
                 return DateTimeOffset.MinValue;

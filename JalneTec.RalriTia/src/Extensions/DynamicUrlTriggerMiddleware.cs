@@ -82,8 +82,8 @@ namespace JalneTec.RalriTia.Extensions
                 {
                     try
                     {
-                        using var reader = await JsonDocument.ParseAsync(context.Request.Body);
-                        parsedValue = ConvertJsonElementToBool(reader?.RootElement);
+                        using var document = await JsonDocument.ParseAsync(context.Request.Body);
+                        parsedValue = ConvertJsonElementToBool(document?.RootElement);
                     }
                     catch (JsonException)
                     {
