@@ -65,7 +65,7 @@ namespace JalneTec.RalriTia.Extensions
                 // A body value overrides a query value when both are present.
                 bool? parsedValue = null;
 
-                // Line 3: Check if the value is coming from the query string (?v=true)
+                // Check if the value is coming from the query string (?v=true)
                 if (context.Request.Query.TryGetValue("v", out var queryValue))
                 {
                     parsedValue = BoolParser.Parse(queryValue);
@@ -77,7 +77,7 @@ namespace JalneTec.RalriTia.Extensions
                     }
                 }
 
-                // Line 4 & 5: If it's a POST with a body, check the body
+                // If it's a POST with a body, check the body
                 if (context.Request.Method == HttpMethods.Post && context.Request.ContentLength > 0)
                 {
                     try
@@ -97,10 +97,10 @@ namespace JalneTec.RalriTia.Extensions
                     }
                 }
 
-                // Line 6: Default to true if we still have nothing (e.g., a simple GET request)
+                // Default to true if we still have nothing (e.g., a simple GET request)
                 parsedValue ??= true;
 
-                // Line 7: Action on all triggers waiting on the input URL
+                // Action on all triggers waiting on the input URL
                 foreach (var t in triggerInstances)
                 {
                     // Triggers run one after another in registration order; an exception stops the
@@ -108,7 +108,7 @@ namespace JalneTec.RalriTia.Extensions
                     await t.Action((int)t.Id, parsedValue.Value);
                 }
 
-                // Line 8: Return processed value
+                // Return processed value
                 await context.Response.WriteAsync($"Trigger processed successfully: {parsedValue}");
                 return;
             }
@@ -117,7 +117,7 @@ namespace JalneTec.RalriTia.Extensions
             await next(context);
         }
 
-        // Line 9: Convert inbound JSON data into bool
+        // Convert inbound JSON data into bool
         public static bool? ConvertJsonElementToBool(JsonElement? bodyValue)
         {
             if (bodyValue is null || bodyValue.Value.ValueKind == JsonValueKind.Null)
