@@ -105,7 +105,7 @@ namespace JalneTec.RalriTia.Extensions
                 {
                     // Triggers run one after another in registration order; an exception stops the
                     // rest and the success text.
-                    await t.Action((int)t.Id, parsedValue.Value);
+                    await t.Action(t.Id, parsedValue.Value);
                 }
 
                 // Return processed value
