@@ -451,11 +451,10 @@ public class BalenaManager : BaseIoManager, IIoManager {
 
         // The list is returned in descending Id order, so an added current release moves into its
         // place.
-        ReleaseInfo api = new ReleaseInfo {
+        return new ReleaseInfo {
             Releases = result.OrderByDescending(x => x.Id).ToList(),
             CurrentVersion = device.IsRunningRelease?.FirstOrDefault()?.Version
         };
-        return api;
     }
 
 

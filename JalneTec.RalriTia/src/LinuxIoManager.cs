@@ -373,8 +373,7 @@ namespace JalneTec.RalriTia
                 severity: IssueSeverities.Warning,
                 checkAction: async () =>
                 {
-                    var result = await LinuxIoHelper.CheckDialoutGroupMembership(log);
-                    return result;
+                    return await LinuxIoHelper.CheckDialoutGroupMembership(log);
                 }
             ));
 
@@ -389,8 +388,7 @@ namespace JalneTec.RalriTia
                     severity: IssueSeverities.Warning,
                     checkAction: async () =>
                     {
-                        var result = await LinuxIoHelper.CheckSnapInterfaceConnected("raw-usb", log);
-                        return result;
+                        return await LinuxIoHelper.CheckSnapInterfaceConnected("raw-usb", log);
                     }
                 ));
 
@@ -401,8 +399,7 @@ namespace JalneTec.RalriTia
                     severity: IssueSeverities.Warning,
                     checkAction: async () =>
                     {
-                        var result = await LinuxIoHelper.CheckSnapInterfaceConnected("alsa", log);
-                        return result;
+                        return await LinuxIoHelper.CheckSnapInterfaceConnected("alsa", log);
                     }
                 ));
 
@@ -418,8 +415,7 @@ namespace JalneTec.RalriTia
                         severity: IssueSeverities.Warning,
                         checkAction: async () =>
                         {
-                            var result = await LinuxIoHelper.CheckSnapInterfaceConnected("network-control", log);
-                            return result;
+                            return await LinuxIoHelper.CheckSnapInterfaceConnected("network-control", log);
                         }
                     ));
                 }
@@ -435,8 +431,7 @@ namespace JalneTec.RalriTia
                         severity: IssueSeverities.Info,
                         checkAction: async () =>
                         {
-                            var result = await LinuxIoHelper.CheckSnapInterfaceConnected("hardware-observe", log);
-                            return result;
+                            return await LinuxIoHelper.CheckSnapInterfaceConnected("hardware-observe", log);
                         }
                     ));
                 }
