@@ -245,12 +245,12 @@ namespace JalneTec.RalriTia.DataAccess
                 changed = true;
             }
 
-            JArray? array;
+            JArray? menuItems;
             try
             {
                 // A malformed latest row is left in place and still counts as legacy on the next
                 // call; stale rows removed above are saved before returning.
-                array = JArray.Parse(latest.Value!);
+                menuItems = JArray.Parse(latest.Value!);
             }
             catch (Newtonsoft.Json.JsonException)
             {
@@ -258,7 +258,7 @@ namespace JalneTec.RalriTia.DataAccess
                 return;
             }
 
-            foreach (var element in array)
+            foreach (var element in menuItems)
             {
                 // Non-object elements such as strings, numbers or nested arrays are dropped rather
                 // than stored as menu items.
@@ -356,10 +356,10 @@ namespace JalneTec.RalriTia.DataAccess
             }
             else if (type.StartsWith($"{nameof(PluginSetting)}_"))
             {
-                var customMenuSetting = await db.PluginSetting.Where(x => x.PluginSettingId == id).SingleAsync();
-                if (customMenuSetting.ContentHash == contentHash)
+                var pluginSetting = await db.PluginSetting.Where(x => x.PluginSettingId == id).SingleAsync();
+                if (pluginSetting.ContentHash == contentHash)
                 {
-                    customMenuSetting.LastBackupContentHash = contentHash;
+                    pluginSetting.LastBackupContentHash = contentHash;
                     await db.SaveChangesAsync();
                     return;
                 }
