@@ -236,15 +236,13 @@ namespace JalneTec.RalriTia.DataAccess
                 db.TriggerAction.Add(trigger);
 
                 // Parse label: @icon name or direct text
-                var iconName = label;
                 var text = label;
                 // A leading '@' is treated as an icon reference: the name after '@' goes into Icon
                 // and a stored font size of 0 falls back to 12. Any other label is carried into
                 // Icon as it is.
-                if (iconName.StartsWith('@'))
+                if (label.StartsWith('@'))
                 {
-                    text = iconName.Substring(1);
-                    iconName = string.Empty;
+                    text = label.Substring(1);
                     if (fontSize == 0) fontSize = 12;
                 }
 
