@@ -236,20 +236,20 @@ namespace JalneTec.RalriTia.DataAccess
                 db.TriggerAction.Add(trigger);
 
                 // Parse label: @icon name or direct text
-                var text = label;
+                var icon = label;
                 // A leading '@' is treated as an icon reference: the name after '@' goes into Icon
                 // and a stored font size of 0 falls back to 12. Any other label is carried into
                 // Icon as it is.
                 if (label.StartsWith('@'))
                 {
-                    text = label.Substring(1);
+                    icon = label.Substring(1);
                     if (fontSize == 0) fontSize = 12;
                 }
 
                 // Create ButtonAppearance — colors and FontSize stored here now
                 var appearance = new ButtonAppearance
                 {
-                    Icon = text,
+                    Icon = icon,
                     FontSize = fontSize,
                     BackgroundColorOn = backColorOn,
                     BackgroundColorOff = backColorOff,
