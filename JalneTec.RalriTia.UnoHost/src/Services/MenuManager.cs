@@ -218,7 +218,7 @@ public partial class MenuManager : IMenuManager
 
             if (PlatformEnvironment.Current.Deployment == DeploymentEnvironment.Embedded)
             {
-                result.Items.Add(SettingItem.Create(navigator, "Backlight brightness", hostConfig, x => x.BacklightBrightness, async () => await configManager.SetHostConfig(), setterCommandAction: (dir, routedEventArgs) =>
+                result.Items.Add(SettingItem.Create(navigator, "Backlight brightness", hostConfig, x => x.BacklightBrightness, async () => await configManager.SetHostConfig(), setterCommandAction: (item, direction) =>
                 {
                     if (hostConfig.BacklightBrightness == 0)
                     {
@@ -229,9 +229,9 @@ public partial class MenuManager : IMenuManager
                         hostConfig.BacklightBrightness = 0;
                     }
                 }));
-                result.Items.Add(SettingItem.Create(navigator, "Front LED brightness", hostConfig, x => x.FrontLedBrightness, async () => await configManager.SetHostConfig(), setterCommandAction: (dir, routedEventArgs) =>
+                result.Items.Add(SettingItem.Create(navigator, "Front LED brightness", hostConfig, x => x.FrontLedBrightness, async () => await configManager.SetHostConfig(), setterCommandAction: (item, direction) =>
                 {
-                    if (routedEventArgs is "-")
+                    if (direction is "-")
                     {
                         if (hostConfig.FrontLedBrightness <= 0)
                         {
