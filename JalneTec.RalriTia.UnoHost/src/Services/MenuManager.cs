@@ -26,7 +26,6 @@ public partial class MenuManager : IMenuManager
         var outputConfig = configManager.CurrentOutputConfig;
 
         var hostConfig = configManager.CurrentHostConfig;
-        var previousHostName = hostConfig.OverrideHostName;
         // "is not true" treats both false and a null NTP status as not synchronised, so manual
         // date and time entry appears whenever sync cannot be confirmed, on embedded devices only.
         if (PlatformEnvironment.Current.Deployment == DeploymentEnvironment.Embedded && await ioManager.GetNtpStatus() is not true)
@@ -148,7 +147,6 @@ public partial class MenuManager : IMenuManager
 
             result.Items.Add(SettingItem.Create(navigator, "Enable Remote Access", hostConfig, x => x.TunnelProxyEnabled, async () => await configManager.SetHostConfig()));
 
-            Func<Task>? promptPortRestart = async () => await PromptPortRestartAsync();
             // The port is captured before the edit so that OnOscPortSaveAsync can compare the old
             // value with the new one. It must run before SetHostConfig persists the new port.
             var oscPortBeforeEdit = hostConfig.OscPort;

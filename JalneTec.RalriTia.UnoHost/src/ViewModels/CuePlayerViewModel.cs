@@ -178,7 +178,7 @@ public class CuePlayerViewModel : ObservableObject, IDisposable
             }
         };
         var response = await navigator.NavigateRouteForResultAsync<int?>(this, "InputInteger", "!", model);
-        var result = await response.AsResult();
+        await response.AsResult();
         OnPropertyChanged(nameof(MasterDimmerDescription));
         return;
     }

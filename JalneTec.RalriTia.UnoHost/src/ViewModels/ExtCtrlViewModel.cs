@@ -100,8 +100,6 @@ public class ExtCtrlViewModel
 			await navigator.NavigateBackOrHomeAsync(this);
 		});
 
-		HostConfig hostConfig = this.configManager.CurrentHostConfig;
-
 		UpdateFromSettings();
 
 		disposables.Add(
