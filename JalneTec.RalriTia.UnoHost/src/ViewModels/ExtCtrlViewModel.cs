@@ -170,7 +170,7 @@ public class ExtCtrlViewModel
 			if (knobButtonControl.ControlType == ControlTypes.SelectorSwitch)
 			{
 				double? isPosition = controlData?.Position;
-				double? shouldBePosition = (double?)knobButtonControl.SelectorValue;
+				double? shouldBePosition = knobButtonControl.SelectorValue;
 
 				// Avoid setting a control if it is already in the correct state,
 				// this can cause an infinite loop if the control value is read back and causes a state change event.
@@ -339,7 +339,7 @@ public class ExtCtrlViewModel
 									if (control.ControlType == ControlTypes.SelectorSwitch)
 									{
 										double? isPosition = controlData?.Position;
-										double? shouldBePosition = (double?)control.SelectorValue;
+										double? shouldBePosition = control.SelectorValue;
 
 										// Avoid setting a control if it is already in the correct state,
 										// this can cause an infinite loop if the control value is read back and causes a state change event.

@@ -93,9 +93,9 @@ public class SoundPlayerViewModel : ObservableObject, IDisposable
    /// <summary>
    /// Converts milliseconds to seconds with one decimal, so 1500 shows as "1.5 s".
    /// </summary>
-   public string FadeInDescription => $"{TimeSpan.FromMilliseconds((double)storageManager.DefaultSoundFadeInDurationMS).TotalSeconds:N1} s";
+   public string FadeInDescription => $"{TimeSpan.FromMilliseconds(storageManager.DefaultSoundFadeInDurationMS).TotalSeconds:N1} s";
 
-   public string FadeOutDescription => $"{TimeSpan.FromMilliseconds((double)storageManager.DefaultSoundFadeOutDurationMS).TotalSeconds:N1} s";
+   public string FadeOutDescription => $"{TimeSpan.FromMilliseconds(storageManager.DefaultSoundFadeOutDurationMS).TotalSeconds:N1} s";
 
    private async System.Threading.Tasks.Task OnSetLoopCommand()
    {

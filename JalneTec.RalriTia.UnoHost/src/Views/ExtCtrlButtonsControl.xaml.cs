@@ -13,8 +13,8 @@ namespace JalneTec.RalriTia.Views
         /// </summary>
         public ExtCtrlButtonsControl()
         {
-            log = Microsoft.Extensions.Logging.LoggerFactoryExtensions.CreateLogger<ExtCtrlButtonsControl>(((global::System.IServiceProvider)(JalneTec.RalriTia.App.Host.Services)).GetRequiredService<Microsoft.Extensions.Logging.ILoggerFactory>());
-            this.InitializeComponent(); menuFocusManager = ((global::System.IServiceProvider)(JalneTec.RalriTia.App.Host.Services)).GetRequiredService<JalneTec.RalriTia.Services.IMenuFocusManager>();
+            log = Microsoft.Extensions.Logging.LoggerFactoryExtensions.CreateLogger<ExtCtrlButtonsControl>(JalneTec.RalriTia.App.Host.Services.GetRequiredService<Microsoft.Extensions.Logging.ILoggerFactory>());
+            this.InitializeComponent(); menuFocusManager = JalneTec.RalriTia.App.Host.Services.GetRequiredService<JalneTec.RalriTia.Services.IMenuFocusManager>();
         }
 
         private void Card_Tapped(object sender, Microsoft.UI.Xaml.Input.TappedRoutedEventArgs e)
