@@ -17,7 +17,7 @@ namespace JalneTec.RalriTia.ViewModels;
 [Bindable]
 public class ConfigIssueViewModel : BaseViewModel, IItemSelector
 {
-    #region Consturctors
+    #region Constructors
     private readonly IWebServerInfo webServerInfo;
 
     public ConfigIssueViewModel(

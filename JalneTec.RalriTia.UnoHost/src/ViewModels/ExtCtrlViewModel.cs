@@ -278,7 +278,7 @@ public class ExtCtrlViewModel
 			List<MenuItem> sectionMenuItems = [];
 
 			List<MenuItem>
-				sectionFlyoutItems = null;
+				sectionButtonItems = null;
 
 			// Do we have a fader in this section?
 			if (s.Controls.Any(x => x.Enabled && x.ControlType == ControlTypes.Fader))
@@ -299,7 +299,7 @@ public class ExtCtrlViewModel
 					SectionTitle = s.Title,
 				};
 				columnItems.Add(buttonsViewModel);
-				sectionFlyoutItems = buttonsViewModel.MenuItems;
+				sectionButtonItems = buttonsViewModel.MenuItems;
 			}
 
 			foreach (Control control in s.Controls)
@@ -413,9 +413,9 @@ public class ExtCtrlViewModel
 				}
 			}
 
-			if (sectionFlyoutItems != null)
+			if (sectionButtonItems != null)
 			{
-				sectionFlyoutItems.ReplaceWith(sectionMenuItems);
+				sectionButtonItems.ReplaceWith(sectionMenuItems);
 			}
 		}
 

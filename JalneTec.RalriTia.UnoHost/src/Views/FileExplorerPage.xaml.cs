@@ -112,11 +112,11 @@ namespace JalneTec.RalriTia.Views
                 // Return to the first Item
                 RepeaterScrollViewer.ChangeView(null, 0, null);
             }
-            if (item is UIElement uIElement)
+            if (item is UIElement uiElement)
             {
                 // A ratio of .5 centers the element vertically in the viewport, and it jumps there
                 // without animation.
-                uIElement.StartBringIntoView(new BringIntoViewOptions
+                uiElement.StartBringIntoView(new BringIntoViewOptions
                 {
                     AnimationDesired = false,
                     VerticalAlignmentRatio = .5
