@@ -100,17 +100,17 @@ namespace JalneTec.RalriTia.Views
                 log.LogTrace("Tap on card {CardHeader}", card.HeaderContent);
             }
 
-            if (sender is DependencyObject obj)
+            if (sender is DependencyObject item)
             {
-                this.menuFocusManager.FocusItemTapped(obj);
+                this.menuFocusManager.FocusItemTapped(item);
             }
         }
 
         private void Card_RightTapped(object sender, RightTappedRoutedEventArgs e)
         {
-            if (sender is DependencyObject obj)
+            if (sender is DependencyObject item)
             {
-                this.menuFocusManager.FocusItemHeld(obj);
+                this.menuFocusManager.FocusItemHeld(item);
             }
         }
 
@@ -123,9 +123,9 @@ namespace JalneTec.RalriTia.Views
                 return;
             }
 
-            if (sender is DependencyObject obj)
+            if (sender is DependencyObject item)
             {
-                this.menuFocusManager.FocusItemHeld(obj);
+                this.menuFocusManager.FocusItemHeld(item);
             }
         }
 
