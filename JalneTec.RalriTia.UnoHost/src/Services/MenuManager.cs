@@ -26,7 +26,6 @@ public partial class MenuManager : IMenuManager
         var outputConfig = configManager.CurrentOutputConfig;
 
         var hostConfig = configManager.CurrentHostConfig;
-        var previousHostName = hostConfig.OverrideHostName;
         // "is not true" treats both false and a null NTP status as not synchronised, so manual
         // date and time entry appears whenever sync cannot be confirmed, on embedded devices only.
         if (PlatformEnvironment.Current.Deployment == DeploymentEnvironment.Embedded && await ioManager.GetNtpStatus() is not true)
@@ -148,7 +147,6 @@ public partial class MenuManager : IMenuManager
 
             result.Items.Add(SettingItem.Create(navigator, "Enable Remote Access", hostConfig, x => x.TunnelProxyEnabled, async () => await configManager.SetHostConfig()));
 
-            Func<Task>? promptPortRestart = async () => await PromptPortRestartAsync();
             // The port is captured before the edit so that OnOscPortSaveAsync can compare the old
             // value with the new one. It must run before SetHostConfig persists the new port.
             var oscPortBeforeEdit = hostConfig.OscPort;
@@ -218,7 +216,7 @@ public partial class MenuManager : IMenuManager
 
             if (PlatformEnvironment.Current.Deployment == DeploymentEnvironment.Embedded)
             {
-                result.Items.Add(SettingItem.Create(navigator, "Backlight brightness", hostConfig, x => x.BacklightBrightness, async () => await configManager.SetHostConfig(), setterCommandAction: (dir, routedEventArgs) =>
+                result.Items.Add(SettingItem.Create(navigator, "Backlight brightness", hostConfig, x => x.BacklightBrightness, async () => await configManager.SetHostConfig(), setterCommandAction: (item, direction) =>
                 {
                     if (hostConfig.BacklightBrightness == 0)
                     {
@@ -229,9 +227,9 @@ public partial class MenuManager : IMenuManager
                         hostConfig.BacklightBrightness = 0;
                     }
                 }));
-                result.Items.Add(SettingItem.Create(navigator, "Front LED brightness", hostConfig, x => x.FrontLedBrightness, async () => await configManager.SetHostConfig(), setterCommandAction: (dir, routedEventArgs) =>
+                result.Items.Add(SettingItem.Create(navigator, "Front LED brightness", hostConfig, x => x.FrontLedBrightness, async () => await configManager.SetHostConfig(), setterCommandAction: (item, direction) =>
                 {
-                    if (routedEventArgs is "-")
+                    if (direction is "-")
                     {
                         if (hostConfig.FrontLedBrightness <= 0)
                         {

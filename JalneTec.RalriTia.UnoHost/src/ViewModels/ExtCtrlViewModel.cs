@@ -100,8 +100,6 @@ public class ExtCtrlViewModel
 			await navigator.NavigateBackOrHomeAsync(this);
 		});
 
-		HostConfig hostConfig = this.configManager.CurrentHostConfig;
-
 		UpdateFromSettings();
 
 		disposables.Add(
@@ -172,7 +170,7 @@ public class ExtCtrlViewModel
 			if (knobButtonControl.ControlType == ControlTypes.SelectorSwitch)
 			{
 				double? isPosition = controlData?.Position;
-				double? shouldBePosition = (double?)knobButtonControl.SelectorValue;
+				double? shouldBePosition = knobButtonControl.SelectorValue;
 
 				// Avoid setting a control if it is already in the correct state,
 				// this can cause an infinite loop if the control value is read back and causes a state change event.
@@ -280,7 +278,7 @@ public class ExtCtrlViewModel
 			List<MenuItem> sectionMenuItems = [];
 
 			List<MenuItem>
-				sectionFlyoutItems = null;
+				sectionButtonItems = null;
 
 			// Do we have a fader in this section?
 			if (s.Controls.Any(x => x.Enabled && x.ControlType == ControlTypes.Fader))
@@ -301,7 +299,7 @@ public class ExtCtrlViewModel
 					SectionTitle = s.Title,
 				};
 				columnItems.Add(buttonsViewModel);
-				sectionFlyoutItems = buttonsViewModel.MenuItems;
+				sectionButtonItems = buttonsViewModel.MenuItems;
 			}
 
 			foreach (Control control in s.Controls)
@@ -341,7 +339,7 @@ public class ExtCtrlViewModel
 									if (control.ControlType == ControlTypes.SelectorSwitch)
 									{
 										double? isPosition = controlData?.Position;
-										double? shouldBePosition = (double?)control.SelectorValue;
+										double? shouldBePosition = control.SelectorValue;
 
 										// Avoid setting a control if it is already in the correct state,
 										// this can cause an infinite loop if the control value is read back and causes a state change event.
@@ -415,9 +413,9 @@ public class ExtCtrlViewModel
 				}
 			}
 
-			if (sectionFlyoutItems != null)
+			if (sectionButtonItems != null)
 			{
-				sectionFlyoutItems.ReplaceWith(sectionMenuItems);
+				sectionButtonItems.ReplaceWith(sectionMenuItems);
 			}
 		}
 
