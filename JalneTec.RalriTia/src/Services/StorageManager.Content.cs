@@ -30,14 +30,14 @@ namespace JalneTec.RalriTia.Services
             }
 
             string soundFilename = GetSoundFullFileName(sound.SoundId, sound.FileFormat);
-            ISoundPlayer? sp = null;
+            ISoundPlayer? soundPlayer = null;
 
             // Unless the host allows reentrant playback, a sound that is already playing is not
-            // started again; sp then stays null and the caller receives null.
+            // started again; soundPlayer then stays null and the caller receives null.
             if (configManager.CurrentHostConfig.ReentrantPlayback || !audioManager.IsPlaying(sound.SoundId))
             {
                 var fileName = GetSoundFullFileName(sound.SoundId, sound.FileFormat);
-                sp = audioManager.LoadSound(fileName, sound.SoundId, sound.Code, sound.Name, 0, Milliseconds.Zero,
+                soundPlayer = audioManager.LoadSound(fileName, sound.SoundId, sound.Code, sound.Name, 0, Milliseconds.Zero,
                     sound.Volume * volume,
                     Speakers.Main,
                     null,
@@ -45,33 +45,33 @@ namespace JalneTec.RalriTia.Services
                     Milliseconds.FromMS(sound.OutPointMS));
             }
 
-            if (sp != null)
+            if (soundPlayer != null)
             {
                 // When concurrent playback is off, every other player fades out over the same time
                 // the new one fades in, giving a crossfade. The new player's id is passed so it is
                 // kept.
                 if (!configManager.CurrentHostConfig.ConcurrentSoundPlayback)
                 {
-                    audioManager.FadeOutAllPlayers(fadeInTime, sp.PlayerId);
+                    audioManager.FadeOutAllPlayers(fadeInTime, soundPlayer.PlayerId);
                 }
 
-                sp.Play(loop, fadeInTime);
+                soundPlayer.Play(loop, fadeInTime);
 
                 // The status object is captured once here, and the completion callback ends
                 // playback on that same instance.
                 OperationStatus opStatus = portOperationManager.OperationStatus.Value;
-                opStatus.StartPlaying(PlayingDataTypes.Sound, sp.InternalSoundId!.Value, sp.Code, sp.Name,
-                    sp.DurationMS, false, true, false, $"Snd{sp.PlayerId}");
+                opStatus.StartPlaying(PlayingDataTypes.Sound, soundPlayer.InternalSoundId!.Value, soundPlayer.Code, soundPlayer.Name,
+                    soundPlayer.DurationMS, false, true, false, $"Snd{soundPlayer.PlayerId}");
 
                 // On completion the status entry is closed and a status update is pushed.
-                sp.DonePlayingObservable.Subscribe(_ =>
+                soundPlayer.DonePlayingObservable.Subscribe(_ =>
                 {
-                    opStatus.EndPlaying(PlayingDataTypes.Sound, sp.InternalSoundId.Value);
+                    opStatus.EndPlaying(PlayingDataTypes.Sound, soundPlayer.InternalSoundId.Value);
                     portOperationManager.UpdateCurrentOperationStatus();
                 });
             }
 
-            return Task.FromResult(sp);
+            return Task.FromResult(soundPlayer);
         }
 
         public string GetCueFullFileName(int cueId, CueTypes cueType)
@@ -102,12 +102,12 @@ namespace JalneTec.RalriTia.Services
             string outFilename = Path.Combine(CueFolder, Cue.GetCueFileName(cue.CueId, cue.CueType));
             // An existing cue file with the same name is overwritten.
             File.Copy(inputFilename, outFilename, true);
-            string indexFilename2 = IndexBuilder.GetIndexFilename(outFilename);
+            string cueIndexFilename = IndexBuilder.GetIndexFilename(outFilename);
             // The index is moved beside the output file only if it exists; otherwise nothing is
             // moved.
             if (File.Exists(indexFilename))
             {
-                File.Move(indexFilename, indexFilename2, true);
+                File.Move(indexFilename, cueIndexFilename, true);
             }
 
             bool save = false;
@@ -141,13 +141,13 @@ namespace JalneTec.RalriTia.Services
                 cue.PeriodMS = analyzer.AdjustedIntervalMS ?? analyzer.ShortestIntervalMS.GetValueOrDefault();
                 // The set removes repeated universe ids: universes with ids 1, 1 and 2 give [1,
                 // 2].
-                HashSet<int> hashSet = new HashSet<int>();
+                HashSet<int> universeIds = new HashSet<int>();
                 foreach (UniverseKey universe in analyzer.Universes)
                 {
-                    hashSet.Add(universe.UniverseId);
+                    universeIds.Add(universe.UniverseId);
                 }
 
-                cue.UsedCosmosIds = hashSet.ToList();
+                cue.UsedCosmosIds = universeIds.ToList();
                 save = true;
             }
 
@@ -191,15 +191,15 @@ namespace JalneTec.RalriTia.Services
             // The third argument is true only when the analyzer found no sync frames.
             OutputWriter outputWriter = new OutputWriter(null, null, !processorContext.HasSyncFrames, null, analyzer);
 
-            IProcessCommandInputOutput iprocessCommandInputOutput = new WelvaLio.Process.QuantizeTiming(analyzer);
+            IProcessCommandInputOutput quantizeTiming = new WelvaLio.Process.QuantizeTiming(analyzer);
 
             outputWriter.FileWriter = dataWriter;
             // Rewinds so the quantize pass starts from the beginning of the input.
             inputReader.Rewind(true, false, 1, null);
-            log.LogDebug("Importing cue using command {Command}", iprocessCommandInputOutput.GetType().Name);
+            log.LogDebug("Importing cue using command {Command}", quantizeTiming.GetType().Name);
             try
             {
-                await iprocessCommandInputOutput.Execute(processorContext, inputReader, outputWriter);
+                await quantizeTiming.Execute(processorContext, inputReader, outputWriter);
                 // Output is written and the writer is disposed before the size and hash below are read
                 // from outFilename.
                 await outputWriter.WriteOutput();
@@ -230,13 +230,13 @@ namespace JalneTec.RalriTia.Services
             {
                 cue.FileDurationMS = analyzer.Length;
                 cue.PeriodMS = analyzer.AdjustedIntervalMS ?? analyzer.ShortestIntervalMS.GetValueOrDefault();
-                HashSet<int> hashSet = new HashSet<int>();
+                HashSet<int> universeIds = new HashSet<int>();
                 foreach (UniverseKey universe in analyzer.Universes)
                 {
-                    hashSet.Add(universe.UniverseId);
+                    universeIds.Add(universe.UniverseId);
                 }
 
-                cue.UsedCosmosIds = hashSet.ToList();
+                cue.UsedCosmosIds = universeIds.ToList();
                 save = true;
             }
 
@@ -444,32 +444,32 @@ namespace JalneTec.RalriTia.Services
 
         public IDictionary<int, string> GetFixtureInstanceIdToCode()
         {
-            Dictionary<int, string> dictionary = new Dictionary<int, string>();
+            Dictionary<int, string> idToCode = new Dictionary<int, string>();
             // The map is built under the lock, giving callers a snapshot. If two codes share an
             // id, the one enumerated last wins.
             lock (lockObject)
             {
                 foreach (KeyValuePair<string, FixtureInstance> item in fixtureInstanceCache)
                 {
-                    dictionary[item.Value.FixtureInstanceId] = item.Key;
+                    idToCode[item.Value.FixtureInstanceId] = item.Key;
                 }
             }
 
-            return dictionary;
+            return idToCode;
         }
 
         public IDictionary<int, string> GetZoneIdToCode()
         {
-            Dictionary<int, string> dictionary = new Dictionary<int, string>();
+            Dictionary<int, string> idToCode = new Dictionary<int, string>();
             lock (lockObject)
             {
                 foreach (KeyValuePair<string, Zone> item in zoneCache)
                 {
-                    dictionary[item.Value.ZoneId] = item.Key;
+                    idToCode[item.Value.ZoneId] = item.Key;
                 }
             }
 
-            return dictionary;
+            return idToCode;
         }
 
         public FixtureInstance? GetFixtureInstanceFromCode(string code)

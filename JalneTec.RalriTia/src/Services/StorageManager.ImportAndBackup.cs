@@ -61,13 +61,13 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
                 var filenameFixture = Path.Combine(folder, "fixture_state.json");
                 if (File.Exists(filenameFixture))
                 {
-                    var s0 = JsonConvert.DeserializeObject<FixtureStateVersion0>(await File.ReadAllTextAsync(filenameFixture), jsonSettings);
+                    var legacyFixtureState = JsonConvert.DeserializeObject<FixtureStateVersion0>(await File.ReadAllTextAsync(filenameFixture), jsonSettings);
                     // The legacy file is deleted right after reading, even when it deserializes to
                     // null, so the conversion is tried only once.
                     File.Delete(filenameFixture);
-                    if (s0 != null)
+                    if (legacyFixtureState != null)
                     {
-                        var fixtureState = s0.GetFixtureState(fixtureInstanceIdToCode, zoneIdToCode);
+                        var fixtureState = legacyFixtureState.GetFixtureState(fixtureInstanceIdToCode, zoneIdToCode);
                         var systemState1 = new SystemStateVersion1()
                         {
                             FixtureState2 = new FixtureStateVersion2(fixtureState)
@@ -88,15 +88,15 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
 
                 // Only the version number is read first. The same JSON is then parsed again as the
                 // matching version type. Versions other than 0 and 1 give null.
-                var s = JsonConvert.DeserializeObject<SystemStateRoot>(json, jsonSettings);
-                if (s.SerializationVersion == 0)
+                var stateRoot = JsonConvert.DeserializeObject<SystemStateRoot>(json, jsonSettings);
+                if (stateRoot.SerializationVersion == 0)
                 {
-                    var s0 = JsonConvert.DeserializeObject<SystemStateVersion0>(json, jsonSettings);
-                    return s0.GetSystemState(presetIdToCode, fixtureInstanceIdToCode, zoneIdToCode);
+                    var legacySystemState = JsonConvert.DeserializeObject<SystemStateVersion0>(json, jsonSettings);
+                    return legacySystemState.GetSystemState(presetIdToCode, fixtureInstanceIdToCode, zoneIdToCode);
                 }
-                else if (s.SerializationVersion == 1)
+                else if (stateRoot.SerializationVersion == 1)
                 {
-                    if (s.State is JObject jsonObject)
+                    if (stateRoot.State is JObject jsonObject)
                     {
                         return jsonObject.ToObject<SystemStateVersion1>();
                     }
@@ -381,18 +381,18 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
 
             // The CueId stored in the JSON names the content file, e.g. CueId 42 gives "42.cap",
             // looked up in the same archive folder as the JSON.
-            var cueFileName2 = $"{cueData.CueId}.cap";
-            filename = cueFileName2;
+            var cueContentFileName = $"{cueData.CueId}.cap";
+            filename = cueContentFileName;
             if (!string.IsNullOrEmpty(folder))
             {
-                filename = Path.Combine(folder, cueFileName2);
+                filename = Path.Combine(folder, cueContentFileName);
             }
             if (!ExtractSingleFileFromZip(log, backupFilename, filename, backupTempFolder))
             {
-                throw new FileNotFoundException("Unable to find " + cueFileName2 + " in backup file");
+                throw new FileNotFoundException("Unable to find " + cueContentFileName + " in backup file");
             }
 
-            var saveData = await this.ImportCue(Path.Combine(backupTempFolder, cueFileName2), cueData);
+            var saveData = await this.ImportCue(Path.Combine(backupTempFolder, cueContentFileName), cueData);
             return await this.serverOperations.GetCue(saveData.Id);
         }
         finally
@@ -430,18 +430,18 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
 
             // The file name comes from the stored SoundId and format. Enum.Parse ignores case and
             // throws for an unknown format name.
-            string soundFileName2 = Sound.GetSoundFileName(soundData.SoundId, Enum.Parse<SoundFileFormats>(soundData.FileFormat, true));
-            filename = soundFileName2;
+            string soundContentFileName = Sound.GetSoundFileName(soundData.SoundId, Enum.Parse<SoundFileFormats>(soundData.FileFormat, true));
+            filename = soundContentFileName;
             if (!string.IsNullOrEmpty(folder))
             {
-                filename = Path.Combine(folder, soundFileName2);
+                filename = Path.Combine(folder, soundContentFileName);
             }
             if (!ExtractSingleFileFromZip(this.log, backupFilename, filename, backupTempFolder))
             {
-                throw new FileNotFoundException("Unable to find " + soundFileName2 + " in backup file");
+                throw new FileNotFoundException("Unable to find " + soundContentFileName + " in backup file");
             }
 
-            var saveData = await this.ImportSound(Path.Combine(backupTempFolder, soundFileName2), soundData);
+            var saveData = await this.ImportSound(Path.Combine(backupTempFolder, soundContentFileName), soundData);
             return await this.serverOperations.GetSound(saveData.Id);
         }
         finally
@@ -566,14 +566,14 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
             {
                 // Need to save sound files again - first find the sound file and the json
                 var files = Directory.GetFiles(backupTempFolder);
-                foreach (var cueFile in files)
+                foreach (var soundFile in files)
                 {
-                    var ext = Path.GetExtension(cueFile);
+                    var ext = Path.GetExtension(soundFile);
                     // The extension test is case-sensitive, so ".WAV" or ".Flac" files are not
                     // imported.
                     if (ext == ".wav" || ext == ".aiff" || ext == ".flac" || ext == ".ogg")
                     {
-                        var fileStemName = Path.GetFileNameWithoutExtension(cueFile);
+                        var fileStemName = Path.GetFileNameWithoutExtension(soundFile);
                         var jsonFilename = Directory.GetFiles(backupTempFolder, "*-" + fileStemName + ".json").FirstOrDefault();
                         if (jsonFilename != null)
                         {
@@ -581,7 +581,7 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
                             var soundData = JsonConvert.DeserializeObject<SoundVersion1>(soundJson, this.jsonSettings);
 
                             // Do the save sound
-                            await this.ImportSound(cueFile, soundData);
+                            await this.ImportSound(soundFile, soundData);
                         }
                     }
                 }
@@ -656,9 +656,9 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
         // The cache is read under lockObject. A code that is not in the cache gives null.
         lock (this.lockObject)
         {
-            FixtureInstance fi;
-            if (!this.fixtureInstanceCache.TryGetValue(code, out fi)) return null;
-            return fi.FixtureInstanceId;
+            FixtureInstance fixtureInstance;
+            if (!this.fixtureInstanceCache.TryGetValue(code, out fixtureInstance)) return null;
+            return fixtureInstance.FixtureInstanceId;
         }
     }
 

@@ -258,7 +258,7 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
                 throw new ArgumentException("Unknown file format");
             }
             IFileWriter dataWriter = null;
-            string tempRecorderFilename = Path.GetTempFileName();
+            string tempOutputFilename = Path.GetTempFileName();
             ProcessorContext context = new ProcessorContext()
             {
                 Log = log,
@@ -350,7 +350,7 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
                 if (processCommand is IProcessCommandOutput ||
                     processCommand is IProcessCommandInputOutput)
                 {
-                    dataWriter = OutputProcessor.CreateDataWriter(fileOutputOptions, tempRecorderFilename, configManager.CurrentHostConfig.AcnSourceId, configManager.FullAcnSourceName);
+                    dataWriter = OutputProcessor.CreateDataWriter(fileOutputOptions, tempOutputFilename, configManager.CurrentHostConfig.AcnSourceId, configManager.FullAcnSourceName);
                     outputWriter.FileWriter = dataWriter;
                 }
 
@@ -382,7 +382,7 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
             catch
             {
                 (dataWriter as IDisposable)?.Dispose();
-                File.Delete(tempRecorderFilename);
+                File.Delete(tempOutputFilename);
                 throw;
             }
             finally
@@ -397,7 +397,7 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
                 // throws if the destination already exists.
                 ArchiveCue(cue.CueId, cue.CueType);
 
-                File.Move(tempRecorderFilename, filename);
+                File.Move(tempOutputFilename, filename);
 
                 // Size, duration, universes and hash are read back from the replaced file, so the
                 // saved cue describes what is now on disk.
@@ -413,7 +413,7 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
             else
             {
                 // With no writer the temp file was never filled, so it does not replace the cue
-                File.Delete(tempRecorderFilename);
+                File.Delete(tempOutputFilename);
             }
 
             return context.ResultObject;
@@ -500,18 +500,18 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
     string ArchiveCue(int cueId, CueTypes cueType)
     {
         string filename = GetCueFullFileName(cueId, cueType);
-        string colorFileMask = Cue.GetCueFileName(cueId, cueType);
+        string cueFileName = Cue.GetCueFileName(cueId, cueType);
 
         // With no archives yet the first one is numbered 1. Files whose middle part is not an
         // integer are ignored.
         int highestFileNumber = 0;
-        foreach (string colorFilename in Directory.GetFiles(CueFolder, colorFileMask + ".*.archive"))
+        foreach (string archiveFilename in Directory.GetFiles(CueFolder, cueFileName + ".*.archive"))
         {
-            string baseFilename = Path.GetFileName(colorFilename);
-            if (baseFilename.StartsWith(colorFileMask + ".") &&
+            string baseFilename = Path.GetFileName(archiveFilename);
+            if (baseFilename.StartsWith(cueFileName + ".") &&
                 baseFilename.EndsWith(".archive") &&
-                int.TryParse(baseFilename.Substring(colorFileMask.Length + 1,
-                        baseFilename.Length - colorFileMask.Length - 9),
+                int.TryParse(baseFilename.Substring(cueFileName.Length + 1,
+                        baseFilename.Length - cueFileName.Length - 9),
                     out int number))
             {
                 if (number > highestFileNumber)
@@ -519,7 +519,7 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
             }
         }
 
-        string renameFileTo = $"{colorFileMask}.{highestFileNumber + 1}.archive";
+        string renameFileTo = $"{cueFileName}.{highestFileNumber + 1}.archive";
         File.Move(filename, Path.Combine(CueFolder, renameFileTo));
         return renameFileTo;
     }

@@ -38,7 +38,7 @@ namespace JalneTec.RalriTia.Services
 
                     var operationStatus = portOperationManager.OperationStatus.Value;
 
-                    var outpuDetails = operationStatus.GetOutputDetails(
+                    var outputDetails = operationStatus.GetOutputDetails(
                         configManager.CurrentHostConfig.DisplayNameInsteadOfCode,
                         out PlayingData playingData);
 
@@ -53,7 +53,7 @@ namespace JalneTec.RalriTia.Services
                             CurrentRecorderToken,
                             configManager,
                             cachedDeviceStatus,
-                            outpuDetails,
+                            outputDetails,
                             playingData,
                             portOperationManager.GetPlayerPositionMS,
                             tempCodes)
@@ -68,15 +68,15 @@ namespace JalneTec.RalriTia.Services
 
                     // Priority order: an active player gives blue, otherwise fixture control gives
                     // purple, otherwise green.
-                    var player = webStatusModel.PlayerActive ? System.Drawing.Color.Blue :
+                    var ledColor = webStatusModel.PlayerActive ? System.Drawing.Color.Blue :
                         fixtureManager.HasActiveFixtureControl() ? System.Drawing.Color.Purple :
                         System.Drawing.Color.Green;
 
                     // The LED is written only when the colour changes, not on every 500 ms pass.
-                    if (player != lastFrontPanelLedColor)
+                    if (ledColor != lastFrontPanelLedColor)
                     {
-                        ioManager.SetFrontpanelLed(player);
-                        lastFrontPanelLedColor = player;
+                        ioManager.SetFrontpanelLed(ledColor);
+                        lastFrontPanelLedColor = ledColor;
                     }
 
                     // Payloads are collected under the lock and sent after it is released, because

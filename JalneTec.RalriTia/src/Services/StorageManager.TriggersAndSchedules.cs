@@ -190,9 +190,9 @@ namespace JalneTec.RalriTia.Services
                         log.LogWarning("Sound with code {SoundCode} doesn't exist", action.PlayCode);
                     break;
                 case TriggerActionTypes.Timeline:
-                    var tl = await serverOperations.GetTimelineByCode(action.PlayCode);
-                    if (tl != null)
-                        await PlayTimeline(tl.TimelineId);
+                    var timeline = await serverOperations.GetTimelineByCode(action.PlayCode);
+                    if (timeline != null)
+                        await PlayTimeline(timeline.TimelineId);
                     else
                         log.LogWarning("Timeline with code {TimelineCode} doesn't exist", action.PlayCode);
                     break;
@@ -259,8 +259,8 @@ namespace JalneTec.RalriTia.Services
 
                         // The control surface manager is resolved on each use instead of being
                         // held as a field.
-                        var csm = serviceProvider.GetRequiredService<IControlSurfaceManager>();
-                        await csm.SetActiveBank(targetSurfaceId.Value, targetBankIndex.Value);
+                        var controlSurfaceManager = serviceProvider.GetRequiredService<IControlSurfaceManager>();
+                        await controlSurfaceManager.SetActiveBank(targetSurfaceId.Value, targetBankIndex.Value);
                         break;
                     }
                 case TriggerActionTypes.NextControlSurfaceBank:
@@ -272,8 +272,8 @@ namespace JalneTec.RalriTia.Services
                             break;
                         }
 
-                        var csm2 = serviceProvider.GetRequiredService<IControlSurfaceManager>();
-                        await csm2.AdvanceToNextBank(nextSurfaceId.Value);
+                        var controlSurfaceManager = serviceProvider.GetRequiredService<IControlSurfaceManager>();
+                        await controlSurfaceManager.AdvanceToNextBank(nextSurfaceId.Value);
                         break;
                     }
                 case TriggerActionTypes.MetronomeTap:

@@ -37,14 +37,14 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
 		{
 			// The id, Enabled and OnlyAdmin flags travel as separate columns, so they are removed
 			// from the JSON blob to avoid storing them twice.
-			JObject obj = JObject.Parse(JsonConvert.SerializeObject(customMenu, jsonSettings));
-			obj.Remove("CustomMenuId");
-			obj.Remove("Enabled");
-			obj.Remove("OnlyAdmin");
+			JObject menuJson = JObject.Parse(JsonConvert.SerializeObject(customMenu, jsonSettings));
+			menuJson.Remove("CustomMenuId");
+			menuJson.Remove("Enabled");
+			menuJson.Remove("OnlyAdmin");
 			settings.Add(new CustomMenuSettingData
 			{
 				Id = customMenu.CustomMenuId,
-				Value = obj.ToString(Formatting.None),
+				Value = menuJson.ToString(Formatting.None),
 				Enabled = customMenu.Enabled,
 				OnlyAdmin = customMenu.OnlyAdmin,
 				CreatedUserId = customMenu.CreatedUserId
