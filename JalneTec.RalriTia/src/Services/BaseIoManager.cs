@@ -65,17 +65,17 @@ public abstract class BaseIoManager
                 // it are not mounted in that pass.
                 if (Directory.Exists(@"/tmp/RalriTiaTemp/devices"))
                 {
-                    var fs = Directory.GetFiles(@"/tmp/RalriTiaTemp/devices");
-                    foreach (var f in fs)
+                    var deviceFiles = Directory.GetFiles(@"/tmp/RalriTiaTemp/devices");
+                    foreach (var deviceFile in deviceFiles)
                     {
                         // The entry named w1 is skipped, and a file whose content holds a slash is
                         // not treated as a file-system name.
-                        if (Path.GetFileName(f) != "w1")
+                        if (Path.GetFileName(deviceFile) != "w1")
                         {
-                            var deviceFsInfo = File.ReadAllText(f).Trim();
+                            var deviceFsInfo = File.ReadAllText(deviceFile).Trim();
                             if (!deviceFsInfo.Contains("/"))
                             {
-                                var deviceId = Path.GetFileName(f);
+                                var deviceId = Path.GetFileName(deviceFile);
                                 log.LogDebug("Device {DeviceId} is detected with file system {FileSystem}", deviceId, deviceFsInfo);
                                 if (!this.IsMounted(deviceId))
                                 {
@@ -112,10 +112,10 @@ public abstract class BaseIoManager
         });
         // The release action is built before the increment, but nothing can run it until the token
         // is returned, so the count never drops below the number handed out.
-        var count1 = System.Threading.Interlocked.Increment(ref disableDisplaySleepCounter);
+        var newCount = System.Threading.Interlocked.Increment(ref disableDisplaySleepCounter);
         // The flag is set on every acquire, not just the first.
         lock (disableDisplaySleepLock) disableDisplaySleep = true;
-        log.LogDebug("Inc Disable Display Sleep counter = {DisableDisplaySleepCounter}", count1);
+        log.LogDebug("Inc Disable Display Sleep counter = {DisableDisplaySleepCounter}", newCount);
         UserActivity();
         return token;
     }

@@ -190,7 +190,7 @@ public class ExtConnManager : IExtConnManager, IAsyncDisposable
                             // Trigger actions run only for a true bool value and only while the
                             // recorder is idle. False, non-bool values and any input during
                             // recording are ignored here.
-                            if (recordManager.IsRecorderActive || !(v is bool dmxTriggerState) || !dmxTriggerState)
+                            if (recordManager.IsRecorderActive || !(v is bool triggerState) || !triggerState)
                                 return;
                             await storageManager.Value.ProcessTriggerAction(trigger.Action);
                         }

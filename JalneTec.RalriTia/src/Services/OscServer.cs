@@ -50,14 +50,14 @@ public class OscServer : IDisposable
 
             portOperationManager.OperationStatus.Select(async s =>
             {
-                var playlistRunning = string.Empty;
+                var statusText = string.Empty;
                 var cueCode = string.Empty;
                 if (configManager.HasLightingLicense && !s.PlayingFixture)
                 {
-                    var pd = s.GetLastNonFixturePlayingData();
-                    playlistRunning = s.Status switch
+                    var playingData = s.GetLastNonFixturePlayingData();
+                    statusText = s.Status switch
                     {
-                        OperationStatuses.Playing => "Playing '" + pd?.Code + "'",
+                        OperationStatuses.Playing => "Playing '" + playingData?.Code + "'",
                         OperationStatuses.Recording => "Recording",
                         OperationStatuses.RecorderActive => "Recorder active",
                         OperationStatuses.Previewing => "Previewing",
@@ -66,7 +66,7 @@ public class OscServer : IDisposable
                     };
                     cueCode = s.GetLastPlayingData(PlayingDataTypes.Cue)?.Code;
                 }
-                await BroadcastToClients("/jalnetec/status/text", playlistRunning);
+                await BroadcastToClients("/jalnetec/status/text", statusText);
                 await BroadcastToClients("/jalnetec/status/cue", cueCode ?? string.Empty);
             }).Subscribe();
         }
@@ -581,26 +581,26 @@ public class OscServer : IDisposable
                             if (fixtureInstance != null)
                             {
 
-                                var fixtureFixtureControlData = fixtureManager.GetFixtureControlData(fixtureInstance.FixtureInstanceId);
-                                if (fixtureFixtureControlData.Modifier != null)
+                                var fixtureControlData = fixtureManager.GetFixtureControlData(fixtureInstance.FixtureInstanceId);
+                                if (fixtureControlData.Modifier != null)
                                 {
                                     var modifierPart = GetPart(parts, 3);
                                     switch (modifierPart)
                                     {
                                         case "dimmer":
-                                            fixtureFixtureControlData.Modifier.Intensity = receivedFloat.Value;
+                                            fixtureControlData.Modifier.Intensity = receivedFloat.Value;
                                             break;
                                         case "red":
-                                            fixtureFixtureControlData.Modifier.Red = receivedFloat.Value;
+                                            fixtureControlData.Modifier.Red = receivedFloat.Value;
                                             break;
                                         case "green":
-                                            fixtureFixtureControlData.Modifier.Green = receivedFloat.Value;
+                                            fixtureControlData.Modifier.Green = receivedFloat.Value;
                                             break;
                                         case "blue":
-                                            fixtureFixtureControlData.Modifier.Blue = receivedFloat.Value;
+                                            fixtureControlData.Modifier.Blue = receivedFloat.Value;
                                             break;
                                         case "white":
-                                            fixtureFixtureControlData.Modifier.White = receivedFloat.Value;
+                                            fixtureControlData.Modifier.White = receivedFloat.Value;
                                             break;
                                     }
                                 }
@@ -658,8 +658,8 @@ public class OscServer : IDisposable
 
             foreach (var data in queued)
             {
-                var to = new OscMessage(data.Item1, data.Item2);
-                await client.SendAsync(EndPoint, to);
+                var message = new OscMessage(data.Item1, data.Item2);
+                await client.SendAsync(EndPoint, message);
             }
         }
 
