@@ -270,16 +270,14 @@ public class MqttManager : IAsyncDisposable, IMqttSender, IMqttManager
 
     private async Task InternalAddPattern(string pattern, TriggerInstance inputTrigger, bool? forcedArgument, string? startPayload, string? stopPayload)
     {
-        var normalizedPattern = pattern;
-
-        var triggerList = triggers.GetOrAdd(normalizedPattern, _ => new());
+        var triggerList = triggers.GetOrAdd(pattern, _ => new());
 
         triggerList.Enqueue((inputTrigger, forcedArgument, startPayload, stopPayload));
         // When not yet connected, the topic is subscribed later by Connect.
-        subscribedTopics.Add(normalizedPattern);
+        subscribedTopics.Add(pattern);
 
         if (mqttClient != null && mqttClient.IsConnected)
-            await mqttClient.SubscribeAsync(normalizedPattern);
+            await mqttClient.SubscribeAsync(pattern);
     }
 
     public Task SendAsync(string topic, string data)

@@ -214,7 +214,7 @@ public class OscServer : IDisposable
             const uint IOC_IN = 0x80000000;
             const uint IOC_VENDOR = 0x18000000;
             const int SIO_UDP_CONNRESET = unchecked((int)(IOC_IN | IOC_VENDOR | 12));
-            udpClient.Client.IOControl((int)SIO_UDP_CONNRESET, new[] { Convert.ToByte(false) }, null);
+            udpClient.Client.IOControl(SIO_UDP_CONNRESET, new[] { Convert.ToByte(false) }, null);
         }
         catch
         {

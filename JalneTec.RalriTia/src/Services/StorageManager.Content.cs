@@ -29,7 +29,6 @@ namespace JalneTec.RalriTia.Services
                 return Task.FromResult<ISoundPlayer?>(null);
             }
 
-            string soundFilename = GetSoundFullFileName(sound.SoundId, sound.FileFormat);
             ISoundPlayer? soundPlayer = null;
 
             // Unless the host allows reentrant playback, a sound that is already playing is not
@@ -184,7 +183,7 @@ namespace JalneTec.RalriTia.Services
                 SourceFilename = outFilename
             };
             IFileWriter dataWriter = OutputProcessor.CreateDataWriter(FileOutputOptions.Binary, outFilename, configManager.CurrentHostConfig.AcnSourceId,
-                (string?)configManager.FullAcnSourceName);
+                configManager.FullAcnSourceName);
             processorContext.FirstSyncTimestampMS = analyzer.FirstSyncTimestampMS;
             processorContext.HasSyncFrames = analyzer.SyncFrameDetected;
 

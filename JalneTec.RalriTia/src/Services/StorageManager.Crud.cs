@@ -812,8 +812,7 @@ namespace JalneTec.RalriTia.Services
         {
             // Cloning needs an existing cue, so the HasAnyCues flag cannot change from false here
             // and is not read again.
-            var ret = await serverOperations.CloneCue(sourceId);
-            return ret;
+            return await serverOperations.CloneCue(sourceId);
         }
 
         /// <summary>
@@ -823,8 +822,7 @@ namespace JalneTec.RalriTia.Services
         {
             // As with cues, a clone implies an existing preset, so the HasAnyPresets flag is left
             // as it is.
-            var ret = await serverOperations.ClonePreset(sourceId);
-            return ret;
+            return await serverOperations.ClonePreset(sourceId);
         }
 
         /// <summary>
@@ -832,8 +830,7 @@ namespace JalneTec.RalriTia.Services
         /// </summary>
         public async Task<SaveData> CloneFixture(int sourceId)
         {
-            var ret = await serverOperations.CloneFixture(sourceId);
-            return ret;
+            return await serverOperations.CloneFixture(sourceId);
         }
 
         /// <summary>
@@ -932,8 +929,7 @@ namespace JalneTec.RalriTia.Services
         {
             // Unlike cues, sounds, timelines and presets, schedules keep no "has any" flag in the
             // database cache, so nothing is refreshed after cloning.
-            var ret = await serverOperations.CloneSchedule(sourceId);
-            return ret;
+            return await serverOperations.CloneSchedule(sourceId);
         }
 
         /// <summary>
@@ -941,8 +937,7 @@ namespace JalneTec.RalriTia.Services
         /// </summary>
         public async Task<SaveData> CloneTimeline(int sourceId)
         {
-            var ret = await serverOperations.CloneTimeline(sourceId);
-            return ret;
+            return await serverOperations.CloneTimeline(sourceId);
         }
 
         /// <summary>
@@ -950,8 +945,7 @@ namespace JalneTec.RalriTia.Services
         /// </summary>
         public async Task<SaveData> CloneSound(int sourceId)
         {
-            var ret = await serverOperations.CloneSound(sourceId);
-            return ret;
+            return await serverOperations.CloneSound(sourceId);
         }
 
         /// <summary>
@@ -959,8 +953,7 @@ namespace JalneTec.RalriTia.Services
         /// </summary>
         public async Task<SaveData> CloneCueFadeMask(int sourceId)
         {
-            var ret = await serverOperations.CloneCueFadeMask(sourceId);
-            return ret;
+            return await serverOperations.CloneCueFadeMask(sourceId);
         }
 
         /// <summary>

@@ -311,8 +311,7 @@ public class SymetrixManager : IExtCtrlManager, System.IAsyncDisposable
                                     // Are there bytes left after eol?
                                     if (writePosition > eol)
                                     {
-                                        var eolpos = eol;
-                                        processBufferMem.Slice(eolpos, writePosition - eolpos).CopyTo(processBufferMem);
+                                        processBufferMem.Slice(eol, writePosition - eol).CopyTo(processBufferMem);
                                     }
                                     writePosition -= eol;
                                     // Check if we don't go below 0
