@@ -48,7 +48,7 @@ namespace JalneTec.RalriTia.Services
         private readonly IExtConnManager extConnManager;
         private readonly IIoManager ioManager;
         private readonly ISubject<FixtureInstance> fixtureInstanceUpdated;
-        private readonly ISubject<(string fixtureCode, string settingName, object newValue)> pluginSettingsUpdated;
+        private readonly ISubject<(string pluginName, string settingName, object newValue)> pluginSettingsUpdated;
         private readonly ISubjectWithValue<(TriggerTypes Type, object Data, DateTime? Timestamp)> subjectInputTriggerDebugData;
 
         private bool schedulesStarted;
@@ -367,7 +367,7 @@ namespace JalneTec.RalriTia.Services
                                     var triggerState = extConnManager.GetInputTriggerState(webRecorderInfo.InputTrigger.InputTriggerId);
                                     // Only a UniverseInfo payload carries DMX data; any other
                                     // trigger state leaves the monitor fields empty.
-                                    if(triggerState.Item2 is IOutputProcessor.UniverseInfo universeInfo)
+                                    if(triggerState.EncapsulatedData is IOutputProcessor.UniverseInfo universeInfo)
                                     {
                                         if(universeInfo.Data != null)
                                             recorderStatus.PopulateMonitorData(universeInfo.Data);

@@ -76,10 +76,10 @@ public class SymetrixManager : IExtCtrlManager, System.IAsyncDisposable
 
         // Reload the settings and resubscribe when our plugin settings are updated
         this.storageManager.PluginSettingsUpdated
-            .Where(x => x.Item1 == PluginName)
+            .Where(x => x.pluginName == PluginName)
             .Subscribe(v =>
             {
-                this.storageManager.PopulatePluginSettings(v.Item2, Settings);
+                this.storageManager.PopulatePluginSettings(v.settingName, Settings);
                 SubscribeControls();
             });
     }
