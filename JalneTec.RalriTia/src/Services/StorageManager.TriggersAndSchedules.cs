@@ -488,8 +488,8 @@ namespace JalneTec.RalriTia.Services
                     var preset = await GetPresetByCode(action.PlayCode);
                     if (preset != null)
                     {
-                        var cosmosStatePreset = await fixtureManager.ResolveEntriesAsync(preset.Entries);
-                        await FadeToState(fadeIn, cosmosStatePreset);
+                        var presetState = await fixtureManager.ResolveEntriesAsync(preset.Entries);
+                        await FadeToState(fadeIn, presetState);
                     }
                     else
                         log.LogWarning("Unable to find preset code {PlayCode} for schedule {ScheduleId}", action.PlayCode, schedule.ScheduleId);
