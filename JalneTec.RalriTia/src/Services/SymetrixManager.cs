@@ -76,10 +76,10 @@ public class SymetrixManager : IExtCtrlManager, System.IAsyncDisposable
 
         // Reload the settings and resubscribe when our plugin settings are updated
         this.storageManager.PluginSettingsUpdated
-            .Where(x => x.Item1 == PluginName)
+            .Where(x => x.pluginName == PluginName)
             .Subscribe(v =>
             {
-                this.storageManager.PopulatePluginSettings(v.Item2, Settings);
+                this.storageManager.PopulatePluginSettings(v.settingName, Settings);
                 SubscribeControls();
             });
     }
@@ -311,8 +311,7 @@ public class SymetrixManager : IExtCtrlManager, System.IAsyncDisposable
                                     // Are there bytes left after eol?
                                     if (writePosition > eol)
                                     {
-                                        var eolpos = eol;
-                                        processBufferMem.Slice(eolpos, writePosition - eolpos).CopyTo(processBufferMem);
+                                        processBufferMem.Slice(eol, writePosition - eol).CopyTo(processBufferMem);
                                     }
                                     writePosition -= eol;
                                     // Check if we don't go below 0
