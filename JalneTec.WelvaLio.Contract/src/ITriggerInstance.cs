@@ -20,8 +20,8 @@ namespace JalneTec.WelvaLio.Contract
         object State { get; set; }
 
         /// <summary>
-        /// Feeds a digital state and its source into the trigger.
+        /// Feeds a value and the data it came with into the trigger.
         /// </summary>
-        IObserver<(bool digitalState, object sourceTrigger)> InjectReceivedData { get; }
+        IObserver<(bool Value, object EncapsulatedData)> InjectReceivedData { get; }
     }
 }

@@ -21,7 +21,7 @@ namespace JalneTec.WelvaLio.Contract
 
         public object State { get; set; } = null!;
 
-        public IObserver<(bool digitalState, object sourceTrigger)> InjectReceivedData => receivedData;
+        public IObserver<(bool Value, object EncapsulatedData)> InjectReceivedData => receivedData;
 
         public IObservable<(bool Value, object EncapsulatedData)> ReceivedData => receivedData.AsObservable();
     }
