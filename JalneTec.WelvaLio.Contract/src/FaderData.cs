@@ -1,5 +1,4 @@
 using System;
-using System.Reflection.PortableExecutable;
 
 namespace JalneTec.WelvaLio.Contract
 {
