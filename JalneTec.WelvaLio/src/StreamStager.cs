@@ -228,10 +228,10 @@ public class StreamStager : IStreamStager
             byte? priority = null;
             byte? mergePriority = null;
             int? zoneId = null;
-            if (playerData.TryGetValue(kvp.Key, out var orgData)) {
-                priority = orgData.Priority;
-                mergePriority = orgData.MergePriority;
-                zoneId = orgData.ZoneId;
+            if (playerData.TryGetValue(kvp.Key, out var originalData)) {
+                priority = originalData.Priority;
+                mergePriority = originalData.MergePriority;
+                zoneId = originalData.ZoneId;
             }
             data.Add(kvp.Key, new SendData {
                 CosmosId = kvp.Key,
@@ -446,7 +446,7 @@ public class StreamStager : IStreamStager
                         if (data.Operation == FrameDataOperations.Play || nonLoopOffsetTimestamp is null)
                         {
                             nonLoopOffsetTimestamp = playTimestamp;
-                            lastLoopOffsetTimestamp = Quantify(data.SourceTimestampMS);
+                            lastLoopOffsetTimestamp = Quantize(data.SourceTimestampMS);
                         }
 
                         // After a loop the non-loop timeline is shifted back by the source time
@@ -512,7 +512,7 @@ public class StreamStager : IStreamStager
     /// <summary>
     /// Rounds down to a whole scheduler period. With a 25 ms period, 60 becomes 50.
     /// </summary>
-    private Milliseconds Quantify(Milliseconds input)
+    private Milliseconds Quantize(Milliseconds input)
     {
         return ((input / scheduler.PeriodMS).Floor() * scheduler.PeriodMS);
     }
@@ -591,9 +591,9 @@ public class StreamStager : IStreamStager
         {
             while (sendQueue.TryDequeue(out var data))
             {
-                foreach (var sndData in data.Data)
+                foreach (var sendData in data.Data)
                 {
-                    sndData.Deref();
+                    sendData.Deref();
                 }
             }
         }
@@ -747,9 +747,9 @@ public class StreamStager : IStreamStager
 
                 if (completedFaders is not null)
                 {
-                    foreach (var fader in completedFaders)
+                    foreach (var fadeId in completedFaders)
                     {
-                        linkedFaders.Remove(fader);
+                        linkedFaders.Remove(fadeId);
                     }
                 }
             }
@@ -809,9 +809,9 @@ public class StreamStager : IStreamStager
             lock (lockObject) {
                 // Marks fire only in the loop they were registered for, once the position reaches
                 // them. Each mark is removed after it fires, so it fires once.
-                foreach (var mt in markTriggers.Where(x => x.Loop == LoopCount && x.Position <= NonLoopPositionMS).ToList()) {
-                    dataOperatorSubject.OnNext((mt.Position, TriggerDataOperations.MarkTrigger, null));
-                    markTriggers.Remove(mt);
+                foreach (var markTrigger in markTriggers.Where(x => x.Loop == LoopCount && x.Position <= NonLoopPositionMS).ToList()) {
+                    dataOperatorSubject.OnNext((markTrigger.Position, TriggerDataOperations.MarkTrigger, null));
+                    markTriggers.Remove(markTrigger);
                 }
             }
         }
@@ -822,12 +822,12 @@ public class StreamStager : IStreamStager
         get
         {
             Milliseconds time = lastUsedMasterClockMS ?? 0;
-            var mco = masterClockOffset + localClockOffset;
-            if (mco is null)
+            var offset = masterClockOffset + localClockOffset;
+            if (offset is null)
                 return null;
             // Position is the last clock reading minus the combined offsets. It is null until the
             // first frame has set the master offset.
-            return time - mco.Value;
+            return time - offset.Value;
         }
     }
 
