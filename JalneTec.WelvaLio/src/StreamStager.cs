@@ -22,7 +22,7 @@ public class StreamStager : IStreamStager
 
     private readonly ManualResetEvent fillEvent = new(true);
     private readonly ILogger log;
-    private FrameDataOperations stageOperation = 0;
+    private FrameDataOperations stageOperation = FrameDataOperations.Normal;
     private readonly Queue<InternalQueueData> sendQueue = new();
     private readonly ManualResetEvent endOfDataEvent = new ManualResetEvent(true);
     private bool dataIsFed;
@@ -339,7 +339,7 @@ public class StreamStager : IStreamStager
         var isFinished = false;
         sourceTimestamp = null;
         isFirstFrame = false;
-        operation = 0;
+        operation = FrameDataOperations.Normal;
 
         try
         {
@@ -562,7 +562,7 @@ public class StreamStager : IStreamStager
             stageData.Clear();
             stageMergePriority.Clear();
             stageTimestampMS = Milliseconds.Invalid;
-            stageOperation = 0;
+            stageOperation = FrameDataOperations.Normal;
         }
     }
 
