@@ -433,7 +433,7 @@ namespace JalneTec.WelvaLio
                 endOfOutputEvent.Reset();
                 progressClock.Restart();
                 lastCapturedStatistics = 0;
-                var noEventCounter = false;
+                var noDataInLastPass = false;
                 SendDataResultTypes sendDataResult = SendDataResultTypes.Unknown;
                 Milliseconds? nextTimestampMS = null;
                 Milliseconds lastTimestampMS = 0;
@@ -484,13 +484,13 @@ namespace JalneTec.WelvaLio
                             // Set one pass after a pass with no data, and never while a stop
                             // sequence is still running, so StopOutput waits for the stop frames
                             // to finish.
-                            if (noEventCounter && executeEndOfDataOperation != InternalEndOfDataOperations.StoppingOutput)
+                            if (noDataInLastPass && executeEndOfDataOperation != InternalEndOfDataOperations.StoppingOutput)
                             {
                                 endOfOutputEvent.Set();
-                                noEventCounter = false;
+                                noDataInLastPass = false;
                             }
 
-                            Milliseconds? loopLength;
+                            Milliseconds? stagerNextTimestampMS;
                             Milliseconds? sourceTimestampMS;
 
                             var sourceHash = new HashCode();
@@ -503,7 +503,7 @@ namespace JalneTec.WelvaLio
                             var usedStageDataPlayers = new List<string>();
 
                             Dictionary<(int? ZoneId, int CosmosId), SendData>? accumulatedData = null;
-                            var data = false;
+                            var hasData = false;
 
                             nextTimestampMS = null;
 
@@ -530,7 +530,7 @@ namespace JalneTec.WelvaLio
                                             continue;
                                         }
 
-                                        var result = stager.GetSendData(timestampMS, out loopLength, out sourceTimestampMS, out var isFirstFrame, out var operation);
+                                        var result = stager.GetSendData(timestampMS, out stagerNextTimestampMS, out sourceTimestampMS, out var isFirstFrame, out var operation);
 
                                         switch (operation)
                                         {
@@ -549,11 +549,11 @@ namespace JalneTec.WelvaLio
                                                 break;
                                         }
 
-                                        if (loopLength.HasValue)
+                                        if (stagerNextTimestampMS.HasValue)
                                         {
-                                            if (nextTimestampMS == null || (loopLength < nextTimestampMS))
+                                            if (nextTimestampMS == null || (stagerNextTimestampMS < nextTimestampMS))
                                             {
-                                                nextTimestampMS = loopLength;
+                                                nextTimestampMS = stagerNextTimestampMS;
                                             }
                                         }
 
@@ -600,7 +600,7 @@ namespace JalneTec.WelvaLio
                                             sourceHash.Add(stager.PlayerId);
                                             sourceCount++;
 
-                                            data = true;
+                                            hasData = true;
 
                                             mergedStageData.Add(new StageData()
                                             {
@@ -644,9 +644,9 @@ namespace JalneTec.WelvaLio
                                 Dictionary<int, SendData>? mixedSendData = item.Stager.ApplyDimmer(sendData);
                                 if (mixedSendData != null)
                                 {
-                                    foreach (var kvp in sendData.Values)
+                                    foreach (var original in sendData.Values)
                                     {
-                                        kvp.Deref();
+                                        original.Deref();
                                     }
 
                                     sendData = mixedSendData;
@@ -656,43 +656,43 @@ namespace JalneTec.WelvaLio
                                 // different zones is never merged.
                                 accumulatedData ??= new Dictionary<(int? ZoneId, int CosmosId), SendData>();
 
-                                foreach (var sendData2 in sendData)
+                                foreach (var entry in sendData)
                                 {
                                     // Entries without a buffer are neither merged nor released
                                     // here.
-                                    if (sendData2.Value.DmxData != null)
+                                    if (entry.Value.DmxData != null)
                                     {
-                                        if (accumulatedData.TryGetValue((sendData2.Value.ZoneId, sendData2.Key), out var accLayer))
+                                        if (accumulatedData.TryGetValue((entry.Value.ZoneId, entry.Key), out var accLayer))
                                         {
                                             // Merge another playback layer into another.
                                             var mergedDmxData = memoryPool.Rent(512);
 
-                                            var thisMergePriority = sendData2.Value.MergePriority ?? SendData.DefaultPriority;
+                                            var thisMergePriority = entry.Value.MergePriority ?? SendData.DefaultPriority;
 
                                             var resultingMergePriority =
-                                                accLayer.Merge(mergedDmxData.Memory.Span, sendData2.Value.DmxData.Memory.Span, sendData2.Value.FadeMasking, MergeMode, thisMergePriority);
+                                                accLayer.Merge(mergedDmxData.Memory.Span, entry.Value.DmxData.Memory.Span, entry.Value.FadeMasking, MergeMode, thisMergePriority);
 
                                             // Both inputs are released once their merged copy
                                             // exists. The new item alone owns the rented buffer.
                                             accLayer.Deref();
-                                            sendData2.Value.Deref();
+                                            entry.Value.Deref();
 
                                             // Priority comes from the latest layer, while
                                             // MergePriority is whatever the merge returned.
                                             var newItem = new SendData()
                                             {
-                                                CosmosId = sendData2.Key,
+                                                CosmosId = entry.Key,
                                                 DmxData = mergedDmxData,
-                                                Priority = sendData2.Value.Priority,
+                                                Priority = entry.Value.Priority,
                                                 MergePriority = resultingMergePriority,
                                                 ReferenceCounter = 1,
-                                                ZoneId = sendData2.Value.ZoneId
+                                                ZoneId = entry.Value.ZoneId
                                             };
-                                            accumulatedData[(sendData2.Value.ZoneId, sendData2.Key)] = newItem;
+                                            accumulatedData[(entry.Value.ZoneId, entry.Key)] = newItem;
                                         }
                                         else
                                         {
-                                            accumulatedData.Add((sendData2.Value.ZoneId, sendData2.Key), sendData2.Value);
+                                            accumulatedData.Add((entry.Value.ZoneId, entry.Key), entry.Value);
                                         }
                                     }
                                 }
@@ -732,14 +732,14 @@ namespace JalneTec.WelvaLio
                                 mergedCosmosOutput = null;
                             }
 
-                            if (data)
+                            if (hasData)
                             {
                                 endOfOutputEvent.Reset();
                                 executeEndOfDataOperation = null;
                             }
                             else
                             {
-                                noEventCounter = true;
+                                noDataInLastPass = true;
                                 // The end-of-data operation is chosen once per idle stretch, and
                                 // only if output had started. A later override is still applied in
                                 // SendDataFromList.
@@ -760,9 +760,9 @@ namespace JalneTec.WelvaLio
                             {
                                 // Every pass releases all finish-up waiters, whether or not data
                                 // was sent.
-                                foreach (var sm in finishUpEvents)
+                                foreach (var finishUpEvent in finishUpEvents)
                                 {
-                                    sm.Set();
+                                    finishUpEvent.Set();
                                 }
                             }
 
@@ -960,12 +960,12 @@ namespace JalneTec.WelvaLio
                 {
                     HashSet<int> presentCosmosIds = new HashSet<int>();
 
-                    foreach (var result in sendDatas)
+                    foreach (var sendData in sendDatas)
                     {
                         SendResultTypes dataSent = default;
-                        presentCosmosIds.Add(result.CosmosId);
+                        presentCosmosIds.Add(sendData.CosmosId);
 
-                        if (result.DmxData != null)
+                        if (sendData.DmxData != null)
                         {
                             // Any real data cancels a running end-of-output debounce.
                             outputEndTimeout.Stop();
@@ -973,7 +973,7 @@ namespace JalneTec.WelvaLio
                             outputDataAvailable = true;
                             try
                             {
-                                 dataSent = await outputManager.SendDmx(timestampMS, result.CosmosId, result.DmxData.Memory, result.Priority, null, null, result.ZoneId);
+                                 dataSent = await outputManager.SendDmx(timestampMS, sendData.CosmosId, sendData.DmxData.Memory, sendData.Priority, null, null, sendData.ZoneId);
                             }
                             catch (Exception error)
                             {
@@ -981,13 +981,13 @@ namespace JalneTec.WelvaLio
                             }
                         }
 
-                        result.Deref();
+                        sendData.Deref();
 
                         // Only universes that were actually sent become eligible for end-of-data
                         // handling. Sending also resets the end-of-data sequence.
                         if (dataSent == SendResultTypes.DataSent)
                         {
-                            usedCosmosIds.Add(result.CosmosId);
+                            usedCosmosIds.Add(sendData.CosmosId);
                             anythingSent = true;
                             blackoutOrTerminateCounter = 0;
                         }
