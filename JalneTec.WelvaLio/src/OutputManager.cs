@@ -82,10 +82,10 @@ namespace JalneTec.WelvaLio
 
             // The get-then-add is not atomic. If another thread adds the key first, this bag is
             // dropped and later mappings go into the other bag.
-            if (!outputMapPerCosmosId.TryGetValue((zoneId, cosmosId), out var outputMape))
+            if (!outputMapPerCosmosId.TryGetValue((zoneId, cosmosId), out var outputMap))
             {
-                outputMape = [];
-                outputMapPerCosmosId.TryAdd((zoneId, cosmosId), outputMape);
+                outputMap = [];
+                outputMapPerCosmosId.TryAdd((zoneId, cosmosId), outputMap);
             }
 
             // Mappings bind to an output instance id at this point. Replacing an output through
@@ -149,7 +149,7 @@ namespace JalneTec.WelvaLio
 
             usedOutputKeys.TryAdd(outputKeyString, outputId);
 
-            outputMape.Add(outputKey);
+            outputMap.Add(outputKey);
 
             if (outputId != null)
             {
@@ -799,10 +799,10 @@ namespace JalneTec.WelvaLio
                 hasPassthru.SerialPassthruFunction = SerialPassthruFunction;
             }
 
-            if (output is IDmxRecorder hasInput)
+            if (output is IDmxRecorder recorder)
             {
-                hasInput.InputActive = recordInputType == output.PortType;
-                hasInput.SetInputUniverseIds(recordInputUniverseIds);
+                recorder.InputActive = recordInputType == output.PortType;
+                recorder.SetInputUniverseIds(recordInputUniverseIds);
             }
 
             if (output is IHasDigitalInput hasDigitalInput)
@@ -968,7 +968,7 @@ namespace JalneTec.WelvaLio
             {
                 // Only the three protocols named below get a virtual output. Any other protocol
                 // maps to 0 and is ignored.
-                var msgId = mapping.OutputProtocol switch
+                var channelCount = mapping.OutputProtocol switch
                 {
                     OutputProtocols.ShellyWhite => 3,
                     OutputProtocols.ShellyRGB => 4,
@@ -976,10 +976,10 @@ namespace JalneTec.WelvaLio
                     _ => 0,
                 };
 
-                if (msgId > 0)
+                if (channelCount > 0)
                 {
                     // The window size value 10 is also passed here as an argument to AddOutput.
-                    virtualStream.AddOutput(msgId, mapping.ChannelOffset, NetworkHealthWindowSize, async (ReadOnlyMemory<byte> data) =>
+                    virtualStream.AddOutput(channelCount, mapping.ChannelOffset, NetworkHealthWindowSize, async (ReadOnlyMemory<byte> data) =>
                     {
                         // The sender is read at send time, so a later assignment to MqttSender
                         // takes effect without rebuilding the outputs. While it is null the
@@ -1163,68 +1163,68 @@ namespace JalneTec.WelvaLio
 
         public Task<IReadOnlyList<RdmUid>> DiscoverRdmAsync(IPAddress nodeIp, int universe, bool flush, TimeSpan timeout, CancellationToken cancellationToken = default)
         {
-            var c = GetRdmController();
-            if (c == null)
+            var rdmController = GetRdmController();
+            if (rdmController == null)
             {
                 return Task.FromResult<IReadOnlyList<RdmUid>>(Array.Empty<RdmUid>());
             }
 
-            return c.DiscoverRdmAsync(nodeIp, universe, flush, timeout, cancellationToken);
+            return rdmController.DiscoverRdmAsync(nodeIp, universe, flush, timeout, cancellationToken);
         }
 
         public Task<IReadOnlyDictionary<int, IReadOnlyList<RdmUid>>> DiscoverRdmAsync(IPAddress nodeIp, IReadOnlyCollection<int> universes, bool flush, TimeSpan timeout, CancellationToken cancellationToken = default)
         {
-            var c = GetRdmController();
-            if (c == null)
+            var rdmController = GetRdmController();
+            if (rdmController == null)
             {
                 return Task.FromResult<IReadOnlyDictionary<int, IReadOnlyList<RdmUid>>>(new Dictionary<int, IReadOnlyList<RdmUid>>());
             }
 
-            return c.DiscoverRdmAsync(nodeIp, universes, flush, timeout, cancellationToken);
+            return rdmController.DiscoverRdmAsync(nodeIp, universes, flush, timeout, cancellationToken);
         }
 
         public Task<RdmDeviceInfo?> ReadRdmDeviceAsync(IPAddress nodeIp, int universe, RdmUid uid, TimeSpan timeout, CancellationToken cancellationToken = default)
         {
-            var c = GetRdmController();
-            if (c == null)
+            var rdmController = GetRdmController();
+            if (rdmController == null)
             {
                 return Task.FromResult<RdmDeviceInfo?>(null);
             }
 
-            return c.ReadRdmDeviceAsync(nodeIp, universe, uid, timeout, cancellationToken);
+            return rdmController.ReadRdmDeviceAsync(nodeIp, universe, uid, timeout, cancellationToken);
         }
 
         public Task<IReadOnlyList<RdmSensorReading>> ReadRdmSensorsAsync(IPAddress nodeIp, int universe, RdmUid uid, TimeSpan timeout, CancellationToken cancellationToken = default)
         {
-            var c = GetRdmController();
-            if (c == null)
+            var rdmController = GetRdmController();
+            if (rdmController == null)
             {
                 return Task.FromResult<IReadOnlyList<RdmSensorReading>>(Array.Empty<RdmSensorReading>());
             }
 
-            return c.ReadRdmSensorsAsync(nodeIp, universe, uid, timeout, cancellationToken);
+            return rdmController.ReadRdmSensorsAsync(nodeIp, universe, uid, timeout, cancellationToken);
         }
 
         public Task<bool> SetRdmIdentifyAsync(IPAddress nodeIp, int universe, RdmUid uid, bool on, TimeSpan timeout, CancellationToken cancellationToken = default)
         {
-            var c = GetRdmController();
-            if (c == null)
+            var rdmController = GetRdmController();
+            if (rdmController == null)
             {
                 return Task.FromResult(false);
             }
 
-            return c.SetRdmIdentifyAsync(nodeIp, universe, uid, on, timeout, cancellationToken);
+            return rdmController.SetRdmIdentifyAsync(nodeIp, universe, uid, on, timeout, cancellationToken);
         }
 
         public Task<byte[]?> ArtNetVendorRequestAsync(IPAddress nodeIp, ushort requestOpCode, byte[] requestPayload, ushort replyOpCode, TimeSpan timeout, CancellationToken cancellationToken = default)
         {
-            var c = outputs.Values.OfType<IHasArtNetVendorQuery>().FirstOrDefault();
-            if (c == null)
+            var vendorQuery = outputs.Values.OfType<IHasArtNetVendorQuery>().FirstOrDefault();
+            if (vendorQuery == null)
             {
                 return Task.FromResult<byte[]?>(null);
             }
 
-            return c.ArtNetVendorRequestAsync(nodeIp, requestOpCode, requestPayload, replyOpCode, timeout, cancellationToken);
+            return vendorQuery.ArtNetVendorRequestAsync(nodeIp, requestOpCode, requestPayload, replyOpCode, timeout, cancellationToken);
         }
 
         public byte[]? GetOutputData(int cosmosId)
