@@ -320,9 +320,9 @@ public class FixturePlayer : DimmerController, IPlayer, IDisposable
             // loses its mask.
             dmxFadeMasking.Clear();
 
-            foreach (var (cosmoId, faderValues) in cueFadeMasks)
+            foreach (var (cosmosId, faderValues) in cueFadeMasks)
             {
-                dmxFadeMasking[cosmoId] = faderValues;
+                dmxFadeMasking[cosmosId] = faderValues;
             }
         }
     }

@@ -49,7 +49,7 @@ public class ImageGenerator(int pixelSize = 4)
     public Stream GenerateImageFromDmxDataPixels(IList<byte[]> dmxDataList, int frameDelay)
     {
         // Convert the Dmx data (rgb hex as 3 holder byte array) to uniform list of colors
-        var list = new List<Rgba32[]>();
+        var frames = new List<Rgba32[]>();
         foreach (var dmxData in dmxDataList)
         {
             var colors = new List<Rgba32>();
@@ -61,10 +61,10 @@ public class ImageGenerator(int pixelSize = 4)
                 colors.Add(color);
             }
 
-            list.Add(colors.ToArray());
+            frames.Add(colors.ToArray());
         }
 
-        return GenerateImageFromColors(list, frameDelay);
+        return GenerateImageFromColors(frames, frameDelay);
     }
 
     /// <summary>
@@ -85,11 +85,11 @@ public class ImageGenerator(int pixelSize = 4)
         DrawPixelData(image, colors.First());
         image.Frames.RootFrame.Metadata.GetGifMetadata().FrameDelay = frameDelay;
 
-        foreach (var donContent in colors.Skip(1))
+        foreach (var frameColors in colors.Skip(1))
         {
             using var gridImage = new Image<Rgba32>(width, height);
 
-            DrawPixelData(gridImage, donContent);
+            DrawPixelData(gridImage, frameColors);
             gridImage.Frames.RootFrame.Metadata.GetGifMetadata().FrameDelay = frameDelay;
 
             image.Frames.AddFrame(gridImage.Frames.RootFrame);
@@ -123,8 +123,8 @@ public class ImageGenerator(int pixelSize = 4)
                     var pixelRowPosition = 0;
                     for (var x = 0; x < 17; x++)
                     {
-                        var t = x + row * 17;
-                        var color = colors[t];
+                        var cellIndex = x + row * 17;
+                        var color = colors[cellIndex];
 
                         for (var k = 0; k < pixelSize - 1; k++)
                         {

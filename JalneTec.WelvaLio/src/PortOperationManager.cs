@@ -951,11 +951,11 @@ namespace JalneTec.WelvaLio
         {
             lock (lockObject)
             {
-                var firstOrDefault = cuePlayers.FirstOrDefault(x => x.InternalCueId == internalCueId && x.ChannelOffset == channelOffset && x.ZoneId == zoneId && x.PlaybackLayer == playbackLayer);
-                if (firstOrDefault != null)
+                var cuePlayer = cuePlayers.FirstOrDefault(x => x.InternalCueId == internalCueId && x.ChannelOffset == channelOffset && x.ZoneId == zoneId && x.PlaybackLayer == playbackLayer);
+                if (cuePlayer != null)
                 {
                     isActive = true;
-                    isPaused = firstOrDefault.PlaybackActive.Value == PlayerStatuses.Paused;
+                    isPaused = cuePlayer.PlaybackActive.Value == PlayerStatuses.Paused;
                 }
                 else
                 {

@@ -52,7 +52,7 @@ public class PCapArtNetFileReader(string fileName) : PCapFileReader(fileName), I
                 readCount++;
                 // A missing packet with an empty payload means a non-UDP frame, so it is skipped
                 // rather than ending the read.
-                if (result.packet == null && result.ethData != null)
+                if (result.packet == null && result.payload != null)
                 {
                     continue;
                 }
@@ -61,7 +61,7 @@ public class PCapArtNetFileReader(string fileName) : PCapFileReader(fileName), I
                     return null;
                 }
 
-                packet = ArtNetPacket.Parse(result.ethData);
+                packet = ArtNetPacket.Parse(result.payload);
                 if (packet is ArtNetUnknownPacket)
                 {
                     // Unrecognised ArtNet opcodes take the same skip-or-rethrow path as malformed

@@ -90,7 +90,7 @@ public abstract class PCapFileReader : IDisposable
     /// Throws EndOfStreamException when nothing is left. Returns (null, null) for no packet and
     /// (null, empty) for a non-UDP frame. Otherwise returns the UDP header and the bytes after it.
     /// </summary>
-    protected (Ipv4Packet? packet, byte[]? ethData, Milliseconds timestampMS) ReadPacket()
+    protected (Ipv4Packet? packet, byte[]? payload, Milliseconds timestampMS) ReadPacket()
     {
         if (!DataAvailable)
         {

@@ -166,7 +166,7 @@ public class PdRecFileReader : IFileReader, IDisposable
 
         var dataString = recording.ReadLine();
         // 1500000 ns gives 1.5 ms.
-        var timestampNs = Milliseconds.FromMS(long.Parse(timestampString) / 1_000_000.0);
+        var timestampMS = Milliseconds.FromMS(long.Parse(timestampString) / 1_000_000.0);
         if (dataString == null || dataString.Length % 2 != 0)
         {
             // Not enough data to read universe
@@ -181,7 +181,7 @@ public class PdRecFileReader : IFileReader, IDisposable
             data[i] = Convert.ToByte(byteStr, 16);
         }
 
-        staging.Add(universeId, new(pos, timestampNs, data));
+        staging.Add(universeId, new(pos, timestampMS, data));
     }
 
     public DmxDataOutputPacket? ReadFrame(int? maxToRead = null)
