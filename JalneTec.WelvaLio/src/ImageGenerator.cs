@@ -22,8 +22,7 @@ public class ImageGenerator(int pixelSize = 4)
 
         for (var x = 0; x < width; x++)
         {
-            var v1 = x * density;
-            var i = (int)v1;
+            var i = (int)(x * density);
             // The index is clamped to the last entry; with fewer entries than columns, columns
             // share entries.
             if (i >= dmxDataList.Count)

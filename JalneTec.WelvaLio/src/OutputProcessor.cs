@@ -30,7 +30,6 @@ namespace JalneTec.WelvaLio
         readonly Dictionary<int, IOutputProcessor.UniverseInfo>  universeData = new Dictionary<int, IOutputProcessor.UniverseInfo>();
         readonly ISubject<long>				progressSubject = new Subject<long>();
 		readonly ISubject<RawDmxData>		receivedDataSubject = new Subject<RawDmxData>();
-		readonly MemoryPool<byte>			memoryPool = MemoryPool<byte>.Shared;
 		readonly ManualResetEvent			cancelRequested = new ManualResetEvent(false);
 		readonly Stopwatch					lastSampleLogging = Stopwatch.StartNew();
 		int 								reportingIntervalMS = 1000;
@@ -141,10 +140,7 @@ namespace JalneTec.WelvaLio
 
 				if (dataWriter != null)
 				{
-					var memory = memoryPool.Rent(dmxData.DataOwner.Memory.Length);
-					dmxData.DataOwner.Memory.CopyTo(memory.Memory);
 					dataWriter.Output(DmxDataOutputPacket.CreateFullFrame(0, dmxData.TimestampMS, dmxData.Sequence, dmxData.CosmosId, dmxData.Destination?.Address, dmxData.DataOwner.Memory.ToArray(), dmxData.SyncAddress, 100));
-					memory.Dispose();
 				}
 
 				uni.Update(dmxData);
