@@ -19,7 +19,7 @@ namespace JalneTec.WelvaLio.Contract
 
         double ControllerDimmer { get; set; }
 
-        double ControllerDimmer2 { get; set; }
+        double CueDimmer { get; set; }
 
         double ControllerFadeDimmer { get; set; }
 

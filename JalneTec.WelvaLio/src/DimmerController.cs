@@ -7,7 +7,7 @@ public abstract class DimmerController
 {
     private double masterDimmer = 1.0;
     private double controllerDimmer = 1.0;
-    private double controllerDimmer2 = 1.0;
+    private double cueDimmer = 1.0;
     private double controllerFadeDimmer = 1.0;
     private double playerFadeDimmer = 1.0;
 
@@ -22,7 +22,7 @@ public abstract class DimmerController
 
     public double ControllerDimmer { get => controllerDimmer; set { controllerDimmer = value; UpdateDimmer(); } }
 
-    public double ControllerDimmer2 { get => controllerDimmer2; set { controllerDimmer2 = value; UpdateDimmer(); } }
+    public double CueDimmer { get => cueDimmer; set { cueDimmer = value; UpdateDimmer(); } }
 
     public double ControllerFadeDimmer { get => controllerFadeDimmer; set { controllerFadeDimmer = value; UpdateDimmer(); } }
 
@@ -30,7 +30,7 @@ public abstract class DimmerController
 
     public bool RequiresDimmer => GetDimmerValue() != 1.0;
 
-    public double GetDimmerValue() => masterDimmer * controllerDimmer * controllerDimmer2 * controllerFadeDimmer * playerFadeDimmer;
+    public double GetDimmerValue() => masterDimmer * controllerDimmer * cueDimmer * controllerFadeDimmer * playerFadeDimmer;
 
     protected virtual void DimmerChanged(double value)
     {

@@ -503,7 +503,7 @@ namespace JalneTec.WelvaLio
             cuePlayer.ZoneId = zoneId;
             cuePlayer.PlaybackLayer = playbackLayer;
             cuePlayer.PriorityOverride = priorityOverride;
-            cuePlayer.ControllerDimmer2 = dimmer;
+            cuePlayer.CueDimmer = dimmer;
 
             log.LogDebug("Setting internal cue {CueId}", internalCueId);
             IFader fader = null;
@@ -1114,7 +1114,7 @@ namespace JalneTec.WelvaLio
             var cuePlayer = GetCuePlayer(cueId);
             if (cuePlayer != null)
             {
-                cuePlayer.ControllerDimmer2 = dimmer;
+                cuePlayer.CueDimmer = dimmer;
             }
         }
 

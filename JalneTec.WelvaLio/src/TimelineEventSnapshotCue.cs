@@ -65,7 +65,7 @@ namespace JalneTec.WelvaLio
 
             // The instance drops these subscriptions when disposed.
             inst.Subscriptions.Add(Dimmer.Subscribe(v => player.ControllerDimmer = v));
-            inst.Subscriptions.Add(EventDimmer.Subscribe(v => player.ControllerDimmer2 = v));
+            inst.Subscriptions.Add(EventDimmer.Subscribe(v => player.CueDimmer = v));
             inst.Subscriptions.Add(ControllerFadeDimmer.Subscribe(v => player.ControllerFadeDimmer = v));
 
             // Pushes the current dimmer values so the player starts at the right levels before any
