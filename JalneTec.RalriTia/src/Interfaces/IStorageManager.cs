@@ -9,7 +9,7 @@ namespace JalneTec.RalriTia.Interfaces;
 public interface IStorageManager
 {
     IObservableWithValue<CurrentServerState> CurrentStateChanged { get; }
-    IObservable<(string pluginName, string settingName, object value)> PluginSettingsUpdated { get; }
+    IObservable<(string pluginName, string settingsJson, object value)> PluginSettingsUpdated { get; }
 
     int DefaultFadeDurationMS { get; set; }
     int DefaultCueFadeInDurationMS { get; set; }

@@ -50,7 +50,7 @@ public class QSysManager : IExtCtrlManager, System.IAsyncDisposable
             .Where(x => x.pluginName == PluginName)
             .Subscribe(v =>
             {
-                storageManager.PopulatePluginSettings(v.settingName, Settings);
+                storageManager.PopulatePluginSettings(v.settingsJson, Settings);
                 SubscribeControls();
             });
     }

@@ -1091,7 +1091,7 @@ namespace JalneTec.RalriTia.Services
         /// <summary>
         /// Notified when plugin settings have been updated. Only sent for plugins with ExposeSettingsToUI == true.
         /// </summary>
-        public IObservable<(string pluginName, string settingName, object value)> PluginSettingsUpdated
+        public IObservable<(string pluginName, string settingsJson, object value)> PluginSettingsUpdated
             => pluginSettingsUpdated.AsObservable();
 
         /// <summary>

@@ -48,7 +48,7 @@ namespace JalneTec.RalriTia.Services
         private readonly IExtConnManager extConnManager;
         private readonly IIoManager ioManager;
         private readonly ISubject<FixtureInstance> fixtureInstanceUpdated;
-        private readonly ISubject<(string pluginName, string settingName, object newValue)> pluginSettingsUpdated;
+        private readonly ISubject<(string pluginName, string settingsJson, object newValue)> pluginSettingsUpdated;
         private readonly ISubjectWithValue<(TriggerTypes Type, object Data, DateTime? Timestamp)> subjectInputTriggerDebugData;
 
         private bool schedulesStarted;

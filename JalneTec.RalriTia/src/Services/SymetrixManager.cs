@@ -79,7 +79,7 @@ public class SymetrixManager : IExtCtrlManager, System.IAsyncDisposable
             .Where(x => x.pluginName == PluginName)
             .Subscribe(v =>
             {
-                this.storageManager.PopulatePluginSettings(v.settingName, Settings);
+                this.storageManager.PopulatePluginSettings(v.settingsJson, Settings);
                 SubscribeControls();
             });
     }
