@@ -86,7 +86,7 @@ public static class LinuxIoHelper
     /// </summary>
     public static void CheckNetworkConfig(IList<ConfigIssue> issues)
     {
-        const int needed = 1000;
+        const int needed = StorageManager.MaxUniverseCount;
         issues.Add(ConfigIssue.RunCheckAsync(
             code: "IGMP_MAX_MEMBERSHIPS",
             title: "IGMP max memberships",
