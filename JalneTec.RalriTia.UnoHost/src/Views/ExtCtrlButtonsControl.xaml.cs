@@ -1,11 +1,13 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using JalneTec.RalriTia.Services;
 
 namespace JalneTec.RalriTia.Views
 {
     public sealed partial class ExtCtrlButtonsControl : Microsoft.UI.Xaml.Controls.UserControl
     {
-        private readonly Microsoft.Extensions.Logging.ILogger log;
-        private readonly JalneTec.RalriTia.Services.IMenuFocusManager menuFocusManager;
+        private readonly ILogger log;
+        private readonly IMenuFocusManager menuFocusManager;
 
         /// <summary>
         /// Resolves its logger and focus manager from App.Host; GetRequiredService throws if either
@@ -13,8 +15,9 @@ namespace JalneTec.RalriTia.Views
         /// </summary>
         public ExtCtrlButtonsControl()
         {
-            log = Microsoft.Extensions.Logging.LoggerFactoryExtensions.CreateLogger<ExtCtrlButtonsControl>(JalneTec.RalriTia.App.Host.Services.GetRequiredService<Microsoft.Extensions.Logging.ILoggerFactory>());
-            this.InitializeComponent(); menuFocusManager = JalneTec.RalriTia.App.Host.Services.GetRequiredService<JalneTec.RalriTia.Services.IMenuFocusManager>();
+            log = App.Host.Services.GetRequiredService<ILoggerFactory>().CreateLogger<ExtCtrlButtonsControl>();
+            this.InitializeComponent();
+            menuFocusManager = App.Host.Services.GetRequiredService<IMenuFocusManager>();
         }
 
         private void Card_Tapped(object sender, Microsoft.UI.Xaml.Input.TappedRoutedEventArgs e)
@@ -23,7 +26,7 @@ namespace JalneTec.RalriTia.Views
             // ignored.
             if (sender is Uno.Toolkit.UI.Card c)
             {
-                Microsoft.Extensions.Logging.LoggerExtensions.LogTrace(log, "Tap on card {CardHeader}", c.HeaderContent);
+                log.LogTrace("Tap on card {CardHeader}", c.HeaderContent);
                 menuFocusManager.FocusItemTapped(c);
             }
         }
