@@ -455,21 +455,21 @@ public class OscServer : IDisposable
                         if (receivedFloat.HasValue && receivedFloat != 1)
                             break; // Only respond to 1 for effects
 
-                        var effectPart2 = GetPart(parts, 2);
-                        if (effectPart2 == "none")
+                        var effectCode = GetPart(parts, 2);
+                        if (effectCode == "none")
                         {
                             await storageManager.SetGlobalEffect(null);
                         }
-                        else if (!string.IsNullOrEmpty(effectPart2))
+                        else if (!string.IsNullOrEmpty(effectCode))
                         {
-                            var effect = await storageManager.GetEffectByCode(effectPart2);
+                            var effect = await storageManager.GetEffectByCode(effectCode);
                             if (effect != null)
                             {
                                 await storageManager.SetGlobalEffect(effect.EffectId);
                             }
                             else
                             {
-                                log.LogWarning("OSC effect '{EffectCode}' not found", effectPart2);
+                                log.LogWarning("OSC effect '{EffectCode}' not found", effectCode);
                             }
                         }
                         break;
@@ -520,8 +520,8 @@ public class OscServer : IDisposable
                     case "preset": {
                         if (parts.Length < 3)
                             break;
-                        var presetPart2 = parts[2];
-                        var preset = await storageManager.GetPresetByCode(presetPart2);
+                        var presetCode = parts[2];
+                        var preset = await storageManager.GetPresetByCode(presetCode);
                         if (preset == null)
                             break;
                         await storageManager.FadeToPreset(preset.PresetId, receivedFloat.HasValue ? Milliseconds.FromMS(receivedFloat.Value) : null);
@@ -530,8 +530,8 @@ public class OscServer : IDisposable
                     case "cue": {
                         if (parts.Length < 3)
                             break;
-                        var cuePart2 = parts[2];
-                        var cue = await storageManager.GetCueByCode(cuePart2);
+                        var cueCode = parts[2];
+                        var cue = await storageManager.GetCueByCode(cueCode);
                         if (cue == null)
                             break;
                         await storageManager.PlayCue(cue.CueId, receivedFloat.HasValue ? (int)receivedFloat : null);
