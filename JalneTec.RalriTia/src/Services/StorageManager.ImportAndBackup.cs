@@ -195,7 +195,7 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
     public async Task<Cue> ImportCue(string filename, string name = null, IFileReader fileReader = null, string externalId = null, int? channelStart = null, int? channelEnd = null)
     {
         (Milliseconds DurationOfCueMS, List<int> UsedCosmosIds, Milliseconds? PeriodOfGraphsMS, 
-            string Description, Analyzer Analyzer, string ContentHash) cueData = await PreparePlayingFile(this.loggerFactory, fileReader ?? ProbeFileReader(filename), filename);
+            string Description, Analyzer Analyzer, string IndexFilename) cueData = await PreparePlayingFile(this.loggerFactory, fileReader ?? ProbeFileReader(filename), filename);
 
         var newCue = new Cue
         {
@@ -213,7 +213,7 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
         };
 
         await this.SaveCue(newCue);
-        await this.SaveCueContent(newCue, filename, cueData.Analyzer, cueData.ContentHash, true);
+        await this.SaveCueContent(newCue, filename, cueData.Analyzer, cueData.IndexFilename, true);
         return newCue;
     }
 
