@@ -405,12 +405,12 @@ public partial class StorageManager : IStorageManager, IAsyncDisposable
 				await serverOperations.DeleteCueFadeMask(mask.CueFadeMaskId);
 			}
 		}
-		foreach (KeyValuePair<int, bool[]> channel in usedChannels)
+		foreach (KeyValuePair<int, bool[]> cosmosMask in usedChannels)
 		{
 			CueFadeMask mask = new CueFadeMask
 			{
-				CosmosId = channel.Key,
-				Bitmask = channel.Value
+				CosmosId = cosmosMask.Key,
+				Bitmask = cosmosMask.Value
 			};
 			await serverOperations.SaveCueFadeMask(mask);
 		}
