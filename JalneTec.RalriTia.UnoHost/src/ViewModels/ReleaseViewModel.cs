@@ -68,7 +68,7 @@ public class ReleaseViewModel : BaseViewModel, IItemSelector
 
          // List notifications go through the injected scheduler rather than the thread the await
          // resumed on.
-         Scheduler.Schedule(scheduler, () =>
+         scheduler.Schedule(() =>
          {
             OnPropertyChanged("ReleaseItems");
             OnPropertyChanged("ListVisibility");

@@ -49,7 +49,7 @@ public class UpdateViewModel : BaseViewModel, IItemSelector
 
          // All notifications, including the subtitle, go through the injected scheduler rather
          // than the thread the await resumed on.
-         Scheduler.Schedule(scheduler, () =>
+         scheduler.Schedule(() =>
          {
             OnPropertyChanged("SubTitle");
             OnPropertyChanged("SubTitleVisibility");
@@ -67,7 +67,7 @@ public class UpdateViewModel : BaseViewModel, IItemSelector
          SubTitle = "Unable to get list of releases, make sure you're connected to the internet.";
          // On failure ReleaseItems stays null, so these notifications switch the view to the
          // placeholder and the error subtitle.
-         Scheduler.Schedule(scheduler, () =>
+         scheduler.Schedule(() =>
          {
             OnPropertyChanged("SubTitle");
             OnPropertyChanged("SubTitleVisibility");
