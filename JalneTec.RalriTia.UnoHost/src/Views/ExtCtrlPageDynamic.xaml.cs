@@ -36,20 +36,20 @@ namespace JalneTec.RalriTia.Views
             // is no longer the page's data context.
             this.DataContextChanged += (s, e) =>
             {
-                if (e.NewValue is ViewModels.ExtCtrlViewModel ViewModel)
+                if (e.NewValue is ViewModels.ExtCtrlViewModel viewModel)
                 {
                     // Fills the flyout up front, since a PropertyChanged raised before
                     // subscription would be missed.
-                    this.TitleFlyout.Items.ReplaceWith(ViewModel.Pages);
+                    this.TitleFlyout.Items.ReplaceWith(viewModel.Pages);
 
-                    ViewModel.PropertyChanged += (c, m) =>
+                    viewModel.PropertyChanged += (c, m) =>
                     {
-                        if (m.PropertyName == nameof(ViewModels.ExtCtrlViewModel.Pages) && DataContext == ViewModel)
+                        if (m.PropertyName == nameof(ViewModels.ExtCtrlViewModel.Pages) && DataContext == viewModel)
                         {
                             // Closes the open menu first so it never shows stale page entries
                             // while its items are replaced.
                             this.TitleFlyout.Hide();
-                            this.TitleFlyout.Items.ReplaceWith(ViewModel.Pages);
+                            this.TitleFlyout.Items.ReplaceWith(viewModel.Pages);
                         }
                     };
                 }
