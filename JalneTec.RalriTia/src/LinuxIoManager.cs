@@ -443,7 +443,7 @@ namespace JalneTec.RalriTia
         
         public virtual async Task<ReleaseInfo> GetReleases()
         {
-            var ri = new ReleaseInfo
+            var releaseInfo = new ReleaseInfo
             {
                 Releases = new List<Release>(),
                 CurrentChannel = "main"
@@ -466,7 +466,7 @@ namespace JalneTec.RalriTia
 
                     // The store response is filtered by the architecture of the running process,
                     // and release dates are formatted with the host config's display function.
-                    ri.Releases = ReleaseParser.ParseSnapInfo(content, System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture,
+                    releaseInfo.Releases = ReleaseParser.ParseSnapInfo(content, System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture,
                                                               configManager.CurrentHostConfig.GetDisplayDateTime);
                 }
                 catch (Exception ex)
@@ -481,28 +481,28 @@ namespace JalneTec.RalriTia
                 // the snapd REST API has no concept of. Infer which channel YOU are on
                 // by finding the one whose version matches yours; stable wins when the
                 // same build is promoted across channels.
-                ri.CurrentVersion = ReleaseInfo.ExtractVersion(Environment.GetEnvironmentVariable("SNAP_VERSION"));
+                releaseInfo.CurrentVersion = ReleaseInfo.ExtractVersion(Environment.GetEnvironmentVariable("SNAP_VERSION"));
                 // When no listed channel carries the running version, the channel falls back to
                 // "main", the same value the result starts with.
-                ri.CurrentChannel = InferSnapChannel(ri.Releases, ri.CurrentVersion) ?? "main";
+                releaseInfo.CurrentChannel = InferSnapChannel(releaseInfo.Releases, releaseInfo.CurrentVersion) ?? "main";
                 log.LogDebug("Current snap version {SnapVersion} and channel {SnapChannel}",
-                             ri.CurrentVersion,
-                             ri.CurrentChannel);
+                             releaseInfo.CurrentVersion,
+                             releaseInfo.CurrentChannel);
             }
 
             // Non-snap deployments, and snaps where SNAP_VERSION is empty, report the executing
             // assembly version instead.
-            if (string.IsNullOrEmpty(ri.CurrentVersion))
-                ri.CurrentVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString();
+            if (string.IsNullOrEmpty(releaseInfo.CurrentVersion))
+                releaseInfo.CurrentVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString();
 
-            ri.UpdateCurrent();
+            releaseInfo.UpdateCurrent();
 
             // This is the only place updateAvailable is written, so UpdateAvailable keeps the
             // result of the last successful or failed lookup until the next hourly timer run or
             // ForceUpdate.
-            updateAvailable = ri.IsRemoteVersionNewer();
+            updateAvailable = releaseInfo.IsRemoteVersionNewer();
 
-            return ri;
+            return releaseInfo;
         }
 
         // Maps the version you are running to the most-stable channel currently
