@@ -7,6 +7,6 @@ namespace JalneTec.WelvaLio.Contract
         /// </summary>
         double TransformTimestamp(BaseDmxFrame dmxData, Milliseconds timestampMS, ProcessorContext context);
 
-        double TransformTimestamp2(TransformFrame frame, ProcessorContext context);
+        double TransformTimestamp(TransformFrame frame, ProcessorContext context);
     }
 }
