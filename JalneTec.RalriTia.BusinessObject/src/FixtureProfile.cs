@@ -94,9 +94,9 @@ namespace JalneTec.RalriTia.BusinessObject
             }
         }
 
-        private void PopulateDmxData(List<FixtureChannelRange> list, Span<byte> dmxData, int startChannel, double value)
+        private void PopulateDmxData(List<FixtureChannelRange> ranges, Span<byte> dmxData, int startChannel, double value)
         {
-            foreach (var range in list)
+            foreach (var range in ranges)
             {
                 if (range.IsFine)
                 {
