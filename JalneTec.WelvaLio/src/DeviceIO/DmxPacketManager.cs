@@ -40,7 +40,7 @@ public class DmxPacketManager : PacketManager
 		// Reset clears label, so no event fires unless a header has been read since.
 		if (label.HasValue)
 		{
-			PacketReceived?.Invoke(this, new DmxPacketReceivedEventArgs(label.Value, buf, (Milliseconds)clock.Elapsed));
+			PacketReceived?.Invoke(this, new DmxPacketReceivedEventArgs(label.Value, buf, clock.Elapsed));
 		}
 	}
 
@@ -49,7 +49,7 @@ public class DmxPacketManager : PacketManager
 		clock.Restart();
 	}
 
-	public Milliseconds ReceiveClock => (Milliseconds)clock.Elapsed;
+	public Milliseconds ReceiveClock => clock.Elapsed;
 
 	protected override int? GetContentSize(byte[] buf, int size)
 	{
