@@ -32,10 +32,10 @@ public class Fader : BaseFader, IFader
     }
 
     /// <summary>
-    /// IsCompleted is true on the tick the fade starts, IsFinished on the tick it reaches its end
+    /// IsStarted is true on the tick the fade starts, IsFinished on the tick it reaches its end
     /// (or on the last frame, which jumps to the end).
     /// </summary>
-    public (bool IsCompleted, bool IsFinished) Process(Milliseconds timestampMS, bool isLastFrame)
+    public (bool IsStarted, bool IsFinished) Process(Milliseconds timestampMS, bool isLastFrame)
     {
         startTimestampMS ??= timestampMS;
         if (!isLastFrame && timestampMS < startTimestampMS.Value)

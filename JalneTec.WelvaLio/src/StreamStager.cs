@@ -711,10 +711,10 @@ public class StreamStager : IStreamStager
             // Faders
             foreach (var fader in faders.Values)
             {
-                // IsCompleted raises FadeStart and IsFinished raises FadeComplete. Both are raised
+                // IsStarted raises FadeStart and IsFinished raises FadeComplete. Both are raised
                 // inside the lock, before the fader is removed.
                 var result = fader.Process(timestampMS, isLastFrame);
-                if (result.IsCompleted)
+                if (result.IsStarted)
                 {
                     TriggerDataOperator(timestampMS, TriggerDataOperations.FadeStart, new FadeData { Id = fader.FadeId, Key = fader.FadeKey });
                 }
