@@ -42,7 +42,7 @@ public class FixturePlayer : DimmerController, IPlayer, IDisposable
 
         // Every data operation the stager reports is forwarded to the sync item, so observers see
         // staged output in the same order it is queued.
-        subscriptions.Add(stager.DataOperator.Subscribe(dataOp => syncItemHelper.TriggerSyncItem(log, SyncItem, dataOp.Item1, dataOp.Item2)));
+        subscriptions.Add(stager.DataOperator.Subscribe(dataOp => syncItemHelper.TriggerSyncItem(log, SyncItem, dataOp.Position, dataOp.Operation)));
         // Only non-active statuses are forwarded here; the active state is signalled through the
         // data operations instead.
         subscriptions.Add(playbackActive.Where(x => x != PlayerStatuses.Active).Subscribe(x => syncItemHelper.TriggerSyncItem(log, SyncItem, x)));

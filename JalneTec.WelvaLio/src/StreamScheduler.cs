@@ -561,7 +561,7 @@ namespace JalneTec.WelvaLio
                                         // collected and the end-of-data path runs.
                                         var isStale = stager.IsStale(timestampMS) || stopRequested;
 
-                                        if (isStale || result.Item2)
+                                        if (isStale || result.IsFinished)
                                         {
                                             stager.Paused = true;
                                         }

@@ -235,10 +235,10 @@ public class StreamStager : IStreamStager
             }
             data.Add(kvp.Key, new SendData {
                 CosmosId = kvp.Key,
-                DmxData = kvp.Value.Item1,
+                DmxData = kvp.Value.memoryOwner,
                 Priority = priority,
                 MergePriority = mergePriority,
-                FadeMasking = kvp.Value.Item2,
+                FadeMasking = kvp.Value.cueFadeMask,
                 ZoneId = zoneId,
             });
         }
